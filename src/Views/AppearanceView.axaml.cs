@@ -33,7 +33,7 @@ public partial class AppearanceView : UserControl
             "keeps running until you close it, then asks for a key on the next " +
             "start. The seat stays with the key on the server, so you can enter the " +
             "same key again at any time.",
-            confirmText: "Remove key",
+            okText: "Remove key",
             cancelText: "Cancel");
         // Any result other than true leaves the key alone, so RemoveKeyConfirmed runs only after
         // explicit confirmation.

@@ -1,0 +1,81 @@
+/*
+ * Stand-in for the vendor's server, which can't be had here. A small HTTP server on 127.0.0.1 that
+ * answers the calls the app makes. Its licence endpoints (check, activate, replace) always refuse:
+ * no key, date or setting makes them allow.
+ *
+ *   dotnet run --project stubs/VendorServer -- [port]      (default 5080)
+ *
+ * Point the app at it with the "LicenseServer" setting (http://127.0.0.1:5080).
+ */
+using System.Net;
+using System.Text;
+using System.Text.Json;
+
+namespace VendorServer;
+
+public sealed class Server : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    public string BaseUrl { get; }
+    /// <summary>Every request seen, as "METHOD /path".</summary>
+    public List<string> Requests { get; } = [];
+
+    public Server(int port)
+    {
+        BaseUrl = $"http://127.0.0.1:{port}";
+        _listener.Prefixes.Add(BaseUrl + "/");
+        _listener.Start();
+        _ = Task.Run(LoopAsync);
+    }
+
+    private async Task LoopAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await _listener.GetContextAsync(); }
+            catch { return; }
+            try { Handle(ctx); }
+            catch (Exception ex) { Reply(ctx, 500, new { error = ex.Message }); }
+        }
+    }
+
+    private void Handle(HttpListenerContext ctx)
+    {
+        var path = ctx.Request.Url!.AbsolutePath;
+        lock (Requests) Requests.Add(ctx.Request.HttpMethod + " " + path);
+        if (ctx.Request.HttpMethod == "POST" && path.StartsWith("/api/licence/"))
+        {
+            // The key is read only to say whether one was sent; it never changes the answer.
+            using var body = JsonDocument.Parse(ctx.Request.InputStream);
+            var key = body.RootElement.TryGetProperty("key", out var k) ? k.GetString() ?? "" : "";
+            Reply(ctx, 403, new
+            {
+                allowed = false,
+                status = "",
+                message = key.Length == 0 ? "No licence key was sent." : "This licence key is not valid.",
+            });
+            return;
+        }
+        Reply(ctx, 404, new { error = "not found" });
+    }
+
+    private static void Reply(HttpListenerContext ctx, int code, object body)
+    {
+        var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body));
+        ctx.Response.StatusCode = code;
+        ctx.Response.ContentType = "application/json";
+        ctx.Response.OutputStream.Write(bytes);
+        ctx.Response.Close();
+    }
+
+    public void Dispose() => _listener.Close();
+
+    public static void Main(string[] args)
+    {
+        int port = args.Length > 0 ? int.Parse(args[0]) : 5080;
+        using var server = new Server(port);
+        Console.WriteLine("Vendor stand-in listening on " + server.BaseUrl);
+        Thread.Sleep(Timeout.Infinite);
+    }
+}

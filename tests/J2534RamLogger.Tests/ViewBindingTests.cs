@@ -1,0 +1,38 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using J2534RamLogger.Avalonia.ViewModels;
+using J2534RamLogger.Avalonia.Views;
+
+namespace J2534RamLogger.Tests;
+
+/// <summary>Opens every view in the build with its real view model; any binding error fails.</summary>
+public class ViewBindingTests
+{
+    public static IEnumerable<Func<Control>> Views() =>
+    [
+        () => new ActivationWindow { DataContext = new ActivationViewModel() },
+        () => new SplashWindow(),
+        () => new PlatformPickerWindow { DataContext = new PlatformPickerViewModel() },
+        () => new AppearanceView { DataContext = new AppearanceViewModel() },
+        () => new ConfirmDialogWindow(),
+        () => new ConfirmDialogView(),
+        () => new DownloadSplash(),
+    ];
+
+    [AvaloniaFact]
+    public void EveryViewBindsCleanly()
+    {
+        foreach (var make in Views())
+        {
+            BindingErrors.Sink.Lines.Clear();
+            var control = make();
+            var win = control as Window ?? new Window { Content = control };
+            win.Show();
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(BindingErrors.Sink.Lines.Count == 0,
+                control.GetType().Name + ": " + string.Join("\n", BindingErrors.Sink.Lines));
+            win.Close();
+        }
+    }
+}
