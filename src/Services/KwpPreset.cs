@@ -48,7 +48,7 @@ public sealed record KwpPreset(
         Me7UnlockConst: 0x00499255);
 
     public static readonly KwpPreset MiniEms2 = new(
-        "Mini R53 EMS2000 · K-line (ISO 9141-2)", Make.Mini,
+        "Mini R53 EMS2000 · K-line (ISO 9141-2)", Make.Bmw,
         Kline: true, Tx: 0x33, Rx: 0xF1, MeasSection: null, Iso9141: true);
 
     /// <summary>
@@ -56,7 +56,7 @@ public sealed record KwpPreset(
     /// array and a null clear request; BmwFast also makes SupportsAdvanced and IsKwpKline false.
     /// </summary>
     public static readonly KwpPreset MiniEms2k = new(
-        "Mini R53 EMS2000 extended · K-line (BMW-FAST)", Make.Mini,
+        "Mini R53 EMS2000 extended · K-line (BMW-FAST)", Make.Bmw,
         Kline: true, Tx: 0x13, Rx: 0xF7, MeasSection: "bmw_sgbd::ems2k", BmwFast: true);
 
     public static readonly KwpPreset VagMe7Kline = new(

@@ -106,7 +106,7 @@ public sealed partial class ConnectionViewModel : ViewModelBase
     /// wanted on every OS except iOS and macOS.
     /// </summary>
     private bool DirectEntryWanted => UseDoIp && (_wired is not null
-        ? (!_wired.Known || _wired.State != WiredEthernet.State.NoAdapter)
+        ? (!_wired.Known || _wired.State != WiredEthernet.State.None)
         : !OperatingSystem.IsIOS() && !OperatingSystem.IsMacOS());
 
     private void SyncDirectEthernetEntry()
@@ -228,7 +228,7 @@ public sealed partial class ConnectionViewModel : ViewModelBase
             // known. Otherwise it is selected only if it was the last-used device, the direct
             // entry is not selected, and the current pick is not already the last-used one.
             if (SelectedDevice is null
-                && (_wired is null || _wired.State == WiredEthernet.State.NoAdapter))
+                && (_wired is null || _wired.State == WiredEthernet.State.None))
             {
                 SelectedDevice = d;
             }
@@ -256,8 +256,8 @@ public sealed partial class ConnectionViewModel : ViewModelBase
         }
         // A null or unknown previous snapshot counts as "no cable". So if an adapter is already
         // present at startup, the first probe switches to the cable route.
-        var wasCable = before is { Known: true } && before.State != WiredEthernet.State.NoAdapter;
-        var isCable = now.State != WiredEthernet.State.NoAdapter;
+        var wasCable = before is { Known: true } && before.State != WiredEthernet.State.None;
+        var isCable = now.State != WiredEthernet.State.None;
 
         if (isCable && !wasCable)
         {
@@ -617,9 +617,9 @@ public sealed partial class ConnectionViewModel : ViewModelBase
                         _lastVoltClient = client;
                     }
                     VoltageText = VoltageDisplay.Text(
-                        available: true,
-                        liveVolts: v,
-                        lastKnownVolts: ReferenceEquals(_lastVoltClient, client) ? _lastVolt : null);
+                        connected: true,
+                        reading: v,
+                        lastFromThisSession: ReferenceEquals(_lastVoltClient, client) ? _lastVolt : null);
                 });
             });
         };

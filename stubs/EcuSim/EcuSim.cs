@@ -36,10 +36,11 @@ public sealed class Sim : IDisposable
         _hsfz.Start();
         _doipUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, DoIpPort));
         _hsfzUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, HsfzUdpPort));
-        _ = AcceptAsync(_doip, ServeDoIpAsync);
-        _ = AcceptAsync(_hsfz, ServeHsfzAsync);
-        _ = DatagramsAsync(_doipUdp, DoIpIdentify);
-        _ = DatagramsAsync(_hsfzUdp, HsfzIdentify);
+        // On the thread pool, so a caller's UI thread that waits for an answer never holds the sim up.
+        _ = Task.Run(() => AcceptAsync(_doip, ServeDoIpAsync));
+        _ = Task.Run(() => AcceptAsync(_hsfz, ServeHsfzAsync));
+        _ = Task.Run(() => DatagramsAsync(_doipUdp, DoIpIdentify));
+        _ = Task.Run(() => DatagramsAsync(_hsfzUdp, HsfzIdentify));
     }
 
     // ---- DoIP (ISO 13400-2): version 02, inverse FD, type(2), length(4), payload ----

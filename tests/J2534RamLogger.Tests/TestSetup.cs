@@ -47,6 +47,10 @@ public static class Env
         AppLogService.LogDirectoryOverride = Path.Combine(home, "logs");
     }
 
+    private static J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel? _bar;
+    /// <summary>The one connection bar, as the main window has: every bar pushes its settings to the shared service.</summary>
+    public static J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel Bar => _bar ??= new();
+
     public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);

@@ -18,6 +18,7 @@ public class ViewBindingTests
         () => new ConfirmDialogWindow(),
         () => new ConfirmDialogView(),
         () => new DownloadSplash(),
+        () => new ConnectionBarView { DataContext = Env.Bar },
     ];
 
     [AvaloniaFact]
