@@ -50,7 +50,7 @@ public sealed record MemoryBlock(uint Address, byte[] Data);
 public sealed record Varying(int Min, int Max, int Bytes);
 
 /// <summary>One diagnostic module: its addresses, its state, and the UDS answers it gives.</summary>
-public sealed class Module
+public sealed partial class Module
 {
     private static readonly Stopwatch Clock = Stopwatch.StartNew();
     private readonly Lock _gate = new();
