@@ -210,8 +210,8 @@ namespace J2534RamLogger.Avalonia.ViewModels
             // selection.
             var sel = SelectedRow; if (sel is null || KisMode) return;
             var fr = (FileRec)sel.Tag!;
-            // Any failure to start the explorer process is ignored.
-            try { Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{fr.Path}\"") { UseShellExecute = true }); } catch { }
+            // Any failure to open the file manager is ignored.
+            try { Services.PlatformLauncher.ShowInFolder(fr.Path); } catch { }
         }
 
         /// <summary>

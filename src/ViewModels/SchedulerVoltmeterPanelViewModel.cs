@@ -6,8 +6,6 @@
 using System;
 using System.Linq;
 using Avalonia.Media;
-using J2534RamLogger.Core.Trace;
-using J2534RamLogger.Core.Transport;
 
 namespace J2534RamLogger.Avalonia.ViewModels;
 

@@ -19,6 +19,8 @@ public class ViewBindingTests
         () => new ConfirmDialogView(),
         () => new DownloadSplash(),
         () => new ConnectionBarView { DataContext = Env.Bar },
+        () => new PsdzdataFamilySizerView { DataContext = new PsdzdataFamilySizerViewModel() },
+        () => new BmwToolboxView { DataContext = new BmwToolboxViewModel { Search = { KisMode = true } } },
     ];
 
     [AvaloniaFact]
