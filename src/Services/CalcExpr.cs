@@ -52,7 +52,7 @@ public sealed class CalcExpr
     /// <summary>The channels the formula reads, so the recalculation knows what to follow.</summary>
     public IReadOnlyList<string> References { get; }
 
-    /// <summary>One value per sample. data is [sample][channel], time is the matching millis.</summary>
+    /// <summary>One value per sample. data is [channel][sample], time is the matching millis.</summary>
     public double[] Evaluate(double[][] data, double[] timeMs)
     {
         // The sample count comes from timeMs alone, and every node builds arrays of exactly this

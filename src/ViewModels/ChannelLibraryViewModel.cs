@@ -545,8 +545,8 @@ public sealed partial class ChannelLibraryViewModel : ObservableObject
         // Prefers the current section when one is set; resolved receives how many names were found
         // and resolvedSection the section they came from.
         var channels = ChannelCatalogResolver.Resolve(
-            _meas, names, locations, out resolved, false,
-            out resolvedSection,
+            _meas, names, locations, ref resolved, false,
+            ref resolvedSection,
             prefer: string.IsNullOrEmpty(SectionName) ? null : SectionName,
             currentDid: 0);
 

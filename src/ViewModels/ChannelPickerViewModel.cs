@@ -92,10 +92,10 @@ public sealed partial class ChannelPickerViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// A measurement with address 0 that is not reference-only counts as having no location, so its
+    /// A RAM channel with address 0 that is not reference-only counts as having no location, so its
     /// key is just its name.
     /// </summary>
-    private static bool HasLocation(Variable? v) => v != null && (v.Source != VarSource.Measurement || v.Address != 0 || v.IsReferenceOnly);
+    private static bool HasLocation(Variable? v) => v != null && (v.Source != VarSource.Ram || v.Address != 0 || v.IsReferenceOnly);
 
     /// <summary>
     /// Two channels with the same name at different locations get different keys and can be ticked
@@ -304,7 +304,7 @@ public sealed partial class ChannelPickerViewModel : ViewModelBase
                     string xrefUnresolved = "";
                     // The unresolved count and text are filled in by the resolver but are not used
                     // further here.
-                    var fromCat = ChannelCatalogResolver.Resolve(_catalogForResolve, names, ref unresolved, false, ref xrefUnresolved);
+                    var fromCat = ChannelCatalogResolver.Resolve(_catalogForResolve, names, null, ref unresolved, false, ref xrefUnresolved);
                     if (fromCat.Count > 0)
                     {
                         _all = fromCat;

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using J2534RamLogger.Avalonia.Services;
@@ -130,7 +131,7 @@ public partial class BasicLoggingView : UserControl
                 ChannelGridInteractions.AutoFit(HeaderGrid, 1, vm.ChannelRows.Select(v => v.Name), "Name");
                 break;
             case "Value":
-                ChannelGridInteractions.AutoFit(HeaderGrid, 3, vm.ChannelRows.Select(v => v.Value), "Value", isValue: true);
+                ChannelGridInteractions.AutoFit(HeaderGrid, 3, vm.ChannelRows.Select(v => v.Value), "Value", monospace: true);
                 break;
             case "Unit":
                 ChannelGridInteractions.AutoFit(HeaderGrid, 5, vm.ChannelRows.Select(v => v.Unit), "Unit");
@@ -158,7 +159,7 @@ public partial class BasicLoggingView : UserControl
 
         // A null library means there is nothing to show. Channels change only when the dialog
         // returns true, so cancelling leaves them as they were.
-        var lib = vm.CreateChannelLibrary(openCfgFilter: true);
+        var lib = vm.CreateChannelLibrary(editor: true);
         if (lib == null)
         {
             return;
@@ -177,7 +178,7 @@ public partial class BasicLoggingView : UserControl
             return;
         }
 
-        var lib = vm.CreateChannelLibrary(openCfgFilter: false);
+        var lib = vm.CreateChannelLibrary(editor: false);
         if (lib == null)
         {
             return;

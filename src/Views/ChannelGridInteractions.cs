@@ -36,7 +36,7 @@ internal static class ChannelGridInteractions
     /// <summary>
     /// Only the header column changes, so rows follow only after ColumnWidthSync.ApplyToAll.
     /// </summary>
-    public static void AutoFit(Grid headerGrid, int columnIndex, IEnumerable<string> values, string header, bool monospace)
+    public static void AutoFit(Grid headerGrid, int columnIndex, IEnumerable<string> values, string header, bool monospace = false)
     {
         var family = monospace
             ? new FontFamily("Cascadia Code,Consolas,monospace")

@@ -6,6 +6,7 @@
 using System.Collections.Generic;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using J2534RamLogger.Avalonia.Services;
 using J2534RamLogger.Avalonia.ViewModels;
 
 namespace J2534RamLogger.Avalonia.Views;
@@ -42,9 +43,8 @@ public partial class DashboardWindow : Window
         DataContext = screen;
         ScreenTitle.Text = screenTitle;
         Title = "Live dashboard — " + screenTitle;
-        // Screens of any other type get null Items, so the dash shows no rows.
-        Dash.Items = screen is BasicLoggingViewModel b ? b.DashRows
-                   : screen is AdvancedRamLogViewModel a ? a.DashRows : null;
+        // A screen that is no live chart source gets null Items, so the dash shows no rows.
+        Dash.Items = (screen as ILiveChartSource)?.DashRows;
     }
 
     private void OnTopChanged(object? sender, RoutedEventArgs e)

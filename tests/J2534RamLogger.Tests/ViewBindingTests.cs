@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using J2534RamLogger.Avalonia;
 using J2534RamLogger.Avalonia.ViewModels;
 using J2534RamLogger.Avalonia.Views;
 
@@ -21,6 +22,12 @@ public class ViewBindingTests
         () => new ConnectionBarView { DataContext = Env.Bar },
         () => new PsdzdataFamilySizerView { DataContext = new PsdzdataFamilySizerViewModel() },
         () => new BmwToolboxView { DataContext = new BmwToolboxViewModel { Search = { KisMode = true } } },
+        () => new BasicLoggingView { DataContext = LoggingTests.WithPackCfg(new BasicLoggingViewModel()) },
+        () => new ChannelLibraryView { DataContext = LoggingTests.Library() },
+        () => new ChannelPickerSheetView { DataContext = LoggingTests.Picker() },
+        () => new ChannelPickerWindow { DataContext = LoggingTests.Picker() },
+        () => new DashboardWindow(new BasicLoggingViewModel(), "Basic Logging"),
+        () => new PackPickerDialogView(),
     ];
 
     [AvaloniaFact]
