@@ -8,8 +8,9 @@ namespace J2534RamLogger.Avalonia;
 
 public static class AppData
 {
-    public const int Build = 651;
-    public static string VersionText => "0.1." + Build;
+    /// <summary>The version's three parts packed as UpdateService.BuildOf packs them: 0.1.651 is 1651.</summary>
+    public const int Build = 1651;
+    public static string VersionText => "0.1.651";
 
     /// <summary>The data folder; App re-resolves it at start while it is still the base folder.</summary>
     public static string DataDir { get; set; } = AppContext.BaseDirectory;

@@ -13,4 +13,6 @@ public sealed partial class ConnectionService : ObservableObject
     [ObservableProperty] private bool _isFlashSession;
     /// <summary>True while a job holds the connection exclusively (a re-key, a flash step).</summary>
     [ObservableProperty] private bool _isExclusiveLocked;
+    /// <summary>True while a vehicle connection is open.</summary>
+    [ObservableProperty] private bool _isConnected;
 }

@@ -67,7 +67,7 @@ public sealed partial class AppLogService : ObservableObject
     /// <summary>
     /// This is the key handed to SealedLogWriter whenever PublicKeyPemOverride is null.
     /// </summary>
-    private const string SealedLogPublicKeyPem =
+    internal const string SealedLogPublicKeyPem =
         "-----BEGIN PUBLIC KEY-----\nMIIBojANBgkqhkiG9w0BAQEFAAOCAY8AMIIBigKCAYEA0imH7fsI9IOGQ/i/6IkG\ngUJRwvm0QGqN+4/5jh24KKt+K3pD8VX/CGldtIYkE3zTCJjCZpkum0XNXtdcyn68\nXYmxftJMivLacyOMiMCwtyun8ngzsjinzxtoahvNgKmhxY82P+2MslEaJd1EDp5Y\nSrbfCx8EhZdZfgg27KYSWe9Ur24OZAEPx96g5ziy35Hi1DrKNKFKGMTB4DtRvAyB\nDwOwH/qYeGZWJasZqGhyiB8fkc5WDuygy4yzs51/9nMhK4j5Fgs8QMzw0rZ1tnNw\ntKZe2jv81I64eA/hwwtmCG9aUC+zIHIHpSY6xwj68EnQTY8HTp5XHmAGyqEnY0zT\ngBaycqjf6gwU5pJkkQ0x4+5h70TvikZCwJZcYRGavMIKqQNlXqlfEaraey7GR9Jc\nNv1D7iH0KN9rJqBPdOS8wh3xOS1XXGgQlJVZ4b8QiAAUVva5UzTOAOPManVOKSrc\n409uANFFrY0k9jh6YBpTh3ukx1P9ornR8Kb50PSqOWiNAgMBAAE=\n-----END PUBLIC KEY-----\n";
 
     // ---- format / write ----

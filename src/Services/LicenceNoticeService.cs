@@ -259,7 +259,7 @@ public sealed partial class LicenceNoticeService : ObservableObject
             if (!next.Allowed || !next.Offline)
             {
                 _watch?.Stop(); _watch = null;
-                AppLogService.Instance.Post("✓ Licence re-validated with the server.");
+                if (next.Allowed) AppLogService.Instance.Post("✓ Licence re-validated with the server.");
             }
         };
         _watch.Start();

@@ -5,6 +5,7 @@
  * replacement posts the key and a machine id as JSON to /api/licence/{check|activate|replace} and
  * maps the JSON answer onto a LicenseResult; an unreachable server gives a refused, offline
  * result. Only an allowed answer stores a key or opens the session's served data.
+ * UploadLog sends a sealed support upload to /api/log/upload and returns its reference.
  */
 using System.Net.Http.Json;
 using System.Security.Cryptography;
@@ -114,6 +115,37 @@ public static class LicenseClient
         }
     }
 
+    // ---- support upload ----
+
+    /// <summary>Uploads can be large (a recording up to 120 MB, sealed and sent as text), so they get
+    /// more time than a licence call.</summary>
+    private static readonly HttpClient UploadHttp = new() { Timeout = TimeSpan.FromMinutes(10) };
+
+    /// <summary>Sends sealed bytes to support with the stored key and what they are; the answer
+    /// carries the reference to quote.</summary>
+    public static UploadResult UploadLog(byte[] sealedData, string version, string vin, string make, string screen,
+        string os, string note = "", string kind = "log", string fileName = "")
+    {
+        if (ServerBase.Length == 0) return new UploadResult { Error = "No server is configured." };
+        try
+        {
+            using var req = new HttpRequestMessage(HttpMethod.Post, ServerBase + "/api/log/upload")
+            {
+                Content = JsonContent.Create(new { key = StoredKey() ?? "", machine = MachineId(), version, vin, make,
+                    screen, os, note, kind, fileName, data = sealedData }),
+            };
+            using var resp = UploadHttp.Send(req);
+            var r = JsonSerializer.Deserialize<UploadResult>(resp.Content.ReadAsStringAsync().GetAwaiter().GetResult(), Json)
+                    ?? new UploadResult { Error = "The server gave an empty answer." };
+            if (!resp.IsSuccessStatusCode) { r.Ok = false; r.Error ??= "HTTP " + (int)resp.StatusCode; }
+            return r;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        {
+            return new UploadResult { Error = "Could not reach the server: " + ex.Message };
+        }
+    }
+
     // ---- served data ----
 
     /// <summary>Data files that the vendor serves rather than ships.</summary>
@@ -163,4 +195,12 @@ public static class LicenseClient
         var head = name.Split('_', '/', '.')[0].ToLowerInvariant();
         return head is "bmw" or "porsche" or "toyota" ? head : "vag";
     }
+}
+
+/// <summary>The server's answer to an upload: Ok with a reference, or an error.</summary>
+public sealed class UploadResult
+{
+    public bool Ok { get; set; }
+    public string? Ref { get; set; }
+    public string? Error { get; set; }
 }

@@ -37,9 +37,11 @@ public sealed class SealedLogWriter : IDisposable
         _aes = new AesGcm(key, 16);
     }
 
-    public void Append(string line)
+    public void Append(string line) => Append(Encoding.UTF8.GetBytes(line));
+
+    /// <summary>One record of raw bytes: a sealed upload is a single record holding the gzip.</summary>
+    public void Append(byte[] plain)
     {
-        var plain = Encoding.UTF8.GetBytes(line);
         var nonce = RandomNumberGenerator.GetBytes(12);
         var cipher = new byte[plain.Length];
         var tag = new byte[16];

@@ -1,9 +1,12 @@
 /*
  * Stand-in for the vendor's server, which can't be had here. A small HTTP server on 127.0.0.1 that
  * answers the calls the app makes. Its licence endpoints (check, activate, replace) always refuse:
- * no key, date or setting makes them allow.
+ * no key, date or setting makes them allow. GET /download/... serves the files of the folder given
+ * (update manifests latest.json, win/latest.json, android/latest.json and the release files beside
+ * them); POST /api/log/upload keeps each support upload in Uploads (and in the folder's uploads/)
+ * and answers with a reference.
  *
- *   dotnet run --project stubs/VendorServer -- [port]      (default 5080)
+ *   dotnet run --project stubs/VendorServer -- [port] [folder]      (default 5080, no folder)
  *
  * Point the app at it with the "LicenseServer" setting (http://127.0.0.1:5080).
  */
@@ -19,9 +22,13 @@ public sealed class Server : IDisposable
     public string BaseUrl { get; }
     /// <summary>Every request seen, as "METHOD /path".</summary>
     public List<string> Requests { get; } = [];
+    /// <summary>Every upload received: its reference, kind, screen and the bytes as sent.</summary>
+    public List<(string Ref, string Kind, string Screen, byte[] Data)> Uploads { get; } = [];
+    private readonly string? _folder;
 
-    public Server(int port)
+    public Server(int port, string? folder = null)
     {
+        _folder = folder;
         BaseUrl = $"http://127.0.0.1:{port}";
         _listener.Prefixes.Add(BaseUrl + "/");
         _listener.Start();
@@ -57,6 +64,27 @@ public sealed class Server : IDisposable
             });
             return;
         }
+        if (ctx.Request.HttpMethod == "POST" && path == "/api/log/upload")
+        {
+            using var body = JsonDocument.Parse(ctx.Request.InputStream);
+            var r = body.RootElement;
+            var id = "UP-" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant();
+            var data = r.GetProperty("data").GetBytesFromBase64();
+            lock (Uploads) Uploads.Add((id, r.GetProperty("kind").GetString() ?? "", r.GetProperty("screen").GetString() ?? "", data));
+            if (_folder != null)
+                File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "uploads")).FullName, id + ".sealed"), data);
+            Reply(ctx, 200, new { ok = true, @ref = id });
+            return;
+        }
+        var file = _folder == null || !path.StartsWith("/download/") ? null
+            : Path.GetFullPath(Path.Combine(_folder, Uri.UnescapeDataString(path["/download/".Length..])));
+        if (ctx.Request.HttpMethod == "GET" && file != null && file.StartsWith(Path.GetFullPath(_folder!)) && File.Exists(file))
+        {
+            ctx.Response.ContentType = file.EndsWith(".json") ? "application/json" : "application/octet-stream";
+            using (var f = File.OpenRead(file)) f.CopyTo(ctx.Response.OutputStream);
+            ctx.Response.Close();
+            return;
+        }
         Reply(ctx, 404, new { error = "not found" });
     }
 
@@ -74,7 +102,7 @@ public sealed class Server : IDisposable
     public static void Main(string[] args)
     {
         int port = args.Length > 0 ? int.Parse(args[0]) : 5080;
-        using var server = new Server(port);
+        using var server = new Server(port, args.Length > 1 ? args[1] : null);
         Console.WriteLine("Vendor stand-in listening on " + server.BaseUrl);
         Thread.Sleep(Timeout.Infinite);
     }

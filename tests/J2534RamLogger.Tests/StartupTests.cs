@@ -16,7 +16,7 @@ namespace J2534RamLogger.Tests;
 /// <summary>The licence gate, the platform choice and the appearance settings.</summary>
 public class StartupTests
 {
-    static async Task Until(Func<bool> done)
+    internal static async Task Until(Func<bool> done)
     {
         for (int i = 0; i < 200 && !done(); i++)
         {

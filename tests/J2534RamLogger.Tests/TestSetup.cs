@@ -56,10 +56,10 @@ public static class Env
         return port;
     }
 
-    /// <summary>Starts the vendor stand-in and points the licence client at it.</summary>
-    public static VendorServer.Server StartVendor()
+    /// <summary>Starts the vendor stand-in (serving <paramref name="folder"/>, if given) and points the licence client at it.</summary>
+    public static VendorServer.Server StartVendor(string? folder = null)
     {
-        var s = new VendorServer.Server(FreePort());
+        var s = new VendorServer.Server(FreePort(), folder);
         AppSettings.SetString("LicenseServer", s.BaseUrl);
         return s;
     }
