@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
-using J2534RamLogger.Avalonia;
 using J2534RamLogger.Avalonia.ViewModels;
 using J2534RamLogger.Avalonia.Views;
 
