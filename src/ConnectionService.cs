@@ -166,7 +166,7 @@ public sealed partial class ConnectionService : ObservableObject
                 ConnectGatewayFound = true;
                 ConnectStage = 2;
                 ConnectDetail = "Waiting for the ECU…";
-                var client = new LogPatchClient(link, device) { Me7VagKline = preset == KwpPreset.VagMe7Kline };
+                var client = new LogPatchClient(link, device) { Me7VagKline = preset == KwpPreset.VagMe7Kline, Kwp = preset != null };
                 link = null; device = null;
                 if (preset != null) KwpIdent = ReadKwpIdentity(client);
                 else if (client.Transact([0x3E, 0x00], 1500) == null)

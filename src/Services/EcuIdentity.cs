@@ -71,14 +71,14 @@ public static class EcuIdentity
         return new string(sb.ToArray()).Trim();
     }
 
-    public static (string Part, string Name, string OdxVersion) ReadAll(LogPatchClient client)
+    public static (string Name, string Odx, string Part) ReadAll(LogPatchClient client)
     {
         // All three DIDs are in the cached range, so a later read of any of them is served without
         // a request.
-        var part = ReadDid(client, 0xF197);
-        var name = ReadDid(client, 0xF19E);
-        var odx = ReadDid(client, 0xF187);
-        return (part, name, odx);
+        var name = ReadDid(client, 0xF197);
+        var odx = ReadDid(client, 0xF19E);
+        var part = ReadDid(client, 0xF187);
+        return (name, odx, part);
     }
 
     /// <summary>Everything this app cares about from one ECU.</summary>

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using J2534RamLogger.Avalonia.Services.EcuIdentity;
+using static J2534RamLogger.Avalonia.Services.EcuIdentity;
 
 namespace J2534RamLogger.Avalonia.ViewModels
 {

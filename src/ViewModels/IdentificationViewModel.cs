@@ -639,7 +639,7 @@ public sealed partial class IdentificationViewModel : ViewModelBase
             // is likely a different protocol, not a sparse ECU.
             if (d == 1 && any == 0 && silent.Count(s => s.Contains("no reply", StringComparison.Ordinal)) == 2 && !AppPlatform.IsBmw)
             {
-                AddRow("bad", "", "No UDS identity", "silent to F187 and F197 -- this ECU may speak KWP2000, or needs a different connection preset.");
+                AddRow("bad", "", "No UDS identity", "silent to F187 and F189 -- this ECU may speak KWP2000, or needs a different connection preset.");
                 return;
             }
         }

@@ -8,6 +8,7 @@ using System;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using J2534RamLogger.Avalonia.Services;
 using J2534RamLogger.Avalonia.ViewModels;
@@ -55,8 +56,8 @@ public partial class FaultCodesView : UserControl
         // The stamp follows the export name pattern but never includes the subject.
         await LogUploadService.UploadReportAsync(this, report.Value.text, report.Value.subject,
             screen: "Fault Codes",
-            fileKind: "dtc",
-            stamp: "FaultCodes_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt",
+            kind: "dtc",
+            fileName: "FaultCodes_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".txt",
             what: "fault-code report");
     }
 

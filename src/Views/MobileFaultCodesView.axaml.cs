@@ -32,7 +32,7 @@ public partial class MobileFaultCodesView : UserControl
         // The file name uses local time down to the second, so two uploads in the same second get
         // the same name.
         await Services.LogUploadService.UploadReportAsync(
-            this, report.Value.subject, report.Value.text,
+            this, report.Value.text, report.Value.subject,
             "Fault Codes", "dtc",
             $"FaultCodes_{DateTime.Now:yyyyMMdd_HHmmss}.txt", "fault-code report");
     }

@@ -9,7 +9,8 @@
  *       "pendingDids": { "F18C": 2 }  (a read first gets 7F 22 78 this many times, then the reply),
  *       "silentDids": [ "F1A0" ] (a read gets no answer), "nrcDids": { "F1A1": "31" } (a read gets 7F 22 nrc),
  *       "varying": { "F40C": { "min": 800, "max": 3000, "bytes": 2 } } (big-endian value that cycles every 10 s),
- *       "routines": { "FF00": "hex after 71 01 FF00" }, "ioControls": { "0500": "hex after 6F 0500" } } ] }
+ *       "routines": { "FF00": "hex after 71 01 FF00" }, "ioControls": { "0500": "hex after 6F 0500" },
+ *       "refusedServices": { "14": "22" } (the service always gets 7F sid nrc; see Vehicle.Kwp.cs) } ] }
  */
 using System.Diagnostics;
 using System.Text;
@@ -86,6 +87,7 @@ public sealed partial class Module
         Varying = Vehicle.Map(m["varying"], n => new Varying((int)n["min"]!, (int)n["max"]!, (int)n["bytes"]!)),
         Routines = Vehicle.Map(m["routines"], Vehicle.Bytes),
         IoControls = Vehicle.Map(m["ioControls"], Vehicle.Bytes),
+        RefusedServices = Vehicle.Map(m["refusedServices"], n => (byte)Vehicle.Hex(n)),
     };
 
     /// <summary>The module's answers to one request, in order; none means it stays silent.</summary>
@@ -103,6 +105,7 @@ public sealed partial class Module
     {
         switch (q[0])
         {
+            case var sid when RefusedServices.TryGetValue(sid, out var refusal): return Nrc(sid, refusal);
             case 0x10: return [[0x50, q[1], 0x00, 0x32, 0x01, 0xF4]];
             case 0x3E: return q[1] == 0x80 ? [] : [[0x7E, 0x00]];
             case 0x11: return [[0x51, q[1]]];
@@ -114,6 +117,8 @@ public sealed partial class Module
                 return [[0x59, 0x02, 0xFF, .. Dtcs.Where(d => (d.Status & q[2]) != 0)
                     .SelectMany(d => new[] { (byte)(d.Code >> 16), (byte)(d.Code >> 8), (byte)d.Code, d.Status })]];
             case 0x19: return Nrc(0x19, 0x12);
+            case 0x18: return ReadKwpDtcs();
+            case 0x14 when q.Length == 3: return ClearKwpDtcs(q);
             case 0x14:
                 if (q.Length != 4) return Nrc(0x14, 0x13);
                 Dtcs.Clear();

@@ -27,6 +27,9 @@ public class ViewBindingTests
         () => new ChannelPickerWindow { DataContext = LoggingTests.Picker() },
         () => new DashboardWindow(new BasicLoggingViewModel(), "Basic Logging"),
         () => new PackPickerDialogView(),
+        () => new FaultCodesView { DataContext = new FaultCodesViewModel() },
+        () => new MobileFaultCodesView { DataContext = new FaultCodesViewModel() },
+        () => new IdentificationView { DataContext = new IdentificationViewModel() },
     ];
 
     [AvaloniaFact]
