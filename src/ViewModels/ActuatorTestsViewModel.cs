@@ -26,7 +26,7 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
     // Preset ECUs are platform + ECU-name pairs.
     private static readonly ActuatorEcuPreset[] Presets =
     {
-        new() { Label = "Audi/VW · Bosch MG1CS002 engine (S4/S5 B9, AU49X)", Platform = "AU49X", Ecu = "BV_EnginContrModul1UDS", Make = Make.Audi },
+        new() { Label = "Audi/VW · Bosch MG1CS002 engine (S4/S5 B9, AU49X)", Platform = "AU49X", Ecu = "BV_EnginContrModul1UDS", Make = Make.Vag },
         new() { Label = "Porsche Taycan (J1) · engine/PT control module", Platform = "J1", Ecu = "BV_EnginContrModul1UDS", Make = Make.Porsche },
         new() { Label = "Porsche 992 · chassis / air-suspension control (PASM)", Platform = "992", Ecu = "BV_ChassContrUDS", Make = Make.Porsche },
     };
@@ -484,9 +484,9 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
         // A failed identity read leaves hw, sw and idText empty; with no resolved catalog name,
         // the safety gate below decides.
         try { (hw, sw, idText) = EcuIdentity.ReadAll(client); } catch { /* decided below by the safety gate */ }
-        // The connected unit's HW and SW numbers are resolved through the catalog index, and the
-        // name written to connodd is what gets compared with wantId.
-        try { _cat.ForEcu(hw, sw, ref connodd); } catch { connodd = ""; }
+        // ReadAll gives (F197, F19E, F187): the connected unit's F19E and part number are resolved
+        // through the catalog index, and the name written to connodd is what gets compared with wantId.
+        try { _cat.ForEcu(sw, idText, ref connodd); } catch { connodd = ""; }
         connodd = (connodd ?? "").Trim();
         // Prefers the identity text with its SW number, and falls back to the HW number when the
         // unit gave no identity text.

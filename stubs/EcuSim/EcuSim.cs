@@ -5,7 +5,8 @@
  *
  *   dotnet run --project stubs/EcuSim -- stubs/EcuSim/vehicle.json      (runs until killed)
  *
- *   DoIP: UDP 13400 vehicle identification, TCP 13400 routing activation, alive check, diagnostic messages.
+ *   DoIP: UDP 13400 vehicle identification, TCP 13400 routing activation, alive check, diagnostic messages
+ *         (functional to 0xE400, and to the CAN functional ids 0x700 / 0x7DF given as the target address).
  *   HSFZ: TCP 6801 diagnostic messages and alive check, UDP 6811 vehicle identification.
  * Tests start it in-process: `using var sim = new EcuSim.Sim(Path.Combine(AppContext.BaseDirectory, "vehicle.json"));`
  * (the sample file is copied to the output) and look at `sim.Vehicle` afterwards. Ports are fixed: one sim at a time.
@@ -72,7 +73,7 @@ public sealed class Sim : IDisposable
                     break;
                 case 0x8001:
                     int src = U16(p, 0), dst = U16(p, 2);
-                    var targets = Vehicle.Modules.Where(m => dst == Functional || m.DoIp == dst).ToList();
+                    var targets = Vehicle.Modules.Where(m => dst is Functional or 0x0700 or 0x07DF || m.DoIp == dst).ToList();
                     byte[] ends = [.. Be16(dst), .. Be16(src)];
                     if (targets.Count == 0) { await s.WriteAsync(DoIpFrame(0x8003, [.. ends, 0x03])); break; }
                     await s.WriteAsync(DoIpFrame(0x8002, [.. ends, 0x00]));

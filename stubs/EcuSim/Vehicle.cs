@@ -103,6 +103,7 @@ public sealed partial class Module
     {
         switch (q[0])
         {
+            case 0x10 when (q[1] & 0x80) != 0: return []; // positive answer suppressed
             case 0x10: return [[0x50, q[1], 0x00, 0x32, 0x01, 0xF4]];
             case 0x3E: return q[1] == 0x80 ? [] : [[0x7E, 0x00]];
             case 0x11: return [[0x51, q[1]]];

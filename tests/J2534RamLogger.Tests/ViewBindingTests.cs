@@ -19,6 +19,10 @@ public class ViewBindingTests
         () => new ConfirmDialogView(),
         () => new DownloadSplash(),
         () => new ConnectionBarView { DataContext = Env.Bar },
+        () => new ActuatorTestsView { DataContext = new ActuatorTestsViewModel() },
+        () => new DsgAdaptationsView { DataContext = new DsgAdaptationsViewModel() },
+        () => new DynoView { DataContext = new DynoViewModel() },
+        () => new GuidedDiagnosticsView { DataContext = new GuidedDiagnosticsViewModel() },
     ];
 
     [AvaloniaFact]
