@@ -41,6 +41,5 @@ public sealed class ActuatorTest
         return [.. b];
     }
 
-    public string RequestPreview() => Convert.ToHexString(BuildRequest()) is var h
-        ? string.Join(' ', Enumerable.Range(0, h.Length / 2).Select(i => h.Substring(2 * i, 2))) : "";
+    public string RequestPreview() => string.Join(' ', BuildRequest().Select(b => b.ToString("X2")));
 }

@@ -8,6 +8,7 @@
  */
 using System.Globalization;
 using J2534RamLogger.Avalonia;
+using J2534RamLogger.Avalonia.Services;
 
 namespace J2534RamLogger.Core;
 
@@ -90,7 +91,7 @@ public sealed class ActuatorCatalog
 
     private static List<string[]> Rows(string file) =>
         [.. AppData.ReadAllLines(file).Where(l => l.Trim().Length > 0 && !l.StartsWith('#'))
-            .Select(l => l.Split(',').Select(s => s.Trim()).Concat(Enumerable.Repeat("", 12)).ToArray())];
+            .Select(l => CsvUtil.Split(l).Select(s => s.Trim()).Concat(Enumerable.Repeat("", 12)).ToArray())];
 
     private static int Hex(string s) => int.Parse(s.Replace("0x", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
     private static double? Num(string s) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : null;

@@ -54,7 +54,7 @@ public sealed class DynoCatalog
 
     private static IEnumerable<string[]> Rows(string file) =>
         AppData.ReadAllLines(file).Where(l => l.Trim().Length > 0 && !l.StartsWith('#'))
-            .Select(l => l.Split(',').Select(s => s.Trim()).Concat(Enumerable.Repeat("", 19)).ToArray());
+            .Select(l => CsvUtil.Split(l).Select(s => s.Trim()).Concat(Enumerable.Repeat("", 19)).ToArray());
 
     private static int Hex(string s) => s.Length == 0 ? 0 : int.Parse(s.Replace("0x", ""), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
 }

@@ -1,6 +1,6 @@
 /*
  * The guided fault-finding (GFF) data, read offline from two files in the data folder.
- * gff_dossiers.csv.gz is a gzipped CSV (quotes as in RFC 4180) whose first field names the record:
+ * gff_dossiers.csv.gz is a gzipped CSV (CsvUtil's dialect) whose first field names the record:
  *   dossier,DI id,DTCs (;-separated),title,platforms,tree file,preconditions,fault-set conditions,fault effects,tools,maintenance
  *   fault,DTC,ECUs (;-separated),repair procedure,actuator tests
  *   setpoint,DI id,name,value,unit
@@ -12,6 +12,7 @@
 using System.IO.Compression;
 using System.Text;
 using J2534RamLogger.Avalonia;
+using J2534RamLogger.Avalonia.Services;
 
 namespace J2534RamLogger.Core.Diagnostics;
 
@@ -110,7 +111,7 @@ public sealed class GffCatalog
             {
                 foreach (var line in ReadGz("gff_dossiers.csv.gz"))
                 {
-                    var f = CsvFields(line);
+                    var f = CsvUtil.Split(line);
                     string F(int i) => i < f.Count ? f[i].Trim() : "";
                     switch (F(0))
                     {
@@ -156,23 +157,5 @@ public sealed class GffCatalog
         var lines = new List<string>();
         while (r.ReadLine() is { } l) lines.Add(l);
         return lines;
-    }
-
-    /// <summary>One CSV line's fields; a quoted field may hold commas and doubled quotes.</summary>
-    private static List<string> CsvFields(string line)
-    {
-        var fields = new List<string>();
-        var sb = new StringBuilder();
-        bool quoted = false;
-        for (int i = 0; i < line.Length; i++)
-        {
-            char c = line[i];
-            if (quoted && c == '"' && i + 1 < line.Length && line[i + 1] == '"') { sb.Append('"'); i++; }
-            else if (c == '"') quoted = !quoted;
-            else if (c == ',' && !quoted) { fields.Add(sb.ToString()); sb.Clear(); }
-            else sb.Append(c);
-        }
-        fields.Add(sb.ToString());
-        return fields;
     }
 }
