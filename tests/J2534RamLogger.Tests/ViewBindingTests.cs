@@ -30,6 +30,10 @@ public class ViewBindingTests
         () => new FaultCodesView { DataContext = new FaultCodesViewModel() },
         () => new MobileFaultCodesView { DataContext = new FaultCodesViewModel() },
         () => new IdentificationView { DataContext = new IdentificationViewModel() },
+        () => new ActuatorTestsView { DataContext = new ActuatorTestsViewModel() },
+        () => new DsgAdaptationsView { DataContext = new DsgAdaptationsViewModel() },
+        () => new DynoView { DataContext = new DynoViewModel() },
+        () => new GuidedDiagnosticsView { DataContext = new GuidedDiagnosticsViewModel() },
     ];
 
     [AvaloniaFact]
