@@ -4,7 +4,8 @@
  * VAG measuring block with 21. Each channel's raw value is cut from its identifier's reply at Pos,
  * Size bytes big-endian. An identifier the ECU answers with NRC 0x31 is not asked again until
  * DidReset, and is handed out once through DrainNewlyUnsupportedDids. VAG measuring blocks carry
- * their own formula per value; the computed values land in VagPhys.
+ * their own formula per value; the computed values land in VagPhys. RAM-address channels are read
+ * in LogPatchClient.Ram.cs.
  */
 using J2534RamLogger.Avalonia;
 
@@ -47,8 +48,8 @@ public sealed partial class LogPatchClient
         lock (VagPhys) VagPhys.Clear();
     }
 
-    /// <summary>Clears the high-speed logging definition; identifier reading makes none.</summary>
-    public void HslReset() { }
+    /// <summary>Forgets the high-speed logging definition; the next RAM read defines it afresh.</summary>
+    public void HslReset() => _defineAsked = _defined = null;
 
     /// <summary>The next KWP read first opens the diagnostic session that serves measuring blocks.</summary>
     public void ArmKwpBlockDiag() => _kwpDiagArmed = true;
@@ -125,6 +126,8 @@ public sealed partial class LogPatchClient
                 got.Add(v); vals.Add(r);
             }
         }
+        var ram = vars.Where(v => v.Source == VarSource.Ram && v.Address != 0 && !v.IsReferenceOnly).ToList();
+        if (ram.Count > 0 && !DidOnly) ReadRam(ram, got, vals, timeoutMs);
         order = got;
         raws = vals.ToArray();
         return got.Count > 0;

@@ -2,7 +2,8 @@
  * The logger pack: ready-made channel configs listed in logger_pack/index.csv in the data folder
  * (kind,title,brand,ecu name,part,file,master). An entry that names a part number fits only that
  * ECU; one without is offered for every ECU of its brand. Materialise copies an entry's file, and
- * its master .ecu/.a2l, into a local folder and gives the config's path.
+ * its master .ecu/.a2l, into a local folder (refreshing a copy that differs from the pack's) and
+ * gives the config's path.
  */
 namespace J2534RamLogger.Avalonia.Services;
 
@@ -77,8 +78,13 @@ public static class LoggerPackService
             {
                 using var src = AppData.OpenData(Folder + "/" + name);
                 if (src == null) { progress(name + " is missing from the logger pack."); return null; }
-                using var dst = File.Create(Path.Combine(dir, name));
-                src.CopyTo(dst);
+                var bytes = new MemoryStream();
+                src.CopyTo(bytes);
+                // A local copy that already matches the pack's is left as it is.
+                string dst = Path.Combine(dir, name);
+                if (PackEcuFreshness.Decide(File.Exists(dst), PackEcuFreshness.Sha256Hex(dst),
+                        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes.ToArray()))) != PackEcuAction.Keep)
+                    File.WriteAllBytes(dst, bytes.ToArray());
             }
         }
         catch (Exception ex) { progress("Could not unpack " + e.Title + ": " + ex.Message); return null; }

@@ -1,6 +1,6 @@
 /*
  * Builds each row of the variable list in code and turns a press-and-drag on a header handle into
- * a drag-and-drop operation. The constructor attaches three pointer handlers to the header border
+ * a drag-and-drop operation. The view's XAML attaches three pointer handlers to the header border
  * named VariableHeaderDrag. Press records the start point and captures the pointer, move opens the
  * drag once the pointer has travelled 4px, and release drops the capture. The row template builds
  * a fresh Grid for each item, binds each cell to a property of that item, and takes fonts, brushes
@@ -24,19 +24,6 @@ namespace J2534RamLogger.Avalonia.Views;
 
 public partial class AdvancedRamLogView : UserControl
 {
-    public AdvancedRamLogView()
-    {
-        InitializeComponent();
-
-        // Wire drag-to-reorder on the Variable column header.
-        if (this.FindControl<Border>("VariableHeaderDrag") is { } hbox)
-        {
-            hbox.PointerPressed  += OnHeaderPointerPressed;
-            hbox.PointerMoved    += OnHeaderPointerMoved;
-            hbox.PointerReleased += OnHeaderPointerReleased;
-        }
-    }
-
     // ─── Variable row template ──────────────────────────────────────────
     // Checkbox | name | value | units | sparkline | min | max | description,
     // separated by 6px gutters; the last column takes the remaining width.
@@ -57,8 +44,8 @@ public partial class AdvancedRamLogView : UserControl
         var check = new CheckBox();
         Grid.SetColumn(check, 0);
         check.Classes.Add("rowCheck");
-        check.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));
-        check.Bind(CheckBox.IsEnabledProperty, new Binding("IsEnabled"));
+        check.Bind(CheckBox.IsCheckedProperty, new Binding("Log"));
+        check.Bind(CheckBox.IsEnabledProperty, new Binding("Selectable"));
         row.Children.Add(check);
 
         var name = new TextBlock
@@ -79,7 +66,7 @@ public partial class AdvancedRamLogView : UserControl
             TextAlignment = TextAlignment.Right,
         };
         Grid.SetColumn(value, 3);
-        value.Bind(TextBlock.TextProperty, new Binding("DisplayValue"));
+        value.Bind(TextBlock.TextProperty, new Binding("Value"));
         BindResource(value, TextBlock.FontSizeProperty, "AppRowFontSize");
         row.Children.Add(value);
 
@@ -89,7 +76,7 @@ public partial class AdvancedRamLogView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         Grid.SetColumn(units, 5);
-        units.Bind(TextBlock.TextProperty, new Binding("Units"));
+        units.Bind(TextBlock.TextProperty, new Binding("Unit"));
         BindResource(units, TextBlock.FontSizeProperty, "AppRowFontSize");
         BindResource(units, TextBlock.ForegroundProperty, "AppTextDimBrush");
         row.Children.Add(units);
@@ -108,7 +95,7 @@ public partial class AdvancedRamLogView : UserControl
             TextAlignment = TextAlignment.Right,
         };
         Grid.SetColumn(min, 9);
-        min.Bind(TextBlock.TextProperty, new Binding("MinText"));
+        min.Bind(TextBlock.TextProperty, new Binding("Min"));
         BindResource(min, TextBlock.FontSizeProperty, "AppRowFontSizeSmall");
         BindResource(min, TextBlock.ForegroundProperty, "AppTextDimBrush");
         row.Children.Add(min);
@@ -119,7 +106,7 @@ public partial class AdvancedRamLogView : UserControl
             TextAlignment = TextAlignment.Right,
         };
         Grid.SetColumn(max, 11);
-        max.Bind(TextBlock.TextProperty, new Binding("MaxText"));
+        max.Bind(TextBlock.TextProperty, new Binding("Max"));
         BindResource(max, TextBlock.FontSizeProperty, "AppRowFontSizeSmall");
         BindResource(max, TextBlock.ForegroundProperty, "AppTextDimBrush");
         row.Children.Add(max);
@@ -130,8 +117,8 @@ public partial class AdvancedRamLogView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
         Grid.SetColumn(description, 13);
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
-        description.Bind(ToolTip.TipProperty, new Binding("Description"));
+        description.Bind(TextBlock.TextProperty, new Binding("Comment"));
+        description.Bind(ToolTip.TipProperty, new Binding("Comment"));
         BindResource(description, TextBlock.FontSizeProperty, "AppRowFontSizeSmall");
         BindResource(description, TextBlock.ForegroundProperty, "AppTextDimBrush");
         row.Children.Add(description);
@@ -154,18 +141,20 @@ public partial class AdvancedRamLogView : UserControl
 
     // ─── Variable column drag-to-reorder ────────────────────────────────
     // Press down on the ⋮⋮ handle, drag past a small slop threshold to open
-    // a DataObject drag with our own format ID, Release/Esc cancels.
+    // a DataTransfer drag with our own format ID, Release/Esc cancels.
 
     private Point _hdrPressPos;
+    private PointerPressedEventArgs? _hdrPress;
     private bool _hdrDragging;
 
-    private void OnHeaderPointerPressed(object? sender, PointerPressedEventArgs e)
+    private void OnHeaderDragPressed(object? sender, PointerPressedEventArgs e)
     {
         var pt = e.GetCurrentPoint(sender as Visual);
         // Only a left-button press arms the drag; other buttons leave the press position and the
         // capture as they were.
         if (pt.Properties.PointerUpdateKind != PointerUpdateKind.LeftButtonPressed) return;
         _hdrPressPos = pt.Position;
+        _hdrPress = e;
         _hdrDragging = false;       // latch the real drag only after threshold
         // Capture keeps move events arriving at the header after the pointer leaves it. The move
         // handler takes an existing capture as the sign that a press happened.
@@ -185,14 +174,15 @@ public partial class AdvancedRamLogView : UserControl
         // early instead of opening a second drag.
         _hdrDragging = true;
 
-        var data = new DataObject();
+        var data = new DataTransfer();
         // The payload is only the fixed string VariableColumn, stored under
         // VariableColumnReorder.Format.
-        data.Set(VariableColumnReorder.Format, "VariableColumn");
+        data.Add(DataTransferItem.Create(VariableColumnReorder.Format, "VariableColumn"));
         try
         {
-            // The handler is async void and waits here until the drag operation ends.
-            await DragDrop.DoDragDrop(e, data, DragDropEffects.Move);
+            // The handler is async void and waits here until the drag operation ends; the drag
+            // starts from the press that armed it.
+            await DragDrop.DoDragDropAsync(_hdrPress!, data, DragDropEffects.Move);
         }
         finally
         {

@@ -9,10 +9,10 @@
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using J2534RamLogger.Avalonia.Models;
 using J2534RamLogger.Avalonia.Services;
 using J2534RamLogger.Avalonia.ViewModels;
 using System;
@@ -52,6 +52,8 @@ public partial class AdvancedRamLogView : UserControl
         // Named elements are non-null only after InitializeComponent() returns,
         // never before -- do not hoist this above the call.
         _colSync = new ChannelGridInteractions.ColumnWidthSync(HeaderGrid);
+        ChannelList.ItemTemplate = VariableRowTemplate;
+        ActivityLog.ItemsPanel = LogItemsPanelTemplate;
         RecordingLayout.Wire(
             this, RootGrid, ActivitySplitter, ActivityPane,
             dc => dc is AdvancedRamLogViewModel vm && vm.IsRecording);
@@ -103,7 +105,8 @@ public partial class AdvancedRamLogView : UserControl
 
     /// <summary>
     /// Each key maps to a fixed header column: Name 1, Value 3, Unit 5, Trend 7, Min 9, Max 11.
-    /// Only Value passes force: true. An unknown key changes no width but still re-syncs.
+    /// Only Value, shown in a monospace font, measures as monospace. An unknown key changes no
+    /// width but still re-syncs.
     /// </summary>
     private void AutoFitColumn(string key)
     {
@@ -112,15 +115,15 @@ public partial class AdvancedRamLogView : UserControl
         {
             case "Name":
                 ChannelGridInteractions.AutoFit(HeaderGrid, 1,
-                    vm.ChannelRows.Select(v => v.Name), key, force: false);
+                    vm.ChannelRows.Select(v => v.Name), key, monospace: false);
                 break;
             case "Value":
                 ChannelGridInteractions.AutoFit(HeaderGrid, 3,
-                    vm.ChannelRows.Select(v => v.Value), key, force: true);
+                    vm.ChannelRows.Select(v => v.Value), key, monospace: true);
                 break;
             case "Unit":
                 ChannelGridInteractions.AutoFit(HeaderGrid, 5,
-                    vm.ChannelRows.Select(v => v.Unit), key, force: false);
+                    vm.ChannelRows.Select(v => v.Unit), key, monospace: false);
                 break;
             case "Trend":
                 // No cell text to auto-fit: a fixed width.
@@ -128,11 +131,11 @@ public partial class AdvancedRamLogView : UserControl
                 break;
             case "Min":
                 ChannelGridInteractions.AutoFit(HeaderGrid, 9,
-                    vm.ChannelRows.Select(v => v.Min), key, force: false);
+                    vm.ChannelRows.Select(v => v.Min), key, monospace: false);
                 break;
             case "Max":
                 ChannelGridInteractions.AutoFit(HeaderGrid, 11,
-                    vm.ChannelRows.Select(v => v.Max), key, force: false);
+                    vm.ChannelRows.Select(v => v.Max), key, monospace: false);
                 break;
         }
         // Runs for every key, so the row grids match whatever the header now holds.

@@ -345,7 +345,7 @@ namespace J2534RamLogger.Avalonia.Views
             var topChrome = new StackPanel
             {
                 [DockPanel.DockProperty] = Dock.Top,
-                [!Visual.IsVisibleProperty] = new Binding("!IsKeyboardVisible") { Source = MobileChromeState.Instance },
+                [!Visual.IsVisibleProperty] = new Binding("!Immersive") { Source = MobileChromeState.Instance },
                 Children = { header, errorText, setupPanel, filterBar },
             };
 
@@ -509,11 +509,11 @@ namespace J2534RamLogger.Avalonia.Views
                 FontSize = 11.5,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 VerticalAlignment = VerticalAlignment.Center,
-                [!TextBlock.TextProperty] = new Binding("LastMessage") { Source = AppLogService.Instance },
+                [!TextBlock.TextProperty] = new Binding("Headline") { Source = AppLogService.Instance },
                 Classes = { "headline" },
             };
-            headline.BindClass("good", new Binding("LastIsGood") { Source = AppLogService.Instance }, null);
-            headline.BindClass("bad", new Binding("LastIsBad") { Source = AppLogService.Instance }, null);
+            headline.BindClass("good", new Binding("HeadlineIsGood") { Source = AppLogService.Instance }, null);
+            headline.BindClass("bad", new Binding("HeadlineIsBad") { Source = AppLogService.Instance }, null);
 
             var expandIcon = Icon(Icons.ChevronUp, "ico", "small", "dim");
             Grid.SetColumn(expandIcon, 1);
@@ -622,7 +622,7 @@ namespace J2534RamLogger.Avalonia.Views
             {
                 [DockPanel.DockProperty] = Dock.Bottom,
                 [!Layoutable.HeightProperty] = new Binding("ActivityPanelHeight"),
-                [!Visual.IsVisibleProperty] = new Binding("!IsKeyboardVisible") { Source = MobileChromeState.Instance },
+                [!Visual.IsVisibleProperty] = new Binding("!Immersive") { Source = MobileChromeState.Instance },
                 BorderThickness = new Thickness(0, 1, 0, 0),
                 Child = new Panel { Children = { collapsedActivity, expandedActivity } },
             });

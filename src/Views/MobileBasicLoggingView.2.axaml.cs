@@ -537,11 +537,11 @@ public partial class MobileBasicLoggingView : UserControl
         };
 
         // Bound to MobileChromeState.Instance through an explicit Source, not to DataContext. When
-        // IsChromeHidden is true, the title, setup and filter disappear together.
+        // Immersive is true, the title, setup and filter disappear together.
         return new StackPanel
         {
             [DockPanel.DockProperty] = Dock.Top,
-            [!Visual.IsVisibleProperty] = new Binding("!IsChromeHidden") { Source = MobileChromeState.Instance },
+            [!Visual.IsVisibleProperty] = new Binding("!Immersive") { Source = MobileChromeState.Instance },
             Children = { titleRow, setupPanel, filterBar }
         };
     }
@@ -789,7 +789,7 @@ public partial class MobileBasicLoggingView : UserControl
         {
             [DockPanel.DockProperty] = Dock.Bottom,
             [!Layoutable.HeightProperty] = new Binding("ActivityHeight"),
-            [!Visual.IsVisibleProperty] = new Binding("!IsChromeHidden") { Source = MobileChromeState.Instance },
+            [!Visual.IsVisibleProperty] = new Binding("!Immersive") { Source = MobileChromeState.Instance },
             [!Border.BackgroundProperty] = new DynamicResourceExtension("AppSurfaceBrush"),
             [!Border.BorderBrushProperty] = new DynamicResourceExtension("AppBorderBrush"),
             BorderThickness = new Thickness(0, 1, 0, 0),

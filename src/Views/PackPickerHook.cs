@@ -49,11 +49,11 @@ public static class PackPickerHook
                 await ConfirmDialogView.ShowAsync(owner, p.Title, p.Body, p.DidOnlyText, "Close");
                 return RamChoice.DidOnly;
             }
-            // Only the first button gives RamUnverified. The DidOnlyText button, or any other
+            // Only the first button gives LoadUnverified. The DidOnlyText button, or any other
             // false result, gives DidOnly.
             return await ConfirmDialogView.ShowAsync(
                 owner, p.Title, p.Body, "Load RAM channels as UNVERIFIED", p.DidOnlyText)
-                ? RamChoice.RamUnverified
+                ? RamChoice.LoadUnverified
                 : RamChoice.DidOnly;
         };
     }

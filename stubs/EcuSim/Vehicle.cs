@@ -106,7 +106,9 @@ public sealed partial class Module
             case 0x10: return [[0x50, q[1], 0x00, 0x32, 0x01, 0xF4]];
             case 0x3E: return q[1] == 0x80 ? [] : [[0x7E, 0x00]];
             case 0x11: return [[0x51, q[1]]];
+            case 0x22 when IsDynamic(q): return ReadDynamic(q);
             case 0x22: return ReadDids(q);
+            case 0x2C: return DefineDynamic(q);
             case 0x2E:
                 Dids[Did(q, 1)] = q[3..];
                 return [[0x6E, q[1], q[2]]];

@@ -27,6 +27,7 @@ public class ViewBindingTests
         () => new ChannelPickerWindow { DataContext = LoggingTests.Picker() },
         () => new DashboardWindow(new BasicLoggingViewModel(), "Basic Logging"),
         () => new PackPickerDialogView(),
+        () => new AdvancedRamLogView { DataContext = RamLogTests.Loaded() },
     ];
 
     [AvaloniaFact]
