@@ -34,6 +34,7 @@ public class ViewBindingTests
         () => new DsgAdaptationsView { DataContext = new DsgAdaptationsViewModel() },
         () => new DynoView { DataContext = new DynoViewModel() },
         () => new GuidedDiagnosticsView { DataContext = new GuidedDiagnosticsViewModel() },
+        () => new AdvancedRamLogView { DataContext = RamLogTests.Loaded() },
     ];
 
     [AvaloniaFact]
