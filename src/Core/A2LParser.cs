@@ -14,7 +14,7 @@ public static partial class A2LParser
     [GeneratedRegex(@"/\*.*?\*/|//[^\n]*|""(?:[^""\\]|\\.)*""|\S+", RegexOptions.Singleline)]
     private static partial Regex TokenRx();
 
-    private static readonly Dictionary<string, (string type, int size)> Types = new()
+    internal static readonly Dictionary<string, (string type, int size)> Types = new()
     {
         ["UBYTE"] = ("u8", 1), ["SBYTE"] = ("s8", 1), ["UWORD"] = ("u16", 2), ["SWORD"] = ("s16", 2),
         ["ULONG"] = ("u32", 4), ["SLONG"] = ("s32", 4), ["FLOAT32_IEEE"] = ("f32", 4),
@@ -22,8 +22,7 @@ public static partial class A2LParser
 
     public static List<Variable> Parse(string path)
     {
-        var tokens = TokenRx().Matches(File.ReadAllText(path)).Select(m => m.Value)
-            .Where(t => !t.StartsWith("/*") && !t.StartsWith("//")).ToList();
+        var tokens = Tokens(path);
         var compu = new Dictionary<string, (double factor, double offset, string unit)>();
         var meas = new List<(string name, string comment, string type, string conv, uint addr)>();
         for (int i = 0; i + 1 < tokens.Count; i++)
@@ -48,12 +47,16 @@ public static partial class A2LParser
         }).ToList();
     }
 
-    private static string Unquote(string s) => s.Length >= 2 && s[0] == '"' ? s[1..^1] : s;
+    /// <summary>The file's words and quoted strings, comments left out.</summary>
+    internal static List<string> Tokens(string path) => TokenRx().Matches(File.ReadAllText(path)).Select(m => m.Value)
+        .Where(t => !t.StartsWith("/*") && !t.StartsWith("//")).ToList();
+
+    internal static string Unquote(string s) => s.Length >= 2 && s[0] == '"' ? s[1..^1] : s;
 
     private static double D(string s) => double.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
 
     /// <summary>name "desc" kind "format" "unit" ... → value = factor * raw + offset.</summary>
-    private static (double, double, string) Conversion(List<string> b)
+    internal static (double, double, string) Conversion(List<string> b)
     {
         string unit = Unquote(b[4]);
         int k = b.IndexOf(b[2] == "LINEAR" ? "COEFFS_LINEAR" : "COEFFS");

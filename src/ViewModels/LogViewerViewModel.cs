@@ -41,7 +41,7 @@ namespace J2534RamLogger.Avalonia.ViewModels
         private double[] _time = Array.Empty<double>();
         private int _baseN;                  // columns read from the file, before any calculated ones
         private readonly List<CalcDef> _calcs = new();   // calculated channels, in the order they'll be added
-        private string? _tplPath;                        // the .rltpl this layout was loaded from / saved to
+        private string? _tplPath;                        // the .gtpl this layout was loaded from / saved to
 
         /// <summary>
         /// Rows has one row per column, in column order until the user sorts. FilteredRows holds a
@@ -402,7 +402,7 @@ namespace J2534RamLogger.Avalonia.ViewModels
                 if (_calcs.Count > 0) tplNote += $"  ·  {_calcs.Count} calculated channel(s)";
                 if (skipped > 0) tplNote += $"  ·  {skipped} saved calculated channel(s) skipped (a channel they read is not in this log)";
                 // Uses _baseN, so the channel count excludes calculated channels.
-                InfoText = $"{_baseN} channel(s), {tt.Length:N0} sample(s), {span:0.0}s  -  ECU: {EcuDetect.Detect(n)}{tplNote}";
+                InfoText = $"{_baseN} channel(s), {tt.Length:N0} sample(s), {span / 1000:0.0}s  -  ECU: {EcuDetect.Detect(n)}{tplNote}";
             }
             catch (Exception ex) { InfoText = "Couldn't read this file: " + ex.Message; }
         }
@@ -482,9 +482,8 @@ namespace J2534RamLogger.Avalonia.ViewModels
             OnPropertyChanged(nameof(TimeAxis));
             SetupTransport();
 
-            // This difference, like the load message's span, comes straight from the time values
-            // without the /1000 used in AnalysisSnapshot.
-            double spanSec = _time[^1] - _time[0];
+            // The time values are ms, as in AnalysisSnapshot.
+            double spanSec = (_time[^1] - _time[0]) / 1000.0;
             InfoText = $"Trimmed: kept {keep:N0} of {n:N0} samples ({spanSec:0.0}s). The file on disk is unchanged; use Export log... to save this.";
         }
 
@@ -843,12 +842,12 @@ namespace J2534RamLogger.Avalonia.ViewModels
 
         private void PlayStep()
         {
-            // Advances by the sample count times 0.033 divided by the time span, at least 1 per
-            // tick. For example, 10,000 samples over a span of 100 gives 3 per tick. The 1e-9
-            // floor keeps the division finite when the span is zero.
+            // Advances by the sample count times 0.033 divided by the time span in seconds, at
+            // least 1 per tick. For example, 10,000 samples over 100,000 ms (100 s) gives 3 per
+            // tick. The 1e-9 floor keeps the division finite when the span is zero.
             if (_time.Length < 2) { IsPlaying = false; _playTimer.Stop(); return; }
             double spanMs = _time[^1] - _time[0];
-            int step = Math.Max(1, (int)Math.Round(_time.Length * 0.033 / Math.Max(1e-9, spanMs)));
+            int step = Math.Max(1, (int)Math.Round(_time.Length * 0.033 / Math.Max(1e-9, spanMs / 1000.0)));
             int pos = PlaybackPosition + step;
             // Reaching the end clamps to the last sample and stops the timer.
             if (pos >= PlaybackMax) { pos = PlaybackMax; IsPlaying = false; _playTimer.Stop(); }
@@ -859,8 +858,8 @@ namespace J2534RamLogger.Avalonia.ViewModels
         {
             if (_time.Length < 2) { PlaybackTimeText = ""; return; }
             // Measured from the first sample's time, with the position clamped into the array.
-            double into = _time[Math.Clamp(PlaybackPosition, 0, _time.Length - 1)] - _time[0];
-            double len = _time[^1] - _time[0];
+            double into = (_time[Math.Clamp(PlaybackPosition, 0, _time.Length - 1)] - _time[0]) / 1000.0;
+            double len = (_time[^1] - _time[0]) / 1000.0;
             PlaybackTimeText = $"{into:0.0} / {len:0.0} s";
         }
 
@@ -936,16 +935,16 @@ namespace J2534RamLogger.Avalonia.ViewModels
         {
             if (!IsComparing) { ShiftInfoText = ""; return; }
             // The average step is the full span divided by the number of intervals. For example,
-            // 1001 samples from 0 to 20 gives a step of 0.02, so a shift of 50 shows "+50 samples
-            // (1s)".
+            // 1001 samples from 0 to 20000 ms gives a step of 20 ms, so a shift of 50 shows "+50
+            // samples (1s)".
             double dt = _time.Length > 1 ? (_time[^1] - _time[0]) / (_time.Length - 1) : 0;
-            double sec = BShiftValue * dt;
+            double sec = BShiftValue * dt / 1000.0;
             ShiftInfoText = $"B shift: {(BShiftValue >= 0 ? "+" : "")}{BShiftValue} samples ({sec:0.###}s)";
         }
 
         // ---------------------------------------------------------------- graph templates
 
-        /// <summary>The .rltpl this tab's graph layout was loaded from / last saved to, if any.</summary>
+        /// <summary>The .gtpl this tab's graph layout was loaded from / last saved to, if any.</summary>
         private string? CurrentTemplatePath()
         {
             // This tab's own template wins. Otherwise the globally remembered one is used if the
@@ -991,7 +990,7 @@ namespace J2534RamLogger.Avalonia.ViewModels
             else InfoText = "Nothing to save -- assign channels to sets first.";
         }
 
-        /// <summary>Loads a graph layout from an .rltpl file (set count + profile memberships).</summary>
+        /// <summary>Loads a graph layout from a .gtpl file (set count + profile memberships).</summary>
         public void LoadTemplateFrom(string path)
         {
             try

@@ -14,7 +14,6 @@ using Avalonia.Threading;
 using J2534RamLogger.Avalonia;
 using J2534RamLogger.Avalonia.Services;
 using J2534RamLogger.Core;
-using CoreModels = J2534RamLogger.Core.Models;
 
 namespace J2534RamLogger.Avalonia.Views
 {

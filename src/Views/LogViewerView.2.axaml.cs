@@ -7,6 +7,7 @@
  */
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -70,7 +71,7 @@ public partial class LogViewerView : UserControl
         {
             VerticalAlignment = VerticalAlignment.Center,
         };
-        setLabel.Bind(TextBlock.TextProperty, new Binding("SetLabel"));
+        setLabel.Bind(TextBlock.TextProperty, new Binding("SetDisplay"));
         BindResource(setLabel, TextBlock.FontSizeProperty, "AppRowFontSizeSmall");
 
         var setArrow = new TextBlock
@@ -81,9 +82,9 @@ public partial class LogViewerView : UserControl
             Margin = new Thickness(0, 1, 0, 0),
         };
         BindResource(setArrow, TextBlock.ForegroundProperty, "AppTextDimBrush");
-        // When HasSetChoices is false only the arrow is hidden; the label and the button's flyout
+        // When ShowSetArrow is false only the arrow is hidden; the label and the button's flyout
         // stay as they are.
-        setArrow.Bind(Visual.IsVisibleProperty, new Binding("HasSetChoices"));
+        setArrow.Bind(Visual.IsVisibleProperty, new Binding("ShowSetArrow"));
 
         var setContent = new StackPanel
         {
@@ -113,7 +114,7 @@ public partial class LogViewerView : UserControl
                 Content = new ItemsControl
                 {
                     ItemsSource = ChannelAssignmentRow.SetChoices,
-                    ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildSetChoiceItem()),
+                    ItemTemplate = SetPickItemTemplate,
                 },
             },
             Content = setContent,
@@ -149,9 +150,9 @@ public partial class LogViewerView : UserControl
             Child = autoMark,
         };
         BindResource(swatch, Layoutable.HeightProperty, "AppSwatchHeight");
-        // The fill is bound to the row's ColorBrush, so a new color choice repaints the swatch at
+        // The fill is bound to the row's EffectiveBrush, so a new color choice repaints the swatch at
         // once.
-        swatch.Bind(Border.BackgroundProperty, new Binding("ColorBrush"));
+        swatch.Bind(Border.BackgroundProperty, new Binding("EffectiveBrush"));
         BindResource(swatch, Border.BorderBrushProperty, "AppBorderBrush");
 
         var colorButton = new Button
@@ -169,7 +170,7 @@ public partial class LogViewerView : UserControl
                 Content = new ItemsControl
                 {
                     ItemsSource = GraphColorPalette.Choices,
-                    ItemTemplate = new FuncDataTemplate<GraphColorChoice>((_, _) => BuildColorChoiceItem()),
+                    ItemTemplate = ColorPickItemTemplate,
                 },
             },
             Content = swatch,
@@ -196,10 +197,10 @@ public partial class LogViewerView : UserControl
         // The description sits in the star column, the only one that grows with the view, and it
         // is trimmed with an ellipsis when space runs short.
         Grid.SetColumn(descriptionText, 10);
-        descriptionText.Bind(TextBlock.TextProperty, new Binding("Description"));
+        descriptionText.Bind(TextBlock.TextProperty, new Binding("Comment"));
         BindResource(descriptionText, TextBlock.FontSizeProperty, "AppRowFontSizeSmall");
         BindResource(descriptionText, TextBlock.ForegroundProperty, "AppTextDimBrush");
-        descriptionText.Bind(ToolTip.TipProperty, new Binding("Description"));
+        descriptionText.Bind(ToolTip.TipProperty, new Binding("Comment"));
         rowGrid.Children.Add(descriptionText);
 
         var rowBorder = new Border

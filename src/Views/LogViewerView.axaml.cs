@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
@@ -69,6 +70,7 @@ public partial class LogViewerView : UserControl
         // HeaderGrid is a named control that is only set once InitializeComponent has run, so this
         // has to come after it.
         _colSync = new ChannelGridInteractions.ColumnWidthSync(HeaderGrid);
+        RowList.ItemTemplate = new FuncDataTemplate<ChannelAssignmentRow>((_, _) => BuildChannelRow());
 
         // Log files can be dropped straight onto the view.
         AddHandler(DragDrop.DragOverEvent, OnViewDragOver, RoutingStrategies.Direct | RoutingStrategies.Bubble);
@@ -227,16 +229,16 @@ public partial class LogViewerView : UserControl
             case "Name":
                 // Only the filtered rows' names and the header caption are passed, so rows hidden
                 // by the filter have no say in the fitted width.
-                ChannelGridInteractions.AutoFit(HeaderGrid, leftIndex: 0,
-                    Vm.FilteredRows.Select(r => r.Name), headerText: "Channel");
+                ChannelGridInteractions.AutoFit(HeaderGrid, columnIndex: 0,
+                    Vm.FilteredRows.Select(r => r.Name), header: "Channel");
                 break;
             case "Unit":
-                ChannelGridInteractions.AutoFit(HeaderGrid, leftIndex: 2,
-                    Vm.FilteredRows.Select(r => r.Unit), headerText: "Unit");
+                ChannelGridInteractions.AutoFit(HeaderGrid, columnIndex: 2,
+                    Vm.FilteredRows.Select(r => r.Unit), header: "Unit");
                 break;
             case "Set":
-                ChannelGridInteractions.AutoFit(HeaderGrid, leftIndex: 4,
-                    Vm.FilteredRows.Select(r => r.SetDisplay), headerText: "Set");
+                ChannelGridInteractions.AutoFit(HeaderGrid, columnIndex: 4,
+                    Vm.FilteredRows.Select(r => r.SetDisplay), header: "Set");
                 break;
             case "Colour":
                 // Fixed widths of 54 for Colour and 44 for Axis, in the same columns 6 and 8 that

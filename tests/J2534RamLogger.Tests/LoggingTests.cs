@@ -31,13 +31,13 @@ public class LoggingTests
         return p;
     }
 
-    static async Task Until(Func<bool> done, int ms = 5000)
+    internal static async Task Until(Func<bool> done, int ms = 5000)
     {
         for (int i = 0; i < ms / 25 && !done(); i++) { await Task.Delay(25); Dispatcher.UIThread.RunJobs(); }
     }
 
     /// <summary>Connects the page to one module of the stand-in through its own Connect.</summary>
-    static async Task<BasicLoggingViewModel> Connected(string target)
+    internal static async Task<BasicLoggingViewModel> Connected(string target)
     {
         AppPlatform.Current = Make.Vag;
         var bar = Env.Bar;
@@ -50,7 +50,7 @@ public class LoggingTests
         return vm;
     }
 
-    static EcuSim.Sim Sim() => new(Path.Combine(AppContext.BaseDirectory, "logging.json"));
+    internal static EcuSim.Sim Sim() => new(Path.Combine(AppContext.BaseDirectory, "logging.json"));
 
     [AvaloniaFact]
     public async Task ResolvesPollsAndRecordsCsv()

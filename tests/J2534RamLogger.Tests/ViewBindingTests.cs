@@ -3,6 +3,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using J2534RamLogger.Avalonia.ViewModels;
 using J2534RamLogger.Avalonia.Views;
+using J2534RamLogger.Avalonia.Views.MapAnalysis;
 
 namespace J2534RamLogger.Tests;
 
@@ -27,6 +28,18 @@ public class ViewBindingTests
         () => new ChannelPickerWindow { DataContext = LoggingTests.Picker() },
         () => new DashboardWindow(new BasicLoggingViewModel(), "Basic Logging"),
         () => new PackPickerDialogView(),
+        () => new LogViewerWindow { DataContext = new LogViewerHostViewModel() },
+        () => new LogViewerHostView { DataContext = new LogViewerHostViewModel() },
+        () => new LogViewerView { DataContext = new LogViewerViewModel() },
+        () => new MobileLogViewerHostView { DataContext = new LogViewerHostViewModel() },
+        () => new MobileLogViewerView { DataContext = new LogViewerViewModel() },
+        () => new LogChartSheetView { DataContext = new LogViewerViewModel() },
+        () => new RecentLogsSheetView { DataContext = new LogViewerViewModel() },
+        () => new CalcChannelsView { DataContext = new CalcChannelsViewModel(new LogViewerViewModel()) },
+        () => new ScalesDialogWindow(),
+        () => new CorrectorWindow("boost", [], [], []),
+        () => new FfLearnWindow([], [], []),
+        () => new MapPickerWindow(),
     ];
 
     [AvaloniaFact]

@@ -599,7 +599,7 @@ namespace J2534RamLogger.Avalonia.Views.MapAnalysis
                                : "unchanged at " + Duty(y, x).ToString("0.00") + " % -- no evidence in this log\n") +
                            "support " + _res.Support[y, x].ToString("0.00") + (_res.Support[y, x] >= _minSupportUsed ? "  (met the threshold)" : "  (below Min support)");
                 },
-                cellSize: 58);
+                cellW: 58);
         }
 
         /// <summary>

@@ -291,8 +291,8 @@ internal sealed class MapPickerWindow : Window
                 trial.X = src.X; trial.Y = src.Y;                 // remembered physical axes
                 try
                 {
-                    var g = MapPack.ReadMap(trial, _bin!);
-                    if (Mono(g.X) && Mono(g.Y))
+                    var tg = MapPack.ReadMap(trial, _bin!);
+                    if (Mono(tg.X) && Mono(tg.Y))
                     {
                         pick = trial;
                         // Records the profile, plus the remembered map's name when it differs from
