@@ -1,6 +1,6 @@
 /*
  * Builds the mobile logging screen in code: InitializeComponent registers class-based styles, then
- * assembles a header, a collapsible setup panel, a filter bar, an action bar, an activity drawer,
+ * assembles a header, a collapsible setup panel, an action bar, an activity drawer,
  * and a body that switches between the dashboard and the channel list. Bindings without an
  * explicit Source resolve against the DataContext. Bound flags such as IsConnected, IsLogging and
  * IsRecording drive most visibility. The helpers below bind theme resources to properties.
@@ -119,17 +119,10 @@ namespace J2534RamLogger.Avalonia.Views
                     },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("TickedCount") { StringFormat = "{0} ticked" },
+                        [!TextBlock.TextProperty] = new Binding("ChannelRows.Count") { StringFormat = "{0} channels" },
                         Classes = { "hdr" },
                         VerticalAlignment = VerticalAlignment.Center,
                     },
-                    WithResource(new TextBlock
-                    {
-                        [!TextBlock.TextProperty] = new Binding("RowCount") { StringFormat = "{0} rows" },
-                        Classes = { "hdr", "num" },
-                        VerticalAlignment = VerticalAlignment.Center,
-                        [!Visual.IsVisibleProperty] = new Binding("IsRecording"),
-                    }, TextBlock.ForegroundProperty, "AppBadBrush"),
                 },
             };
 
@@ -139,15 +132,15 @@ namespace J2534RamLogger.Avalonia.Views
                 [!Button.CommandProperty] = new Binding("ShowListCommand"),
                 Content = Icon(Icons.List, "ico", "small"),
             };
-            listModeButton.BindClass("on", new Binding("!IsDashboardMode"), null);
+            listModeButton.BindClass("on", new Binding("!DashMode"), null);
 
             var dashboardModeButton = new Button
             {
                 Classes = { "seg" },
-                [!Button.CommandProperty] = new Binding("ShowDashboardCommand"),
+                [!Button.CommandProperty] = new Binding("ShowDashCommand"),
                 Content = Icon(Icons.Grid, "ico", "small"),
             };
-            dashboardModeButton.BindClass("on", new Binding("IsDashboardMode"), null);
+            dashboardModeButton.BindClass("on", new Binding("DashMode"), null);
 
             var modeSwitch = new Border
             {
@@ -162,9 +155,9 @@ namespace J2534RamLogger.Avalonia.Views
             };
 
             var chevronUp = Icon(Icons.ChevronUp, "ico", "small", "dim");
-            chevronUp[!Visual.IsVisibleProperty] = new Binding("IsSetupExpanded");
+            chevronUp[!Visual.IsVisibleProperty] = new Binding("SetupExpanded");
             var chevronDown = Icon(Icons.ChevronDown, "ico", "small", "dim");
-            chevronDown[!Visual.IsVisibleProperty] = new Binding("!IsSetupExpanded");
+            chevronDown[!Visual.IsVisibleProperty] = new Binding("!SetupExpanded");
 
             var setupToggle = new Button
             {
@@ -194,16 +187,6 @@ namespace J2534RamLogger.Avalonia.Views
                     Children = { statusDots, statusRow, modeSwitch, setupToggle },
                 },
             });
-
-            var errorText = WithResource(new TextBlock
-            {
-                [!TextBlock.TextProperty] = new Binding("ErrorText"),
-                FontSize = 12,
-                FontWeight = FontWeight.SemiBold,
-                TextWrapping = TextWrapping.Wrap,
-                Margin = new Thickness(10, 4, 10, 4),
-                [!Visual.IsVisibleProperty] = new Binding("ErrorText") { Converter = StringConverters.IsNotNullOrEmpty },
-            }, TextBlock.ForegroundProperty, "AppBadBrush");
 
             // Setup: configuration and CSV output.
             var openCfgButton = new Button
@@ -240,7 +223,7 @@ namespace J2534RamLogger.Avalonia.Views
 
             var setupPanel = Surface(new Border
             {
-                [!Visual.IsVisibleProperty] = new Binding("IsSetupExpanded"),
+                [!Visual.IsVisibleProperty] = new Binding("SetupExpanded"),
                 Padding = new Thickness(10, 8, 10, 8),
                 BorderThickness = new Thickness(0, 0, 0, 1),
                 Child = new StackPanel
@@ -263,7 +246,7 @@ namespace J2534RamLogger.Avalonia.Views
                                         {
                                             Classes = { "pulseHalo" },
                                             CornerRadius = new CornerRadius(6),
-                                            [!Visual.IsVisibleProperty] = new Binding("!HasConfig"),
+                                            [!Visual.IsVisibleProperty] = new Binding("!ChannelRows.Count"),
                                         },
                                         openCfgButton,
                                     },
@@ -276,7 +259,7 @@ namespace J2534RamLogger.Avalonia.Views
                         {
                             ColumnDefinitions = new ColumnDefinitions("*,*,*,Auto"),
                             ColumnSpacing = 6,
-                            [!InputElement.IsEnabledProperty] = new Binding("HasConfig"),
+                            [!InputElement.IsEnabledProperty] = new Binding("!!ChannelRows.Count"),
                             Children =
                             {
                                 csvFolderButton,
@@ -294,19 +277,11 @@ namespace J2534RamLogger.Avalonia.Views
                                     Screen = "Advanced RAM Log",
                                     Compact = true,
                                 },
-                                new CheckBox
-                                {
-                                    [Grid.ColumnProperty] = 3,
-                                    Content = "Hide unsup.",
-                                    [!ToggleButton.IsCheckedProperty] = new Binding("HideUnsupported"),
-                                    VerticalAlignment = VerticalAlignment.Center,
-                                    MinHeight = 0,
-                                },
                             },
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("CsvFolder"),
+                            [!TextBlock.TextProperty] = new Binding("CsvPath"),
                             Classes = { "hdr" },
                             TextWrapping = TextWrapping.Wrap,
                         },
@@ -321,32 +296,11 @@ namespace J2534RamLogger.Avalonia.Views
                 },
             });
 
-            var searchIcon = Icon(Icons.Search, "ico", "small", "dim");
-            searchIcon.Margin = new Thickness(10, 0, 0, 0);
-
-            var filterBar = WithResource(new Border
-            {
-                Padding = new Thickness(8, 6, 8, 6),
-                BorderThickness = new Thickness(0, 0, 0, 1),
-                [!Visual.IsVisibleProperty] = new MultiBinding
-                {
-                    Converter = BoolConverters.And,
-                    Bindings = { new Binding("HasConfig"), new Binding("!IsDashboardMode") },
-                },
-                Child = new TextBox
-                {
-                    PlaceholderText = "Filter channels",
-                    [!TextBox.TextProperty] = new Binding("FilterText"),
-                    MinHeight = 34,
-                    InnerLeftContent = searchIcon,
-                },
-            }, Border.BorderBrushProperty, "AppBorderBrush");
-
             var topChrome = new StackPanel
             {
                 [DockPanel.DockProperty] = Dock.Top,
                 [!Visual.IsVisibleProperty] = new Binding("!Immersive") { Source = MobileChromeState.Instance },
-                Children = { header, errorText, setupPanel, filterBar },
+                Children = { header, setupPanel },
             };
 
             // Action bar: connect, stream, record and stop.
@@ -469,7 +423,7 @@ namespace J2534RamLogger.Avalonia.Views
                                         {
                                             Classes = { "pulseHalo" },
                                             CornerRadius = new CornerRadius(12),
-                                            [!Visual.IsVisibleProperty] = new Binding("HighlightConnect"),
+                                            [!Visual.IsVisibleProperty] = new Binding("!!ChannelRows.Count"),
                                         },
                                         connectButton,
                                     },
@@ -520,8 +474,8 @@ namespace J2534RamLogger.Avalonia.Views
 
             var collapsedActivity = new Button
             {
-                [!Button.CommandProperty] = new Binding("ToggleActivityCommand"),
-                [!Visual.IsVisibleProperty] = new Binding("!IsActivityExpanded"),
+                [!Button.CommandProperty] = new Binding("ToggleLogCommand"),
+                [!Visual.IsVisibleProperty] = new Binding("!LogExpanded"),
                 Background = Brushes.Transparent,
                 BorderThickness = new Thickness(0),
                 CornerRadius = new CornerRadius(0),
@@ -563,7 +517,7 @@ namespace J2534RamLogger.Avalonia.Views
             var logList = new ListBox
             {
                 Classes = { "activityLog" },
-                [!ItemsControl.ItemsSourceProperty] = new Binding("LogEntries"),
+                [!ItemsControl.ItemsSourceProperty] = new Binding("Log"),
                 SelectionMode = SelectionMode.Multiple,
                 Margin = new Thickness(8, 0, 8, 4),
                 ItemTemplate = new FuncDataTemplate<LogEntry>((_, _) => BuildLogEntryItem()),
@@ -572,13 +526,13 @@ namespace J2534RamLogger.Avalonia.Views
 
             var expandedActivity = new DockPanel
             {
-                [!Visual.IsVisibleProperty] = new Binding("IsActivityExpanded"),
+                [!Visual.IsVisibleProperty] = new Binding("LogExpanded"),
                 Children =
                 {
                     new Button
                     {
                         [DockPanel.DockProperty] = Dock.Top,
-                        [!Button.CommandProperty] = new Binding("ToggleActivityCommand"),
+                        [!Button.CommandProperty] = new Binding("ToggleLogCommand"),
                         Background = Brushes.Transparent,
                         BorderThickness = new Thickness(0),
                         CornerRadius = new CornerRadius(0),
@@ -621,7 +575,7 @@ namespace J2534RamLogger.Avalonia.Views
             var activityDrawer = Surface(new Border
             {
                 [DockPanel.DockProperty] = Dock.Bottom,
-                [!Layoutable.HeightProperty] = new Binding("ActivityPanelHeight"),
+                [!Layoutable.HeightProperty] = new Binding("LogPaneHeight"),
                 [!Visual.IsVisibleProperty] = new Binding("!Immersive") { Source = MobileChromeState.Instance },
                 BorderThickness = new Thickness(0, 1, 0, 0),
                 Child = new Panel { Children = { collapsedActivity, expandedActivity } },
@@ -630,7 +584,7 @@ namespace J2534RamLogger.Avalonia.Views
             // Body: dashboard or channel list.
             var variablesList = new ItemsControl
             {
-                [!ItemsControl.ItemsSourceProperty] = new Binding("FilteredVariables"),
+                [!ItemsControl.ItemsSourceProperty] = new Binding("ChannelRows"),
                 ItemsPanel = new FuncTemplate<Panel>(BuildVariablesPanel),
                 ItemTemplate = new FuncDataTemplate<Variable>((_, _) => BuildVariableItem()),
             };
@@ -641,12 +595,12 @@ namespace J2534RamLogger.Avalonia.Views
                 {
                     new LiveDashView
                     {
-                        [!LiveDashView.ItemsProperty] = new Binding("DashItems"),
-                        [!Visual.IsVisibleProperty] = new Binding("IsDashboardMode"),
+                        [!LiveDashView.ItemsProperty] = new Binding("DashRows"),
+                        [!Visual.IsVisibleProperty] = new Binding("DashMode"),
                     },
                     new ScrollViewer
                     {
-                        [!Visual.IsVisibleProperty] = new Binding("!IsDashboardMode"),
+                        [!Visual.IsVisibleProperty] = new Binding("!DashMode"),
                         Content = variablesList,
                     },
                 },

@@ -1,11 +1,11 @@
 /*
- * Builds the mobile logging screen entirely in code and binds it to the page view model set as
- * DataContext. The constructor first calls InitializeComponent, which fills a DockPanel from four
+ * Builds the mobile logging screen entirely in code and binds it to the BasicLoggingViewModel set
+ * as DataContext. The constructor first calls InitializeComponent, which fills a DockPanel from four
  * builders: a top area for status, setup and filter, a bottom action bar, an activity drawer above
  * that bar, and a channel area that fills the rest. After that, it adds the local styles that
  * colour the log and headline text and size the bar buttons. Nearly every control is driven by
  * bindings to the page, with a few to the shared chrome and log singletons. Only four buttons use
- * Click handlers, and two of those cast DataContext back to the page to call its methods.
+ * Click handlers (in MobileBasicLoggingView.axaml.cs).
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -167,8 +167,8 @@ public partial class MobileBasicLoggingView : UserControl
     private Control BuildTopArea()
     {
         // Three status dots share one 8×8 cell, and their visibility bindings choose which one
-        // shows. With IsStreaming=true and IsRecording=false, only the streaming dot shows; with
-        // IsStreaming=false, the idle dot shows.
+        // shows. With IsRunning=true and IsRecording=false, only the streaming dot shows; with
+        // IsRunning=false, the idle dot shows.
         var recordingDot = new Ellipse { [!Visual.IsVisibleProperty] = new Binding("IsRecording"), Classes = { "breathe" } };
         // The fill is set after construction because ResourceBrush needs the ellipse itself as its
         // anchor.
@@ -180,13 +180,13 @@ public partial class MobileBasicLoggingView : UserControl
             [!Visual.IsVisibleProperty] = new MultiBinding
             {
                 Converter = BoolConverters.And,
-                Bindings = { new Binding("IsStreaming"), new Binding("!IsRecording") }
+                Bindings = { new Binding("IsRunning"), new Binding("!IsRecording") }
             }
         };
         // Anchored to this dot for the same reason as the recording dot.
         streamingDot.Fill = ResourceBrush(streamingDot, "AppOkColor");
         // Shown whenever live data is not streaming.
-        var idleDot = new Ellipse { [!Visual.IsVisibleProperty] = new Binding("!IsStreaming") };
+        var idleDot = new Ellipse { [!Visual.IsVisibleProperty] = new Binding("!IsRunning") };
         // Uses the dim text colour for the idle state.
         idleDot.Fill = ResourceBrush(idleDot, "AppTextDimColor");
 
@@ -198,9 +198,9 @@ public partial class MobileBasicLoggingView : UserControl
             [!Button.CommandProperty] = new Binding("ShowListCommand"),
             Content = new Path { Classes = { "ico", "small" }, Data = Icons.List }
         };
-        // Bound to the negated IsDashMode, so exactly one of the two segments carries "on" at any
+        // Bound to the negated DashMode, so exactly one of the two segments carries "on" at any
         // time.
-        listButton.BindClass("on", new Binding("!IsDashMode"), null);
+        listButton.BindClass("on", new Binding("!DashMode"), null);
         // Dash segment; it mirrors the list segment with the binding not negated.
         var dashButton = new Button
         {
@@ -208,8 +208,8 @@ public partial class MobileBasicLoggingView : UserControl
             [!Button.CommandProperty] = new Binding("ShowDashCommand"),
             Content = new Path { Classes = { "ico", "small" }, Data = Icons.Grid }
         };
-        // When IsDashMode is true, this segment is "on" and the list segment is not.
-        dashButton.BindClass("on", new Binding("IsDashMode"), null);
+        // When DashMode is true, this segment is "on" and the list segment is not.
+        dashButton.BindClass("on", new Binding("DashMode"), null);
 
         // Column layout "Auto,*,Auto,Auto" holds the dot, the flexible text strip, the view toggle
         // and the setup toggle. The star column absorbs width changes, so the buttons keep their
@@ -250,14 +250,14 @@ public partial class MobileBasicLoggingView : UserControl
                                 // The text strip clips at its bounds, so a long title or many
                                 // counters are cut off rather than pushing the toggle buttons off
                                 // screen.
-                                [!TextBlock.TextProperty] = new Binding("Title"),
+                                [!TextBlock.TextProperty] = new Binding("StatusText"),
                                 FontSize = 12.5,
                                 FontWeight = FontWeight.SemiBold,
                                 VerticalAlignment = VerticalAlignment.Center
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("TickedCount") { StringFormat = "{0} ticked" },
+                                [!TextBlock.TextProperty] = new Binding("LoggedCount") { StringFormat = "{0} ticked" },
                                 Classes = { "hdr" },
                                 VerticalAlignment = VerticalAlignment.Center
                             },
@@ -270,7 +270,7 @@ public partial class MobileBasicLoggingView : UserControl
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("RowCount") { StringFormat = "{0} rows" },
+                                [!TextBlock.TextProperty] = new Binding("RecordedRows") { StringFormat = "{0} rows" },
                                 Classes = { "hdr", "num" },
                                 VerticalAlignment = VerticalAlignment.Center,
                                 [!Visual.IsVisibleProperty] = new Binding("IsRecording"),
@@ -309,13 +309,13 @@ public partial class MobileBasicLoggingView : UserControl
                                 {
                                     Classes = { "ico", "small", "dim" },
                                     Data = Icons.ChevronUp,
-                                    [!Visual.IsVisibleProperty] = new Binding("IsSetupExpanded")
+                                    [!Visual.IsVisibleProperty] = new Binding("SetupExpanded")
                                 },
                                 new Path
                                 {
                                     Classes = { "ico", "small", "dim" },
                                     Data = Icons.ChevronDown,
-                                    [!Visual.IsVisibleProperty] = new Binding("!IsSetupExpanded")
+                                    [!Visual.IsVisibleProperty] = new Binding("!SetupExpanded")
                                 }
                             }
                         }
@@ -333,7 +333,7 @@ public partial class MobileBasicLoggingView : UserControl
             Content = "Open / Edit cfg…",
             [ToolTip.TipProperty] = "Open, edit and save channel lists (.cfg). Works without a car connected."
         };
-        // Routed to code-behind that calls OpenCfg on the page.
+        // Routed to OnOpenCfgClick, which opens the channel library in editor mode.
         openCfgButton.Click += OnOpenCfgClick;
 
         // Disabled while a recording is running, so the output folder cannot change under an
@@ -354,15 +354,15 @@ public partial class MobileBasicLoggingView : UserControl
                 }
             }
         };
-        // Routed to code-behind that calls BrowseCsvFolder on the page.
+        // Routed to OnBrowseCsvFolderClick, which stores the picked folder in CsvPath.
         folderButton.Click += OnBrowseCsvFolderClick;
 
-        // Shown only while IsSetupExpanded is true, which the title-row toggle flips. Its rows are
+        // Shown only while SetupExpanded is true, which the title-row toggle flips. Its rows are
         // demo, cfg/rescan, folder/share/upload, the unsupported filter, info text, the choice
-        // list, family picker and warning.
+        // list and family picker.
         var setupPanel = new Border
         {
-            [!Visual.IsVisibleProperty] = new Binding("IsSetupExpanded"),
+            [!Visual.IsVisibleProperty] = new Binding("SetupExpanded"),
             Padding = new Thickness(10, 8, 10, 8),
             [!Border.BackgroundProperty] = new DynamicResourceExtension("AppSurfaceBrush"),
             [!Border.BorderBrushProperty] = new DynamicResourceExtension("AppBorderBrush"),
@@ -374,10 +374,10 @@ public partial class MobileBasicLoggingView : UserControl
                 {
                     new Button
                     {
-                        // The demo entry appears only when the page reports IsDemoAvailable.
+                        // The demo entry appears only when the page reports ShowDemo.
                         Classes = { "bar" },
-                        [!Button.CommandProperty] = new Binding("DemoCommand"),
-                        [!Visual.IsVisibleProperty] = new Binding("IsDemoAvailable"),
+                        [!Button.CommandProperty] = new Binding("StartDemoCommand"),
+                        [!Visual.IsVisibleProperty] = new Binding("ShowDemo"),
                         Content = new StackPanel
                         {
                             Orientation = Orientation.Horizontal,
@@ -426,7 +426,7 @@ public partial class MobileBasicLoggingView : UserControl
                             {
                                 [Grid.ColumnProperty] = 1,
                                 Classes = { "bar" },
-                                [!Button.CommandProperty] = new Binding("ShareCsvCommand"),
+                                [!Button.CommandProperty] = new Binding("EmailRecordedLogCommand"),
                                 Content = new StackPanel
                                 {
                                     Orientation = Orientation.Horizontal,
@@ -455,13 +455,13 @@ public partial class MobileBasicLoggingView : UserControl
                     },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("InfoText"),
+                        [!TextBlock.TextProperty] = new Binding("ChannelSummary"),
                         Classes = { "hdr" },
                         TextWrapping = TextWrapping.Wrap
                     },
                     new Border
                     {
-                        [!Visual.IsVisibleProperty] = new Binding("ShowChoice"),
+                        [!Visual.IsVisibleProperty] = new Binding("NeedsKwpFamily"),
                         [!Border.BorderBrushProperty] = new DynamicResourceExtension("AppWarnBrush"),
                         BorderThickness = new Thickness(1),
                         CornerRadius = new CornerRadius(10),
@@ -473,18 +473,18 @@ public partial class MobileBasicLoggingView : UserControl
                             {
                                 new TextBlock
                                 {
-                                    // The choice box, visible only when ShowChoice is true, shows
+                                    // The choice box, visible only when NeedsKwpFamily is true, shows
                                     // a prompt above a list. SelectedItem defaults to a two-way
                                     // binding in Avalonia, so tapping an entry writes it back to
-                                    // SelectedChoice on the page.
-                                    [!TextBlock.TextProperty] = new Binding("ChoicePrompt"),
+                                    // SelectedKwpFamily on the page.
+                                    [!TextBlock.TextProperty] = new Binding("KwpFamilyPrompt"),
                                     FontSize = 12,
                                     TextWrapping = TextWrapping.Wrap
                                 },
                                 new ListBox
                                 {
-                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Choices"),
-                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedChoice")
+                                    [!ItemsControl.ItemsSourceProperty] = new Binding("KwpFamilyChoices"),
+                                    [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedKwpFamily")
                                 }
                             }
                         }
@@ -493,24 +493,16 @@ public partial class MobileBasicLoggingView : UserControl
                     {
                         Classes = { "bar" },
                         Content = "ME7 family…",
-                        [!Button.CommandProperty] = new Binding("PickFamilyCommand"),
-                        [!Visual.IsVisibleProperty] = new Binding("CanPickFamily"),
+                        [!Button.CommandProperty] = new Binding("ChangeKwpFamilyCommand"),
+                        [!Visual.IsVisibleProperty] = new Binding("IsKwpFamilySession"),
                         HorizontalAlignment = HorizontalAlignment.Stretch
-                    },
-                    new TextBlock
-                    {
-                        [!TextBlock.TextProperty] = new Binding("Warning"),
-                        FontSize = 11,
-                        TextWrapping = TextWrapping.Wrap,
-                        [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("AppWarnBrush"),
-                        [!Visual.IsVisibleProperty] = new Binding("Warning") { Converter = StringConverters.IsNotNullOrEmpty }
                     }
                 }
             }
         };
 
         // The filter box shows only when there are channels and the list view is active:
-        // HasChannels=true with IsDashMode=false shows it, and either failing hides it. Typed text
+        // HasChannels=true with DashMode=false shows it, and either failing hides it. Typed text
         // goes straight to FilterText.
         var filterBar = new Border
         {
@@ -520,7 +512,7 @@ public partial class MobileBasicLoggingView : UserControl
             [!Visual.IsVisibleProperty] = new MultiBinding
             {
                 Converter = BoolConverters.And,
-                Bindings = { new Binding("HasChannels"), new Binding("!IsDashMode") }
+                Bindings = { new Binding("HasChannels"), new Binding("!DashMode") }
             },
             Child = new TextBox
             {
@@ -569,7 +561,7 @@ public partial class MobileBasicLoggingView : UserControl
                     // visibility conditions make them take turns. Not connected shows Connect,
                     // connected but not streaming shows Start live data, streaming but not
                     // recording shows Record, and recording shows Stop recording. With
-                    // IsConnected=true, IsStreaming=true and IsRecording=false, only Record shows.
+                    // IsConnected=true, IsRunning=true and IsRecording=false, only Record shows.
                     [Grid.ColumnProperty] = 0,
                     Children =
                     {
@@ -582,11 +574,11 @@ public partial class MobileBasicLoggingView : UserControl
                                 new Border
                                 {
                                     // The halo Border comes before the button in the Panel, so it
-                                    // is drawn behind it. It shows only while ShowConnectHint is
+                                    // is drawn behind it. It shows only while IsNextStepConnect is
                                     // true, and its 12-unit corner radius matches the button.
                                     Classes = { "pulseHalo" },
                                     CornerRadius = new CornerRadius(12),
-                                    [!Visual.IsVisibleProperty] = new Binding("ShowConnectHint")
+                                    [!Visual.IsVisibleProperty] = new Binding("IsNextStepConnect")
                                 },
                                 new Button
                                 {
@@ -609,11 +601,11 @@ public partial class MobileBasicLoggingView : UserControl
                         new Button
                         {
                             Classes = { "primary", "accent" },
-                            [!Button.CommandProperty] = new Binding("StartLiveCommand"),
+                            [!Button.CommandProperty] = new Binding("StartCommand"),
                             [!Visual.IsVisibleProperty] = new MultiBinding
                             {
                                 Converter = BoolConverters.And,
-                                Bindings = { new Binding("IsConnected"), new Binding("!IsStreaming") }
+                                Bindings = { new Binding("IsConnected"), new Binding("!IsRunning") }
                             },
                             Content = new StackPanel
                             {
@@ -629,11 +621,11 @@ public partial class MobileBasicLoggingView : UserControl
                         new Button
                         {
                             Classes = { "primary", "rec" },
-                            [!Button.CommandProperty] = new Binding("RecordCommand"),
+                            [!Button.CommandProperty] = new Binding("StartRecordingCommand"),
                             [!Visual.IsVisibleProperty] = new MultiBinding
                             {
                                 Converter = BoolConverters.And,
-                                Bindings = { new Binding("IsConnected"), new Binding("IsStreaming"), new Binding("!IsRecording") }
+                                Bindings = { new Binding("IsConnected"), new Binding("IsRunning"), new Binding("!IsRecording") }
                             },
                             Content = new StackPanel
                             {
@@ -685,12 +677,12 @@ public partial class MobileBasicLoggingView : UserControl
                             // must be stopped first. Disconnect shows whenever IsConnected is
                             // true.
                             Classes = { "secondary" },
-                            [!Button.CommandProperty] = new Binding("StopLiveCommand"),
+                            [!Button.CommandProperty] = new Binding("StopCommand"),
                             [ToolTip.TipProperty] = "Stop live data",
                             [!Visual.IsVisibleProperty] = new MultiBinding
                             {
                                 Converter = BoolConverters.And,
-                                Bindings = { new Binding("IsStreaming"), new Binding("!IsRecording") }
+                                Bindings = { new Binding("IsRunning"), new Binding("!IsRecording") }
                             },
                             Content = new StackPanel
                             {
@@ -718,9 +710,9 @@ public partial class MobileBasicLoggingView : UserControl
     };
 
     /// <summary>
-    /// Builds the bottom drawer above the action bar. Its height comes from ActivityHeight on the
+    /// Builds the bottom drawer above the action bar. Its height comes from LogPaneHeight on the
     /// page, and it has a collapsed state (headline strip) and an expanded state (grabber, header,
-    /// full log list), both toggled by ToggleActivityCommand.
+    /// full log list), both toggled by ToggleLogCommand.
     /// </summary>
     private Control BuildActivityDrawer()
     {
@@ -752,7 +744,7 @@ public partial class MobileBasicLoggingView : UserControl
             [ToolTip.TipProperty] = "Save log",
             Content = new Path { Classes = { "ico", "small" }, Data = Icons.Save }
         };
-        // Calls Save on the log service through OnSaveLogClick.
+        // Saves the shared log lines through OnSaveLogClick.
         saveLogButton.Click += OnSaveLogClick;
 
         // Same one-time visibility rule as the save button. It sits in column 3 of the header
@@ -766,19 +758,18 @@ public partial class MobileBasicLoggingView : UserControl
             [ToolTip.TipProperty] = "Email log",
             Content = new Path { Classes = { "ico", "small" }, Data = Icons.Share }
         };
-        // Calls Email on the log service through OnEmailLogClick.
+        // E-mails the shared log lines through OnEmailLogClick.
         emailLogButton.Click += OnEmailLogClick;
 
-        // Entries come from the page's Activity collection, not from the log service. Multiple
-        // selection lets several lines be selected at once, and each item is built by
-        // BuildActivityEntry as a LogEntry.
+        // Entries are the shared activity log (the page's Log). Multiple selection lets several
+        // lines be selected at once, and each LogEntry is drawn as the RAM page draws its lines.
         var activityList = new ListBox
         {
             Classes = { "activityLog" },
-            [!ItemsControl.ItemsSourceProperty] = new Binding("Activity"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Log"),
             SelectionMode = SelectionMode.Multiple,
             Margin = new Thickness(8, 0, 8, 4),
-            ItemTemplate = new FuncDataTemplate<LogEntry>(BuildActivityEntry)
+            ItemTemplate = new FuncDataTemplate<LogEntry>((_, _) => MobileAdvancedRamLogView.BuildLogEntryItem())
         };
         // Turns on the LogDragSelect attached behaviour for this list.
         LogDragSelect.SetEnable(activityList, true);
@@ -788,7 +779,7 @@ public partial class MobileBasicLoggingView : UserControl
         return new Border
         {
             [DockPanel.DockProperty] = Dock.Bottom,
-            [!Layoutable.HeightProperty] = new Binding("ActivityHeight"),
+            [!Layoutable.HeightProperty] = new Binding("LogPaneHeight"),
             [!Visual.IsVisibleProperty] = new Binding("!Immersive") { Source = MobileChromeState.Instance },
             [!Border.BackgroundProperty] = new DynamicResourceExtension("AppSurfaceBrush"),
             [!Border.BorderBrushProperty] = new DynamicResourceExtension("AppBorderBrush"),
@@ -801,8 +792,8 @@ public partial class MobileBasicLoggingView : UserControl
                     {
                         // In the collapsed state, the whole strip is one transparent, stretched
                         // button. Tapping anywhere on the headline or chevron expands the drawer.
-                        [!Button.CommandProperty] = new Binding("ToggleActivityCommand"),
-                        [!Visual.IsVisibleProperty] = new Binding("!IsActivityExpanded"),
+                        [!Button.CommandProperty] = new Binding("ToggleLogCommand"),
+                        [!Visual.IsVisibleProperty] = new Binding("!LogExpanded"),
                         Background = Brushes.Transparent,
                         BorderThickness = new Thickness(0),
                         CornerRadius = new CornerRadius(0),
@@ -824,7 +815,7 @@ public partial class MobileBasicLoggingView : UserControl
                     },
                     new DockPanel
                     {
-                        [!Visual.IsVisibleProperty] = new Binding("IsActivityExpanded"),
+                        [!Visual.IsVisibleProperty] = new Binding("LogExpanded"),
                         Children =
                         {
                             new Button
@@ -832,7 +823,7 @@ public partial class MobileBasicLoggingView : UserControl
                                 // In the expanded state, the grabber button at the top collapses
                                 // the drawer again, using the same toggle command.
                                 [DockPanel.DockProperty] = Dock.Top,
-                                [!Button.CommandProperty] = new Binding("ToggleActivityCommand"),
+                                [!Button.CommandProperty] = new Binding("ToggleLogCommand"),
                                 Background = Brushes.Transparent,
                                 BorderThickness = new Thickness(0),
                                 CornerRadius = new CornerRadius(0),
@@ -881,7 +872,7 @@ public partial class MobileBasicLoggingView : UserControl
 
     /// <summary>
     /// The undocked last child of the DockPanel, so it fills the space between the top area and the
-    /// drawer. The dashboard and the scrolling channel list overlap in one Panel, and IsDashMode
+    /// drawer. The dashboard and the scrolling channel list overlap in one Panel, and DashMode
     /// shows exactly one of them.
     /// </summary>
     private Control BuildChannelArea() => new Panel
@@ -890,41 +881,21 @@ public partial class MobileBasicLoggingView : UserControl
         {
             new LiveDashView
             {
-                // The dashboard reads DashItems, while the list below reads Channels. The two
+                // The dashboard reads DashRows, while the list below reads ChannelRows. The two
                 // views can therefore be fed different collections by the page.
-                [!LiveDashView.ItemsProperty] = new Binding("DashItems"),
-                [!Visual.IsVisibleProperty] = new Binding("IsDashMode")
+                [!LiveDashView.ItemsProperty] = new Binding("DashRows"),
+                [!Visual.IsVisibleProperty] = new Binding("DashMode")
             },
             new ScrollViewer
             {
-                [!Visual.IsVisibleProperty] = new Binding("!IsDashMode"),
+                [!Visual.IsVisibleProperty] = new Binding("!DashMode"),
                 Content = new ItemsControl
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("Channels"),
-                    ItemsPanel = new FuncTemplate<Panel?>(BuildChannelPanel),
-                    ItemTemplate = new FuncDataTemplate<Variable>(BuildChannelItem)
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("ChannelRows"),
+                    ItemsPanel = new FuncTemplate<Panel?>(MobileAdvancedRamLogView.BuildVariablesPanel),
+                    ItemTemplate = new FuncDataTemplate<Variable>((_, _) => MobileAdvancedRamLogView.BuildVariableItem())
                 }
             }
         }
     };
-
-    /// <summary>
-    /// Requires DataContext to be a BasicLoggingPage. Any other object throws InvalidCastException,
-    /// and a null DataContext throws NullReferenceException, because the ! only silences the
-    /// compiler warning.
-    /// </summary>
-    void OnOpenCfgClick(object? s, RoutedEventArgs e) => ((BasicLoggingPage)DataContext!).OpenCfg();
-    /// <summary>
-    /// Same DataContext requirement as OnOpenCfgClick.
-    /// </summary>
-    void OnBrowseCsvFolderClick(object? s, RoutedEventArgs e) => ((BasicLoggingPage)DataContext!).BrowseCsvFolder();
-    /// <summary>
-    /// Uses the log service singleton directly and does not depend on DataContext.
-    /// </summary>
-    void OnSaveLogClick(object? s, RoutedEventArgs e) => AppLogService.Instance.Save();
-    /// <summary>
-    /// Also goes straight to the singleton, matching the email button's tooltip.
-    /// </summary>
-    void OnEmailLogClick(object? s, RoutedEventArgs e) => AppLogService.Instance.Email();
-
 }

@@ -13,12 +13,10 @@ namespace J2534RamLogger.Avalonia.Views;
 
 public partial class MobileBasicLoggingView : UserControl
 {
-    public MobileBasicLoggingView() { InitializeComponent(); }
-
     private async void OnOpenCfgClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is not BasicLoggingViewModel vm) return;
-        var lib = vm.CreateChannelLibrary(writeMode: true);
+        var lib = vm.CreateChannelLibrary(editor: true);
         if (lib is null) return;
         // A null library or a dialog returning false ends the handler, so ApplyChannelLibrary runs
         // only after the user confirms.

@@ -36,6 +36,8 @@ public class ViewBindingTests
         () => new DynoView { DataContext = new DynoViewModel() },
         () => new GuidedDiagnosticsView { DataContext = new GuidedDiagnosticsViewModel() },
         () => new AdvancedRamLogView { DataContext = RamLogTests.Loaded() },
+        () => new MobileAdvancedRamLogView { DataContext = RamLogTests.Loaded() },
+        () => new MobileBasicLoggingView { DataContext = LoggingTests.WithPackCfg(new BasicLoggingViewModel { LogExpanded = true }) },
         () => new LogViewerWindow { DataContext = new LogViewerHostViewModel() },
         () => new LogViewerHostView { DataContext = new LogViewerHostViewModel() },
         () => new LogViewerView { DataContext = new LogViewerViewModel() },
