@@ -19,6 +19,7 @@ public class ViewBindingTests
         () => new ConfirmDialogWindow(),
         () => new ConfirmDialogView(),
         () => new DownloadSplash(),
+        () => new EgsFlashView { DataContext = new EgsFlashViewModel() },
         () => new PlaceholderView { DataContext = new PlaceholderViewModel("Page", "Not in this build.") },
         () => new ConnectionBarView { DataContext = Env.Bar },
         () => new PsdzdataFamilySizerView { DataContext = new PsdzdataFamilySizerViewModel() },
