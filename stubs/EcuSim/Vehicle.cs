@@ -127,6 +127,11 @@ public sealed partial class Module
                 Dtcs.Clear();
                 return [[0x54]];
             case 0x23: return ReadMemory(q);
+            case 0x27: return SecurityAccess(q);
+            case 0x31 when IsFlashRoutine(q): return FlashRoutine(q);
+            case 0x34: return RequestDownload(q);
+            case 0x36: return TransferData(q);
+            case 0x37: return TransferExit();
             case 0x31:
                 return Routines.TryGetValue(Did(q, 2), out var r) ? [[0x71, q[1], q[2], q[3], .. r]] : Nrc(0x31, 0x31);
             case 0x2F:

@@ -1,0 +1,86 @@
+using System.Text;
+using Avalonia.Headless.XUnit;
+using J2534RamLogger.Avalonia.Services;
+using J2534RamLogger.Avalonia.ViewModels;
+using J2534RamLogger.Core.Protocol;
+using RamLogger;
+
+namespace J2534RamLogger.Tests;
+
+/// <summary>Flash files, the programming sequence and the flash page against the stand-ins.</summary>
+public class FlashTests
+{
+    static ConnectionService Svc => ConnectionService.Instance;
+
+    /// <summary>A Simos18 ODX container: CBOOT at 0x80000000 and CAL at 0xA0040000, each with its CRC-32.</summary>
+    internal static byte[] Odx(out byte[] cal, uint? calSum = null)
+    {
+        byte[] cboot = [.. Enumerable.Range(0, 700).Select(i => (byte)i)];
+        cal = [.. Enumerable.Range(0, 300).Select(i => (byte)(i * 7))];
+        string Block(string name, uint addr, byte[] data, uint sum) =>
+            $"<DATABLOCK ID='DB_{name}'><SHORT-NAME>{name}</SHORT-NAME><FLASHDATA-REF ID-REF='FD_{name}'/>" +
+            $"<SEGMENTS><SEGMENT><SOURCE-START-ADDRESS>{addr:X8}</SOURCE-START-ADDRESS><UNCOMPRESSED-SIZE>{data.Length:X}</UNCOMPRESSED-SIZE></SEGMENT></SEGMENTS>" +
+            $"<SECURITYS><SECURITY><FW-CHECKSUM>{sum:X8}</FW-CHECKSUM></SECURITY></SECURITYS></DATABLOCK>";
+        string Data(string name, byte[] data) =>
+            $"<FLASHDATA ID='FD_{name}'><ENCRYPT-COMPRESS-METHOD>00</ENCRYPT-COMPRESS-METHOD><DATA>{Convert.ToHexString(data)}</DATA></FLASHDATA>";
+        string xml = "<ODX><FLASH><ECU-MEMS><ECU-MEM><MEM><DATABLOCKS>" +
+            Block("CBOOT", 0x80000000, cboot, EcuSim.Module.Crc32(cboot)) + Block("CAL", 0xA0040000, cal, calSum ?? EcuSim.Module.Crc32(cal)) +
+            "</DATABLOCKS><FLASHDATAS>" + Data("CBOOT", cboot) + Data("CAL", cal) + "</FLASHDATAS></MEM></ECU-MEM></ECU-MEMS></FLASH></ODX>";
+        return Encoding.UTF8.GetBytes(xml);
+    }
+
+    internal static EcuSim.Sim ConnectedSim()
+    {
+        var sim = new EcuSim.Sim(Path.Combine(AppContext.BaseDirectory, "flash.json"));
+        AppPlatform.Current = Make.Vag;
+        var bar = Env.Bar;
+        bar.UseDoIp = true;
+        bar.DoIpHost = "127.0.0.1";
+        bar.DoIpTargetHex = "0001";
+        return sim;
+    }
+
+    static FlashContainer Build(byte[] file)
+    {
+        var info = FlashFileDetector.Detect(file);
+        Assert.Equal(FlashFamily.Simos18, info.Best!.Family);
+        var fc = FlashFileDetector.TryBuild(file, info.Best, "stock.odx").Container!;
+        foreach (var b in fc.Blocks) b.ShouldFlash = true;
+        return fc;
+    }
+
+    [AvaloniaFact]
+    public async Task SequenceWritesTheBlocksAndTheEcuRefusesAWrongChecksum()
+    {
+        using var sim = ConnectedSim();
+        await Task.Run(() => Svc.ConnectWithLastSettings());
+        var lines = new List<string>();
+        var phases = new List<string>();
+        bool Run(FlashContainer fc) => FlashSequence.Run(Svc.Client!, fc, 0x11, true, false, (l, _) => lines.Add(l),
+            s => phases.Add(s.Phase), () => false, false, null, 0, false, true, false);
+
+        Assert.True(Run(Build(Odx(out var cal))));
+        Assert.Equal(["open", "erase", "write"], phases.Distinct().Take(3));
+        Assert.Equal("done", phases[^1]);
+        var engine = sim.Vehicle.Modules[0];
+        Assert.Equal(cal, engine.Memory.Single(m => m.Address == 0xA0040000).Data);
+        Assert.Equal(700, engine.Memory.Single(m => m.Address == 0x80000000).Data.Length);
+
+        engine.Memory.Clear();
+        Assert.False(Run(Build(Odx(out _, calSum: 0x12345678))));
+        Assert.Equal("fail", phases[^1]);
+        Assert.Equal("Checksum CAL: the ECU rejected the written data (0x01).", lines[^1]);
+        Assert.DoesNotContain(engine.Memory, m => m.Address == 0xA0040000);
+        Svc.Disconnect();
+    }
+
+    [Fact]
+    public void DetectorRefusesFilesOfNoKnownLayout()
+    {
+        Assert.Null(FlashFileDetector.Detect([1, 2, 3]).Best);
+        var other = Encoding.UTF8.GetString(Odx(out _)).Replace(">CAL<", ">DATA<");
+        var info = FlashFileDetector.Detect(Encoding.UTF8.GetBytes(other));
+        Assert.Null(info.Best);
+        Assert.Contains("unknown block layout (CBOOT, DATA)", info.Headline);
+    }
+}
