@@ -14,7 +14,7 @@ using System.Text.Json;
 
 namespace J2534RamLogger.Avalonia.Services;
 
-public static class LicenseClient
+public static partial class LicenseClient
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);

@@ -4,7 +4,10 @@
  * no key, date or setting makes them allow. GET /download/... serves the files of the folder given
  * (update manifests latest.json, win/latest.json, android/latest.json and the release files beside
  * them); POST /api/log/upload keeps each support upload in Uploads (and in the folder's uploads/)
- * and answers with a reference.
+ * and answers with a reference. The flash-file endpoints bill: /api/flashfile/fetch answers 402
+ * "not paid" for every file unless a test's own MarkPaid(id) call paid it; a paid file is served
+ * from the folder's flashfiles/<id> with a charge ticket that /api/flashfile/commit|release settle.
+ * /api/vin/unlock/mark is billed the same way (402); /api/vin/unlock/clear is accepted.
  *
  *   dotnet run --project stubs/VendorServer -- [port] [folder]      (default 5080, no folder)
  *
@@ -25,6 +28,11 @@ public sealed class Server : IDisposable
     /// <summary>Every upload received: its reference, kind, screen and the bytes as sent.</summary>
     public List<(string Ref, string Kind, string Screen, byte[] Data)> Uploads { get; } = [];
     private readonly string? _folder;
+    private readonly HashSet<string> _paid = [];
+    private readonly HashSet<string> _tickets = [];
+
+    /// <summary>Marks served file <paramref name="id"/> as paid; only a test calls this.</summary>
+    public void MarkPaid(string id) { lock (_paid) _paid.Add(id); }
 
     public Server(int port, string? folder = null)
     {
@@ -74,6 +82,36 @@ public sealed class Server : IDisposable
             if (_folder != null)
                 File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "uploads")).FullName, id + ".sealed"), data);
             Reply(ctx, 200, new { ok = true, @ref = id });
+            return;
+        }
+        if (ctx.Request.HttpMethod == "POST" && (path.StartsWith("/api/flashfile/") || path.StartsWith("/api/vin/unlock/")))
+        {
+            using var body = JsonDocument.Parse(ctx.Request.InputStream);
+            var r = body.RootElement;
+            string? Arg(string n) => r.TryGetProperty(n, out var v) ? v.GetString() : null;
+            lock (_paid)
+            {
+                if (path == "/api/flashfile/fetch")
+                {
+                    var id = Arg("id") ?? "";
+                    var src = _folder == null ? null : Path.Combine(_folder, "flashfiles", id);
+                    if (!_paid.Contains(id)) Reply(ctx, 402, new { error = "This file is not paid for." });
+                    else if (src == null || !File.Exists(src)) Reply(ctx, 404, new { error = "No such file." });
+                    else
+                    {
+                        var ticket = "T-" + Guid.NewGuid().ToString("N")[..8];
+                        _tickets.Add(ticket);
+                        Reply(ctx, 200, new { data = Convert.ToBase64String(File.ReadAllBytes(src)), ticket });
+                    }
+                }
+                else if (path is "/api/flashfile/commit" or "/api/flashfile/release")
+                {
+                    if (_tickets.Remove(Arg("ticket") ?? "")) Reply(ctx, 200, new { ok = true, summary = "ticket " + Arg("ticket") + " settled" });
+                    else Reply(ctx, 404, new { error = "Unknown charge ticket." });
+                }
+                else if (path == "/api/vin/unlock/clear") Reply(ctx, 200, new { ok = true });
+                else Reply(ctx, 402, new { error = "The unlock for this car is not paid for." });
+            }
             return;
         }
         var file = _folder == null || !path.StartsWith("/download/") ? null

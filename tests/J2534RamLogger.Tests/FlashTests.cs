@@ -83,4 +83,26 @@ public class FlashTests
         Assert.Null(info.Best);
         Assert.Contains("unknown block layout (CBOOT, DATA)", info.Headline);
     }
+
+    [Fact]
+    public void ServedFilesAreRefusedUntilPaidAndTheirKeyIsReportedMissing()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "flashfiles"));
+        File.WriteAllBytes(Path.Combine(folder, "flashfiles", "F1"), [1, 2, 3]);
+        using var vendor = Env.StartVendor(folder);
+        Assert.Null(LicenseClient.FetchFlashfileFetch("F1", "WVWZZZAUZKW000009", "", false));
+        Assert.Equal(402, LicenseClient.LastFlashfileHttpCode);
+        Assert.Equal("This file is not paid for.", LicenseClient.LastFlashfileError);
+        Assert.Null(LicenseClient.LastChargeTicket);
+        Assert.False(LicenseClient.FetchVinUnlockMark("WVWZZZAUZKW000009"));
+
+        vendor.MarkPaid("F1");
+        Assert.Equal([1, 2, 3], LicenseClient.FetchFlashfileFetch("F1", "WVWZZZAUZKW000009", "", false));
+        Assert.True(LicenseClient.FetchFlashfileRelease(LicenseClient.LastChargeTicket!));
+        Assert.False(LicenseClient.FetchFlashfileCommit(LicenseClient.LastChargeTicket!));
+        Assert.Null(LicenseClient.DeriveFlashfileUnwrapKek("", ""));
+        Assert.Contains("not in this build", LicenseClient.LastFlashfileError);
+        AppSettings.SetString("LicenseServer", "");
+    }
 }
