@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using J2534RamLogger.Avalonia;
 using J2534RamLogger.Avalonia.ViewModels;
 
@@ -19,7 +20,7 @@ public class BmwToolsTests
         File.WriteAllBytes(path, new byte[bytes]);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task SearchIndexesReadsFiltersAnalysesAndShowsKisTimeline()
     {
         var dir = Dir();
