@@ -4,14 +4,14 @@
  */
 namespace J2534RamLogger.Avalonia.ViewModels;
 
-public sealed class BmwFlashLogLine(string text, BmwFlashLogLevel level)
+public sealed class BmwFlashLogLine(string text, ToolboxLogLevel level)
 {
     public string Text { get; } = text;
-    public BmwFlashLogLevel Level { get; } = level;
-    public bool IsHead => Level == BmwFlashLogLevel.Head;
-    public bool IsOk => Level == BmwFlashLogLevel.Ok;
-    public bool IsWarn => Level == BmwFlashLogLevel.Warn;
-    public bool IsBad => Level == BmwFlashLogLevel.Bad;
+    public ToolboxLogLevel Level { get; } = level;
+    public bool IsHead => Level == ToolboxLogLevel.Head;
+    public bool IsOk => Level == ToolboxLogLevel.Ok;
+    public bool IsWarn => Level == ToolboxLogLevel.Warn;
+    public bool IsBad => Level == ToolboxLogLevel.Bad;
     /// <summary>
     /// Returns only the text, so any plain-text use of the line drops its level.
     /// </summary>

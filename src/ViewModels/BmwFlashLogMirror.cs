@@ -6,6 +6,6 @@ namespace J2534RamLogger.Avalonia.ViewModels;
 
 public static class BmwFlashLogMirror
 {
-    public static void ToSharedLog(string text, BmwFlashLogLevel level) =>
-        J2534RamLogger.Avalonia.Services.AppLogService.Instance.PostMarked(text, level == BmwFlashLogLevel.Ok, level == BmwFlashLogLevel.Bad);
+    public static void ToSharedLog(string text, ToolboxLogLevel level) =>
+        J2534RamLogger.Avalonia.Services.AppLogService.Instance.PostMarked(text, level == ToolboxLogLevel.Ok, level == ToolboxLogLevel.Bad);
 }

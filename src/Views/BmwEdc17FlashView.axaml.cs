@@ -16,6 +16,20 @@ namespace J2534RamLogger.Avalonia.Views
 {
     public partial class BmwEdc17FlashView : UserControl
     {
+        public BmwEdc17FlashView()
+        {
+            InitializeComponent();
+            OptionsBox.ItemTemplate = DescriptionTemplate;
+            StepsList.ItemsPanel = SingleRowPanelTemplate;
+            StepsList.ItemTemplate = StepTemplate;
+            StatusList.ItemTemplate = StatusLineTemplate;
+        }
+
+        private async void OnOpenClick(object sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (DataContext is ViewModels.BmwEdc17FlashViewModel vm && await SoftwareUpdateView.PickFlashFile(this) is { } path) vm.Open(path);
+        }
+
         /// <summary>
         /// Shows an option as plain text taken from its Description property.
         /// </summary>
@@ -54,7 +68,7 @@ namespace J2534RamLogger.Avalonia.Views
 
             var title = new TextBlock();
             panel.Children.Add(title);
-            title.Bind(TextBlock.TextProperty, new Binding("Title"));
+            title.Bind(TextBlock.TextProperty, new Binding("Name"));
             title.FontSize = 12;
             title.HorizontalAlignment = HorizontalAlignment.Center;
             title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("AppTextDimBrush"));
@@ -67,9 +81,9 @@ namespace J2534RamLogger.Avalonia.Views
         private static readonly IDataTemplate StatusLineTemplate = new FuncDataTemplate<object>((item, scope) =>
         {
             var line = new SelectableTextBlock();
-            line.Bind(TextBlock.TextProperty, new Binding("Status"));
+            line.Bind(TextBlock.TextProperty, new Binding("Text"));
             // These four flags are independent, so one line can carry several classes at once.
-            line.BindClass("head", new Binding("IsHeadline"), null);
+            line.BindClass("head", new Binding("IsHead"), null);
             line.BindClass("ok", new Binding("IsOk"), null);
             line.BindClass("warn", new Binding("IsWarn"), null);
             line.BindClass("bad", new Binding("IsBad"), null);
