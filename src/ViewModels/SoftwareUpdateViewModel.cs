@@ -76,6 +76,8 @@ public sealed partial class SoftwareUpdateViewModel : ViewModelBase
                 Status = s.Phase + (s.Block == "" ? "" : " " + s.Block) + " (" + s.OverallPct + "%)";
                 foreach (var r in Blocks) if (r.Name == s.Block) r.ProgressText = s.Phase;
             })));
+        // The posted progress lines run before this empty job: the last status below is not overwritten.
+        await Dispatcher.UIThread.InvokeAsync(() => { });
         IsFlashing = false;
         Status = ok ? "Flash complete." : "Flash failed: see the log.";
     }
@@ -93,6 +95,7 @@ public sealed partial class SoftwareUpdateViewModel : ViewModelBase
             return FlashSequence.Run(client, fc, 0x11, true, false, levelLog ?? ((l, _) => log(l)), status, () => false,
                 false, null, 0, false, true, false);
         }
+        catch (IOException ex) { log(ex.Message); return false; }
         finally { client.MarkFlashWorkerThread(false); }
     }
 }
