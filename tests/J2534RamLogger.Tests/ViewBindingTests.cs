@@ -24,6 +24,7 @@ public class ViewBindingTests
         () => new ConnectionBarView { DataContext = Env.Bar },
         () => new PsdzdataFamilySizerView { DataContext = new PsdzdataFamilySizerViewModel() },
         () => new BmwToolboxView { DataContext = new BmwToolboxViewModel { Search = { KisMode = true } } },
+        () => new ToolboxView { DataContext = new ToolboxViewModel() },
         () => new BasicLoggingView { DataContext = LoggingTests.WithPackCfg(new BasicLoggingViewModel()) },
         () => new ChannelLibraryView { DataContext = LoggingTests.Library() },
         () => new ChannelPickerSheetView { DataContext = LoggingTests.Picker() },
