@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using J2534RamLogger.Avalonia.Models;
 using J2534RamLogger.Avalonia.Services;
 
 namespace J2534RamLogger.Avalonia.ViewModels;
@@ -15,15 +14,15 @@ namespace J2534RamLogger.Avalonia.ViewModels;
 public sealed class BmwToolboxLogLine
 {
     public string Text { get; }
-    public BmwToolboxLogLevel Level { get; }
+    public ToolboxLogLevel Level { get; }
     /// <summary>
     /// Exactly one of these four flags is true for the Head, Ok, Warn and Bad levels.
     /// </summary>
-    public bool IsHead => Level == BmwToolboxLogLevel.Head;
-    public bool IsOk => Level == BmwToolboxLogLevel.Ok;
-    public bool IsWarn => Level == BmwToolboxLogLevel.Warn;
-    public bool IsBad => Level == BmwToolboxLogLevel.Bad;
-    public BmwToolboxLogLine(string text, BmwToolboxLogLevel level)
+    public bool IsHead => Level == ToolboxLogLevel.Head;
+    public bool IsOk => Level == ToolboxLogLevel.Ok;
+    public bool IsWarn => Level == ToolboxLogLevel.Warn;
+    public bool IsBad => Level == ToolboxLogLevel.Bad;
+    public BmwToolboxLogLine(string text, ToolboxLogLevel level)
     {
         Text = text;
         Level = level;
