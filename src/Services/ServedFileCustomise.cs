@@ -30,7 +30,7 @@ public sealed class ServedFileCustomiseOutcome
 
 /// <summary>Seam between the flash controls and <see cref="FlashCustomisations"/>: probe a plain file, customise it,
 /// and verify the result the same way a flash would use it before anything downstream can touch it.</summary>
-public static class ServedFileCustomise
+public static partial class ServedFileCustomise
 {
     /// <summary>Whether <paramref name="plain"/> is one of the supported builds. Returns null with
     /// <paramref name="why"/> filled in when it is not (or the probe throws).</summary>
@@ -139,16 +139,5 @@ public static class ServedFileCustomise
             // An exception here maps to a refusal, never to an escape.
             return "verification stopped unexpectedly (" + ex.GetType().Name + ")";
         }
-    }
-
-    /// <summary>A short identity for a post-customisation image: the first eight hex digits of its SHA-256. Empty for a
-    /// null or empty image.</summary>
-    public static string ShortSha(byte[] image)
-    {
-        // Null and empty images return "" without hashing.
-        if (image == null || image.Length == 0) return "";
-        string hex = FlashCustomisations.Sha256Hex(image);
-        // A hex string shorter than eight characters is returned whole.
-        return hex.Length < 8 ? hex : hex.Substring(0, 8);
     }
 }

@@ -105,4 +105,46 @@ public class FlashTests
         Assert.Contains("not in this build", LicenseClient.LastFlashfileError);
         AppSettings.SetString("LicenseServer", "");
     }
+
+    [AvaloniaFact]
+    public async Task BackToStockFlashesTheLocalStockFileThroughThePage()
+    {
+        using var sim = ConnectedSim();
+        using var vendor = Env.StartVendor();
+        var vm = new FlashViewModel();
+        await vm.ConnectAsync();
+        Assert.False((await vm.FindStockFrfAsync()).ok);
+        var stock = Path.Combine(J2534RamLogger.Avalonia.AppData.DataDir, "stock", "5G0906259L.frf");
+        Directory.CreateDirectory(Path.GetDirectoryName(stock)!);
+        File.WriteAllBytes(stock, Odx(out var cal));
+        try
+        {
+            Assert.True((await vm.FindStockFrfAsync()).ok);
+            await vm.BackToStockAsync();
+            Assert.StartsWith("Back to Stock complete.", vm.StatusText);
+            Assert.Equal(100, vm.ProgressPct);
+            var engine = sim.Vehicle.Modules[0];
+            Assert.Equal(cal, engine.Memory.Single(m => m.Address == 0xA0040000).Data);
+            Assert.Equal(700, engine.Memory.Single(m => m.Address == 0x80000000).Data.Length);
+        }
+        finally
+        {
+            File.Delete(stock);
+            Svc.Disconnect();
+            AppSettings.SetString("LicenseServer", "");
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task AServedFileFlashIsRefusedByTheUnpaidVendor()
+    {
+        using var sim = ConnectedSim();
+        using var vendor = Env.StartVendor();
+        var vm = new FlashViewModel { SelectedFile = new FlashFileItem { Id = "F1", FileName = "tune.frf", Family = "simos18" } };
+        await vm.FlashCommand.ExecuteAsync(null);
+        Assert.Equal("Could not get the file: This file is not paid for.", vm.StatusText);
+        Assert.Empty(sim.Vehicle.Modules[0].Memory);
+        Svc.Disconnect();
+        AppSettings.SetString("LicenseServer", "");
+    }
 }

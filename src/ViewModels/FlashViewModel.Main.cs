@@ -1,0 +1,280 @@
+/*
+ * FlashViewModel's own state and the steps its flash and Back to Stock runs call: connect and read
+ * the car's identity, fetch and decrypt a served file, the battery gate, the failed-flash alert,
+ * the phase/progress/ETA display, the served-file retention, the stock file lookup and the family
+ * handlers that write an image with FlashSequence. Only the simos18 family has a handler; the
+ * others refuse with the flash's own "no flashing is wired up" message.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using J2534RamLogger.Avalonia.Services;
+using RamLogger;
+
+namespace J2534RamLogger.Avalonia.ViewModels;
+
+/// <summary>One file the vendor offers for this car.</summary>
+public sealed class FlashFileItem
+{
+    public string Id { get; init; } = "";
+    public string FileName { get; init; } = "";
+    public string? Family { get; init; }
+    public string UpdateText { get; init; } = "";
+    public string RequiresSw { get; init; } = "";
+    public bool SkipUnlock { get; init; }
+}
+
+public sealed partial class FlashViewModel
+{
+    /// <summary>Settings keys of the commits and relocks still to be sent, and how long a commit may wait.</summary>
+    const string PendingCommitsKey = "flash.pendingCommits";
+    const string PendingRelocksKey = "flash.pendingRelocks";
+    static readonly TimeSpan PendingCommitMaxAge = TimeSpan.FromDays(7);
+
+    [ObservableProperty][NotifyCanExecuteChangedFor(nameof(FlashCommand))] private FlashFileItem? _selectedFile;
+    [ObservableProperty] private string _statusText = "";
+    [ObservableProperty] private bool _isBusy;
+    [ObservableProperty] private bool _isFlashing;
+    [ObservableProperty] private int _progressPct;
+    [ObservableProperty] private string _etaText = "";
+    [ObservableProperty] private string _flashPhaseText = "";
+    [ObservableProperty] private string _flashStatusText = "";
+    [ObservableProperty] private bool _flashStatusIsError;
+    [ObservableProperty] private bool _flashStatusIsDone;
+    [ObservableProperty] private bool _isAwaitingCustomise;
+    [ObservableProperty] private string _lastCustomisationSummary = "";
+    /// <summary>The warning shown after a flash that failed once writing had started; empty when none.</summary>
+    [ObservableProperty] private string _flashFailedAlert = "";
+
+    /// <summary>Set by the view: a confirm dialog (title, message, OK text) answering true for OK.</summary>
+    public Func<string, string, string, Task<bool>>? ConfirmHook { get; set; }
+    /// <summary>Set by the view when the customisation dialog is in the build; null skips customisation.</summary>
+    public Func<FlashCustomisationsOffer, Task<FlashCustomisationsOutcome>>? CustomiseHook { get; set; }
+
+    // Vendor pricing of the selected file: the program holds none until the server lists files.
+    public string Credits { get; set; } = "";
+    public int FlashCost { get; set; }
+    public int VinCost { get; set; }
+    public bool VinAlreadyUsed { get; set; }
+    public bool VinUnlocked { get; set; }
+    public bool Mg1NeedsUpdate { get; set; }
+    public string Mg1UpdateTargetSw { get; set; } = "";
+
+    string _engPart = "", _engSw = "", _gbxPart = "", _gbxSw = "", _lastVin = "";
+    bool _gbxRead, _wireStarted;
+    string? _backToStockFileId;
+    object? _backToStockMg1Frf;
+    CustomisationResult? _customisedForHandler;
+    readonly ServedFileRetention _retention = new();
+    readonly Stopwatch _etaClock = new();
+
+    bool CanFlash => SelectedFile != null && !IsBusy && !IsFlashing;
+    bool CanConnect => !IsBusy && !IsFlashing;
+    bool CanRequestFile => IsConnected && EcuIdentity.IsPlausibleVin(_lastVin);
+
+    static void RunOnUi(Action a)
+    {
+        if (Dispatcher.UIThread.CheckAccess()) a();
+        else Dispatcher.UIThread.Post(a);
+    }
+
+    [RelayCommand(CanExecute = nameof(CanConnect))]
+    public Task ConnectAsync() => DoConnectAsync(true, false);
+
+    /// <summary>Opens the link if asked and needed, then reads the engine and gearbox identity and
+    /// sends any pending commits/relocks. Quiet runs leave StatusText alone.</summary>
+    async Task DoConnectAsync(bool open, bool quiet)
+    {
+        var svc = ConnectionService.Instance;
+        try
+        {
+            if (!svc.IsConnected)
+            {
+                if (!open || !svc.CanConnectWithLastSettings) return;
+                if (!quiet) StatusText = "Connecting...";
+                await Task.Run(() => svc.ConnectWithLastSettings());
+            }
+            var client = svc.Client;
+            if (client == null) return;
+            var id = await Task.Run(() => EcuIdentity.ReadFull(client, AppPlatform.IsBmw));
+            _engPart = id.Part ?? ""; _engSw = id.SwVersion ?? ""; _lastVin = id.Vin ?? "";
+            _retention.OnVin(_lastVin);
+            (_gbxPart, _gbxSw, _) = await Task.Run(() => ReadGearboxIdentity(client));
+            _gbxRead = true;
+            if (!quiet) StatusText = "Connected successfully" + (_lastVin.Length > 0 ? " -- VIN " + _lastVin : "") + ".";
+            await FlushPendingAsync();
+        }
+        catch (Exception ex)
+        {
+            if (!quiet) StatusText = "Connect failed: " + ex.Message;
+        }
+        finally
+        {
+            OnPropertyChanged(nameof(IsConnected));
+            OnPropertyChanged(nameof(FlashHint));
+        }
+    }
+
+    /// <summary>Fetches the chosen file for this car and opens it; null with StatusText set when it can't.</summary>
+    async Task<byte[]?> FetchAndDecryptAsync(FlashFileItem chosen)
+    {
+        StatusText = "Fetching " + chosen.FileName + "...";
+        byte[]? fetched;
+        try { fetched = await Task.Run(() => LicenseClient.FetchFlashfileFetch(chosen.Id, _lastVin, _engSw, false)); }
+        catch (Exception ex) { fetched = null; StatusText = "Could not get the file: " + ex.Message; return null; }
+        if (fetched == null)
+        {
+            StatusText = "Could not get the file: " + (LicenseClient.LastFlashfileError.Length > 0 ? LicenseClient.LastFlashfileError : "the server returned no data");
+            return null;
+        }
+        if (chosen.Id.StartsWith("local:", StringComparison.Ordinal)) return fetched;
+        byte[]? wrapped = LicenseClient.LastFlashfileWrappedFek;
+        byte[]? kek = LicenseClient.DeriveFlashfileUnwrapKek(_lastVin, chosen.Id);
+        if (wrapped == null || kek == null)
+        {
+            StatusText = "The file could not be opened (missing encryption key material).";
+            return null;
+        }
+        try { return FlashfileCrypto.DecryptWithKey(fetched, FlashfileCrypto.DecryptWithKey(wrapped, kek)); }
+        catch (Exception ex) { StatusText = "The file could not be opened (" + ex.Message + ")."; return null; }
+    }
+
+    /// <summary>Below 12 V the person must confirm; an unread voltage does not stop the flash.</summary>
+    async Task<bool> BatteryOkAsync(Func<string, string, string, Task<bool>>? confirm)
+    {
+        var client = ConnectionService.Instance.Client;
+        double? volts = client == null ? null : await Task.Run(() => client.ReadBatteryVolts());
+        if (volts is not { } v || v >= 12.0) return true;
+        return confirm != null && await confirm("Low battery",
+            "The battery reads " + v.ToString("0.0") + " V. A flash needs a steady supply: put a charger on the car first.", "Flash anyway");
+    }
+
+    bool FailedAfterWritingStarted(bool ok, string message) => !ok && _wireStarted;
+
+    void ClearFlashFailedAlert() => FlashFailedAlert = "";
+
+    async Task RaiseFlashFailedAlertAsync(Func<string, string, string, Task<bool>>? confirm, string message, bool backToStock = false)
+    {
+        FlashFailedAlert = message + (backToStock
+            ? " -- run Back to Stock again straight away, with the ignition on."
+            : " -- re-flash the original file straight away, with the ignition on.");
+        if (confirm == null) return;
+        try { await confirm("Flash failed after writing started", FlashFailedAlert, "OK"); }
+        catch { }
+    }
+
+    /// <summary>Called from the flash worker: a wire phase means the ECU is being written.</summary>
+    void NoteFlashPhase(string phase)
+    {
+        if (!ServedFileRetention.IsWirePhase(phase)) return;
+        if (!_wireStarted) _etaClock.Restart();
+        _wireStarted = true;
+        _retention.NoteStatusPhase(phase);
+    }
+
+    static string BuildPhaseLabel(FlashStatus s) => s.Block.Length > 0 ? s.Phase + " -- " + s.Block : s.Phase;
+
+    /// <summary>Estimates the time left from the write rate so far; keeps the last text between blocks.</summary>
+    string UpdateEta(FlashStatus s, string etaText)
+    {
+        if (s.Phase != "write" || s.BytesDone <= 0 || s.BytesTotal <= s.BytesDone) return etaText;
+        double left = _etaClock.Elapsed.TotalSeconds * (s.BytesTotal - s.BytesDone) / s.BytesDone;
+        return "about " + TimeSpan.FromSeconds(Math.Ceiling(left)).ToString(@"m\:ss") + " left";
+    }
+
+    /// <summary>Only log levels 2 to 4 reach the on-screen progress line.</summary>
+    static Action<string, int> ProgressFlashLog(IProgress<string> progress) => (line, level) =>
+    {
+        if (level >= 2 && level < 5) progress.Report(line);
+    };
+
+    /// <summary>Keeps the decrypted file for a retry when asked and writing never began; otherwise drops it.</summary>
+    void SettleServedPlaintext(FlashFileItem chosen, string lastVin, byte[]? decrypted, byte[] image, bool retainOnFailure, bool flashSucceeded)
+    {
+        if (retainOnFailure && !flashSucceeded && !_wireStarted && decrypted != null)
+            _retention.Set(chosen.Id, lastVin, decrypted);
+        else
+            _retention.Clear(flashSucceeded ? "flashed" : "not retained");
+    }
+
+    sealed record CustomiseStep(bool Proceed, byte[] Image, CustomisationResult? Result, string StopMessage);
+
+    /// <summary>With no customisation dialog wired (or none in this build) the file goes as supplied.</summary>
+    Task<CustomiseStep> RunCustomiseStepAsync(FlashFileItem chosen, byte[] image, bool offeredCustomise) =>
+        Task.FromResult(new CustomiseStep(true, image, null, ""));
+
+    /// <summary>Aims the DoIP gateway at the gearbox for gearbox families, else at the engine.</summary>
+    void AimDoIpModuleForFamily(string fam)
+    {
+        var client = ConnectionService.Instance.Client;
+        if (client?.DoIpActive == true)
+            client.SetDoIpTarget(IsGearboxFamily(fam) ? (ushort)0x4077 : ConnectionService.Instance.DoIpTarget);
+    }
+
+    /// <summary>The VIN must be readable for any family that can be flashed, or when the VIN is charged.</summary>
+    static bool VinRequiredBeforeFlash(string fam, int vinCost) => FamilyHandlers.ContainsKey(fam) || vinCost > 0;
+
+    /// <summary>Looks for the genuine stock file of the connected engine part in the "stock" folder
+    /// beside the program (PART.frf); the vendor's stock lookup is not part of this build.</summary>
+    public Task<(bool ok, string info)> FindStockFrfAsync()
+    {
+        _backToStockFileId = null;
+        if (_engPart.Length == 0)
+            return Task.FromResult((false, "The ECU's part number has not been read -- press Connect first."));
+        string path = Path.Combine(AppData.DataDir, "stock", _engPart + ".frf");
+        if (!File.Exists(path))
+            return Task.FromResult((false, "No genuine stock file was found for part " + _engPart + "."));
+        _backToStockFileId = "local:" + path;
+        return Task.FromResult((true, "Part " + _engPart + (_engSw.Length > 0 ? ", software " + _engSw : "") + "\nFile " + Path.GetFileName(path)));
+    }
+
+    Task<(bool, string)> MatchMg1StockFrfAsync(string engPart, string targetSw) =>
+        Task.FromResult((false, "no MG1 stock file is held for part " + engPart + "."));
+
+    Task BackToStockMg1Async(bool update, string fromSw, string toSw)
+    {
+        StatusText = "The MG1 restore and update are not part of this build.";
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Family → the handler that writes a plain image; a family missing here refuses.</summary>
+    static readonly Dictionary<string, Func<byte[], IProgress<string>, Action<FlashStatus>, Task<(bool ok, string message)>>> FamilyHandlers = new()
+    {
+        ["simos18"] = FlashSimos18Async,
+    };
+
+    /// <summary>Builds the Simos18 container, selects the ASW and CAL blocks and writes them while holding the bus.</summary>
+    static async Task<(bool ok, string message)> FlashSimos18Async(byte[] image, IProgress<string> progress, Action<FlashStatus> status)
+    {
+        var best = FlashFileDetector.Detect(image).Best;
+        if (best == null || best.Family != FlashFamily.Simos18 || !best.CanBuild)
+            return (false, "This file is not a Simos18 container that can be flashed.");
+        var build = FlashFileDetector.TryBuild(image, best, "flashfile");
+        if (!build.Ok || build.Container == null) return (false, build.Error);
+        var fc = build.Container;
+        var fam = Simos18Codec.FamilyOf(fc);
+        foreach (var b in fc.Blocks)
+            b.ShouldFlash = Simos18BlockRoles.ShouldFlash(Simos18BlockRoles.RoleOf(fam, b), aswAndCal: true);
+        var client = ConnectionService.Instance.Client;
+        if (client == null) return (false, "Not connected.");
+        ConnectionService.Instance.IsExclusiveLocked = true;
+        try
+        {
+            bool ok = await Task.Run(() =>
+            {
+                using var hold = client.HoldBus("flash: " + fc.FileName, 3000);
+                client.MarkFlashWorkerThread(true);
+                try { return FlashSequence.Run(client, fc, 0x11, true, false, FlashLogAndStatus(progress), status, () => false, false, null, 0, false, true, false); }
+                finally { client.MarkFlashWorkerThread(false); }
+            });
+            return ok ? (true, "Flash written and verified.") : (false, "Flash failed -- see the activity log above.");
+        }
+        finally { ConnectionService.Instance.IsExclusiveLocked = false; }
+    }
+}
