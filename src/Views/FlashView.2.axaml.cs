@@ -24,6 +24,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
+using J2534RamLogger.Avalonia.Components;
 using J2534RamLogger.Avalonia.Services;
 using J2534RamLogger.Avalonia.ViewModels;
 
@@ -387,7 +388,7 @@ public partial class FlashView : UserControl
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("ProgressValue") { StringFormat = "{0}%" },
+                            [!TextBlock.TextProperty] = new Binding("ProgressPct") { StringFormat = "{0}%" },
                             Classes = { "bigPct" },
                             HorizontalAlignment = HorizontalAlignment.Center,
                             [!Visual.IsVisibleProperty] = new Binding("!IsIndeterminate")
@@ -395,7 +396,7 @@ public partial class FlashView : UserControl
                         outcome,
                         new GlowProgressBar
                         {
-                            [!GlowProgressBar.ValueProperty] = new Binding("ProgressValue"),
+                            [!GlowProgressBar.ValueProperty] = new Binding("ProgressPct"),
                             [!GlowProgressBar.IsIndeterminateProperty] = new Binding("IsIndeterminate"),
                             Height = 20,
                             Margin = new Thickness(0, 8, 0, 8),
@@ -747,7 +748,7 @@ public partial class FlashView : UserControl
                                     HorizontalAlignment = HorizontalAlignment.Left,
                                     FontWeight = FontWeight.SemiBold,
                                     Classes = { "flashRed" },
-                                    [!Button.CommandProperty] = new Binding("StartCommand"),
+                                    [!Button.CommandProperty] = new Binding("FlashCommand"),
                                     [!ToolTip.TipProperty] = new Binding("StartTooltip"),
                                     [ToolTip.ShowOnDisabledProperty] = true
                                 },
@@ -824,7 +825,7 @@ public partial class FlashView : UserControl
         var activityLog = new ListBox
         {
             Classes = { "activityLog" },
-            [!ItemsControl.ItemsSourceProperty] = new Binding("ActivityLog"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Log"),
             SelectionMode = SelectionMode.Multiple,
             Margin = new Thickness(16, 0, 16, 12),
             ItemTemplate = new FuncDataTemplate<LogEntry>((_, _) => new TextBlock

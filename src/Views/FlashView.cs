@@ -1,5 +1,5 @@
 /*
- * Loads the view's XAML markup when constructed, and builds output lines as wrapped monospace text
+ * Builds output lines as wrapped monospace text
  * blocks bound to an item's Text, with the "good" and "bad" style classes switched by the item's
  * IsGood and IsBad flags so that styles can colour them.
  */
@@ -15,11 +15,6 @@ namespace J2534RamLogger.Avalonia.Views
     /// <summary>Output for in-place flashing — good/bad line coloring.</summary>
     public partial class FlashView : UserControl
     {
-        public FlashView()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
         /// <summary>One output line: monospace, wrapped, classed "good" or "bad" from its item.</summary>
         private static Control BuildOutputLine()
         {
