@@ -141,6 +141,7 @@ public class FlashTests
         using var sim = ConnectedSim();
         using var vendor = Env.StartVendor();
         var vm = new FlashViewModel { SelectedFile = new FlashFileItem { Id = "F1", FileName = "tune.frf", Family = "simos18" } };
+        await vm.ConnectAsync();
         await vm.FlashCommand.ExecuteAsync(null);
         Assert.Equal("Could not get the file: This file is not paid for.", vm.StatusText);
         Assert.Empty(sim.Vehicle.Modules[0].Memory);
