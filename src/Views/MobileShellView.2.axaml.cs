@@ -1,8 +1,7 @@
 /*
  * Builds the mobile shell's tab buttons in code and sends their clicks to the shell view model.
  * Each button binds to its own data context: the Tag takes that context whole, while the icon,
- * glyph, title and enabled state read its properties. A click stores the Tag in SelectedTabIndex,
- * but only when the shell's DataContext is the view model and the Tag is an int.
+ * glyph, title and enabled state read its properties. A click goes to OnPrimaryTabClick.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -18,13 +17,6 @@ namespace J2534RamLogger.Avalonia.Views;
 
 public partial class MobileShellView : UserControl
 {
-    private void OnPrimaryTabClick(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
-    {
-        if (DataContext is not MobileShellViewModel vm || sender is not Button { Tag: int idx })
-            return;
-        vm.SelectedTabIndex = idx;
-    }
-
     private Button BuildPrimaryTabButton()
     {
         var button = new Button
@@ -39,7 +31,7 @@ public partial class MobileShellView : UserControl
         // the button's whole context becomes its Tag.
         button.Bind(TagProperty, new Binding());
         button.AddHandler(Button.ClickEvent, OnPrimaryTabClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
-        button.Bind(IsEnabledProperty, new Binding("IsEnabled"));
+        button.Bind(IsEnabledProperty, new Binding("IsAvailable"));
 
         var stack = new StackPanel
         {
@@ -52,11 +44,11 @@ public partial class MobileShellView : UserControl
         {
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        icon.Bind(ShapePath.DataProperty, new Binding("IconData"));
+        icon.Bind(ShapePath.DataProperty, new Binding("TabIcon"));
         icon.Classes.Add("tabIcon");
         // Icon and glyph both key off IconData: null hides the path and shows the glyph, any other
         // value the reverse, so exactly one appears.
-        icon.Bind(IsVisibleProperty, new Binding("IconData") { Converter = ObjectConverters.IsNotNull });
+        icon.Bind(IsVisibleProperty, new Binding("TabIcon") { Converter = ObjectConverters.IsNotNull });
         stack.Children.Add(icon);
 
         var glyph = new TextBlock
@@ -65,7 +57,7 @@ public partial class MobileShellView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center
         };
         glyph.Bind(TextBlock.TextProperty, new Binding("Glyph"));
-        glyph.Bind(IsVisibleProperty, new Binding("IconData") { Converter = ObjectConverters.IsNull });
+        glyph.Bind(IsVisibleProperty, new Binding("TabIcon") { Converter = ObjectConverters.IsNull });
         stack.Children.Add(glyph);
 
         var title = new TextBlock

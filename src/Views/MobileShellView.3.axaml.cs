@@ -10,10 +10,12 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace J2534RamLogger.Avalonia.Views;
 
@@ -64,10 +66,10 @@ public partial class MobileShellView : UserControl
         var icon = new Path();
         icon.Classes.Add("tabIcon");
         icon.Classes.Add("sheetIcon");
-        icon.Bind(Path.DataProperty, new Binding("Icon"));
+        icon.Bind(Path.DataProperty, new Binding("TabIcon"));
         // The path and glyph test the same Icon value with opposite converters, so exactly one is
         // visible; a null Icon shows the Glyph text.
-        icon.Bind(Visual.IsVisibleProperty, new Binding("Icon") { Converter = ObjectConverters.IsNotNull });
+        icon.Bind(Visual.IsVisibleProperty, new Binding("TabIcon") { Converter = ObjectConverters.IsNotNull });
         iconHost.Children.Add(icon);
 
         var glyph = new TextBlock
@@ -77,7 +79,7 @@ public partial class MobileShellView : UserControl
             VerticalAlignment   = VerticalAlignment.Center,
         };
         glyph.Bind(TextBlock.TextProperty, new Binding("Glyph"));
-        glyph.Bind(Visual.IsVisibleProperty, new Binding("Icon") { Converter = ObjectConverters.IsNull });
+        glyph.Bind(Visual.IsVisibleProperty, new Binding("TabIcon") { Converter = ObjectConverters.IsNull });
         iconHost.Children.Add(glyph);
 
         var texts = new StackPanel { VerticalAlignment = VerticalAlignment.Center };

@@ -19,6 +19,8 @@ public partial class MobileShellView : UserControl
     public MobileShellView()
     {
         InitializeComponent();
+        PrimaryTabsHost.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<NavPageViewModel>((_, _) => BuildPrimaryTabButton());
+        OverflowHost.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<NavPageViewModel>((_, _) => BuildOverflowItem());
     }
 
     private void OnPrimaryTabClick(object? sender, RoutedEventArgs e)
