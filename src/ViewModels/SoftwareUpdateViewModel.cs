@@ -27,6 +27,9 @@ public sealed partial class SoftwareUpdateViewModel : ViewModelBase
     public ObservableCollection<FlashBlockRow> Blocks { get; } = [];
     public ObservableCollection<string> Log { get; } = [];
 
+    /// <summary>Opens the MG1 customisations dialog; Mg1CustomisationsWindow.Wire sets it.</summary>
+    public Func<Mg1CustomisationsInput, Task<Mg1CustomisationsResult?>>? Mg1CustomiseHook { get; set; }
+
     /// <summary>Reads <paramref name="path"/> and detects its family; a single candidate is chosen at once.</summary>
     public void Open(string path)
     {

@@ -200,9 +200,9 @@ public sealed class Mg1CustomisationsWindow : Window
                     if (text.Length == 0 && original[i].Length == 0) continue;
                     if (text.Length == 0) continue;
                     // Rejects text that does not parse as a number, NaN, negatives, and anything
-                    // above 2.555 seconds.
+                    // from 2.555 seconds up (it would round past 2.55).
                     if (!double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var seconds)
-                        || double.IsNaN(seconds) || seconds < 0 || seconds > 2.555)
+                        || double.IsNaN(seconds) || seconds < 0 || seconds >= 2.555)
                     {
                         // Validation stops at the first bad cell: it is marked red, scrolled into
                         // view and focused, and returning here keeps the dialog open and discards

@@ -20,6 +20,7 @@ public class ViewBindingTests
         () => new ConfirmDialogView(),
         () => new DownloadSplash(),
         () => new EgsFlashView { DataContext = new EgsFlashViewModel() },
+        () => new Mg1CustomisationsWindow(new Mg1CustomisationsInput { SoundCurrent = new int[100] }),
         () => new SoftwareUpdateView { DataContext = FlashPagesTests.Opened() },
         () => new MobileSoftwareUpdateView { DataContext = FlashPagesTests.Opened() },
         () => new BmwEdc17FlashView { DataContext = FlashPagesTests.Edc17() },
