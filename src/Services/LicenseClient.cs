@@ -67,7 +67,7 @@ public static partial class LicenseClient
     {
         var key = StoredKey();
         if (key == null)
-            return new LicenseResult { Message = "This copy must be activated online first." };
+            return new LicenseResult { Message = "Enter your license key to activate this copy." };
         return Post("check", key);
     }
 

@@ -26,17 +26,31 @@ public sealed class Sim : IDisposable
     /// <summary>The live state: modules, DIDs, DTC lists and memory, as the requests left them.</summary>
     public Vehicle Vehicle { get; }
     private readonly TcpListener _doip = new(IPAddress.Loopback, DoIpPort), _hsfz = new(IPAddress.Loopback, HsfzPort);
-    private readonly UdpClient _doipUdp, _hsfzUdp;
+    private readonly UdpClient _doipUdp = null!, _hsfzUdp = null!;
     private readonly List<TcpClient> _clients = [];
     private volatile bool _disposed;
 
     public Sim(string vehicleFile)
     {
         Vehicle = Vehicle.Load(vehicleFile);
-        _doip.Start();
-        _hsfz.Start();
-        _doipUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, DoIpPort));
-        _hsfzUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, HsfzUdpPort));
+        // A sim started right after another finds the ports still held by closing connections for a moment.
+        for (int tries = 0; ; tries++)
+        {
+            try
+            {
+                foreach (var l in new[] { _doip, _hsfz }) l.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                _doip.Start();
+                _hsfz.Start();
+                _doipUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, DoIpPort));
+                _hsfzUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, HsfzUdpPort));
+                break;
+            }
+            catch (SocketException) when (tries < 30)
+            {
+                _doip.Stop(); _hsfz.Stop(); _doipUdp?.Dispose();
+                Thread.Sleep(100);
+            }
+        }
         // On the thread pool, so a caller's UI thread that waits for an answer never holds the sim up.
         _ = Task.Run(() => AcceptAsync(_doip, ServeDoIpAsync));
         _ = Task.Run(() => AcceptAsync(_hsfz, ServeHsfzAsync));
@@ -131,6 +145,7 @@ public sealed class Sim : IDisposable
             TcpClient c;
             try { c = await listener.AcceptTcpClientAsync(); }
             catch { return; }
+            if (_disposed) { c.Dispose(); return; }
             lock (_clients) _clients.Add(c);
             _ = Task.Run(async () =>
             {

@@ -17,15 +17,7 @@ public class ConnectionTests
         for (int i = 0; i < 200 && !done(); i++) { await Task.Delay(25); Dispatcher.UIThread.RunJobs(); }
     }
 
-    static ConnectionViewModel DoIpBar(string target)
-    {
-        AppPlatform.Current = Make.Vag;
-        var bar = Env.Bar;
-        bar.UseDoIp = true;
-        bar.DoIpHost = "127.0.0.1";
-        bar.DoIpTargetHex = target;
-        return bar;
-    }
+    static ConnectionViewModel DoIpBar(string target) => Env.DoIp(target);
 
     [AvaloniaFact]
     public async Task DiscoverConnectReadAndAimOverDoIp()
@@ -36,7 +28,7 @@ public class ConnectionTests
         bar.DoIpHost = "";
         await bar.DiscoverDoIpCommand.ExecuteAsync(null);
         Assert.Equal("127.0.0.1", bar.DoIpHost);
-        bar.DoIpTargetHex = "0001";
+        Env.DoIp("0001");
 
         await Task.Run(() => Svc.ConnectWithLastSettings());
         await Until(() => bar.IsConnected);
@@ -80,7 +72,7 @@ public class ConnectionTests
         Assert.Contains("failed at: Cable", bar.StatusLine);
 
         using var sim = Sim();
-        bar.DoIpTargetHex = "0777";                    // no such module behind the gateway
+        Env.DoIp("0777");                              // no such module behind the gateway
         var ex = Assert.Throws<CableLinkException>(() => Svc.ConnectWithLastSettings());
         Assert.Equal(CableLinkProblem.NoEcuKnownTarget, ex.Problem);
         await Until(() => bar.StatusLine.Contains("failed at: ECU"));

@@ -20,11 +20,7 @@ public class DiagTests
     /// <summary>The stand-in, with the bar on DoIP at <paramref name="target"/>.</summary>
     static EcuSim.Sim Sim(string target = "4077")
     {
-        AppPlatform.Current = Make.Vag;
-        var bar = Env.Bar;
-        bar.UseDoIp = true;
-        bar.DoIpHost = "127.0.0.1";
-        bar.DoIpTargetHex = target;
+        Env.DoIp(target);
         return new(Path.Combine(AppContext.BaseDirectory, "diag4.json"));
     }
 

@@ -19,11 +19,7 @@ public class DiagToolsTests
 
     static Task Connect(string target)
     {
-        AppPlatform.Current = Make.Vag;
-        var bar = Env.Bar;
-        bar.UseDoIp = true;
-        bar.DoIpHost = "127.0.0.1";
-        bar.DoIpTargetHex = target;
+        Env.DoIp(target);
         return Task.Run(() => Svc.ConnectWithLastSettings());
     }
 

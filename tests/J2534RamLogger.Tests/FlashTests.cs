@@ -32,11 +32,7 @@ public class FlashTests
     internal static EcuSim.Sim ConnectedSim()
     {
         var sim = new EcuSim.Sim(Path.Combine(AppContext.BaseDirectory, "flash.json"));
-        AppPlatform.Current = Make.Vag;
-        var bar = Env.Bar;
-        bar.UseDoIp = true;
-        bar.DoIpHost = "127.0.0.1";
-        bar.DoIpTargetHex = "0001";
+        Env.DoIp("0001");
         return sim;
     }
 

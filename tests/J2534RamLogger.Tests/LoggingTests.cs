@@ -39,11 +39,7 @@ public class LoggingTests
     /// <summary>Connects the page to one module of the stand-in through its own Connect.</summary>
     internal static async Task<BasicLoggingViewModel> Connected(string target)
     {
-        AppPlatform.Current = Make.Vag;
-        var bar = Env.Bar;
-        bar.UseDoIp = true;
-        bar.DoIpHost = "127.0.0.1";
-        bar.DoIpTargetHex = target;
+        Env.DoIp(target);
         var vm = new BasicLoggingViewModel();
         await vm.ConnectCommand.ExecuteAsync(null);
         Assert.True(vm.IsConnected, vm.ChannelSummary);

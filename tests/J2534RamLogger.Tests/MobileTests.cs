@@ -13,11 +13,7 @@ public class MobileTests
     [AvaloniaFact]
     public async Task MobileFaultCodesPageReadsTheCar()
     {
-        AppPlatform.Current = Make.Vag;
-        var bar = Env.Bar;
-        bar.UseDoIp = true;
-        bar.DoIpHost = "127.0.0.1";
-        bar.DoIpTargetHex = "4077";
+        Env.DoIp("4077");
         using var sim = new EcuSim.Sim(Path.Combine(AppContext.BaseDirectory, "diag4.json"));
         await Task.Run(() => ConnectionService.Instance.ConnectWithLastSettings());
         var vm = new FaultCodesViewModel();

@@ -175,9 +175,10 @@ public class ServicesTests
         minutes.SetValue(notices, 0);   // the re-check is due at once
         notices.Show(new LicenseResult { Allowed = true });
         notices.Watch(new LicenseResult { Allowed = true, Offline = true });
-        await StartupTests.Until(() => notices.IsVisible);
+        var watch = typeof(LicenceNoticeService).GetField("_watch", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await StartupTests.Until(() => watch.GetValue(notices) == null);   // the refused re-check ended the watch
         minutes.SetValue(notices, 10);
-        Assert.Equal("Connect to the internet to activate", notices.Title);
+        Assert.Null(watch.GetValue(notices));
         Assert.DoesNotContain(AppLogService.Instance.AllLines(), l => l.Contains("re-validated"));
     }
 }

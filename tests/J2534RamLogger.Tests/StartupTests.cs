@@ -63,8 +63,9 @@ public class StartupTests
         var vm = new ActivationViewModel();
         await vm.TrySilentAsync();
         Assert.False(vm.Activated);
-        Assert.True(LicenceNoticeService.Instance.IsVisible);
-        Assert.Equal("Connect to the internet to activate", LicenceNoticeService.Instance.Title);
+        // No key is stored, so the window asks for one instead of blocking it with a notice.
+        Assert.False(LicenceNoticeService.Instance.IsVisible);
+        Assert.Equal("Enter your license key to activate this copy.", vm.ErrorMessage);
         Assert.False(FeatureGate.Has(Feature.BasicLogging));
     }
 

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Logging;
-using Avalonia.Themes.Fluent;
 using J2534RamLogger.Avalonia.Services;
 using J2534RamLogger.Tests;
 
@@ -13,11 +12,10 @@ using J2534RamLogger.Tests;
 
 namespace J2534RamLogger.Tests;
 
-public sealed class TestApp : Application
+/// <summary>The program's own App, on the headless platform.</summary>
+public static class TestApp
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
-
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<J2534RamLogger.Avalonia.App>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions())
         .AfterSetup(_ => Logger.Sink = BindingErrors.Sink);
 }
@@ -50,6 +48,40 @@ public static class Env
     private static J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel? _bar;
     /// <summary>The one connection bar, as the main window has: every bar pushes its settings to the shared service.</summary>
     public static J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel Bar => _bar ??= new();
+
+    /// <summary>Aims the one bar at a module of the stand-in over DoIP (127.0.0.1). The target goes first and the
+    /// route is toggled, so this bar pushes its settings last: another bar (a main window's) answers a new target
+    /// by pushing its own.</summary>
+    public static J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel DoIp(string target)
+    {
+        // Screens of earlier tests that still poll stop, as when another screen takes the bus, and an open
+        // connection closes; changes that other bars still have queued land first, then the answers to the new target.
+        var svc = ConnectionService.Instance;
+        svc.ClaimLive("tests");
+        svc.ReleaseLive("tests");
+        global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        if (svc.Client != null) svc.Disconnect();
+        global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        AppPlatform.Current = Make.Vag;
+        var bar = Bar;
+        bar.DoIpTargetHex = target;
+        global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        bar.DoIpHost = "127.0.0.1";
+        bar.UseDoIp = false;
+        bar.UseDoIp = true;
+        return bar;
+    }
+
+    /// <summary>Detaches a bar that a test made beside the one bar (a main window's) from the shared service, so it no
+    /// longer answers the service's changes by pushing its own settings.</summary>
+    public static void Retire(J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel bar)
+    {
+        var field = typeof(CommunityToolkit.Mvvm.ComponentModel.ObservableObject)
+            .GetField("PropertyChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        var handlers = (System.ComponentModel.PropertyChangedEventHandler?)field.GetValue(ConnectionService.Instance);
+        foreach (var h in handlers?.GetInvocationList() ?? [])
+            if (h.Target == bar) ConnectionService.Instance.PropertyChanged -= (System.ComponentModel.PropertyChangedEventHandler)h;
+    }
 
     public static int FreePort()
     {

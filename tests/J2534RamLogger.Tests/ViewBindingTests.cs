@@ -19,6 +19,12 @@ public class ViewBindingTests
         () => new ConfirmDialogWindow(),
         () => new ConfirmDialogView(),
         () => new DownloadSplash(),
+        () =>
+        {
+            var vm = new MainWindowViewModel();
+            Env.Retire(vm.ConnectionBar);
+            return new MainWindow { DataContext = vm };
+        },
         () => new EgsFlashView { DataContext = new EgsFlashViewModel() },
         () => new Mg1CustomisationsWindow(new Mg1CustomisationsInput { SoundCurrent = new int[100] }),
         () => new SoftwareUpdateView { DataContext = FlashPagesTests.Opened() },

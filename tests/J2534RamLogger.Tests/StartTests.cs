@@ -1,0 +1,174 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Styling;
+using Avalonia.VisualTree;
+using J2534RamLogger.Avalonia;
+using J2534RamLogger.Avalonia.Services;
+using J2534RamLogger.Avalonia.ViewModels;
+using J2534RamLogger.Avalonia.Views;
+
+namespace J2534RamLogger.Tests;
+
+/// <summary>The start of the program, the main window's pages, and the single-view (phone) shell.</summary>
+public class StartTests
+{
+    static App App => (App)Application.Current!;
+
+    /// <summary>Hands the running App a lifetime, as a host does before it initialises the App (the test session has
+    /// initialised it already, and Avalonia then refuses the property).</summary>
+    static void Host(IApplicationLifetime? lifetime)
+        => typeof(Application).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            .Single(f => f.FieldType == typeof(IApplicationLifetime)).SetValue(App, lifetime);
+
+    /// <summary>What a phone host hands the App: one view. Avalonia lets no source code implement its lifetimes,
+    /// so this one is made at run time.</summary>
+    public class Phone : System.Reflection.DispatchProxy
+    {
+        public Control? View;
+
+        protected override object? Invoke(System.Reflection.MethodInfo? m, object?[]? args)
+        {
+            if (m!.Name == "set_MainView") View = (Control?)args![0];
+            return m.Name == "get_MainView" ? View : null;
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task DesktopStartShowsActivationAndStaysWhenTheKeyIsRefused()
+    {
+        using var vendor = Env.StartVendor();
+        var keyFile = Path.Combine(AppContext.BaseDirectory, "dortador.lic");
+        File.WriteAllText(keyFile, "ABCD-1234-EFGH");
+        var desktop = new ClassicDesktopStyleApplicationLifetime();
+        Host(desktop);
+        try
+        {
+            App.OnFrameworkInitializationCompleted();
+            var win = Assert.IsType<ActivationWindow>(desktop.MainWindow);
+            var vm = (ActivationViewModel)win.DataContext!;
+            await StartupTests.Until(() => vm.ErrorMessage != null);
+            Assert.Contains("POST /api/licence/check", vendor.Requests);
+            Assert.Equal("This licence key is not valid.", vm.ErrorMessage);
+            Assert.False(vm.Activated);
+            Assert.True(win.IsVisible);
+            Assert.Same(win, desktop.MainWindow);
+        }
+        finally
+        {
+            File.Delete(keyFile);
+            Host(null);
+        }
+    }
+
+    static readonly Dictionary<Make, string[]> Pages = new()
+    {
+        [Make.Bmw] = ["Identification", "Basic Logging", "Advanced RAM Logging", "Live/Log Viewer", "Fault Codes", "BMW EDC17 Flash",
+                      "BMW EGS (Gearbox)", "Flash", "psdzdata Family Sizer", "BMW Toolbox", "Appearance"],
+        [Make.Porsche] = ["Identification", "Basic Logging", "Advanced RAM Logging", "Live/Log Viewer", "Fault Codes", "Actuator Tests",
+                          "Dyno / Roller Mode", "Toolbox", "Custom ECU Flash", "Flash", "Guided Diagnostics", "Appearance"],
+        [Make.Vag] = ["Identification", "Basic Logging", "Advanced RAM Logging", "Live/Log Viewer", "Fault Codes", "Actuator Tests",
+                      "DSG Adaptations", "Dyno / Roller Mode", "Toolbox", "Custom ECU Flash", "CP44 Flash", "Flash", "Appearance"],
+        [Make.Toyota] = ["Identification", "Basic Logging", "Advanced RAM Logging", "Live/Log Viewer", "Appearance"],
+    };
+
+    [AvaloniaFact]
+    public void EachPlatformListsItsPagesAndEveryPageHasAView()
+    {
+        FeatureGate.Configure(string.Join(",", Enum.GetNames<Feature>()), "bmw,porsche,vag,toyota", false);
+        try
+        {
+            foreach (var (make, titles) in Pages)
+            {
+                AppPlatform.Current = make;
+                var vm = new MainWindowViewModel();
+                Env.Retire(vm.ConnectionBar);
+                Assert.Equal(titles, vm.NavItems.Select(n => n.Title));
+                // The customer Flash page's view (FlashView) is not in this build; the README says why.
+                foreach (var n in vm.NavItems.Where(n => n.Page is not FlashViewModel))
+                    Assert.IsNotType<TextBlock>(new ViewLocator().Build(n.Page));
+            }
+        }
+        finally
+        {
+            FeatureGate.Configure("", "", false);
+            AppPlatform.Current = Make.Vag;
+        }
+    }
+
+    [AvaloniaFact]
+    public void KwpPresetFadesCanOnlyPagesAndAFlashLocksNavigation()
+    {
+        FeatureGate.Configure("BasicLogging,FaultCodes,ActuatorTests,Dyno", "vag", false);
+        AppPlatform.Current = Make.Vag;
+        try
+        {
+            var vm = new MainWindowViewModel();
+            Env.Retire(vm.ConnectionBar);
+            vm.ConnectionBar.SelectedKwpPreset = KwpPreset.VagMe7Kline;
+            vm.ConnectionBar.UseKwp = true;
+            var actuators = vm.NavItems.Single(n => n.Page is ActuatorTestsViewModel);
+            Assert.Equal((false, 0.4), (actuators.IsAvailable, actuators.NavOpacity));
+            Assert.True(vm.NavItems.Single(n => n.Page is FaultCodesViewModel).IsAvailable);
+            vm.SelectedNav = actuators;
+            Assert.NotSame(actuators, vm.SelectedNav);
+
+            Assert.True(AppNavigation.TryOpen(typeof(FaultCodesViewModel)));
+            Assert.IsType<FaultCodesViewModel>(vm.SelectedNav.Page);
+
+            ConnectionService.Instance.IsFlashSession = true;
+            Assert.True(vm.NavLocked);
+            ConnectionService.Instance.IsFlashSession = false;
+
+            vm.SelectedThemeMode = ThemeMode.Light;
+            Assert.Equal(ThemeVariant.Light, App.RequestedThemeVariant);
+            vm.ConnectionBar.UseKwp = false;
+        }
+        finally
+        {
+            FeatureGate.Configure("", "", false);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task PhoneShellStaysOnActivationThenEntersMainBehindTheGate()
+    {
+        using var vendor = Env.StartVendor();
+        var lifetime = System.Reflection.DispatchProxy.Create<ISingleViewApplicationLifetime, Phone>();
+        var phone = (Phone)(object)lifetime;
+        Host(lifetime);
+        var styles = App.Styles.Count;
+        try
+        {
+            App.OnFrameworkInitializationCompleted();
+            var shell = Assert.IsType<MobileShellView>(phone.View);
+            var vm = (MobileShellViewModel)shell.DataContext!;
+            var win = new Window { Content = shell };
+            win.Show();
+            await StartupTests.Until(() => vm.Activation.ErrorMessage != null);
+            Assert.True(vm.ShowActivation);
+            Assert.Null(vm.Main);
+
+            // Behind the gate: the test opens it itself.
+            FeatureGate.Configure("BasicLogging,FaultCodes", "vag", false);
+            vm.Activation.Activated = true;
+            vm.Picker.ChooseVagCommand.Execute(null);
+            Assert.True(vm.ShowMain);
+            Env.Retire(vm.Main!.ConnectionBar);
+            global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var tabs = shell.GetVisualDescendants().OfType<Button>().Where(b => b.Tag is NavPageViewModel).ToList();
+            var target = tabs.First(b => b.Tag != vm.Main!.SelectedNav);
+            target.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.Same(target.Tag, vm.Main!.SelectedNav);
+            win.Close();
+        }
+        finally
+        {
+            FeatureGate.Configure("", "", false);
+            while (App.Styles.Count > styles) App.Styles.RemoveAt(App.Styles.Count - 1);
+            Host(null);
+        }
+    }
+}
