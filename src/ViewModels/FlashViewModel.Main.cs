@@ -1,6 +1,6 @@
 /*
  * FlashViewModel's own state and the steps its flash and Back to Stock runs call: connect and read
- * the car's identity, fetch and decrypt a served file, the battery gate, the failed-flash alert,
+ * the car's identity, fetch and decrypt a served file, the battery gate, the customisation offer, the failed-flash alert,
  * the phase/progress/ETA display, the served-file retention, the stock file lookup and the family
  * handlers that write an image with FlashSequence. Only the simos18 family has a handler; the
  * others refuse with the flash's own "no flashing is wired up" message.
@@ -54,7 +54,7 @@ public sealed partial class FlashViewModel
 
     /// <summary>Set by the view: a confirm dialog (title, message, OK text) answering true for OK.</summary>
     public Func<string, string, string, Task<bool>>? ConfirmHook { get; set; }
-    /// <summary>Set by the view when the customisation dialog is in the build; null skips customisation.</summary>
+    /// <summary>Set by the view (FlashCustomisationsHook): the customisation dialog; null skips customisation.</summary>
     public Func<FlashCustomisationsOffer, Task<FlashCustomisationsOutcome>>? CustomiseHook { get; set; }
 
     // Vendor pricing of the selected file: the program holds none until the server lists files.
@@ -205,9 +205,31 @@ public sealed partial class FlashViewModel
 
     sealed record CustomiseStep(bool Proceed, byte[] Image, CustomisationResult? Result, string StopMessage);
 
-    /// <summary>With no customisation dialog wired (or none in this build) the file goes as supplied.</summary>
-    Task<CustomiseStep> RunCustomiseStepAsync(FlashFileItem chosen, byte[] image, bool offeredCustomise) =>
-        Task.FromResult(new CustomiseStep(true, image, null, ""));
+    /// <summary>Offers the customisation dialog for a supported build: Apply customises and verifies the image
+    /// (a refusal stops the flash), as supplied keeps the file, Cancel stops. With no dialog wired, or a build
+    /// no profile knows, the file goes as supplied.</summary>
+    async Task<CustomiseStep> RunCustomiseStepAsync(FlashFileItem chosen, byte[] image, bool offeredCustomise)
+    {
+        var hook = CustomiseHook;
+        if (hook == null) return new(true, image, null, "");
+        var match = ServedFileCustomise.Probe(image, out var why);
+        if (match == null)
+        {
+            Post("[Flash] No customisation is offered for " + chosen.FileName + ": " + why + ".");
+            return new(true, image, null, "");
+        }
+        IsAwaitingCustomise = true;
+        FlashCustomisationsOutcome outcome;
+        try { outcome = await hook(new FlashCustomisationsOffer(image, match, FlashCustomisationsMode.ServedFile, chosen.FileName)); }
+        finally { IsAwaitingCustomise = false; }
+        if (outcome.Choice == FlashCustomisationsChoice.Cancel)
+            return new(false, image, null, "Flash cancelled at the customisation screen; nothing was written. Turn the ignition OFF now.");
+        if (outcome.Choice == FlashCustomisationsChoice.FlashAsSupplied) return new(true, image, null, "");
+        var done = await Task.Run(() => ServedFileCustomise.ApplyAndVerify(image, match, outcome.Request));
+        if (done.Ok) return new(true, done.Result.Image, done.Result, "");
+        PostError("[Flash] " + chosen.FileName + " -- customisation refused: " + done.LogDetail);
+        return new(false, image, null, done.UserMessage + " Turn the ignition OFF now.");
+    }
 
     /// <summary>Aims the DoIP gateway at the gearbox for gearbox families, else at the engine.</summary>
     void AimDoIpModuleForFamily(string fam)

@@ -4,7 +4,7 @@
  * flag and command in that layout is bound by property path to whatever DataContext the control
  * receives. The layout is a card laid over a full-size backdrop. Inside the card are a fixed
  * header, a fixed footer with the warning, status and action buttons, and a scrolling body with
- * notices, grouped rows, advanced and expert sections, an acknowledgement checkbox and messages.
+ * notices, grouped rows, advanced and expert sections and messages.
  * BuildLayout fills the shared NameScope and reads the group template from Resources, so styles
  * and resources must be added before it runs.
  */
@@ -369,18 +369,18 @@ public partial class FlashCustomisationsView : UserControl
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(10, 8, 10, 8),
         };
-        warningBox.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
+        warningBox.Bind(Visual.IsVisibleProperty, new Binding("HasAswBanner"));
         warningBox.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("AppWarnBrush"));
         footer.Children.Add(warningBox);
 
         var warningText = new TextBlock { FontSize = 12, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
         warningText.Classes.Add("warn");
-        warningText.Bind(TextBlock.TextProperty, new Binding("WarningText"));
+        warningText.Bind(TextBlock.TextProperty, new Binding("AswBanner"));
         warningBox.Child = warningText;
 
         var footerNote = new TextBlock { FontSize = 10, TextWrapping = TextWrapping.Wrap };
         footerNote.Classes.Add("dim");
-        footerNote.Bind(TextBlock.TextProperty, new Binding("FooterNote"));
+        footerNote.Bind(TextBlock.TextProperty, new Binding("FooterText"));
         footer.Children.Add(footerNote);
 
         var actionBar = new Border
@@ -414,7 +414,7 @@ public partial class FlashCustomisationsView : UserControl
         // text.
         var applyButton = new Button { Margin = new Thickness(8, 0, 0, 6) };
         applyButton.Classes.Add("accent");
-        applyButton.Bind(ContentControl.ContentProperty, new Binding("ApplyLabel"));
+        applyButton.Bind(ContentControl.ContentProperty, new Binding("ApplyText"));
         applyButton.Bind(Button.CommandProperty, new Binding("ApplyCommand"));
         buttons.Children.Add(applyButton);
 
@@ -423,13 +423,13 @@ public partial class FlashCustomisationsView : UserControl
             Content = "Flash as supplied",
             Margin = new Thickness(8, 0, 0, 6),
         };
-        asSuppliedButton.Bind(Button.CommandProperty, new Binding("FlashAsSuppliedCommand"));
+        asSuppliedButton.Bind(Button.CommandProperty, new Binding("AsSuppliedCommand"));
         // Hidden unless CanFlashAsSupplied is true, leaving only Apply and Cancel.
-        asSuppliedButton.Bind(Visual.IsVisibleProperty, new Binding("CanFlashAsSupplied"));
+        asSuppliedButton.Bind(Visual.IsVisibleProperty, new Binding("IsServedFile"));
         buttons.Children.Add(asSuppliedButton);
 
         var cancelButton = new Button { Margin = new Thickness(8, 0, 0, 6) };
-        cancelButton.Bind(ContentControl.ContentProperty, new Binding("CancelLabel"));
+        cancelButton.Bind(ContentControl.ContentProperty, new Binding("CancelText"));
         cancelButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
         buttons.Children.Add(cancelButton);
 
@@ -447,15 +447,15 @@ public partial class FlashCustomisationsView : UserControl
 
         var introText = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap };
         introText.Classes.Add("dim");
-        introText.Bind(TextBlock.TextProperty, new Binding("IntroText"));
+        introText.Bind(TextBlock.TextProperty, new Binding("SummaryText"));
         body.Children.Add(introText);
 
         var noticeText = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) };
         noticeText.Classes.Add("warn");
-        noticeText.Bind(TextBlock.TextProperty, new Binding("NoticeText"));
+        noticeText.Bind(TextBlock.TextProperty, new Binding("ModeNote"));
         // Notice, info and error lines each collapse through their own Has flag, so an absent
         // message takes no space.
-        noticeText.Bind(Visual.IsVisibleProperty, new Binding("HasNotice"));
+        noticeText.Bind(Visual.IsVisibleProperty, new Binding("HasModeNote"));
         body.Children.Add(noticeText);
 
         var infoText = new TextBlock
@@ -465,14 +465,14 @@ public partial class FlashCustomisationsView : UserControl
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 4, 0, 0),
         };
-        infoText.Bind(TextBlock.TextProperty, new Binding("InfoText"));
-        infoText.Bind(Visual.IsVisibleProperty, new Binding("HasInfo"));
+        infoText.Bind(TextBlock.TextProperty, new Binding("AddonSummary"));
+        infoText.Bind(Visual.IsVisibleProperty, new Binding("HasAddonSummary"));
         body.Children.Add(infoText);
 
         var errorText = new TextBlock { FontSize = 12.5, FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap };
         errorText.Classes.Add("bad");
-        errorText.Bind(TextBlock.TextProperty, new Binding("ErrorText"));
-        errorText.Bind(Visual.IsVisibleProperty, new Binding("HasError"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("FileError"));
+        errorText.Bind(Visual.IsVisibleProperty, new Binding("HasFileError"));
         body.Children.Add(errorText);
 
         // One template instance is shared by the top-level list and both expanders, so groups look
@@ -487,44 +487,8 @@ public partial class FlashCustomisationsView : UserControl
         // Advanced and expert groups sit in collapsible sections below the main groups; each
         // section takes its open state, visibility, header and items from its own four property
         // names.
-        body.Children.Add(BuildGroupExpander("AdvancedExpanded", "HasAdvancedGroups", "AdvancedHeader", "AdvancedGroups", groupTemplate));
-        body.Children.Add(BuildGroupExpander("ExpertExpanded", "HasExpertGroups", "ExpertHeader", "ExpertGroups", groupTemplate));
-
-        var acknowledgeBox = new Border
-        {
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(8),
-            Padding = new Thickness(12, 8, 12, 8),
-            Margin = new Thickness(0, 8, 0, 0),
-        };
-        acknowledgeBox.Bind(Visual.IsVisibleProperty, new Binding("ShowAcknowledge"));
-        acknowledgeBox.Bind(Border.BackgroundProperty, new DynamicResourceExtension("AppSurfaceRaisedBrush"));
-        acknowledgeBox.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("AppBorderBrush"));
-        body.Children.Add(acknowledgeBox);
-
-        var acknowledgeStack = new StackPanel { Spacing = 2 };
-        acknowledgeBox.Child = acknowledgeStack;
-
-        var acknowledgeCheck = new CheckBox();
-        // IsChecked binds two-way by default, so ticking the box writes back to Acknowledged.
-        acknowledgeCheck.Bind(ToggleButton.IsCheckedProperty, new Binding("Acknowledged"));
-        acknowledgeStack.Children.Add(acknowledgeCheck);
-
-        var acknowledgeText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12.5 };
-        acknowledgeText.Bind(TextBlock.TextProperty, new Binding("AcknowledgeText"));
-        acknowledgeCheck.Content = acknowledgeText;
-
-        // The left indent lines the detail text up under the checkbox label rather than under the
-        // box itself.
-        var acknowledgeDetail = new TextBlock
-        {
-            FontSize = 11.5,
-            TextWrapping = TextWrapping.Wrap,
-            Margin = new Thickness(28, 0, 0, 0),
-        };
-        acknowledgeDetail.Classes.Add("dim");
-        acknowledgeDetail.Bind(TextBlock.TextProperty, new Binding("AcknowledgeDetail"));
-        acknowledgeStack.Children.Add(acknowledgeDetail);
+        body.Children.Add(BuildGroupExpander("AdvancedExpanded", "HasAdvanced", "AdvancedTitle", "AdvancedGroups", groupTemplate));
+        body.Children.Add(BuildGroupExpander("GenericAdvancedExpanded", "HasGenericAdvanced", "GenericAdvancedTitle", "GenericAdvancedGroups", groupTemplate));
 
         // The message items are plain strings; FuncDataTemplate<string> matches them and builds a
         // new line view for each.
@@ -533,8 +497,8 @@ public partial class FlashCustomisationsView : UserControl
             Margin = new Thickness(0, 8, 0, 0),
             ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildMessageLine()),
         };
-        messages.Bind(ItemsControl.ItemsSourceProperty, new Binding("Messages"));
-        messages.Bind(Visual.IsVisibleProperty, new Binding("HasMessages"));
+        messages.Bind(ItemsControl.ItemsSourceProperty, new Binding("GlobalWarnings"));
+        messages.Bind(Visual.IsVisibleProperty, new Binding("HasGlobalWarnings"));
         body.Children.Add(messages);
 
         return root;

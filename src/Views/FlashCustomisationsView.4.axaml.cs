@@ -10,16 +10,12 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 
 namespace J2534RamLogger.Avalonia.Views;
 
 public partial class FlashCustomisationsView : UserControl
 {
-    public FlashCustomisationsView() => InitializeComponent();
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Each use of this shared template runs the factory, so every items control gets its own
     /// WrapPanel.

@@ -13,10 +13,10 @@ public class FlashTests
     static ConnectionService Svc => ConnectionService.Instance;
 
     /// <summary>A Simos18 ODX container: CBOOT at 0x80000000 and CAL at 0xA0040000, each with its CRC-32.</summary>
-    internal static byte[] Odx(out byte[] cal, uint? calSum = null)
+    internal static byte[] Odx(out byte[] cal, uint? calSum = null, byte[]? calData = null)
     {
         byte[] cboot = [.. Enumerable.Range(0, 700).Select(i => (byte)i)];
-        cal = [.. Enumerable.Range(0, 300).Select(i => (byte)(i * 7))];
+        cal = calData ?? [.. Enumerable.Range(0, 300).Select(i => (byte)(i * 7))];
         string Block(string name, uint addr, byte[] data, uint sum) =>
             $"<DATABLOCK ID='DB_{name}'><SHORT-NAME>{name}</SHORT-NAME><FLASHDATA-REF ID-REF='FD_{name}'/>" +
             $"<SEGMENTS><SEGMENT><SOURCE-START-ADDRESS>{addr:X8}</SOURCE-START-ADDRESS><UNCOMPRESSED-SIZE>{data.Length:X}</UNCOMPRESSED-SIZE></SEGMENT></SEGMENTS>" +
@@ -147,5 +147,93 @@ public class FlashTests
         Assert.Empty(sim.Vehicle.Modules[0].Memory);
         Svc.Disconnect();
         AppSettings.SetString("LicenseServer", "");
+    }
+
+    /// <summary>A Simos18 image the shipped profile knows: ident, rev limit 6500 rpm, catalyst heating on, pops table
+    /// (map set 0 partly on, set 1 off) and a 2x3 boost map at its factory values.</summary>
+    internal static byte[] CustomisableOdx()
+    {
+        var cal = new byte[128];
+        Encoding.ASCII.GetBytes("SC8TEST0001").CopyTo(cal, 0);
+        cal[32] = 0x64; cal[33] = 0x19;
+        cal[48] = 1;
+        new byte[] { 0, 50, 100, 100, 150, 0, 0, 0 }.CopyTo(cal, 64);
+        new byte[] { 100, 120, 140, 110, 130, 150 }.CopyTo(cal, 96);
+        return Odx(out _, calData: cal);
+    }
+
+    internal static FlashCustomisationsViewModel CustomisationDialog() =>
+        new(new FlashCustomisationsOffer(CustomisableOdx(), FlashCustomisations.Probe(CustomisableOdx(), out _)!, FlashCustomisationsMode.ServedFile, "tune.frf"));
+
+    [Fact]
+    public void CustomisationEngineProbesPreviewsAppliesAndVerifies()
+    {
+        var image = CustomisableOdx();
+        var m = FlashCustomisations.Probe(image, out var why)!;
+        Assert.Equal(6500, m.StateOf("rev_limit")!.Value);
+        Assert.Equal("On", m.StateOf("cat_heat")!.Display);
+        Assert.Equal("0.5 – 1.5 s", m.StateOf("pops_time")!.Display);
+        Assert.True(m.StateOf("boost_limit")!.Grid!.IsStock);
+        Assert.False(m.StateOf("pops_time")!.TargetStateOf("set1")!.DefaultSelected);
+
+        var scale = new CustomisationRequest();
+        scale.Scale("boost_limit", 110);
+        scale.Mask("boost_limit", [true, true, true, false, false, false]);
+        var pv = FlashCustomisations.Preview(image, m, scale).PreviewOf("boost_limit")!;
+        Assert.Equal([1.1, 1.32, 1.54, 1.1, 1.3, 1.5], pv.GridAfter);
+        Assert.Equal("scale 3 selected cells to 110 %", pv.OpText);
+
+        var req = new CustomisationRequest();
+        req.Set("rev_limit", 6800);
+        req.Shift("pops_time", 0.25);
+        req.SetCells("boost_limit", [double.NaN, 1.25, double.NaN, double.NaN, double.NaN, double.NaN]);
+        req.Choose("cat_heat", "off");
+        var preview = FlashCustomisations.Preview(image, m, req);
+        Assert.True(preview.CanApply);
+        Assert.Equal(["CAL"], preview.BlocksTouched);
+        Assert.Equal("0.75 – 1.75 s", preview.PreviewOf("pops_time")!.NewDisplay);
+        Assert.Equal(1 + 4 + 1 + 1, preview.TotalCellsChanged);
+
+        var bad = req.Clone();
+        bad.Set("rev_limit", 9000);
+        Assert.Equal("The value would be 9000 rpm, outside 5000 – 7200 rpm.", FlashCustomisations.Preview(image, m, bad).PreviewOf("rev_limit")!.Error);
+        Assert.Throws<CustomisationException>(() => FlashCustomisations.Apply(image, m, bad));
+
+        var res = FlashCustomisations.Apply(image, m, req);
+        var again = FlashCustomisations.Probe(res.Image, out _)!;
+        Assert.Equal(6800, again.StateOf("rev_limit")!.Value);
+        Assert.Equal("Off", again.StateOf("cat_heat")!.Display);
+        Assert.Equal([1, 1.25, 1.4, 1.1, 1.3, 1.5], again.StateOf("boost_limit")!.Grid!.Values);
+        Assert.Null(ServedFileCustomise.VerifyForFlash(res));
+
+        var cand = FlashFileDetector.Detect(res.Image).Best!;
+        var fc = FlashFileDetector.TryBuild(res.Image, cand, "tune").Container!;
+        Assert.Equal("the customised CAL block would not be written by this flash", FlashCustomisations.CheckFlashPlan(fc, res));
+        fc.Blocks[1].Data[40] ^= 1;
+        Assert.Equal("the built CAL block does not hold the customised data", FlashCustomisations.VerifyBuilt(fc, cand, res));
+    }
+
+    [AvaloniaFact]
+    public async Task AServedFileIsCustomisedInTheDialogAndFlashed()
+    {
+        using var sim = ConnectedSim();
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "tune.odx");
+        File.WriteAllBytes(file, CustomisableOdx());
+        var vm = new FlashViewModel { SelectedFile = new FlashFileItem { Id = "local:" + file, FileName = "tune.odx", Family = "simos18" } };
+        vm.CustomiseHook = offer =>
+        {
+            var dialog = new FlashCustomisationsViewModel(offer);
+            dialog.SwitchRowOf("cat_heat").Select("off");
+            dialog.RowOf("rev_limit").Text = "6800";
+            dialog.ApplyCommand.Execute(null);
+            return Task.FromResult(dialog.Result);
+        };
+        await vm.ConnectAsync();
+        await vm.FlashCommand.ExecuteAsync(null);
+        Assert.StartsWith("Flash complete. Customised: Rev limit → 6800 rpm, Catalyst heating → Off.", vm.StatusText);
+        var cal = sim.Vehicle.Modules[0].Memory.Single(m => m.Address == 0xA0040000).Data;
+        Assert.Equal([0x90, 0x1A], cal[32..34]);
+        Assert.Equal(0, cal[48]);
+        Svc.Disconnect();
     }
 }

@@ -21,6 +21,7 @@ public class ViewBindingTests
         () => new DownloadSplash(),
         () => new EgsFlashView { DataContext = new EgsFlashViewModel() },
         () => new Mg1CustomisationsWindow(new Mg1CustomisationsInput { SoundCurrent = new int[100] }),
+        () => new FlashCustomisationsWindow(FlashTests.CustomisationDialog()),
         () => new SoftwareUpdateView { DataContext = FlashPagesTests.Opened() },
         () => new MobileSoftwareUpdateView { DataContext = FlashPagesTests.Opened() },
         () => new BmwEdc17FlashView { DataContext = FlashPagesTests.Edc17() },
