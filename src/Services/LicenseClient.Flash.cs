@@ -2,7 +2,8 @@
  * The flash-file calls of the licence client. A served file is fetched from
  * /api/flashfile/fetch with the stored key: the answer carries the encrypted file, its wrapped
  * file key and a charge ticket, which /api/flashfile/commit settles after a good flash and
- * /api/flashfile/release gives back after a failed one. /api/vin/unlock/{mark|clear} records a car
+ * /api/flashfile/release gives back after a failed one; /api/flashfile/list names the files and prices for a
+ * car and /api/flashfile/request asks the vendor for one. /api/vin/unlock/{mark|clear} records a car
  * as unlocked or locked again. An id "local:PATH" is a file on this machine, read as it is with no
  * server and no ticket. Every call leaves its error and HTTP code in LastFlashfileError/HttpCode.
  */
@@ -49,6 +50,15 @@ public static partial class LicenseClient
     public static bool FetchVinUnlockMark(string vin) => FlashPost("vin/unlock/mark", new { key = StoredKey() ?? "", vin }) != null;
 
     public static bool FetchVinUnlockClear(string vin) => FlashPost("vin/unlock/clear", new { key = StoredKey() ?? "", vin }) != null;
+
+    /// <summary>The vendor's files and prices for this car (files[], credits, flashCost, vinCost, vinUsed, vinUnlocked,
+    /// hint); null with LastFlashfileError set when the server cannot be asked.</summary>
+    public static JsonElement? FetchFlashfileList(string vin, string part, string sw) =>
+        FlashPost("flashfile/list", new { key = StoredKey() ?? "", machine = MachineId(), vin, part, sw });
+
+    /// <summary>Asks the vendor for a file for this car; true when the server took the request.</summary>
+    public static bool FetchFlashfileRequest(string vin, string part, string sw) =>
+        FlashPost("flashfile/request", new { key = StoredKey() ?? "", machine = MachineId(), vin, part, sw }) != null;
 
     /// <summary>The key that unwraps a served file's key. Its derivation is the vendor's secret and is not in this
     /// build, so it is reported missing (null, with LastFlashfileError saying so).</summary>

@@ -7,8 +7,11 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Threading;
@@ -20,7 +23,7 @@ using RamLogger;
 namespace J2534RamLogger.Avalonia.ViewModels;
 
 /// <summary>One file the vendor offers for this car.</summary>
-public sealed class FlashFileItem
+public sealed class FlashFileRow
 {
     public string Id { get; init; } = "";
     public string FileName { get; init; } = "";
@@ -37,11 +40,13 @@ public sealed partial class FlashViewModel
     const string PendingRelocksKey = "flash.pendingRelocks";
     static readonly TimeSpan PendingCommitMaxAge = TimeSpan.FromDays(7);
 
-    [ObservableProperty][NotifyCanExecuteChangedFor(nameof(FlashCommand))] private FlashFileItem? _selectedFile;
+    [ObservableProperty][NotifyCanExecuteChangedFor(nameof(FlashCommand))]
+    [NotifyPropertyChangedFor(nameof(FlashHint), nameof(WillFullUnlock), nameof(VendorSkipsUnlock), nameof(HasCustomisations))]
+    private FlashFileRow? _selectedFile;
     [ObservableProperty] private string _statusText = "";
     [ObservableProperty] private bool _isBusy;
-    [ObservableProperty] private bool _isFlashing;
-    [ObservableProperty] private int _progressPct;
+    [ObservableProperty][NotifyPropertyChangedFor(nameof(IsIndeterminate))] private bool _isFlashing;
+    [ObservableProperty][NotifyPropertyChangedFor(nameof(IsIndeterminate))] private int _progressPct;
     [ObservableProperty] private string _etaText = "";
     [ObservableProperty] private string _flashPhaseText = "";
     [ObservableProperty] private string _flashStatusText = "";
@@ -57,12 +62,33 @@ public sealed partial class FlashViewModel
     /// <summary>Set by the view (FlashCustomisationsHook): the customisation dialog; null skips customisation.</summary>
     public Func<FlashCustomisationsOffer, Task<FlashCustomisationsOutcome>>? CustomiseHook { get; set; }
 
-    // Vendor pricing of the selected file: the program holds none until the server lists files.
-    public string Credits { get; set; } = "";
-    public int FlashCost { get; set; }
-    public int VinCost { get; set; }
-    public bool VinAlreadyUsed { get; set; }
-    public bool VinUnlocked { get; set; }
+    /// <summary>The vendor's files for this car, listed after each connect.</summary>
+    public ObservableCollection<FlashFileRow> BuildChoices { get; } = [];
+    // The vendor's prices and notes for this car, from the same list.
+    [ObservableProperty] private string _credits = "";
+    [ObservableProperty] private int _flashCost;
+    [ObservableProperty] private int _vinCost;
+    [ObservableProperty] private bool _vinAlreadyUsed;
+    [ObservableProperty][NotifyPropertyChangedFor(nameof(WillFullUnlock), nameof(VendorSkipsUnlock))] private bool _vinUnlocked;
+    [ObservableProperty] private string _vendorHint = "";
+    /// <summary>True while the vendor's server is asked something.</summary>
+    [ObservableProperty] private bool _isServerDialogOpen;
+    /// <summary>A connect the cable or gateway stopped: the steps to take, and Continue to try again.</summary>
+    [ObservableProperty] private bool _needsReconnect;
+    [ObservableProperty] private string _reconnectHelpText = "";
+    /// <summary>The engine's identity: one line, and every field for the tooltip.</summary>
+    [ObservableProperty][NotifyPropertyChangedFor(nameof(HasEcuInfo), nameof(CarSubtitle))] private string _ecuInfoText = "";
+    [ObservableProperty] private string _ecuInfoTooltip = "";
+    [ObservableProperty][NotifyPropertyChangedFor(nameof(ShowCarBanner))] private string _carName = "";
+    /// <summary>The MG1 customisation chosen for the next MG1 flash (catalyst heating 0 leave/1 on/2 off, sound table).</summary>
+    [ObservableProperty] private int _mg1CatChoice;
+    [ObservableProperty] private string _customisationsSummary = "";
+    Mg1SoundTuning.Spec? _mg1Sound;
+    public bool HasEcuInfo => EcuInfoText.Length > 0;
+    public bool ShowCarBanner => CarName.Length > 0;
+    public string CarSubtitle => EcuInfoText;
+    public bool IsIndeterminate => IsFlashing && ProgressPct == 0;
+    public bool HasCustomisations => SelectedFile?.Family == "mg1";
     public bool Mg1NeedsUpdate { get; set; }
     public string Mg1UpdateTargetSw { get; set; } = "";
 
@@ -76,7 +102,7 @@ public sealed partial class FlashViewModel
 
     bool CanFlash => SelectedFile != null && !IsBusy && !IsFlashing;
     bool CanConnect => !IsBusy && !IsFlashing;
-    bool CanRequestFile => IsConnected && EcuIdentity.IsPlausibleVin(_lastVin);
+    public bool CanRequestFile => IsConnected && EcuIdentity.IsPlausibleVin(_lastVin);
 
     static void RunOnUi(Action a)
     {
@@ -107,27 +133,95 @@ public sealed partial class FlashViewModel
             _retention.OnVin(_lastVin);
             (_gbxPart, _gbxSw, _) = await Task.Run(() => ReadGearboxIdentity(client));
             _gbxRead = true;
+            EcuInfoText = BuildEcuSummary(id);
+            EcuInfoTooltip = BuildEcuInfo(id);
+            CarName = _lastVin.Length > 0 ? "VIN " + _lastVin : "";
             if (!quiet) StatusText = "Connected successfully" + (_lastVin.Length > 0 ? " -- VIN " + _lastVin : "") + ".";
             await FlushPendingAsync();
+            await LoadFilesAsync();
         }
         catch (Exception ex)
         {
             if (!quiet) StatusText = "Connect failed: " + ex.Message;
+            if (!quiet && ex is CableLinkException cable)
+            {
+                ReconnectHelpText = CableHelpText(cable.Problem);
+                NeedsReconnect = true;
+            }
         }
         finally
         {
             OnPropertyChanged(nameof(IsConnected));
             OnPropertyChanged(nameof(FlashHint));
+            OnPropertyChanged(nameof(CanRequestFile));
+            RequestFileCommand.NotifyCanExecuteChanged();
         }
     }
 
+    [RelayCommand]
+    Task ContinueAfterReconnectAsync()
+    {
+        NeedsReconnect = false;
+        return ConnectAsync();
+    }
+
+    sealed record VendorList(List<FlashFileRow>? Files, string Credits = "", int FlashCost = 0, int VinCost = 0,
+        bool VinUsed = false, bool VinUnlocked = false, string Hint = "");
+
+    /// <summary>Lists the vendor's files and prices for the connected car (/api/flashfile/list).</summary>
+    async Task LoadFilesAsync()
+    {
+        IsServerDialogOpen = true;
+        JsonElement? answer;
+        try { answer = await Task.Run(() => LicenseClient.FetchFlashfileList(_lastVin, _engPart, _engSw)); }
+        finally { IsServerDialogOpen = false; }
+        BuildChoices.Clear();
+        if (answer?.Deserialize<VendorList>(JsonSerializerOptions.Web) is not { } list)
+        {
+            Post("[Flash] The vendor's files for this car could not be listed: " + LicenseClient.LastFlashfileError);
+            return;
+        }
+        foreach (var f in list.Files ?? []) BuildChoices.Add(f);
+        _retention.OnListLoaded(BuildChoices.Select(f => f.Id), _lastVin);
+        (Credits, FlashCost, VinCost, VinAlreadyUsed, VinUnlocked, VendorHint) =
+            (list.Credits, list.FlashCost, list.VinCost, list.VinUsed, list.VinUnlocked, list.Hint);
+    }
+
+    /// <summary>Tells the vendor which file this car needs, after showing exactly what is sent.</summary>
+    [RelayCommand(CanExecute = nameof(CanRequest))]
+    async Task RequestFileAsync()
+    {
+        string sent = "VIN " + _lastVin + "\nEngine part " + _engPart + (_engSw.Length > 0 ? ", software " + _engSw : "");
+        if (ConfirmHook is { } confirm && !await confirm("Request a file for this car", "This is sent to your vendor:\n\n" + sent, "Send"))
+            return;
+        IsServerDialogOpen = true;
+        try
+        {
+            StatusText = await Task.Run(() => LicenseClient.FetchFlashfileRequest(_lastVin, _engPart, _engSw))
+                ? "Your vendor has the request for this car."
+                : "The request could not be sent: " + LicenseClient.LastFlashfileError;
+        }
+        finally { IsServerDialogOpen = false; }
+    }
+
+    /// <summary>Keeps the MG1 customisation the person chose in the MG1 window.</summary>
+    public void SetMg1Customisation(int cat, Mg1SoundTuning.Spec? sound)
+    {
+        Mg1CatChoice = cat;
+        _mg1Sound = sound;
+        CustomisationsSummary = string.Join(", ", new[] { cat == 1 ? "catalyst heating on" : cat == 2 ? "catalyst heating off" : "",
+            sound != null ? "pops-and-crackles table changed" : "" }.Where(x => x.Length > 0));
+    }
+
     /// <summary>Fetches the chosen file for this car and opens it; null with StatusText set when it can't.</summary>
-    async Task<byte[]?> FetchAndDecryptAsync(FlashFileItem chosen)
+    async Task<byte[]?> FetchAndDecryptAsync(FlashFileRow chosen)
     {
         StatusText = "Fetching " + chosen.FileName + "...";
         byte[]? fetched;
+        IsServerDialogOpen = true;
         try { fetched = await Task.Run(() => LicenseClient.FetchFlashfileFetch(chosen.Id, _lastVin, _engSw, false)); }
         catch (Exception ex) { fetched = null; StatusText = "Could not get the file: " + ex.Message; return null; }
+        finally { IsServerDialogOpen = false; }
         if (fetched == null)
         {
             StatusText = "Could not get the file: " + (LicenseClient.LastFlashfileError.Length > 0 ? LicenseClient.LastFlashfileError : "the server returned no data");
@@ -195,7 +289,7 @@ public sealed partial class FlashViewModel
     };
 
     /// <summary>Keeps the decrypted file for a retry when asked and writing never began; otherwise drops it.</summary>
-    void SettleServedPlaintext(FlashFileItem chosen, string lastVin, byte[]? decrypted, byte[] image, bool retainOnFailure, bool flashSucceeded)
+    void SettleServedPlaintext(FlashFileRow chosen, string lastVin, byte[]? decrypted, byte[] image, bool retainOnFailure, bool flashSucceeded)
     {
         if (retainOnFailure && !flashSucceeded && !_wireStarted && decrypted != null)
             _retention.Set(chosen.Id, lastVin, decrypted);
@@ -208,7 +302,7 @@ public sealed partial class FlashViewModel
     /// <summary>Offers the customisation dialog for a supported build: Apply customises and verifies the image
     /// (a refusal stops the flash), as supplied keeps the file, Cancel stops. With no dialog wired, or a build
     /// no profile knows, the file goes as supplied.</summary>
-    async Task<CustomiseStep> RunCustomiseStepAsync(FlashFileItem chosen, byte[] image, bool offeredCustomise)
+    async Task<CustomiseStep> RunCustomiseStepAsync(FlashFileRow chosen, byte[] image, bool offeredCustomise)
     {
         var hook = CustomiseHook;
         if (hook == null) return new(true, image, null, "");

@@ -316,24 +316,24 @@ public partial class FlashView : UserControl
         // to it before it is placed in the card's StackPanel.
         var outcome = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Outcome"),
+            [!TextBlock.TextProperty] = new Binding("FlashStatusText"),
             FontSize = 20,
             FontWeight = FontWeight.SemiBold,
             TextWrapping = TextWrapping.Wrap,
             TextAlignment = TextAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        // BindClass adds "flashBad" while OutcomeIsBad is true and removes it when the value
-        // becomes false. The line below does the same for "flashGood" with OutcomeIsGood.
-        outcome.BindClass("flashBad", new Binding("OutcomeIsBad"), null!);
-        outcome.BindClass("flashGood", new Binding("OutcomeIsGood"), null!);
+        // BindClass adds "flashBad" while FlashStatusIsError is true and removes it when the value
+        // becomes false. The line below does the same for "flashGood" with FlashStatusIsDone.
+        outcome.BindClass("flashBad", new Binding("FlashStatusIsError"), null!);
+        outcome.BindClass("flashGood", new Binding("FlashStatusIsDone"), null!);
 
         // The card is visible only while IsFlashing. It has a warning row, a big percentage that
         // hides during indeterminate progress, the outcome text, a GlowProgressBar and the current
-        // step. The bar reads ProgressValue and IsIndeterminate and uses the two outcome flags as
-        // its done and error states. The percentage uses StringFormat "{0}%", so a ProgressValue
-        // of 42 shows as "42%". The step line is hidden whenever CurrentStep is null or empty, and
-        // the log path is shown in a monospace font. The box shadow string reads as x offset 0, y
+        // step. The bar reads ProgressPct and IsIndeterminate and uses the two outcome flags as
+        // its done and error states. The percentage uses StringFormat "{0}%", so a ProgressPct
+        // of 42 shows as "42%". The step line is hidden whenever FlashPhaseText is null or empty, and
+        // the ETA is shown in a monospace font. The box shadow string reads as x offset 0, y
         // offset 10, blur 32, spread 0, then the colour.
         return new Border
         {
@@ -400,23 +400,23 @@ public partial class FlashView : UserControl
                             [!GlowProgressBar.IsIndeterminateProperty] = new Binding("IsIndeterminate"),
                             Height = 20,
                             Margin = new Thickness(0, 8, 0, 8),
-                            [!GlowProgressBar.IsDoneProperty] = new Binding("OutcomeIsGood"),
-                            [!GlowProgressBar.IsErrorProperty] = new Binding("OutcomeIsBad")
+                            [!GlowProgressBar.IsDoneProperty] = new Binding("FlashStatusIsDone"),
+                            [!GlowProgressBar.IsErrorProperty] = new Binding("FlashStatusIsError")
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("CurrentStep"),
+                            [!TextBlock.TextProperty] = new Binding("FlashPhaseText"),
                             FontSize = 16,
                             FontWeight = FontWeight.SemiBold,
                             HorizontalAlignment = HorizontalAlignment.Center,
-                            [!Visual.IsVisibleProperty] = new Binding("CurrentStep")
+                            [!Visual.IsVisibleProperty] = new Binding("FlashPhaseText")
                             {
                                 Converter = StringConverters.IsNotNullOrEmpty
                             }
                         },
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("CurrentLogPath"),
+                            [!TextBlock.TextProperty] = new Binding("EtaText"),
                             FontSize = 13,
                             FontFamily = new FontFamily("Cascadia Code,Consolas,monospace"),
                             TextWrapping = TextWrapping.Wrap,
@@ -476,7 +476,7 @@ public partial class FlashView : UserControl
                     },
                     new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("DialogMessage"),
+                        [!TextBlock.TextProperty] = new Binding("StatusText"),
                         FontSize = 12.5,
                         Foreground = new ImmutableSolidColorBrush(3439329279),
                         TextWrapping = TextWrapping.Wrap,
@@ -491,7 +491,7 @@ public partial class FlashView : UserControl
 
     /// <summary>
     /// This one is an instance method, unlike the other builders, because it wires click handlers
-    /// of this view. It shows while ShowSetup is true.
+    /// of this view. It shows while IsFlashing is false.
     /// </summary>
     private Border BuildMainCard()
     {
@@ -519,12 +519,12 @@ public partial class FlashView : UserControl
         // Whatever it opens is handled in view code.
         customisations.Click += OnMg1CustomisationsClick;
 
-        // Back to Stock shows only when CanRestoreStock is true, is disabled while IsBusy, and
+        // Back to Stock shows only when IsConnected is true, is disabled while IsBusy, and
         // carries the "danger" class. Its look comes from the added theme.
         var backToStock = new Button
         {
             Content = "Back to Stock",
-            [!Visual.IsVisibleProperty] = new Binding("CanRestoreStock"),
+            [!Visual.IsVisibleProperty] = new Binding("IsConnected"),
             [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
             Classes = { "danger" }
         };
@@ -538,7 +538,7 @@ public partial class FlashView : UserControl
         return new Border
         {
             [Grid.RowProperty] = 1,
-            [!Visual.IsVisibleProperty] = new Binding("ShowSetup"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsFlashing"),
             [!Border.BackgroundProperty] = new DynamicResourceExtension("AppSurfaceBrush"),
             [!Border.BorderBrushProperty] = new DynamicResourceExtension("AppBorderBrush"),
             BorderThickness = new Thickness(1, 1, 1, 1),
@@ -557,7 +557,7 @@ public partial class FlashView : UserControl
                         new WrapPanel
                         {
                             // The first row holds Connect, the file request button, the
-                            // DialogMessage text and an ECU badge. The DialogMessage text is
+                            // StatusText line and an ECU badge. The StatusText line is
                             // capped at 500 pixels so it wraps. The ECU badge appears only when
                             // HasEcuInfo is true, shows EcuInfoText in monospace, and uses
                             // EcuInfoTooltip as its tooltip. The request button is visible only
@@ -583,7 +583,7 @@ public partial class FlashView : UserControl
                                     FontSize = 13,
                                     TextWrapping = TextWrapping.Wrap,
                                     MaxWidth = 500,
-                                    [!TextBlock.TextProperty] = new Binding("DialogMessage")
+                                    [!TextBlock.TextProperty] = new Binding("StatusText")
                                 },
                                 new Border
                                 {
@@ -641,11 +641,11 @@ public partial class FlashView : UserControl
                         {
                             [Grid.RowProperty] = 2,
                             [!ItemsControl.ItemsSourceProperty] = new Binding("BuildChoices"),
-                            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedBuildChoice"),
+                            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedFile"),
                             [!InputElement.IsEnabledProperty] = new Binding("!IsBusy"),
                             ItemTemplate = new FuncDataTemplate<FlashFileRow>((_, _) => new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("File")
+                                [!TextBlock.TextProperty] = new Binding("FileName")
                             })
                         },
                         new Border
@@ -665,7 +665,7 @@ public partial class FlashView : UserControl
                                     {
                                         // Credit figures flow left to right and wrap on narrow
                                         // widths. Exactly one of the two VIN lines shows at a
-                                        // time, because both are bound to VendorVinAlreadyCharged,
+                                        // time, because both are bound to VinAlreadyUsed,
                                         // one of them negated. The first-flash and unlock-only
                                         // notes are bound to their own flags. Under the WrapPanel,
                                         // VendorHint is shown only when it is not null or empty.
@@ -677,42 +677,42 @@ public partial class FlashView : UserControl
                                             new TextBlock
                                             {
                                                 // StringFormat wraps the raw value in a label. A
-                                                // VendorCredits of 12 shows "Credits: 12". The flash
+                                                // Credits of 12 shows "Credits: 12". The flash
                                                 // and VIN cost lines follow the same pattern.
                                                 FontSize = 12,
-                                                [!TextBlock.TextProperty] = new Binding("VendorCredits") { StringFormat = "Credits: {0}" }
+                                                [!TextBlock.TextProperty] = new Binding("Credits") { StringFormat = "Credits: {0}" }
                                             },
                                             new TextBlock
                                             {
                                                 FontSize = 12,
-                                                [!TextBlock.TextProperty] = new Binding("VendorTripCost") { StringFormat = "Flash cost: {0}" }
+                                                [!TextBlock.TextProperty] = new Binding("FlashCost") { StringFormat = "Flash cost: {0}" }
                                             },
                                             new TextBlock
                                             {
                                                 FontSize = 12,
-                                                [!TextBlock.TextProperty] = new Binding("VendorVinCost") { StringFormat = "VIN cost: {0}" },
-                                                [!Visual.IsVisibleProperty] = new Binding("!VendorVinAlreadyCharged")
+                                                [!TextBlock.TextProperty] = new Binding("VinCost") { StringFormat = "VIN cost: {0}" },
+                                                [!Visual.IsVisibleProperty] = new Binding("!VinAlreadyUsed")
                                             },
                                             new TextBlock
                                             {
                                                 FontSize = 12,
                                                 [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("AppOkBrush"),
                                                 Text = "VIN already charged -- no extra VIN cost this time",
-                                                [!Visual.IsVisibleProperty] = new Binding("VendorVinAlreadyCharged")
+                                                [!Visual.IsVisibleProperty] = new Binding("VinAlreadyUsed")
                                             },
                                             new TextBlock
                                             {
                                                 FontSize = 12,
                                                 [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("AppWarnBrush"),
                                                 Text = "First flash for this car: includes a one-time unlock",
-                                                [!Visual.IsVisibleProperty] = new Binding("VendorFlashIsFirstOnCar")
+                                                [!Visual.IsVisibleProperty] = new Binding("WillFullUnlock")
                                             },
                                             new TextBlock
                                             {
                                                 FontSize = 12,
                                                 [!TextBlock.ForegroundProperty] = new DynamicResourceExtension("AppOkBrush"),
                                                 Text = "Your vendor has marked this ECU as already unlocked: no unlock will run",
-                                                [!Visual.IsVisibleProperty] = new Binding("VendorFlashIsUnlockOnly")
+                                                [!Visual.IsVisibleProperty] = new Binding("VendorSkipsUnlock")
                                             }
                                         }
                                     },
@@ -742,14 +742,14 @@ public partial class FlashView : UserControl
                                 {
                                     // Flash runs StartCommand. The command's ability to run also
                                     // drives the flashRed disabled look. ShowOnDisabled keeps the
-                                    // StartTooltip text reachable while the button is disabled, so
+                                    // FlashHint text reachable while the button is disabled, so
                                     // it can explain why the flash cannot start.
                                     Content = "Flash",
                                     HorizontalAlignment = HorizontalAlignment.Left,
                                     FontWeight = FontWeight.SemiBold,
                                     Classes = { "flashRed" },
                                     [!Button.CommandProperty] = new Binding("FlashCommand"),
-                                    [!ToolTip.TipProperty] = new Binding("StartTooltip"),
+                                    [!ToolTip.TipProperty] = new Binding("FlashHint"),
                                     [ToolTip.ShowOnDisabledProperty] = true
                                 },
                                 customisations,

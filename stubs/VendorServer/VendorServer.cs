@@ -8,6 +8,8 @@
  * "not paid" for every file unless a test's own MarkPaid(id) call paid it; a paid file is served
  * from the folder's flashfiles/<id> with a charge ticket that /api/flashfile/commit|release settle.
  * /api/vin/unlock/mark is billed the same way (402); /api/vin/unlock/clear is accepted.
+ * /api/flashfile/list answers with the folder's flashfiles/list.json (no files without one);
+ * /api/flashfile/request is accepted.
  *
  *   dotnet run --project stubs/VendorServer -- [port] [folder]      (default 5080, no folder)
  *
@@ -109,6 +111,12 @@ public sealed class Server : IDisposable
                     if (_tickets.Remove(Arg("ticket") ?? "")) Reply(ctx, 200, new { ok = true, summary = "ticket " + Arg("ticket") + " settled" });
                     else Reply(ctx, 404, new { error = "Unknown charge ticket." });
                 }
+                else if (path == "/api/flashfile/list")
+                {
+                    var list = _folder == null ? "" : Path.Combine(_folder, "flashfiles", "list.json");
+                    Reply(ctx, 200, File.Exists(list) ? (object)JsonDocument.Parse(File.ReadAllText(list)).RootElement : new { files = Array.Empty<object>() });
+                }
+                else if (path == "/api/flashfile/request") Reply(ctx, 200, new { ok = true });
                 else if (path == "/api/vin/unlock/clear") Reply(ctx, 200, new { ok = true });
                 else Reply(ctx, 402, new { error = "The unlock for this car is not paid for." });
             }

@@ -139,9 +139,17 @@ public class FlashTests
     public async Task AServedFileFlashIsRefusedByTheUnpaidVendor()
     {
         using var sim = ConnectedSim();
-        using var vendor = Env.StartVendor();
-        var vm = new FlashViewModel { SelectedFile = new FlashFileItem { Id = "F1", FileName = "tune.frf", Family = "simos18" } };
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "flashfiles"));
+        File.WriteAllText(Path.Combine(folder, "flashfiles", "list.json"),
+            "{\"files\":[{\"id\":\"F1\",\"fileName\":\"tune.frf\",\"family\":\"simos18\"}],\"credits\":\"12\",\"flashCost\":2}");
+        using var vendor = Env.StartVendor(folder);
+        var vm = new FlashViewModel();
         await vm.ConnectAsync();
+        Assert.Equal("12", vm.Credits);
+        await vm.RequestFileCommand.ExecuteAsync(null);
+        Assert.Equal("Your vendor has the request for this car.", vm.StatusText);
+        vm.SelectedFile = vm.BuildChoices.Single();
         await vm.FlashCommand.ExecuteAsync(null);
         Assert.Equal("Could not get the file: This file is not paid for.", vm.StatusText);
         Assert.Empty(sim.Vehicle.Modules[0].Memory);
@@ -219,7 +227,7 @@ public class FlashTests
         using var sim = ConnectedSim();
         var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "tune.odx");
         File.WriteAllBytes(file, CustomisableOdx());
-        var vm = new FlashViewModel { SelectedFile = new FlashFileItem { Id = "local:" + file, FileName = "tune.odx", Family = "simos18" } };
+        var vm = new FlashViewModel { SelectedFile = new FlashFileRow { Id = "local:" + file, FileName = "tune.odx", Family = "simos18" } };
         vm.CustomiseHook = offer =>
         {
             var dialog = new FlashCustomisationsViewModel(offer);

@@ -22,6 +22,7 @@ public class ViewBindingTests
         () => new EgsFlashView { DataContext = new EgsFlashViewModel() },
         () => new Mg1CustomisationsWindow(new Mg1CustomisationsInput { SoundCurrent = new int[100] }),
         () => new FlashCustomisationsWindow(FlashTests.CustomisationDialog()),
+        () => new FlashView { DataContext = new FlashViewModel() },
         () => new SoftwareUpdateView { DataContext = FlashPagesTests.Opened() },
         () => new MobileSoftwareUpdateView { DataContext = FlashPagesTests.Opened() },
         () => new BmwEdc17FlashView { DataContext = FlashPagesTests.Edc17() },
