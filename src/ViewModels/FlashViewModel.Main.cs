@@ -1,7 +1,8 @@
 /*
  * FlashViewModel's own state and the steps its flash and Back to Stock runs call: connect and read
- * the car's identity, fetch and decrypt a served file, the battery gate, the customisation offer, the failed-flash alert,
- * the phase/progress/ETA display, the served-file retention, the stock file lookup and the family
+ * the car's identity, list the vendor's files and prices for it, request a file, fetch and decrypt
+ * a served file, the battery gate, the customisation offer, the failed-flash alert, the
+ * phase/progress/ETA display, the served-file retention, the stock file lookup and the family
  * handlers that write an image with FlashSequence. Only the simos18 family has a handler; the
  * others refuse with the flash's own "no flashing is wired up" message.
  */
@@ -83,7 +84,6 @@ public sealed partial class FlashViewModel
     /// <summary>The MG1 customisation chosen for the next MG1 flash (catalyst heating 0 leave/1 on/2 off, sound table).</summary>
     [ObservableProperty] private int _mg1CatChoice;
     [ObservableProperty] private string _customisationsSummary = "";
-    Mg1SoundTuning.Spec? _mg1Sound;
     public bool HasEcuInfo => EcuInfoText.Length > 0;
     public bool ShowCarBanner => CarName.Length > 0;
     public string CarSubtitle => EcuInfoText;
@@ -204,11 +204,10 @@ public sealed partial class FlashViewModel
         finally { IsServerDialogOpen = false; }
     }
 
-    /// <summary>Keeps the MG1 customisation the person chose in the MG1 window.</summary>
+    /// <summary>Shows the MG1 customisation the person chose in the MG1 window; the catalyst choice reopens the window with it.</summary>
     public void SetMg1Customisation(int cat, Mg1SoundTuning.Spec? sound)
     {
         Mg1CatChoice = cat;
-        _mg1Sound = sound;
         CustomisationsSummary = string.Join(", ", new[] { cat == 1 ? "catalyst heating on" : cat == 2 ? "catalyst heating off" : "",
             sound != null ? "pops-and-crackles table changed" : "" }.Where(x => x.Length > 0));
     }
