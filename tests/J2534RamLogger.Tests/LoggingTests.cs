@@ -42,7 +42,7 @@ public class LoggingTests
         Env.DoIp(target);
         var vm = new BasicLoggingViewModel();
         await vm.ConnectCommand.ExecuteAsync(null);
-        Assert.True(vm.IsConnected, vm.ChannelSummary);
+        Assert.True(vm.IsConnected, ConnectionService.Instance.StatusText);
         return vm;
     }
 

@@ -84,10 +84,9 @@ public class StartTests
             {
                 AppPlatform.Current = make;
                 var vm = new MainWindowViewModel();
-                Env.Retire(vm.ConnectionBar);
+                Env.RetireOtherBars();
                 Assert.Equal(titles, vm.NavItems.Select(n => n.Title));
-                // The customer Flash page's view (FlashView) is not in this build; the README says why.
-                foreach (var n in vm.NavItems.Where(n => n.Page is not FlashViewModel))
+                foreach (var n in vm.NavItems)
                     Assert.IsNotType<TextBlock>(new ViewLocator().Build(n.Page));
             }
         }
@@ -106,7 +105,7 @@ public class StartTests
         try
         {
             var vm = new MainWindowViewModel();
-            Env.Retire(vm.ConnectionBar);
+            Env.RetireOtherBars();
             vm.ConnectionBar.SelectedKwpPreset = KwpPreset.VagMe7Kline;
             vm.ConnectionBar.UseKwp = true;
             var actuators = vm.NavItems.Single(n => n.Page is ActuatorTestsViewModel);
@@ -156,7 +155,7 @@ public class StartTests
             vm.Activation.Activated = true;
             vm.Picker.ChooseVagCommand.Execute(null);
             Assert.True(vm.ShowMain);
-            Env.Retire(vm.Main!.ConnectionBar);
+            Env.RetireOtherBars();
             global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             var tabs = shell.GetVisualDescendants().OfType<Button>().Where(b => b.Tag is NavPageViewModel).ToList();
             var target = tabs.First(b => b.Tag != vm.Main!.SelectedNav);

@@ -49,14 +49,13 @@ public static class Env
     /// <summary>The one connection bar, as the main window has: every bar pushes its settings to the shared service.</summary>
     public static J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel Bar => _bar ??= new();
 
-    /// <summary>Aims the one bar at a module of the stand-in over DoIP (127.0.0.1). The target goes first and the
-    /// route is toggled, so this bar pushes its settings last: another bar (a main window's) answers a new target
-    /// by pushing its own.</summary>
+    /// <summary>Aims the one bar at a module of the stand-in over DoIP (127.0.0.1).</summary>
     public static J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel DoIp(string target)
     {
         // Screens of earlier tests that still poll stop, as when another screen takes the bus, and an open
-        // connection closes; changes that other bars still have queued land first, then the answers to the new target.
+        // connection closes.
         var svc = ConnectionService.Instance;
+        RetireOtherBars();
         svc.ClaimLive("tests");
         svc.ReleaseLive("tests");
         global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
@@ -64,23 +63,25 @@ public static class Env
         global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         AppPlatform.Current = Make.Vag;
         var bar = Bar;
-        bar.DoIpTargetHex = target;
-        global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-        bar.DoIpHost = "127.0.0.1";
+        // Toggled so the bar pushes its settings even when nothing else changes; the first DoIP choice also
+        // loads the module list and aims at its default, so the target comes last.
         bar.UseDoIp = false;
         bar.UseDoIp = true;
+        bar.DoIpHost = "127.0.0.1";
+        bar.DoIpTargetHex = target;
         return bar;
     }
 
-    /// <summary>Detaches a bar that a test made beside the one bar (a main window's) from the shared service, so it no
-    /// longer answers the service's changes by pushing its own settings.</summary>
-    public static void Retire(J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel bar)
+    /// <summary>Detaches the bars that tests made beside the one bar (main windows') from the shared service, so they
+    /// no longer answer the service's changes by pushing their own settings.</summary>
+    public static void RetireOtherBars()
     {
         var field = typeof(CommunityToolkit.Mvvm.ComponentModel.ObservableObject)
             .GetField("PropertyChanged", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
         var handlers = (System.ComponentModel.PropertyChangedEventHandler?)field.GetValue(ConnectionService.Instance);
         foreach (var h in handlers?.GetInvocationList() ?? [])
-            if (h.Target == bar) ConnectionService.Instance.PropertyChanged -= (System.ComponentModel.PropertyChangedEventHandler)h;
+            if (h.Target is J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel bar && bar != _bar)
+                ConnectionService.Instance.PropertyChanged -= (System.ComponentModel.PropertyChangedEventHandler)h;
     }
 
     public static int FreePort()

@@ -22,7 +22,7 @@ public class ViewBindingTests
         () =>
         {
             var vm = new MainWindowViewModel();
-            Env.Retire(vm.ConnectionBar);
+            Env.RetireOtherBars();
             return new MainWindow { DataContext = vm };
         },
         () => new EgsFlashView { DataContext = new EgsFlashViewModel() },
