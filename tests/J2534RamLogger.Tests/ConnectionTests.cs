@@ -12,11 +12,6 @@ public class ConnectionTests
     static EcuSim.Sim Sim() => new(Path.Combine(AppContext.BaseDirectory, "vehicle.json"));
     static ConnectionService Svc => ConnectionService.Instance;
 
-    static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 200 && !done(); i++) { await Task.Delay(25); Dispatcher.UIThread.RunJobs(); }
-    }
-
     static ConnectionViewModel DoIpBar(string target) => Env.DoIp(target);
 
     [AvaloniaFact]
@@ -31,7 +26,7 @@ public class ConnectionTests
         Env.DoIp("0001");
 
         await Task.Run(() => Svc.ConnectWithLastSettings());
-        await Until(() => bar.IsConnected);
+        await Env.Until(() => bar.IsConnected);
         Assert.True(bar.StatusConnected);
         Assert.All(bar.Steps, s => Assert.True(s.IsDone));
         var vin = Svc.Client!.Transact([0x22, 0xF1, 0x90], 1000)!;
@@ -44,7 +39,7 @@ public class ConnectionTests
         Assert.Equal("0CW927711B", System.Text.Encoding.ASCII.GetString(part, 3, part.Length - 3));
 
         Svc.Disconnect();
-        await Until(() => !bar.IsConnected);
+        await Env.Until(() => !bar.IsConnected);
         Assert.Equal("-- V", VoltageDisplay.Text(bar.IsConnected, 13.2, 13.2));
     }
 
@@ -68,14 +63,14 @@ public class ConnectionTests
     {
         var bar = DoIpBar("0001");
         Assert.ThrowsAny<Exception>(() => Svc.ConnectWithLastSettings());
-        await Until(() => bar.StatusFailed);
+        await Env.Until(() => bar.StatusFailed);
         Assert.Contains("failed at: Cable", bar.StatusLine);
 
         using var sim = Sim();
         Env.DoIp("0777");                              // no such module behind the gateway
         var ex = Assert.Throws<CableLinkException>(() => Svc.ConnectWithLastSettings());
         Assert.Equal(CableLinkProblem.NoEcuKnownTarget, ex.Problem);
-        await Until(() => bar.StatusLine.Contains("failed at: ECU"));
+        await Env.Until(() => bar.StatusLine.Contains("failed at: ECU"));
         Assert.False(Svc.IsConnected);
     }
 

@@ -31,10 +31,10 @@ public class DiagTests
     {
         using var sim = Sim();
         var vm = new IdentificationViewModel();
-        await StartupTests.Until(() => vm.Modules.Count > 0);
+        await Env.Until(() => vm.Modules.Count > 0);
         Assert.Equal("Engine", vm.SelectedModule!.Name);
         await vm.IdentifyCommand.ExecuteAsync(null);
-        await StartupTests.Until(() => vm.HasResult);
+        await Env.Until(() => vm.HasResult);
 
         Assert.Contains(vm.Rows, r => r.Did == "F187" && r.Value == "06K906070A");
         Assert.Equal("part 06K906070A  ·  SW 0042  ·  SIMOS18.1  ·  VIN " + Vin, vm.Headline);
@@ -85,16 +85,16 @@ public class DiagTests
 
         await vm.ReadDtcsCommand.ExecuteAsync(null);
         Click("Clear DTCs…");
-        await StartupTests.Until(() => win.OwnedWindows.Count > 0);
+        await Env.Until(() => win.OwnedWindows.Count > 0);
         var dlg = (ConfirmDialogWindow)win.OwnedWindows[0];
         Assert.Equal(vm.ClearDtcsConfirmTitle, dlg.Title);
         dlg.CancelButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await StartupTests.Until(() => win.OwnedWindows.Count == 0);
+        await Env.Until(() => win.OwnedWindows.Count == 0);
         Assert.Equal(2, Stored(sim, "Engine").Count);
         Assert.False(Svc.IsConnected);
 
         Click("Export DTCs...");
-        await StartupTests.Until(() => AppLogService.Instance.AllLines()[^1].Contains("Fault-code report exported as "));
+        await Env.Until(() => AppLogService.Instance.AllLines()[^1].Contains("Fault-code report exported as "));
         Assert.Matches($@"/FaultCodes_{Vin}_\d{{8}}_\d{{6}}\.txt$", SaveToTemp.Saved);
         var text = File.ReadAllText(SaveToTemp.Saved!);
         Assert.Contains("Last read: ", text);

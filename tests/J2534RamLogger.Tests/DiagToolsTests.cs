@@ -12,10 +12,7 @@ public class DiagToolsTests
     static EcuSim.Sim Sim() => new(Path.Combine(AppContext.BaseDirectory, "diag.json"));
     static ConnectionService Svc => ConnectionService.Instance;
 
-    static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 400 && !done(); i++) { await Task.Delay(25); Dispatcher.UIThread.RunJobs(); }
-    }
+    static Task Until(Func<bool> done) => Env.Until(done, 10000);
 
     static Task Connect(string target)
     {

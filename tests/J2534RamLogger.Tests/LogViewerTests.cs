@@ -38,7 +38,7 @@ public class LogViewerTests
             rec.LoadedVars.First(v => v.Name == "Coolant temperature").Log = true;
             rec.CsvPath = dir = Directory.CreateTempSubdirectory().FullName;
             rec.StartRecordingCommand.Execute(null);
-            await LoggingTests.Until(() => rec.RecordedRows >= 4);
+            await Env.Until(() => rec.RecordedRows >= 4);
             rec.StopRecordingCommand.Execute(null);
             rec.DisconnectCommand.Execute(null);
             csv = rec.LastRecordingPath;

@@ -31,11 +31,6 @@ public class LoggingTests
         return p;
     }
 
-    internal static async Task Until(Func<bool> done, int ms = 5000)
-    {
-        for (int i = 0; i < ms / 25 && !done(); i++) { await Task.Delay(25); Dispatcher.UIThread.RunJobs(); }
-    }
-
     /// <summary>Connects the page to one module of the stand-in through its own Connect.</summary>
     internal static async Task<BasicLoggingViewModel> Connected(string target)
     {
@@ -60,7 +55,7 @@ public class LoggingTests
         vm.CsvPath = dir;
         vm.StartRecordingCommand.Execute(null);
         await Task.Delay(2000);
-        await Until(() => vm.RecordedRows >= 5);
+        await Env.Until(() => vm.RecordedRows >= 5);
         vm.StopRecordingCommand.Execute(null);
         vm.DisconnectCommand.Execute(null);
 

@@ -24,7 +24,7 @@ public class MobileTests
 
         var read = view.GetVisualDescendants().OfType<Button>().First(b => b.Command == vm.ReadAllModulesCommand);
         read.Command!.Execute(null);
-        await StartupTests.Until(() => !vm.ReadAllModulesCommand.IsRunning);
+        await Env.Until(() => !vm.ReadAllModulesCommand.IsRunning);
         Dispatcher.UIThread.RunJobs();
         var shown = view.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
         Assert.Contains("Engine | 2 fault codes | P0301 | 030100 | Cylinder 1 misfire detected", string.Join(" | ", shown));

@@ -36,11 +36,6 @@ public class RamLogTests
         return vm;
     }
 
-    static async Task Until(Func<bool> done, int ms = 5000)
-    {
-        for (int i = 0; i < ms / 25 && !done(); i++) { await Task.Delay(25); Dispatcher.UIThread.RunJobs(); }
-    }
-
     static EcuSim.Sim Sim() => new(Path.Combine(AppContext.BaseDirectory, "ramlog.json"));
 
     static void AimAtDme()
@@ -73,14 +68,14 @@ public class RamLogTests
             vm.PickConfigHook = (_, e) => { offered = e; return Task.FromResult<LoggerPackService.Entry?>(e[0]); };
             await vm.ConnectCommand.ExecuteAsync(null);
             Assert.Equal(["DME RAM"], offered!.Select(e => e.Title));
-            await Until(() => vm.ChannelRows.All(v => v.Value != null) && vm.ChannelRows.Count == 2);
+            await Env.Until(() => vm.ChannelRows.All(v => v.Value != null) && vm.ChannelRows.Count == 2);
             Assert.Equal(0, asked);
             Assert.True(vm.IsLogging);
             Assert.Equal([("nmot", 2500.0), ("tmot", -1.0)], vm.DashRows.Select(v => (v.Name, v.Cur)));
 
             vm.CsvPath = Directory.CreateTempSubdirectory().FullName;
             vm.StartRecordingCommand.Execute(null);
-            await Until(() => File.ReadAllLines(vm.LastRecordingPath).Length >= 3);
+            await Env.Until(() => File.ReadAllLines(vm.LastRecordingPath).Length >= 3);
             vm.StopRecordingCommand.Execute(null);
             var lines = File.ReadAllLines(vm.LastRecordingPath);
             Assert.Equal("time_ms,nmot [rpm],tmot [°C]", lines[0]);
@@ -122,13 +117,13 @@ public class RamLogTests
             await vm.ConnectCommand.ExecuteAsync(null);
             // Other software: unverified loading is not offered, so the RAM channels stay out.
             vm.OpenCfgDirect(Path.Combine(CfgDir("SWFL_00001A2D_005_009_001"), "dme.cfg"));
-            await Until(() => prompts.Count == 1);
+            await Env.Until(() => prompts.Count == 1);
             Assert.Equal((AswVerdict.Mismatch, false), (prompts[0].Verdict, prompts[0].AllowUnverified));
             Assert.Empty(vm.ChannelRows);
 
             // No software key: the operator may load them unverified, and they are logged and marked so.
             vm.OpenCfgDirect(Path.Combine(CfgDir(null), "dme.cfg"));
-            await Until(() => vm.IsLogging);
+            await Env.Until(() => vm.IsLogging);
             Assert.Equal((AswVerdict.Unconfirmed, true), (prompts[1].Verdict, prompts[1].AllowUnverified));
             Assert.Equal(2, vm.ChannelRows.Count);
             Assert.StartsWith("RAM channels UNVERIFIED", vm.WarningText);

@@ -34,7 +34,7 @@ public class ServicesTests
 
     static async Task Consent(Window win)
     {
-        await StartupTests.Until(() => win.OwnedWindows.Count > 0);
+        await Env.Until(() => win.OwnedWindows.Count > 0);
         var dlg = (ConfirmDialogWindow)win.OwnedWindows[0];
         dlg.OkButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
@@ -57,7 +57,7 @@ public class ServicesTests
         async Task<(string, string?)> Check()
         {
             var t = UpdateService.ManualCheckAsync(win);
-            await StartupTests.Until(() => t.IsCompleted || win.OwnedWindows.Count > 0);
+            await Env.Until(() => t.IsCompleted || win.OwnedWindows.Count > 0);
             var dlg = win.OwnedWindows.OfType<ConfirmDialogWindow>().FirstOrDefault();
             dlg?.Close();
             return (await t, dlg?.MessageText.Text);
@@ -92,7 +92,7 @@ public class ServicesTests
         win.Show();
         Press(win, btn);
         await Consent(win);
-        await StartupTests.Until(() => log.Log[0].Text.Contains("Reference"));
+        await Env.Until(() => log.Log[0].Text.Contains("Reference"));
 
         var up = Assert.Single(server.Uploads);
         Assert.Equal(("log", "Toolbox"), (up.Kind, up.Screen));
@@ -117,7 +117,7 @@ public class ServicesTests
         File.WriteAllText(csv, string.Concat(Enumerable.Repeat("t,rpm\n0.1,800\n", 500)));
         Press(win, btn);
         await Consent(win);
-        await StartupTests.Until(() => server.Uploads.Count > 0);
+        await Env.Until(() => server.Uploads.Count > 0);
         var up = server.Uploads[0];
         Assert.Equal(("csv", "(unknown screen)"), (up.Kind, up.Screen));
         Assert.Equal([LogUploadService.Gzip(File.ReadAllBytes(csv)).Length], Records(up.Data));
@@ -176,7 +176,7 @@ public class ServicesTests
         notices.Show(new LicenseResult { Allowed = true });
         notices.Watch(new LicenseResult { Allowed = true, Offline = true });
         var watch = typeof(LicenceNoticeService).GetField("_watch", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        await StartupTests.Until(() => watch.GetValue(notices) == null);   // the refused re-check ended the watch
+        await Env.Until(() => watch.GetValue(notices) == null);   // the refused re-check ended the watch
         minutes.SetValue(notices, 10);
         Assert.Null(watch.GetValue(notices));
         Assert.DoesNotContain(AppLogService.Instance.AllLines(), l => l.Contains("re-validated"));

@@ -49,7 +49,7 @@ public class StartTests
             App.OnFrameworkInitializationCompleted();
             var win = Assert.IsType<ActivationWindow>(desktop.MainWindow);
             var vm = (ActivationViewModel)win.DataContext!;
-            await StartupTests.Until(() => vm.ErrorMessage != null);
+            await Env.Until(() => vm.ErrorMessage != null);
             Assert.Contains("POST /api/licence/check", vendor.Requests);
             Assert.Equal("This licence key is not valid.", vm.ErrorMessage);
             Assert.False(vm.Activated);
@@ -146,7 +146,7 @@ public class StartTests
             var vm = (MobileShellViewModel)shell.DataContext!;
             var win = new Window { Content = shell };
             win.Show();
-            await StartupTests.Until(() => vm.Activation.ErrorMessage != null);
+            await Env.Until(() => vm.Activation.ErrorMessage != null);
             Assert.True(vm.ShowActivation);
             Assert.Null(vm.Main);
 

@@ -16,15 +16,6 @@ namespace J2534RamLogger.Tests;
 /// <summary>The licence gate, the platform choice and the appearance settings.</summary>
 public class StartupTests
 {
-    internal static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 200 && !done(); i++)
-        {
-            await Task.Delay(25);
-            Dispatcher.UIThread.RunJobs();
-        }
-    }
-
     [AvaloniaFact]
     public async Task EmptyKeyIsRejectedWithoutCallingTheServer()
     {
@@ -46,7 +37,7 @@ public class StartupTests
         box.Focus();
         win.KeyTextInput("ABCD-1234-EFGH");
         win.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        await Until(() => vm.ErrorMessage != null && !vm.Busy);
+        await Env.Until(() => vm.ErrorMessage != null && !vm.Busy);
 
         Assert.False(vm.Activated);
         Assert.Equal("This licence key is not valid.", vm.ErrorMessage);

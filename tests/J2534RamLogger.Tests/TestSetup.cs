@@ -45,6 +45,16 @@ public static class Env
         AppLogService.LogDirectoryOverride = Path.Combine(home, "logs");
     }
 
+    /// <summary>Waits up to <paramref name="ms"/> for a condition, letting the UI thread run meanwhile.</summary>
+    public static async Task Until(Func<bool> done, int ms = 5000)
+    {
+        for (int i = 0; i < ms / 25 && !done(); i++)
+        {
+            await Task.Delay(25);
+            global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        }
+    }
+
     private static J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel? _bar;
     /// <summary>The one connection bar, as the main window has: every bar pushes its settings to the shared service.</summary>
     public static J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel Bar => _bar ??= new();
