@@ -58,7 +58,8 @@ public sealed partial class ConnectionService : ObservableObject
     public KwpIdentity? KwpIdent { get; private set; }
     /// <summary>The measurement section chosen for this KWP ECU.</summary>
     public string? KwpMeasSection { get; set; }
-    public bool SupportsUds => Client != null && ActiveKwpPreset == null;
+    /// <summary>False only on a session with a KWP preset; with nothing connected a page connects first.</summary>
+    public bool SupportsUds => ActiveKwpPreset == null;
 
     protected override void OnPropertyChanged(PropertyChangedEventArgs e)
     {

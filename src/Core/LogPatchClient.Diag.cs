@@ -13,11 +13,16 @@ public sealed partial class LogPatchClient
     public bool IsKw1281 => false;
     public bool IsObd2Kline => false;
 
+    /// <summary>False for a module this route can't aim at: on DoIP, one with no DoIP address.</summary>
+    public bool Reaches(CanEcu m) => Kwp || !DoIpActive || m.DoIpAddr != 0;
+
     /// <summary>Runs <paramref name="body"/> aimed at the module (its DoIP address, or its CAN ids), then aims
-    /// back. With no module, on a KWP link (one ECU), or for a module with no address on this route, at the current aim.</summary>
-    public void RunOnModule(CanEcu? m, Action body)
+    /// back; false, with nothing run, for a module it can't reach. With no module, on a KWP link (one ECU), or
+    /// on a route with no CAN aim (ENET), at the current aim.</summary>
+    public bool RunOnModule(CanEcu? m, Action body)
     {
-        if (m != null && !Kwp && DoIpActive && m.DoIpAddr != 0)
+        if (m != null && !Reaches(m)) return false;
+        if (m != null && !Kwp && DoIpActive)
         {
             var before = DoIpTarget;
             SetDoIpTarget(m.DoIpAddr);
@@ -25,5 +30,6 @@ public sealed partial class LogPatchClient
             finally { SetDoIpTarget(before); }
         }
         else if (m == null || Kwp || !RunOnCanModule((uint)m.Req, (uint)m.Resp, m.Is29, body)) body();
+        return true;
     }
 }

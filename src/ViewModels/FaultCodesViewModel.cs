@@ -188,7 +188,9 @@ public sealed partial class FaultCodesViewModel : ViewModelBase
     }
 
     /// <summary>The listed modules this link can reach: on DoIP only those with a DoIP address.</summary>
-    private List<CanEcu> Targets(LogPatchClient c) => [.. Modules.OfType<CanEcu>().Where(m => !c.DoIpActive || m.DoIpAddr != 0)];
+    private List<CanEcu> Targets(LogPatchClient c) => [.. Modules.OfType<CanEcu>().Where(c.Reaches)];
+
+    private const string Unreached = "no DoIP address on this route";
 
     /// <summary>Reads one module's codes (and, when asked, its identity while aimed at it).</summary>
     private static (ModuleDtcGroup Group, EcuIdentity.Identity? Id) ReadOne(LogPatchClient c, CanEcu? m, bool withIdentity)
@@ -196,14 +198,14 @@ public sealed partial class FaultCodesViewModel : ViewModelBase
         var kwp = c.Kwp ? Svc.ActiveKwpPreset : null;
         byte[]? r = null;
         EcuIdentity.Identity? id = null;
-        c.RunOnModule(m, () =>
+        var reached = c.RunOnModule(m, () =>
         {
             r = c.Transact(kwp != null ? [0x18, 0x02, 0xFF, 0x00] : [0x19, 0x02, 0xFF], 3000);
             if (withIdentity && kwp == null && r != null) id = EcuIdentity.ReadFull(c, AppPlatform.IsBmw);
         });
         if (kwp != null && r != null && Svc.KwpIdent is { EcuAnswered: true } k) id = new EcuIdentity.Identity { Name = k.EcuName, Vin = k.Vin };
         var rows = r == null ? null : Decode(r, kwp);
-        var outcome = Failure(r) ?? (rows == null ? "unexpected reply " + Convert.ToHexString(r!)
+        var outcome = !reached ? Unreached : Failure(r) ?? (rows == null ? "unexpected reply " + Convert.ToHexString(r!)
             : rows.Count == 0 ? "no fault codes stored" : rows.Count + " fault code" + (rows.Count == 1 ? "" : "s"));
         return (new ModuleDtcGroup(m?.Name ?? kwp?.Name ?? "Module at the connection's aim", r != null, rows ?? [], outcome), id);
     }
@@ -272,7 +274,7 @@ public sealed partial class FaultCodesViewModel : ViewModelBase
         var req = c.Kwp ? KwpClearRequest : [0x14, 0xFF, 0xFF, 0xFF];
         if (req == null) return "clearing is not offered for this ECU";
         byte[]? r = null;
-        c.RunOnModule(m, () => r = c.Transact(req, 5000));
+        if (!c.RunOnModule(m, () => r = c.Transact(req, 5000))) return Unreached;
         return Failure(r) ?? (r![0] == 0x54 ? "cleared" : "unexpected reply " + Convert.ToHexString(r));
     }
 

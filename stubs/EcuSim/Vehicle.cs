@@ -9,7 +9,9 @@
  *       "pendingDids": { "F18C": 2 }  (a read first gets 7F 22 78 this many times, then the reply),
  *       "silentDids": [ "F1A0" ] (a read gets no answer), "nrcDids": { "F1A1": "31" } (a read gets 7F 22 nrc),
  *       "varying": { "F40C": { "min": 800, "max": 3000, "bytes": 2 } } (big-endian value that cycles every 10 s),
- *       "routines": { "FF00": "hex after 71 01 FF00" }, "ioControls": { "0500": "hex after 6F 0500" },
+ *       "routines": { "FF00": "hex after 71 01 FF00" },
+ *       "ioControls": { "0500": "the item's own state" } (2F 0500 cp [state] gets 6F 0500 cp and the request's
+ *         state, or with none the item's own),
  *       "refusedServices": { "14": "22" } (the service always gets 7F sid nrc; see Vehicle.Kwp.cs) } ] }
  */
 using System.Diagnostics;
@@ -135,7 +137,7 @@ public sealed partial class Module
             case 0x31:
                 return Routines.TryGetValue(Did(q, 2), out var r) ? [[0x71, q[1], q[2], q[3], .. r]] : Nrc(0x31, 0x31);
             case 0x2F:
-                return IoControls.TryGetValue(Did(q, 1), out var io) ? [[0x6F, q[1], q[2], .. io]] : Nrc(0x2F, 0x31);
+                return IoControls.TryGetValue(Did(q, 1), out var io) ? [[0x6F, q[1], q[2], q[3], .. q.Length > 4 ? q[4..] : io]] : Nrc(0x2F, 0x31);
             default: return Nrc(q[0], 0x11);
         }
     }

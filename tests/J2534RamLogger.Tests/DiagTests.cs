@@ -26,16 +26,22 @@ public class DiagTests
 
     static List<EcuSim.Dtc> Stored(EcuSim.Sim sim, string module) => sim.Vehicle.Modules.First(m => m.Name == module).Dtcs;
 
+    /// <summary>The Identification page after Identify on the module it picks first, which must be <paramref name="module"/>.</summary>
+    static async Task<IdentificationViewModel> Identified(string module)
+    {
+        var vm = new IdentificationViewModel();
+        await Env.Until(() => vm.Modules.Count > 0);
+        Assert.Equal(module, vm.SelectedModule!.Name);
+        await vm.IdentifyCommand.ExecuteAsync(null);
+        await Env.Until(() => vm.HasResult);
+        return vm;
+    }
+
     [AvaloniaFact]
     public async Task IdentifyReadsPartVinAndNewerSoftware()
     {
         using var sim = Sim();
-        var vm = new IdentificationViewModel();
-        await Env.Until(() => vm.Modules.Count > 0);
-        Assert.Equal("Engine", vm.SelectedModule!.Name);
-        await vm.IdentifyCommand.ExecuteAsync(null);
-        await Env.Until(() => vm.HasResult);
-
+        var vm = await Identified("Engine");
         Assert.Contains(vm.Rows, r => r.Did == "F187" && r.Value == "06K906070A");
         Assert.Equal("part 06K906070A  ·  SW 0042  ·  SIMOS18.1  ·  VIN " + Vin, vm.Headline);
         Assert.Contains(vm.Rows, r => r.Label == "Platform" && r.Value == "MQB  —  Simos 18.1 engine ECU (2.0 TFSI)");
@@ -45,9 +51,19 @@ public class DiagTests
     }
 
     [AvaloniaFact]
+    public async Task IdentifiesTheBmwDmeOverEnet()
+    {
+        using var sim = new EcuSim.Sim(Path.Combine(AppContext.BaseDirectory, "ramlog.json"));
+        Env.Enet("12");
+        var vm = await Identified("DME");
+        Assert.Contains(vm.Rows, r => r.Label == "Protocol" && r.Value == "BMW ENET (HSFZ)");
+        Assert.Contains(vm.Rows, r => r.Did == "F187" && r.Value == "8631234");
+    }
+
+    [AvaloniaFact]
     public async Task ReadAllClearOneAndReadAgain()
     {
-        using var sim = Sim();
+        using var sim = Sim("4076");
         await Task.Run(() => Svc.ConnectWithLastSettings());
         var vm = new FaultCodesViewModel();
         await vm.ReadAllModulesCommand.ExecuteAsync(null);
@@ -57,6 +73,13 @@ public class DiagTests
         Assert.Equal(3, vm.Dtcs.Count);
 
         CanEcu Module(string name) => vm.Modules.OfType<CanEcu>().First(m => m.Name == name);
+        // ABS is neither read nor cleared at the engine the connection aims at.
+        vm.SelectedModule = Module("ABS");
+        await vm.ReadDtcsCommand.ExecuteAsync(null);
+        Assert.Equal("ABS: no DoIP address on this route", vm.EmptyText);
+        await vm.ClearDtcs();
+        Assert.Equal(2, Stored(sim, "Engine").Count);
+
         vm.SelectedModule = Module("Transmission");
         await vm.ClearDtcs();
         Assert.Contains(AppLogService.Instance.AllLines(), l => l.EndsWith("[Clear DTCs] Transmission: refused: NRC 0x22 conditions not correct"));

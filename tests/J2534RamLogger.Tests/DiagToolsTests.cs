@@ -26,7 +26,7 @@ public class DiagToolsTests
     public async Task ActuatorTestRunsOnItsModuleAndIsRefusedOnAnother()
     {
         using var sim = Sim();
-        await Connect("4076");
+        Env.DoIp("4076");   // nothing connected: Run connects for the test
         var vm = new ActuatorTestsViewModel();
         await Until(() => vm.Groups.Count > 0);
         Assert.Equal("AU49X / BV_EnginContrModul1UDS", vm.ResolvedEcuText);
@@ -37,8 +37,10 @@ public class DiagToolsTests
 
         vm.SearchText = "fan actuation";
         vm.SelectedRow = vm.Groups.Single().Items.Single();
+        Assert.True(vm.RunTestCommand.CanExecute(null));
         await vm.RunTestCommand.ExecuteAsync(null);
         Assert.True(Logged("ACCEPTED (6F)   result bytes: 64"));
+        Assert.False(Svc.IsConnected);
 
         vm.IdentityText = "992907553";
         await vm.LoadByIdentityCommand.ExecuteAsync(null);
@@ -47,7 +49,6 @@ public class DiagToolsTests
         await vm.RunTestCommand.ExecuteAsync(null);
         Assert.True(Logged("is AU49X / BV_EnginContrModul1UDS, but this test is for 992 / BV_ChassContrUDS"));
         Assert.False(Logged("[Run] Air suspension compressor"));
-        Svc.Disconnect();
     }
 
     [AvaloniaFact]

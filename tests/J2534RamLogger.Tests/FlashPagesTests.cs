@@ -63,12 +63,8 @@ public class FlashPagesTests
     [AvaloniaFact]
     public async Task Edc17FlashOverTheBmwRouteMirrorsTheLogIntoStepsAndStatusLines()
     {
-        ConnectionService.Instance.Disconnect();
         using var sim = new EcuSim.Sim(Path.Combine(AppContext.BaseDirectory, "ramlog.json"));
-        AppPlatform.Current = Make.Bmw;
-        Env.Bar.UseEnet = true;
-        Env.Bar.EnetHost = "127.0.0.1";
-        Env.Bar.EnetTargetHex = "12";
+        Env.Enet("12");
         var vm = Edc17();
         vm.OnStatus(new("write", 10));
         Assert.Equal([true, true, false, false, false], vm.Steps.Select(s => s.Done));

@@ -38,20 +38,11 @@ public class RamLogTests
 
     static EcuSim.Sim Sim() => new(Path.Combine(AppContext.BaseDirectory, "ramlog.json"));
 
-    static void AimAtDme()
-    {
-        AppPlatform.Current = Make.Bmw;
-        var bar = Env.Bar;
-        bar.UseEnet = true;
-        bar.EnetHost = "127.0.0.1";
-        bar.EnetTargetHex = "12";
-    }
-
     [AvaloniaFact]
     public async Task LogsRamChannelsFromAPackEntry()
     {
         using var sim = Sim();
-        AimAtDme();
+        Env.Enet("12");
         var pack = CfgDir(Sw);
         Directory.CreateDirectory(Path.Combine(pack, "logger_pack"));
         foreach (var f in new[] { "dme.cfg", "dme.ecu" }) File.Move(Path.Combine(pack, f), Path.Combine(pack, "logger_pack", f));
@@ -109,7 +100,7 @@ public class RamLogTests
     public async Task RamGuardAsksAndHonoursTheChoice()
     {
         using var sim = Sim();
-        AimAtDme();
+        Env.Enet("12");
         var prompts = new List<RamPrompt>();
         var vm = new AdvancedRamLogViewModel { ConfirmRamHook = p => { prompts.Add(p); return Task.FromResult(RamChoice.LoadUnverified); } };
         try

@@ -82,6 +82,18 @@ public static class Env
         return bar;
     }
 
+    /// <summary>Aims the one bar at a BMW module of the stand-in over ENET (127.0.0.1), with nothing connected.</summary>
+    public static J2534RamLogger.Avalonia.ViewModels.ConnectionViewModel Enet(string target)
+    {
+        if (ConnectionService.Instance.Client != null) ConnectionService.Instance.Disconnect();
+        AppPlatform.Current = Make.Bmw;
+        var bar = Bar;
+        bar.UseEnet = true;
+        bar.EnetHost = "127.0.0.1";
+        bar.EnetTargetHex = target;
+        return bar;
+    }
+
     /// <summary>Detaches the bars that tests made beside the one bar (main windows') from the shared service, so they
     /// no longer answer the service's changes by pushing their own settings.</summary>
     public static void RetireOtherBars()
