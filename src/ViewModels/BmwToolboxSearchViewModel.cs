@@ -110,7 +110,7 @@ namespace J2534RamLogger.Avalonia.ViewModels
         private async Task LoadFilesAsync()
         {
             // A missing folder clears the list instead of keeping rows from an earlier scan.
-            if (!Directory.Exists(FolderPath)) { StatusText = "folder not found — Browse to a folder of ECU files"; _all = new List<BmwSearchRow>(); ApplyFilter(); return; }
+            if (!Directory.Exists(FolderPath)) { _all = new List<BmwSearchRow>(); ApplyFilter(); StatusText = "folder not found — Browse to a folder of ECU files"; return; }
             StatusText = "scanning…";
             List<FileRec> recs;
             // The scan runs off the UI thread; on an exception only the status changes, and the

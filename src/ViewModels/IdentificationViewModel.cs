@@ -228,7 +228,8 @@ public sealed partial class IdentificationViewModel : ViewModelBase
             catch (Exception ex)
             { AddRow("bad", "", "Identify failed", ex.Message); Post($"Identify failed: {ex.Message}"); }
 
-            StatusText = Rows.Count == 0 ? "Nothing to show." : "Done.";
+            // Queued behind the rows the worker posted, so it counts them once they are in.
+            global::Avalonia.Threading.Dispatcher.UIThread.Post(() => StatusText = Rows.Count == 0 ? "Nothing to show." : "Done.");
         }
         finally
         {

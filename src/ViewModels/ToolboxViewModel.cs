@@ -169,14 +169,18 @@ public sealed partial class ToolboxViewModel : ViewModelBase
         var odxs = new List<(string Name, byte[] Bytes)>();
         if (Path.GetExtension(FilePath).Equals(".pdx", StringComparison.OrdinalIgnoreCase))
         {
-            using var zip = new ZipArchive(new MemoryStream(_image));
-            foreach (var e in zip.Entries.Where(e => e.Name.EndsWith(".odx", StringComparison.OrdinalIgnoreCase)))
+            try
             {
-                using var s = e.Open();
-                var ms = new MemoryStream();
-                s.CopyTo(ms);
-                odxs.Add((e.Name, ms.ToArray()));
+                using var zip = new ZipArchive(new MemoryStream(_image));
+                foreach (var e in zip.Entries.Where(e => e.Name.EndsWith(".odx", StringComparison.OrdinalIgnoreCase)))
+                {
+                    using var s = e.Open();
+                    var ms = new MemoryStream();
+                    s.CopyTo(ms);
+                    odxs.Add((e.Name, ms.ToArray()));
+                }
             }
+            catch (InvalidDataException ex) { Add($"{Path.GetFileName(FilePath)} is not a PIWIS container: {ex.Message}", ToolboxLogLevel.Bad); return; }
         }
         else odxs.Add((Path.GetFileName(FilePath), _image));
         if (odxs.Count == 0) Add("No .odx inside the container.", ToolboxLogLevel.Bad);

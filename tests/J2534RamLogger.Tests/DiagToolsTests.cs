@@ -93,6 +93,30 @@ public class DiagToolsTests
     }
 
     [AvaloniaFact]
+    public async Task DynoTaycanSwitchesByOneFunctionalBroadcast()
+    {
+        using var sim = Sim();
+        await Connect("407C");
+        AppPlatform.Current = Make.Porsche;
+        try
+        {
+            var vm = new DynoViewModel();
+            await Until(() => vm.CatalogStatusText.StartsWith("Dyno catalog loaded"));
+            var drive = sim.Vehicle.Modules.Single(m => m.DoIp == 0x407C);
+
+            await vm.ActivateCommand.ExecuteAsync(null);
+            Assert.Equal("Porsche · Porsche Taycan", vm.PlatformLabel);
+            Assert.True(vm.IsFunctionalRoller && !vm.IsCapturedBroadcast);
+            Assert.Equal([1], drive.Dids[0x04FB]);
+            Assert.True(Logged("functional broadcast (0x700): 2E 04FB 01 to 0x700: 3 acks"));
+
+            await vm.DeactivateCommand.ExecuteAsync(null);
+            Assert.Equal([0], drive.Dids[0x04FB]);
+        }
+        finally { AppPlatform.Current = Make.Vag; Svc.Disconnect(); }
+    }
+
+    [AvaloniaFact]
     public async Task GuidedDiagnosticsSearchAndTreeWalk()
     {
         var vm = new GuidedDiagnosticsViewModel();
