@@ -38,7 +38,7 @@ public sealed class ActuatorRow
         string idText = t.Identifier >= 0 ? $"0x{t.Identifier:X4} ({t.Identifier})" : "(none)";
         string session = string.IsNullOrEmpty(t.Session) ? "Extended" : t.Session;
         // Recovered wins over Source, and a test with neither gets no tag or trailing separator.
-        string tag = t.IsRecovered ? "recovered" : t.Source;
+        string tag = t.IsRecovered ? "recovered" : (string.IsNullOrEmpty(t.Source) ? "" : "factory");
         MetaText = $"{sid}   ·   id {idText}   ·   {session}" +
                    (tag.Length > 0 ? "   ·   " + tag : "");
     }
