@@ -19,6 +19,7 @@ public sealed partial class MobileShellViewModel : ViewModelBase
     {
         Activation.ActivatedEvent += () =>
         {
+            Picker.RefreshBrands();
             OnPropertyChanged(nameof(ShowActivation));
             OnPropertyChanged(nameof(ShowPicker));
             OnPropertyChanged(nameof(ShowMain));

@@ -45,6 +45,9 @@ public sealed partial class PlatformPickerViewModel : ViewModelBase
         : "";
     public bool CanToyota => FeatureGate.HasBrand("toyota");
 
+    /// <summary>Raises the brand gates again, for a picker made before the licence was read (the phone's).</summary>
+    public void RefreshBrands() => OnPropertyChanged(string.Empty);
+
     [RelayCommand]
     private void ChooseBmw() { if (CanBmw) Choose(Make.Bmw); }
     [RelayCommand]

@@ -19,7 +19,17 @@ public partial class MobileShellView : UserControl
     public MobileShellView()
     {
         InitializeComponent();
-        PrimaryTabsHost.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<NavPageViewModel>((_, _) => BuildPrimaryTabButton());
+        PrimaryTabs.DataContextChanged += (_, _) =>
+        {
+            PrimaryTabs.Children.Clear();
+            if (PrimaryTabs.DataContext is not MainWindowViewModel main) return;
+            foreach (var nav in main.PrimaryNavItems)
+            {
+                var tab = BuildPrimaryTabButton();
+                tab.DataContext = nav;
+                PrimaryTabs.Children.Add(tab);
+            }
+        };
         OverflowHost.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<NavPageViewModel>((_, _) => BuildOverflowItem());
     }
 

@@ -149,18 +149,26 @@ public class StartTests
             await Env.Until(() => vm.Activation.ErrorMessage != null);
             Assert.True(vm.ShowActivation);
             Assert.Null(vm.Main);
+            var vag = shell.GetVisualDescendants().OfType<Button>().Single(b => b.Command == vm.Picker.ChooseVagCommand);
+            Assert.False(vag.IsEffectivelyVisible);
 
-            // Behind the gate: the test opens it itself.
+            // Behind the gate: the test opens it itself, and tells the shell as an allowed answer does.
             FeatureGate.Configure("BasicLogging,FaultCodes", "vag", false);
             vm.Activation.Activated = true;
-            vm.Picker.ChooseVagCommand.Execute(null);
+            ((Action)typeof(ActivationViewModel).GetField("ActivatedEvent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                .GetValue(vm.Activation)!)();
+            global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.True(vag.IsEffectivelyVisible && vag.IsEffectivelyEnabled);
+            vag.Command!.Execute(null);
             Assert.True(vm.ShowMain);
             Env.RetireOtherBars();
             global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.False(vag.IsEffectivelyVisible);
             var tabs = shell.GetVisualDescendants().OfType<Button>().Where(b => b.Tag is NavPageViewModel).ToList();
             var target = tabs.First(b => b.Tag != vm.Main!.SelectedNav);
             target.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Assert.Same(target.Tag, vm.Main!.SelectedNav);
+            Assert.Equal([target], tabs.Where(b => b.Classes.Contains("navTabSelected")));
             win.Close();
         }
         finally
