@@ -3,9 +3,10 @@
  * /api/flashfile/fetch with the stored key: the answer carries the encrypted file, its wrapped
  * file key and a charge ticket, which /api/flashfile/commit settles after a good flash and
  * /api/flashfile/release gives back after a failed one; /api/flashfile/list names the files and prices for a
- * car and /api/flashfile/request asks the vendor for one. /api/vin/unlock/{mark|clear} records a car
- * as unlocked or locked again. An id "local:PATH" is a file on this machine, read as it is with no
- * server and no ticket. Every call leaves its error and HTTP code in LastFlashfileError/HttpCode.
+ * car, /api/flashfile/request asks the vendor for one and /api/flashfile/stock names the genuine stock
+ * file of an engine part. /api/vin/unlock/{mark|clear} records a car as unlocked or locked again. An
+ * id "local:PATH" is a file on this machine, read as it is with no server and no ticket; a stock
+ * fetch always goes to the server. Every call leaves its error and HTTP code in LastFlashfileError/HttpCode.
  */
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -20,13 +21,13 @@ public static partial class LicenseClient
     public static int LastFlashfileHttpCode { get; private set; }
     public static string LastCommitSummary { get; private set; } = "";
 
-    /// <summary>The encrypted bytes of served file <paramref name="id"/> (or the plain bytes of a "local:" file); null with
+    /// <summary>The encrypted bytes of served file <paramref name="id"/> (or the plain bytes of a "local:" file, never for stock); null with
     /// LastFlashfileError set when the server refuses, e.g. a file that is not paid for.</summary>
     public static byte[]? FetchFlashfileFetch(string id, string vin, string sw, bool backToStock)
     {
         LastChargeTicket = null;
         LastFlashfileWrappedFek = null;
-        if (id.StartsWith("local:", StringComparison.Ordinal))
+        if (!backToStock && id.StartsWith("local:", StringComparison.Ordinal))
         {
             try { LastFlashfileError = ""; return File.ReadAllBytes(id[6..]); }
             catch (Exception ex) { LastFlashfileError = ex.Message; return null; }
@@ -54,11 +55,19 @@ public static partial class LicenseClient
     /// <summary>The vendor's files and prices for this car (files[], credits, flashCost, vinCost, vinUsed, vinUnlocked,
     /// hint); null with LastFlashfileError set when the server cannot be asked.</summary>
     public static JsonElement? FetchFlashfileList(string vin, string part, string sw) =>
-        FlashPost("flashfile/list", new { key = StoredKey() ?? "", machine = MachineId(), vin, part, sw });
+        CarPost("flashfile/list", vin, part, sw);
 
     /// <summary>Asks the vendor for a file for this car; true when the server took the request.</summary>
     public static bool FetchFlashfileRequest(string vin, string part, string sw) =>
-        FlashPost("flashfile/request", new { key = StoredKey() ?? "", machine = MachineId(), vin, part, sw }) != null;
+        CarPost("flashfile/request", vin, part, sw) != null;
+
+    /// <summary>The vendor's genuine stock file for this engine part (id, fileName), fetched and billed like any served
+    /// file; null with LastFlashfileError set when the server has none or cannot be asked.</summary>
+    public static JsonElement? FetchFlashfileStock(string vin, string part, string sw) =>
+        CarPost("flashfile/stock", vin, part, sw);
+
+    private static JsonElement? CarPost(string path, string vin, string part, string sw) =>
+        FlashPost(path, new { key = StoredKey() ?? "", machine = MachineId(), vin, part, sw });
 
     /// <summary>The key that unwraps a served file's key. Its derivation is the vendor's secret and is not in this
     /// build, so it is reported missing (null, with LastFlashfileError saying so).</summary>

@@ -335,18 +335,21 @@ public sealed partial class FlashViewModel
     /// <summary>The VIN must be readable for any family that can be flashed, or when the VIN is charged.</summary>
     static bool VinRequiredBeforeFlash(string fam, int vinCost) => FamilyHandlers.ContainsKey(fam) || vinCost > 0;
 
-    /// <summary>Looks for the genuine stock file of the connected engine part in the "stock" folder
-    /// beside the program (PART.frf); the vendor's stock lookup is not part of this build.</summary>
-    public Task<(bool ok, string info)> FindStockFrfAsync()
+    /// <summary>Asks the vendor's server for the genuine stock file of the connected engine part; BackToStockAsync
+    /// then fetches it through the server, which bills it like any served file.</summary>
+    public async Task<(bool ok, string info)> FindStockFrfAsync()
     {
         _backToStockFileId = null;
         if (_engPart.Length == 0)
-            return Task.FromResult((false, "The ECU's part number has not been read -- press Connect first."));
-        string path = Path.Combine(AppData.DataDir, "stock", _engPart + ".frf");
-        if (!File.Exists(path))
-            return Task.FromResult((false, "No genuine stock file was found for part " + _engPart + "."));
-        _backToStockFileId = "local:" + path;
-        return Task.FromResult((true, "Part " + _engPart + (_engSw.Length > 0 ? ", software " + _engSw : "") + "\nFile " + Path.GetFileName(path)));
+            return (false, "The ECU's part number has not been read -- press Connect first.");
+        IsServerDialogOpen = true;
+        JsonElement? answer;
+        try { answer = await Task.Run(() => LicenseClient.FetchFlashfileStock(_lastVin, _engPart, _engSw)); }
+        finally { IsServerDialogOpen = false; }
+        if (answer?.Deserialize<FlashFileRow>(JsonSerializerOptions.Web) is not { Id.Length: > 0 } stock)
+            return (false, "No genuine stock file was found for part " + _engPart + ": " + LicenseClient.LastFlashfileError);
+        _backToStockFileId = stock.Id;
+        return (true, "Part " + _engPart + (_engSw.Length > 0 ? ", software " + _engSw : "") + "\nFile " + stock.FileName);
     }
 
     Task<(bool, string)> MatchMg1StockFrfAsync(string engPart, string targetSw) =>

@@ -27,7 +27,7 @@ public sealed partial class SoftwareUpdateViewModel : ViewModelBase
     public ObservableCollection<FlashBlockRow> Blocks { get; } = [];
     public ObservableCollection<string> Log { get; } = [];
 
-    /// <summary>Opens the MG1 customisations dialog; Mg1CustomisationsWindow.Wire sets it.</summary>
+    /// <summary>Opens the MG1 customisations dialog before an MG1 file is flashed; the view sets it with Mg1CustomisationsWindow.Wire.</summary>
     public Func<Mg1CustomisationsInput, Task<Mg1CustomisationsResult?>>? Mg1CustomiseHook { get; set; }
 
     /// <summary>Reads <paramref name="path"/> and detects its family; a single candidate is chosen at once.</summary>
@@ -69,6 +69,17 @@ public sealed partial class SoftwareUpdateViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanFlash))]
     private async Task FlashAsync()
     {
+        // An MG1 file is offered the MG1 customisations first. No code here writes them into the file,
+        // so only "leave as supplied" goes on; Cancel or a change stops before anything is written.
+        if (Candidates.FirstOrDefault(c => c.IsSelected)?.Candidate.Family == "mg1" && Mg1CustomiseHook is { } hook)
+        {
+            var mg1 = await hook(new Mg1CustomisationsInput { AllowLeave = true });
+            if (mg1 is not { Cat: 0, Sound: null })
+            {
+                Status = mg1 == null ? "Flash cancelled; nothing was written." : "Not flashed: the MG1 customisations cannot be written into the file in this build.";
+                return;
+            }
+        }
         IsFlashing = true;
         Log.Clear();
         Progress = 0;
@@ -85,11 +96,12 @@ public sealed partial class SoftwareUpdateViewModel : ViewModelBase
         Status = ok ? "Flash complete." : "Flash failed: see the log.";
     }
 
-    /// <summary>Connects with the last settings when no link is up, then runs the sequence on the worker thread.</summary>
+    /// <summary>Connects with the last settings when no link is up (its report goes to <paramref name="levelLog"/> at the
+    /// phase level 2 when given), then runs the sequence on the worker thread.</summary>
     internal static bool RunOnModule(FlashContainer fc, Action<string> log, Action<FlashStatus> status, Action<string, int>? levelLog = null)
     {
         var svc = ConnectionService.Instance;
-        if (svc.Client == null) svc.ConnectWithLastSettings(log);
+        if (svc.Client == null) svc.ConnectWithLastSettings(levelLog == null ? log : l => levelLog(l, 2));
         var client = svc.Client;
         if (client == null) { log("Not connected: " + (svc.ConnectError ?? "no link")); return false; }
         client.MarkFlashWorkerThread(true);

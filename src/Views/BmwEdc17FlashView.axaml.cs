@@ -59,8 +59,9 @@ namespace J2534RamLogger.Avalonia.Views
             bar.Height = 6;
             bar.CornerRadius = new CornerRadius(3, 3, 3, 3);
             // Takes the base brush from the resources through an observable, so a resource change
-            // reaches bars that are already shown.
-            bar.Bind(Border.BackgroundProperty, bar.GetResourceObservable("AppBorderBrush"));
+            // reaches bars that are already shown; at style priority, so the stepDone/stepActive
+            // styles of the view override it.
+            bar.Bind(Border.BackgroundProperty, bar.GetResourceObservable("AppBorderBrush"), BindingPriority.Style);
             // A class is present only while its bound flag is true, so a step can carry stepDone,
             // stepActive, both or neither.
             bar.BindClass("stepDone", new Binding("Done"), null);

@@ -27,6 +27,7 @@ public partial class MobileSoftwareUpdateView : UserControl
 
     public MobileSoftwareUpdateView()
     {
+        DataContextChanged += (_, _) => Mg1CustomisationsWindow.Wire(this, DataContext);
         var open = new Button { Content = "Open flash file…" };
         open.Click += async (_, _) =>
         {

@@ -1,5 +1,6 @@
 /*
- * The desktop "Custom ECU Flash" page; its Open button picks a local file for the view model.
+ * The desktop "Custom ECU Flash" page; its Open button picks a local file for the view model, and it
+ * hands the view model the MG1 customisations dialog.
  */
 using Avalonia.Controls;
 using Avalonia.Interactivity;
@@ -11,7 +12,11 @@ namespace J2534RamLogger.Avalonia.Views;
 
 public partial class SoftwareUpdateView : UserControl
 {
-    public SoftwareUpdateView() => InitializeComponent();
+    public SoftwareUpdateView()
+    {
+        InitializeComponent();
+        DataContextChanged += (_, _) => Mg1CustomisationsWindow.Wire(this, DataContext);
+    }
 
     private async void OnOpenClick(object? sender, RoutedEventArgs e)
     {

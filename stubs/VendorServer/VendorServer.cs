@@ -9,7 +9,8 @@
  * from the folder's flashfiles/<id> with a charge ticket that /api/flashfile/commit|release settle.
  * /api/vin/unlock/mark is billed the same way (402); /api/vin/unlock/clear is accepted.
  * /api/flashfile/list answers with the folder's flashfiles/list.json (no files without one);
- * /api/flashfile/request is accepted.
+ * /api/flashfile/stock names the part's stock file flashfiles/stock/<part>.frf when the folder holds
+ * it (its id is fetched and billed like any file); /api/flashfile/request is accepted.
  *
  *   dotnet run --project stubs/VendorServer -- [port] [folder]      (default 5080, no folder)
  *
@@ -115,6 +116,12 @@ public sealed class Server : IDisposable
                 {
                     var list = _folder == null ? "" : Path.Combine(_folder, "flashfiles", "list.json");
                     Reply(ctx, 200, File.Exists(list) ? (object)JsonDocument.Parse(File.ReadAllText(list)).RootElement : new { files = Array.Empty<object>() });
+                }
+                else if (path == "/api/flashfile/stock")
+                {
+                    var id = "stock/" + Arg("part") + ".frf";
+                    if (_folder != null && File.Exists(Path.Combine(_folder, "flashfiles", id))) Reply(ctx, 200, new { id, fileName = Path.GetFileName(id) });
+                    else Reply(ctx, 404, new { error = "No stock file is held for part " + Arg("part") + "." });
                 }
                 else if (path == "/api/flashfile/request") Reply(ctx, 200, new { ok = true });
                 else if (path == "/api/vin/unlock/clear") Reply(ctx, 200, new { ok = true });

@@ -103,32 +103,27 @@ public class FlashTests
     }
 
     [AvaloniaFact]
-    public async Task BackToStockFlashesTheLocalStockFileThroughThePage()
+    public async Task BackToStockIsFetchedThroughTheVendorAndRefusedUntilPaid()
     {
         using var sim = ConnectedSim();
-        using var vendor = Env.StartVendor();
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        using var vendor = Env.StartVendor(folder);
         var vm = new FlashViewModel();
         await vm.ConnectAsync();
         Assert.False((await vm.FindStockFrfAsync()).ok);
-        var stock = Path.Combine(J2534RamLogger.Avalonia.AppData.DataDir, "stock", "5G0906259L.frf");
-        Directory.CreateDirectory(Path.GetDirectoryName(stock)!);
-        File.WriteAllBytes(stock, Odx(out var cal));
-        try
-        {
-            Assert.True((await vm.FindStockFrfAsync()).ok);
-            await vm.BackToStockAsync();
-            Assert.StartsWith("Back to Stock complete.", vm.StatusText);
-            Assert.Equal(100, vm.ProgressPct);
-            var engine = sim.Vehicle.Modules[0];
-            Assert.Equal(cal, engine.Memory.Single(m => m.Address == 0xA0040000).Data);
-            Assert.Equal(700, engine.Memory.Single(m => m.Address == 0x80000000).Data.Length);
-        }
-        finally
-        {
-            File.Delete(stock);
-            Svc.Disconnect();
-            AppSettings.SetString("LicenseServer", "");
-        }
+        Directory.CreateDirectory(Path.Combine(folder, "flashfiles", "stock"));
+        File.WriteAllBytes(Path.Combine(folder, "flashfiles", "stock", "5G0906259L.frf"), Odx(out _));
+        Assert.True((await vm.FindStockFrfAsync()).ok);
+        await vm.BackToStockAsync();
+        Assert.Equal("Could not fetch the stock file: This file is not paid for.", vm.StatusText);
+
+        vendor.MarkPaid("stock/5G0906259L.frf");
+        await vm.BackToStockAsync();
+        Assert.Equal("The stock file could not be opened (missing encryption key material).", vm.StatusText);
+        Assert.Contains("POST /api/flashfile/release", vendor.Requests);
+        Assert.Empty(sim.Vehicle.Modules[0].Memory);
+        Svc.Disconnect();
+        AppSettings.SetString("LicenseServer", "");
     }
 
     [AvaloniaFact]
@@ -238,6 +233,24 @@ public class FlashTests
         var cal = sim.Vehicle.Modules[0].Memory.Single(m => m.Address == 0xA0040000).Data;
         Assert.Equal([0x90, 0x1A], cal[32..34]);
         Assert.Equal(0, cal[48]);
+        Svc.Disconnect();
+    }
+
+    [AvaloniaFact]
+    public async Task ACalFirstContainerWritesItsCal()
+    {
+        using var sim = ConnectedSim();
+        var xml = Encoding.UTF8.GetString(Odx(out var cal));
+        var calBlock = System.Text.RegularExpressions.Regex.Match(xml, "<DATABLOCK ID='DB_CAL'>.*?</DATABLOCK>").Value;
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "calfirst.odx");
+        File.WriteAllText(file, xml.Replace(calBlock, "").Replace("<DATABLOCKS>", "<DATABLOCKS>" + calBlock));
+        var vm = new FlashViewModel { SelectedFile = new FlashFileRow { Id = "local:" + file, FileName = "calfirst.odx", Family = "simos18" } };
+        await vm.ConnectAsync();
+        await vm.FlashCommand.ExecuteAsync(null);
+        Assert.StartsWith("Flash complete.", vm.StatusText);
+        var written = Assert.Single(sim.Vehicle.Modules[0].Memory);
+        Assert.Equal(0xA0040000u, written.Address);
+        Assert.Equal(cal, written.Data);
         Svc.Disconnect();
     }
 }

@@ -7,7 +7,7 @@ namespace J2534RamLogger;
 /// <summary>One flash block as the container describes it; ShouldFlash/ShouldErase are the user's choice.</summary>
 public sealed class FlashBlock
 {
-    /// <summary>The number the erase routine names the block by (its place in the container, from 1).</summary>
+    /// <summary>The number the erase routine names the block by (from its name in the container: CBOOT 1, ASW1-3 2-4, CAL 5; 0 for another name).</summary>
     public int BlockId { get; init; }
     public string? Name { get; init; }
     public string? ShortName { get; init; }

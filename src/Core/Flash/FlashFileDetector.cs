@@ -77,7 +77,7 @@ public static class FlashFileDetector
                 var data = Convert.FromHexString(string.Concat((Text(fd, "DATA") ?? "").Where(c => !char.IsWhiteSpace(c))));
                 list.Add(new FlashBlock
                 {
-                    BlockId = list.Count + 1,
+                    BlockId = Simos18Codec.IdOf(Text(db, "SHORT-NAME")),
                     ShortName = Text(db, "SHORT-NAME"),
                     Name = Text(db, "LONG-NAME") ?? Text(db, "SHORT-NAME"),
                     Address = Convert.ToUInt32(Text(db, "SOURCE-START-ADDRESS") ?? "0", 16),

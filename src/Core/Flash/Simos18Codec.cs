@@ -1,7 +1,7 @@
 /*
  * The Simos18 block table: the five blocks of a Simos18 flash (CBOOT, ASW1-3, CAL) with the
  * numbers the ECU knows them by. FamilyOf resolves a container to the table when every block of it
- * is one of these.
+ * is one of these; IdOf gives a block's number from its name.
  */
 using RamLogger;
 
@@ -25,6 +25,10 @@ public sealed class Simos18Codec
 
     /// <summary>The family table whose blocks cover every block of <paramref name="fc"/> by name; null when none does.</summary>
     public static FamilyDef? FamilyOf(FlashContainer fc) =>
-        fc.Blocks.Count > 0 && fc.Blocks.All(b => Simos18.Blocks.Any(d => string.Equals(d.Name, b.ShortName, StringComparison.OrdinalIgnoreCase)))
+        fc.Blocks.Count > 0 && fc.Blocks.All(b => IdOf(b.ShortName) != 0)
             ? Simos18 : null;
+
+    /// <summary>The number the ECU knows block <paramref name="name"/> by; 0 for a name not in the table.</summary>
+    public static int IdOf(string? name) =>
+        Simos18.Blocks.FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase))?.Id ?? 0;
 }
