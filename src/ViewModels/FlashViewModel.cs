@@ -106,34 +106,43 @@ public sealed partial class FlashViewModel : ViewModelBase, ICustomisationHost
             }
 
             byte[] plain;
-            byte[]? wrappedFek = LicenseClient.LastFlashfileWrappedFek;
-            // The wrapped file key is decrypted with a key derived by LicenseClient, and that
-            // file key then decrypts the file. Each failure ends the run with a status
-            // message, and the ticket is released.
-            byte[]? kek = LicenseClient.DeriveFlashfileUnwrapKek("", "");
-            if (wrappedFek == null || kek == null)
+            // Ids prefixed "local:" arrive as plain bytes and are used as they are. Every other id
+            // is encrypted and goes through the two-step unwrap below.
+            if (id.StartsWith("local:", StringComparison.Ordinal))
             {
-                StatusText = "The stock file could not be opened (missing encryption key material).";
-                return;
+                plain = fetched;
             }
-            byte[] fek;
-            try
+            else
             {
-                fek = FlashfileCrypto.DecryptWithKey(wrappedFek, kek);
-            }
-            catch (Exception ex)
-            {
-                StatusText = "The stock file could not be opened (" + ex.Message + ").";
-                return;
-            }
-            try
-            {
-                plain = FlashfileCrypto.DecryptWithKey(fetched, fek);
-            }
-            catch (Exception ex)
-            {
-                StatusText = "The stock file could not be opened (" + ex.Message + ").";
-                return;
+                byte[]? wrappedFek = LicenseClient.LastFlashfileWrappedFek;
+                // The wrapped file key is decrypted with a key derived by LicenseClient, and that
+                // file key then decrypts the file. Each failure ends the run with a status
+                // message, and the ticket is released.
+                byte[]? kek = LicenseClient.DeriveFlashfileUnwrapKek("", "");
+                if (wrappedFek == null || kek == null)
+                {
+                    StatusText = "The stock file could not be opened (missing encryption key material).";
+                    return;
+                }
+                byte[] fek;
+                try
+                {
+                    fek = FlashfileCrypto.DecryptWithKey(wrappedFek, kek);
+                }
+                catch (Exception ex)
+                {
+                    StatusText = "The stock file could not be opened (" + ex.Message + ").";
+                    return;
+                }
+                try
+                {
+                    plain = FlashfileCrypto.DecryptWithKey(fetched, fek);
+                }
+                catch (Exception ex)
+                {
+                    StatusText = "The stock file could not be opened (" + ex.Message + ").";
+                    return;
+                }
             }
 
             IsFlashing = true;
