@@ -62,7 +62,7 @@ public static class LogPathService
     private const string Key = "LogFolder";
 
     public static string DefaultDirectory() => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GalsatixLogger", "Logs");
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "GalsatixLogger", "Logs");
 
     public static string Load()
     {

@@ -50,9 +50,16 @@ public sealed partial class AdvancedRamLogViewModel : ViewModelBase, ILiveChartS
     [ObservableProperty] private string _warningText = "";
     /// <summary>A folder for generated file names, or a file; empty uses the log folder.</summary>
     [ObservableProperty] private string _csvPath = "";
-    [ObservableProperty] private bool _isLogging;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsRunning))] private bool _isLogging;
     [ObservableProperty] private bool _isRecording;
     [ObservableProperty] private bool _isConnecting;
+    /// <summary>Rows written to the current recording.</summary>
+    [ObservableProperty] private int _recordedRows;
+
+    /// <summary>The dashboard's names for logging (DashboardWindow binds the Basic Logging page's names).</summary>
+    public bool IsRunning => IsLogging;
+    public IRelayCommand StartCommand => StartLoggingCommand;
+    public IRelayCommand StopCommand => StopLoggingCommand;
 
     /// <summary>Every loaded channel, in the grid's sort order.</summary>
     public ObservableCollection<Variable> ChannelRows { get; } = [];
@@ -96,7 +103,7 @@ public sealed partial class AdvancedRamLogViewModel : ViewModelBase, ILiveChartS
             await Task.Run(() => svc.ConnectWithLastSettings(null));
             var c = svc.Client!;
             EcuPartNumber = svc.ActiveKwpPreset != null ? svc.KwpIdent?.EcuName : await Task.Run(() => EcuIdentity.ReadDid(c, 0xF187));
-            Post("Connected: " + svc.StatusText);
+            Post(svc.StatusText);
             if (_chosen.Count > 0) await GuardAndLoadAsync();
             else if (PickConfigHook != null && await CfgChoicesAsync() is { Count: > 0 } choices
                      && await PickConfigHook("Configs for this ECU are listed first. Skip to open your own .cfg.", choices) is { } picked)
@@ -334,6 +341,7 @@ public sealed partial class AdvancedRamLogViewModel : ViewModelBase, ILiveChartS
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(target))!);
             _csv = new StreamWriter(target, append: false) { AutoFlush = true };
             _recordSw = null;
+            RecordedRows = 0;
             LastRecordingPath = target;
             IsRecording = true;
             Post("Recording to " + target);
@@ -364,6 +372,7 @@ public sealed partial class AdvancedRamLogViewModel : ViewModelBase, ILiveChartS
             }
             _csv.WriteLine(_recordSw.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture) + ","
                 + string.Join(",", vars.Select(v => v.Cur.ToString("G", CultureInfo.InvariantCulture))));
+            RecordedRows++;
         }
         catch (Exception ex) { PostError("CSV write failed: " + ex.Message); StopRecording(); }
     }

@@ -143,9 +143,10 @@ namespace J2534RamLogger.Avalonia.ViewModels
         /// </summary>
         private StreamWriter? _csv;
         /// <summary>
-        /// The header lines go out with the first recorded frame, in that frame's channel order.
+        /// The header lines go out with the first recorded frame, in that frame's channel order;
+        /// every row keeps to these channels. Null until the header is written.
         /// </summary>
-        private bool _csvHeaderWritten;
+        private List<Variable>? _csvVars;
         /// <summary>
         /// Started with the recording; its elapsed milliseconds become each row's time_ms value.
         /// </summary>
@@ -1660,7 +1661,7 @@ namespace J2534RamLogger.Avalonia.ViewModels
                 // append: false overwrites an existing file of the same name.
                 _csv = new StreamWriter(target, append: false) { AutoFlush = true };
                 // The counters are reset, so the header is written again for the new file.
-                _csvHeaderWritten = false;
+                _csvVars = null;
                 _rowCount = 0;
                 RecordedRows = 0;
                 _lastWrittenCsvPath = target;
@@ -1773,8 +1774,10 @@ namespace J2534RamLogger.Avalonia.ViewModels
                         catch (Exception ex)
                         {
                             ok = false;
-                            // A vanished interface marks the connection lost and leaves the loop;
+                            // A read cut short by Stop or Disconnect ends the loop quietly; a
+                            // vanished interface marks the connection lost and leaves the loop;
                             // any other exception counts as a failed read.
+                            if (ct.IsCancellationRequested) break;
                             if (LogPatchClient.IsInterfaceGone(ex))
                             {
                                 ConnectionService.Instance.MarkDisconnected(
@@ -1809,8 +1812,8 @@ namespace J2534RamLogger.Avalonia.ViewModels
                                     kv.Value.Add(kv.Key.Cur);
                             });
                             LiveKeepAlive.NoteFrame(IsRecording);
-                            // Written from the worker thread; the header uses loggedVars from the
-                            // first recorded frame.
+                            // Written from the worker thread; the header and every row use loggedVars
+                            // from the first recorded frame.
                             if (IsRecording && _recordSw != null)
                                 WriteCsvFrame(_recordSw.ElapsedMilliseconds, loggedVars);
                         }
@@ -1836,8 +1839,8 @@ namespace J2534RamLogger.Avalonia.ViewModels
                             _lastReadOk = ok;
                         }
 
-                        // Identifiers the ECU rejected this poll are marked unsupported so the poll
-                        // stops re-driving them and the Log says why.
+                        // Identifiers the ECU rejected this poll are marked unsupported and unticked
+                        // so the poll stops re-driving them and the Log says why.
                         ushort[]? dead = client.DrainNewlyUnsupportedDids();
                         if (dead != null && dead.Length > 0)
                         {
@@ -1849,7 +1852,7 @@ namespace J2534RamLogger.Avalonia.ViewModels
                                 {
                                     if ((v.Source == VarSource.Did || v.Source == VarSource.Sgbd || v.Source == VarSource.Kwp)
                                         && deadSet.Contains(v.Did) && v.Supported != false)
-                                    { v.Supported = false; marked++; }
+                                    { v.Supported = false; v.Log = false; marked++; }
                                 }
                                 if (marked > 0)
                                 {
@@ -1902,7 +1905,7 @@ namespace J2534RamLogger.Avalonia.ViewModels
             if (_csv == null) return;
             try
             {
-                if (!_csvHeaderWritten)
+                if (_csvVars == null)
                 {
                     var header = new StringBuilder("time_ms");
                     foreach (Variable v in vars)
@@ -1932,12 +1935,12 @@ namespace J2534RamLogger.Avalonia.ViewModels
                         }
                         _csv.WriteLine(cmt.ToString());
                     }
-                    _csvHeaderWritten = true;
+                    _csvVars = vars;
                 }
                 // time_ms is milliseconds since StartRecording; values use invariant "G"
                 // formatting, so the decimal separator is always '.'.
                 var row = new StringBuilder(ms.ToString(CultureInfo.InvariantCulture));
-                foreach (Variable v in vars)
+                foreach (Variable v in _csvVars)
                     row.Append(',').Append(CsvUtil.F(v.Cur.ToString("G", CultureInfo.InvariantCulture)));
                 _csv.WriteLine(row.ToString());
                 _rowCount++;

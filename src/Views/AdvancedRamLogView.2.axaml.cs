@@ -2,7 +2,8 @@
  * Builds each row of the variable list in code and turns a press-and-drag on a header handle into
  * a drag-and-drop operation. The view's XAML attaches three pointer handlers to the header border
  * named VariableHeaderDrag. Press records the start point and captures the pointer, move opens the
- * drag once the pointer has travelled 4px, and release drops the capture. The row template builds
+ * drag once the pointer has travelled 4px, and release drops the capture; the header takes the drop
+ * and swaps the Variable column with the column under the pointer. The row template builds
  * a fresh Grid for each item, binds each cell to a property of that item, and takes fonts, brushes
  * and sizes from resources. `_hdrPressPos` and `_hdrDragging` are shared by the three handlers and
  * reset on every left press.
@@ -129,6 +130,7 @@ public partial class AdvancedRamLogView : UserControl
             Child = row,
         };
         BindResource(border, Border.BorderBrushProperty, "AppBorderBrush");
+        foreach (var cell in row.Children) Grid.SetColumn(cell, _colOf[Grid.GetColumn(cell)]);
         return border;
     }
 
@@ -141,7 +143,8 @@ public partial class AdvancedRamLogView : UserControl
 
     // ─── Variable column drag-to-reorder ────────────────────────────────
     // Press down on the ⋮⋮ handle, drag past a small slop threshold to open
-    // a DataTransfer drag with our own format ID, Release/Esc cancels.
+    // a DataTransfer drag with our own format ID, Release/Esc cancels; a
+    // drop on the header moves the Variable column there.
 
     private Point _hdrPressPos;
     private PointerPressedEventArgs? _hdrPress;
@@ -191,6 +194,33 @@ public partial class AdvancedRamLogView : UserControl
             _hdrDragging = false;
             e.Pointer.Capture(null);
         }
+    }
+
+    /// <summary>Where each column of a freshly built row shows; a drop swaps two of them.</summary>
+    private readonly int[] _colOf = [0, 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13];
+
+    /// <summary>
+    /// A dropped handle payload swaps the Variable column with the header column under the pointer
+    /// (a gutter or the handle counts as the column after it); Description stays last, as it takes
+    /// the remaining width. The header's cells and widths swap, and the rows are built again.
+    /// </summary>
+    private void OnHeaderDrop(object? sender, DragEventArgs e)
+    {
+        if (!e.DataTransfer.Contains(VariableColumnReorder.Format)) return;
+        var cols = HeaderGrid.ColumnDefinitions;
+        double x = e.GetPosition(HeaderGrid).X;
+        int to = 0;
+        while (to < cols.Count - 1 && x >= cols[to].ActualWidth) x -= cols[to++].ActualWidth;
+        to |= 1;
+        int from = _colOf[1];
+        if (to == from || to == cols.Count - 1) return;
+        foreach (var cell in HeaderGrid.Children)
+            if (Grid.GetColumn(cell) is var c && (c == from || c == to)) Grid.SetColumn(cell, from + to - c);
+        (cols[from].Width, cols[to].Width) = (cols[to].Width, cols[from].Width);
+        _colOf[Array.IndexOf(_colOf, to)] = from;
+        _colOf[1] = to;
+        ChannelList.ItemTemplate = VariableRowTemplate;
+        e.Handled = true;
     }
 
     private void OnHeaderPointerReleased(object? sender, PointerReleasedEventArgs e)

@@ -53,6 +53,8 @@ public partial class AdvancedRamLogView : UserControl
         // never before -- do not hoist this above the call.
         _colSync = new ChannelGridInteractions.ColumnWidthSync(HeaderGrid);
         ChannelList.ItemTemplate = VariableRowTemplate;
+        DragDrop.SetAllowDrop(HeaderGrid, true);
+        HeaderGrid.AddHandler(DragDrop.DropEvent, OnHeaderDrop);
         ActivityLog.ItemsPanel = LogItemsPanelTemplate;
         RecordingLayout.Wire(
             this, RootGrid, ActivitySplitter, ActivityPane,

@@ -56,6 +56,10 @@ public class LoggingTests
         vm.StartRecordingCommand.Execute(null);
         await Task.Delay(2000);
         await Env.Until(() => vm.RecordedRows >= 5);
+        // A channel ticked mid-recording stays out of the file, whose header is written.
+        vm.LoadedVars.First(v => v.Name == "Throttle position").Log = true;
+        int before = vm.RecordedRows;
+        await Env.Until(() => vm.RecordedRows >= before + 3);
         vm.StopRecordingCommand.Execute(null);
         vm.DisconnectCommand.Execute(null);
 
@@ -65,7 +69,7 @@ public class LoggingTests
         Assert.Equal("TIME,Epm_nEng — OBD PID 0C via DID F40C,OBD PID 05", lines[1]);
         var rows = lines.Skip(2).Select(l => l.Split(',').Select(double.Parse).ToArray()).ToList();
         Assert.True(rows.Count >= 5);
-        Assert.All(rows, r => { Assert.InRange(r[1], 800, 3000); Assert.Equal(50, r[2]); });
+        Assert.All(rows, r => { Assert.Equal(3, r.Length); Assert.InRange(r[1], 800, 3000); Assert.Equal(50, r[2]); });
         Assert.True(rows[^1][0] > rows[0][0] && rows.Select(r => r[1]).Distinct().Count() > 1);
     }
 
@@ -86,6 +90,21 @@ public class LoggingTests
         var heater = await Connected("0008");
         Assert.Equal(["Engine speed", "Vehicle speed"], heater.LoadedVars.Select(v => v.Name));
         heater.DisconnectCommand.Execute(null);
+    }
+
+    [AvaloniaFact]
+    public async Task ARefusedChannelIsUntickedAndTheLinkStays()
+    {
+        // The engine of diag.json refuses the starting channel (NRC 0x31).
+        using var sim = new EcuSim.Sim(Path.Combine(AppContext.BaseDirectory, "diag.json"));
+        var vm = await Connected("4076");
+        var rpm = vm.LoadedVars.Single(v => v.Name == "Engine speed");
+        await Env.Until(() => rpm.Supported == false);
+        await Env.Until(() => !vm.IsConnected, 2500);
+        Assert.True(vm.IsConnected, ConnectionService.Instance.StatusText);
+        Assert.False(rpm.Log);
+        Assert.Equal(0, vm.LoggedCount);
+        vm.DisconnectCommand.Execute(null);
     }
 
     [AvaloniaFact]

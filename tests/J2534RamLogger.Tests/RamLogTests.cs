@@ -1,8 +1,16 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using J2534RamLogger.Avalonia;
 using J2534RamLogger.Avalonia.Services;
 using J2534RamLogger.Avalonia.ViewModels;
+using J2534RamLogger.Avalonia.Views;
+using J2534RamLogger.Core.Logging;
 using J2534RamLogger.Core.Protocol;
 
 namespace J2534RamLogger.Tests;
@@ -58,6 +66,8 @@ public class RamLogTests
         File.WriteAllText(Path.Combine(pack, "logger_pack", "index.csv"),
             "kind,title,brand,ecu name,part,file,master\ncfg,DME RAM,bmw,DME,8631234,dme.cfg,dme.ecu\ncfg,Other DME,bmw,DME,7777777,x.cfg,\n");
         var dataDir = AppData.DataDir;
+        var logFolder = AppSettings.GetString("LogFolder", "");
+        LogPathService.Save("");
         AppData.DataDir = pack;
         var asked = 0;
         var vm = new AdvancedRamLogViewModel { ConfirmRamHook = _ => { asked++; return Task.FromResult(RamChoice.DidOnly); } };
@@ -73,16 +83,33 @@ public class RamLogTests
             Assert.True(vm.IsLogging);
             Assert.Equal([("nmot", 2500.0), ("tmot", -1.0)], vm.DashRows.Select(v => (v.Name, v.Cur)));
 
-            vm.CsvPath = Directory.CreateTempSubdirectory().FullName;
+            // With no folder set, the recording goes to the default log folder, whose parent need not exist yet.
             vm.StartRecordingCommand.Execute(null);
             await Env.Until(() => File.ReadAllLines(vm.LastRecordingPath).Length >= 3);
             vm.StopRecordingCommand.Execute(null);
             var lines = File.ReadAllLines(vm.LastRecordingPath);
+            Assert.True(Path.IsPathRooted(vm.LastRecordingPath), vm.LastRecordingPath);
             Assert.Equal("time_ms,nmot [rpm],tmot [°C]", lines[0]);
             Assert.EndsWith(",2500,-1", lines[2]);
+            Assert.Equal(lines.Length - 1, vm.RecordedRows);
+
+            // The dashboard's Stop and Start drive the page's logging.
+            var dash = new DashboardWindow(vm, "Advanced RAM Logging");
+            dash.Show();
+            void Press(string text)
+            {
+                Dispatcher.UIThread.RunJobs();
+                dash.GetVisualDescendants().OfType<Button>()
+                    .Single(b => b.IsEffectivelyVisible && b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text)).Command!.Execute(null);
+            }
+            Press("Stop");
+            Assert.False(vm.IsLogging);
+            Press("Start");
+            Assert.True(vm.IsLogging);
+            Press("Stop");
+            dash.Close();
 
             // Logging read the dynamic identifier; without it the same values come from 23 memory reads.
-            vm.StopLoggingCommand.Execute(null);
             var client = ConnectionService.Instance.Client!;
             Assert.True(client.HslMode);
             client.HslMode = false;
@@ -101,6 +128,7 @@ public class RamLogTests
         {
             vm.DisconnectCommand.Execute(null);
             AppData.DataDir = dataDir;
+            LogPathService.Save(logFolder);
             AppPlatform.Current = Make.Vag;
         }
     }
@@ -133,6 +161,27 @@ public class RamLogTests
             vm.DisconnectCommand.Execute(null);
             AppPlatform.Current = Make.Vag;
         }
+    }
+
+    [AvaloniaFact]
+    public async Task TheVariableColumnMovesWhereItsHandleIsDropped()
+    {
+        var view = new AdvancedRamLogView { DataContext = Loaded() };
+        var win = new Window { Content = view, Width = 1000, Height = 700 };
+        win.Show();
+        await Env.Until(() => view.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "nmot"));
+        var header = view.FindControl<Grid>("HeaderGrid")!;
+        TextBlock Cell(string text) => header.Children.OfType<TextBlock>().Single(t => t.Text == text);
+        var data = new DataTransfer();
+        data.Add(DataTransferItem.Create(VariableColumnReorder.Format, "VariableColumn"));
+        var at = Cell("Value").TranslatePoint(new Point(5, 5), win)!.Value;
+        win.DragDrop(at, RawDragEventType.DragEnter, data, DragDropEffects.Move);
+        win.DragDrop(at, RawDragEventType.Drop, data, DragDropEffects.Move);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal((3, 1, 220.0), (Grid.GetColumn(Cell("Name")), Grid.GetColumn(Cell("Value")), header.ColumnDefinitions[3].Width.Value));
+        await Env.Until(() => view.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "nmot"));
+        Assert.Equal(3, Grid.GetColumn(view.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == "nmot")));
+        win.Close();
     }
 
     [Fact]

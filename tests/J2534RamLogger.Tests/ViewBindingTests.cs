@@ -42,6 +42,7 @@ public class ViewBindingTests
         () => new ChannelPickerSheetView { DataContext = LoggingTests.Picker() },
         () => new ChannelPickerWindow { DataContext = LoggingTests.Picker() },
         () => new DashboardWindow(new BasicLoggingViewModel(), "Basic Logging"),
+        () => new DashboardWindow(RamLogTests.Loaded(), "Advanced RAM Logging"),
         () => new PackPickerDialogView(),
         () => new FaultCodesView { DataContext = new FaultCodesViewModel() },
         () => new MobileFaultCodesView { DataContext = new FaultCodesViewModel() },
