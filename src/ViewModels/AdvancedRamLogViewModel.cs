@@ -359,6 +359,9 @@ public sealed partial class AdvancedRamLogViewModel : ViewModelBase, ILiveChartS
         Requery();
     }
 
+    /// <summary>The channels of the recording's header; every row keeps to them.</summary>
+    private List<Variable> _csvVars = [];
+
     /// <summary>One row per good frame; the first row is preceded by the header.</summary>
     private void WriteCsvRow(List<Variable> vars)
     {
@@ -367,11 +370,12 @@ public sealed partial class AdvancedRamLogViewModel : ViewModelBase, ILiveChartS
         {
             if (_recordSw == null)
             {
+                _csvVars = vars;
                 _csv.WriteLine("time_ms," + string.Join(",", vars.Select(v => CsvUtil.F((v.Name ?? "") + (string.IsNullOrEmpty(v.Unit) ? "" : " [" + v.Unit + "]")))));
                 _recordSw = Stopwatch.StartNew();
             }
             _csv.WriteLine(_recordSw.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture) + ","
-                + string.Join(",", vars.Select(v => v.Cur.ToString("G", CultureInfo.InvariantCulture))));
+                + string.Join(",", _csvVars.Select(v => v.Cur.ToString("G", CultureInfo.InvariantCulture))));
             RecordedRows++;
         }
         catch (Exception ex) { PostError("CSV write failed: " + ex.Message); StopRecording(); }

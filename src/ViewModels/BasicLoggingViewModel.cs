@@ -330,7 +330,7 @@ namespace J2534RamLogger.Avalonia.ViewModels
             try
             {
                 await Task.Run(() => ConnectionService.Instance.ConnectWithLastSettings(null));
-                Post("Connected: " + ConnectionService.Instance.StatusText);
+                Post(ConnectionService.Instance.StatusText);
                 // On AppPlatform.IsToyota a full KWP scan runs right after connecting, before
                 // channels are resolved or kept.
                 if (AppPlatform.IsToyota)
