@@ -113,10 +113,12 @@ namespace J2534RamLogger.Avalonia.ViewModels
             if (!Directory.Exists(FolderPath)) { _all = new List<BmwSearchRow>(); ApplyFilter(); StatusText = "folder not found — Browse to a folder of ECU files"; return; }
             StatusText = "scanning…";
             List<FileRec> recs;
+            var folder = FolderPath;
             // The scan runs off the UI thread; on an exception only the status changes, and the
-            // previous rows remain.
-            try { recs = await Task.Run(() => FileIndex.Scan(FolderPath)); }
+            // previous rows remain. A scan of a folder that is no longer the chosen one is dropped.
+            try { recs = await Task.Run(() => FileIndex.Scan(folder)); }
             catch (Exception ex) { StatusText = "scan error: " + ex.Message; return; }
+            if (folder != FolderPath) return;
             // FilterKey joins every field with spaces, so a token can match any of them, including
             // the chassis and software fields that have no column.
             _all = recs.Select(r => new BmwSearchRow
