@@ -171,10 +171,7 @@ public sealed partial class FlashViewModel
     /// <summary>Lists the vendor's files and prices for the connected car (/api/flashfile/list).</summary>
     async Task LoadFilesAsync()
     {
-        IsServerDialogOpen = true;
-        JsonElement? answer;
-        try { answer = await Task.Run(() => LicenseClient.FetchFlashfileList(_lastVin, _engPart, _engSw)); }
-        finally { IsServerDialogOpen = false; }
+        var answer = await OnServerAsync(() => LicenseClient.FetchFlashfileList(_lastVin, _engPart, _engSw));
         BuildChoices.Clear();
         if (answer?.Deserialize<VendorList>(JsonSerializerOptions.Web) is not { } list)
         {
@@ -194,13 +191,16 @@ public sealed partial class FlashViewModel
         string sent = "VIN " + _lastVin + "\nEngine part " + _engPart + (_engSw.Length > 0 ? ", software " + _engSw : "");
         if (ConfirmHook is { } confirm && !await confirm("Request a file for this car", "This is sent to your vendor:\n\n" + sent, "Send"))
             return;
+        StatusText = await OnServerAsync(() => LicenseClient.FetchFlashfileRequest(_lastVin, _engPart, _engSw))
+            ? "Your vendor has the request for this car."
+            : "The request could not be sent: " + LicenseClient.LastFlashfileError;
+    }
+
+    /// <summary>Runs a server call off the UI thread while the server wait shows.</summary>
+    async Task<T> OnServerAsync<T>(Func<T> call)
+    {
         IsServerDialogOpen = true;
-        try
-        {
-            StatusText = await Task.Run(() => LicenseClient.FetchFlashfileRequest(_lastVin, _engPart, _engSw))
-                ? "Your vendor has the request for this car."
-                : "The request could not be sent: " + LicenseClient.LastFlashfileError;
-        }
+        try { return await Task.Run(call); }
         finally { IsServerDialogOpen = false; }
     }
 
@@ -217,10 +217,8 @@ public sealed partial class FlashViewModel
     {
         StatusText = "Fetching " + chosen.FileName + "...";
         byte[]? fetched;
-        IsServerDialogOpen = true;
-        try { fetched = await Task.Run(() => LicenseClient.FetchFlashfileFetch(chosen.Id, _lastVin, _engSw, false)); }
+        try { fetched = await OnServerAsync(() => LicenseClient.FetchFlashfileFetch(chosen.Id, _lastVin, _engSw, false)); }
         catch (Exception ex) { fetched = null; StatusText = "Could not get the file: " + ex.Message; return null; }
-        finally { IsServerDialogOpen = false; }
         if (fetched == null)
         {
             StatusText = "Could not get the file: " + (LicenseClient.LastFlashfileError.Length > 0 ? LicenseClient.LastFlashfileError : "the server returned no data");
@@ -342,10 +340,7 @@ public sealed partial class FlashViewModel
         _backToStockFileId = null;
         if (_engPart.Length == 0)
             return (false, "The ECU's part number has not been read -- press Connect first.");
-        IsServerDialogOpen = true;
-        JsonElement? answer;
-        try { answer = await Task.Run(() => LicenseClient.FetchFlashfileStock(_lastVin, _engPart, _engSw)); }
-        finally { IsServerDialogOpen = false; }
+        var answer = await OnServerAsync(() => LicenseClient.FetchFlashfileStock(_lastVin, _engPart, _engSw));
         if (answer?.Deserialize<FlashFileRow>(JsonSerializerOptions.Web) is not { Id.Length: > 0 } stock)
             return (false, "No genuine stock file was found for part " + _engPart + ": " + LicenseClient.LastFlashfileError);
         _backToStockFileId = stock.Id;
