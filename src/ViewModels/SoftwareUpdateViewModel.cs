@@ -93,7 +93,7 @@ public sealed partial class SoftwareUpdateViewModel : ViewModelBase
         // The posted progress lines run before this empty job: the last status below is not overwritten.
         await Dispatcher.UIThread.InvokeAsync(() => { });
         IsFlashing = false;
-        Status = ok ? "Flash complete." : "Flash failed: see the log.";
+        Status = ok ? "Flash complete." : Log.LastOrDefault(l => l.StartsWith("Not connected")) ?? "Flash failed: see the log.";
     }
 
     /// <summary>Connects with the last settings when no link is up (its report goes to <paramref name="levelLog"/> at the
@@ -101,7 +101,12 @@ public sealed partial class SoftwareUpdateViewModel : ViewModelBase
     internal static bool RunOnModule(FlashContainer fc, Action<string> log, Action<FlashStatus> status, Action<string, int>? levelLog = null)
     {
         var svc = ConnectionService.Instance;
-        if (svc.Client == null) svc.ConnectWithLastSettings(levelLog == null ? log : l => levelLog(l, 2));
+        if (svc.Client == null)
+        {
+            if (!svc.CanConnectWithLastSettings) { log("Not connected: set up the connection in the bar at the top."); return false; }
+            try { svc.ConnectWithLastSettings(levelLog == null ? log : l => levelLog(l, 2)); }
+            catch (Exception) { }   // ConnectError holds the reason, logged just below
+        }
         var client = svc.Client;
         if (client == null) { log("Not connected: " + (svc.ConnectError ?? "no link")); return false; }
         client.MarkFlashWorkerThread(true);

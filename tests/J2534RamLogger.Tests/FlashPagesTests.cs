@@ -83,4 +83,21 @@ public class FlashPagesTests
         Assert.True(vm.StatusLines[^1].IsBad);
         ConnectionService.Instance.Disconnect();
     }
+
+    [AvaloniaFact]
+    public async Task FlashWithNoVehicleAnsweringEndsInEachPagesMessage()
+    {
+        Env.DoIp("4010");
+        var vm = Opened();
+        await vm.FlashCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Not connected: No DoIP gateway answered at 127.0.0.1:13400.", vm.Status);
+        Assert.True(vm.FlashCommand.CanExecute(null));
+
+        var edc = Edc17();
+        await edc.FlashCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.StartsWith("Not connected: No DoIP gateway answered", edc.StatusLines[^1].Text);
+        Assert.True(edc.StatusLines[^1].IsBad && edc.FlashCommand.CanExecute(null));
+    }
 }
