@@ -146,18 +146,22 @@ public sealed partial class ConnectionService : ObservableObject
                 {
                     var dev = SelectedDevice ?? throw new InvalidOperationException("No interface device is selected.");
                     ConnectDetail = $"Opening {dev.Name}…";
+                    var initLog = log ?? AppLogService.Instance.Post;
                     if (preset is { Kline: true } && dev.IsSerialKline)
                     {
-                        if (preset.Kw1281 || preset.Iso9141)
-                            throw new NotSupportedException($"{preset.Name} needs a protocol this build does not speak over the serial cable.");
-                        link = new KlineSerialLink(SerialKlineDeviceSource.PortOf(dev), (byte)preset.Tx, (byte)preset.Rx, KwpInit);
+                        var line = new SerialKline(SerialKlineDeviceSource.PortOf(dev));
+                        link = preset.Kw1281 ? Kw1281Link.Connect(line, (byte)preset.Tx)
+                             : new KlineSerialLink(line, (byte)preset.Tx, (byte)preset.Rx, KwpInit, preset.Iso9141, initLog);
                     }
                     else
                     {
-                        if (preset is { Tp20: true })
-                            throw new NotSupportedException($"{preset.Name}: TP2.0 is not available in this build.");
+                        if (preset is { Tp20: true } && dev.IsSerialKline)
+                            throw new NotSupportedException($"{preset.Name} needs a J2534 box: TP2.0 runs on CAN.");
+                        if (preset is { NeedsSerialCable: true })
+                            throw new NotSupportedException($"{preset.Name} needs the serial K-line cable.");
                         device = new J2534.Device(dev.Identifier);
-                        link = preset is { Kline: true } ? new J2534.Link(device, (byte)preset.Tx, (byte)preset.Rx)
+                        link = preset is { Tp20: true } ? new Tp20Link(new J2534.RawCan(device, 500000), (byte)preset.Tx)
+                             : preset is { Kline: true } ? new J2534.Link(device, (byte)preset.Tx, (byte)preset.Rx, preset.Iso9141, KwpInit, initLog)
                              : preset != null ? new J2534.Link(device, 500000, preset.Tx, preset.Rx, false)
                              : UseBmwDCan ? new J2534.Link(device, 500000, 0x6F1, 0x600u | EnetTarget, false, EnetTarget)
                              : new J2534.Link(device, Baud, Tx, Rx, Is29Bit);
@@ -168,8 +172,9 @@ public sealed partial class ConnectionService : ObservableObject
                 ConnectStage = 2;
                 ConnectDetail = "Waiting for the ECU…";
                 var client = new LogPatchClient(link, device) { Me7VagKline = preset == KwpPreset.VagMe7Kline, Kwp = preset != null };
+                var kw1281 = link as Kw1281Link;
                 link = null; device = null;
-                if (preset != null) KwpIdent = ReadKwpIdentity(client);
+                if (preset != null) KwpIdent = kw1281?.Ident ?? (preset.Iso9141 ? new KwpIdentity("", "", "", true) : ReadKwpIdentity(client));
                 else if (client.Transact([0x3E, 0x00], 1500) == null)
                 {
                     client.Dispose();

@@ -1,7 +1,6 @@
 /*
  * What the identification and fault-code pages ask of the client: which protocol the link speaks,
- * and running a job aimed at one module of the module list. The K-line links of this build speak
- * KWP2000 (ISO 14230) only; none speaks KW1281, ISO 9141 OBD-II or VAG TP2.0.
+ * and running a job aimed at one module of the module list.
  */
 namespace J2534RamLogger.Core.Protocol;
 
@@ -9,9 +8,9 @@ public sealed partial class LogPatchClient
 {
     /// <summary>The ECU speaks KWP2000 (a K-line link, or CAN with a KWP preset); set by the connection.</summary>
     public bool Kwp { get; init; }
-    public bool IsTp20 => false;
-    public bool IsKw1281 => false;
-    public bool IsObd2Kline => false;
+    public bool IsTp20 => _link is Tp20Link;
+    public bool IsKw1281 => _link is Kw1281Link;
+    public bool IsObd2Kline => _link is KlineSerialLink { Iso9141: true } or J2534.Link { IsIso9141: true };
 
     /// <summary>False for a module this route can't aim at: on DoIP, one with no DoIP address.</summary>
     public bool Reaches(CanEcu m) => Kwp || !DoIpActive || m.DoIpAddr != 0;

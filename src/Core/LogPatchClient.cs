@@ -33,7 +33,7 @@ public sealed partial class LogPatchClient : IDisposable
     public bool DoIpActive => _link is DoIp.Session;
     public bool IsBmwEnet => _link is BmwEnetChannel.Session;
     public bool IsBmwDCan => _link is J2534.Link { ExtAddress: not null };
-    public bool IsKline => _link is KlineSerialLink or J2534.Link { IsKline: true };
+    public bool IsKline => _link is KlineSerialLink or Kw1281Link or J2534.Link { IsKline: true };
     public bool IsCan => _link is J2534.Link { IsKline: false };
 
     // ---- aim ----

@@ -1,6 +1,6 @@
 /*
  * The Fault Codes page. Read asks the chosen module for its stored fault codes (UDS 19 02 FF; on a
- * KWP2000 connection 18 02 FF 00), Read ALL asks every listed module in turn and keeps one group per
+ * KWP2000 connection 18 02 FF 00; on an ISO 9141-2 OBD-II connection mode 03), Read ALL asks every listed module in turn and keeps one group per
  * module with its outcome. Clear sends UDS 14 FF FF FF, or on KWP the request KwpPreset.ClearRequestFor
  * names for the ECU's section, once the view's confirm dialog is accepted, and then reads again.
  * Codes are decoded here; their texts come from DtcDatabase (the sections KwpPreset.DtcSectionsFor
@@ -200,7 +200,7 @@ public sealed partial class FaultCodesViewModel : ViewModelBase
         EcuIdentity.Identity? id = null;
         var reached = c.RunOnModule(m, () =>
         {
-            r = c.Transact(kwp != null ? [0x18, 0x02, 0xFF, 0x00] : [0x19, 0x02, 0xFF], 3000);
+            r = c.Transact(c.IsObd2Kline ? [0x03] : kwp != null ? [0x18, 0x02, 0xFF, 0x00] : [0x19, 0x02, 0xFF], 3000);
             if (withIdentity && kwp == null && r != null) id = EcuIdentity.ReadFull(c, AppPlatform.IsBmw);
         });
         if (kwp != null && r != null && Svc.KwpIdent is { EcuAnswered: true } k) id = new EcuIdentity.Identity { Name = k.EcuName, Vin = k.Vin };
@@ -313,12 +313,16 @@ public sealed partial class FaultCodesViewModel : ViewModelBase
     // ---- decoding ----
 
     /// <summary>The rows of a positive read: UDS 59 02 mask, then code (3 bytes) and status per DTC; KWP 58 count,
-    /// then code (2 bytes) and status per DTC. Null when the reply is no such answer.</summary>
+    /// then code (2 bytes) and status per DTC; OBD-II 43, then the stored codes (2 bytes each, 0000 filling the
+    /// last frame). Null when the reply is no such answer.</summary>
     internal static List<DtcRow>? Decode(byte[] r, KwpPreset? kwp)
     {
         if (kwp == null)
             return r is [0x59, 0x02, _, ..] ? [.. r.Skip(3).Chunk(4).Where(d => d.Length == 4).Select(d => UdsRow(d[0] << 16 | d[1] << 8 | d[2], d[3]))] : null;
         var sections = KwpPreset.DtcSectionsFor(KwpSection);
+        if (r is [0x43, ..])
+            return [.. r.Skip(1).Chunk(2).Where(d => d.Length == 2 && (d[0] | d[1]) != 0).Select(d => Sae(d[0] << 8 | d[1]))
+                .Select(s => new DtcRow(s, "stored", DtcDatabase.Text(s, sections)))];
         return r is [0x58, _, ..] ? [.. r.Skip(2).Chunk(3).Where(d => d.Length == 3).Select(d => KwpRow(d[0] << 8 | d[1], d[2], kwp.Make == Make.Vag, sections))] : null;
     }
 
