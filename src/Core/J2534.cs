@@ -254,21 +254,20 @@ public static class J2534
         /// own init wakes KWP2000. Where that fails, the box's own 5-baud init twice.</summary>
         bool DoubleInit(Action<string>? log)
         {
+            Configure(FiveBaudMod, 1);
+            var keys = FiveBaud();
+            Configure(FiveBaudMod, 0);
+            log?.Invoke("Double init: the box's 5-baud init read the key bytes " + (keys == null ? "(none)" : Convert.ToHexString(keys)) + ".");
             try
             {
-                Configure(FiveBaudMod, 1);
-                var keys = FiveBaud();
-                log?.Invoke("Double init: the box's 5-baud init read the key bytes " + (keys == null ? "(none)" : Convert.ToHexString(keys)) + ".");
-                if (!KlineWake.IsKw1281(keys)) { if (keys != null && KlineWake.InvertedAddress(this, (byte)TxId)) return true; }
-                else
+                if (KlineWake.IsKw1281(keys))
                 {
                     new Kw1281Link(this, false).EndDialogue();
-                    Configure(FiveBaudMod, 0);
                     if (SlowInit()) return true;
                 }
+                else if (keys != null && KlineWake.InvertedAddress(this, (byte)TxId)) return true;
             }
             catch (IOException ex) { log?.Invoke("Double init: the KWP1281 dialogue through the box failed: " + ex.Message); }
-            Configure(FiveBaudMod, 0);
             log?.Invoke("Double init: the box's own 5-baud init, twice.");
             return SlowInit() || SlowInit();
         }
