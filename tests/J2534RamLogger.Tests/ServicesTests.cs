@@ -117,8 +117,8 @@ public class ServicesTests
         File.WriteAllText(csv, string.Concat(Enumerable.Repeat("t,rpm\n0.1,800\n", 500)));
         Press(win, btn);
         await Consent(win);
-        await Env.Until(() => server.Uploads.Count > 0);
-        var up = server.Uploads[0];
+        await Env.Until(() => AppLogService.Instance.Log[0].Text.Contains("Recording sent"));   // the upload has ended
+        var up = Assert.Single(server.Uploads);
         Assert.Equal(("csv", "(unknown screen)"), (up.Kind, up.Screen));
         Assert.Equal([LogUploadService.Gzip(File.ReadAllBytes(csv)).Length], Records(up.Data));
         win.Close();
