@@ -207,7 +207,7 @@ public sealed partial class FaultCodesViewModel : ViewModelBase
         var rows = r == null ? null : Decode(r, kwp);
         var outcome = !reached ? Unreached : Failure(r) ?? (rows == null ? "unexpected reply " + Convert.ToHexString(r!)
             : rows.Count == 0 ? "no fault codes stored" : rows.Count + " fault code" + (rows.Count == 1 ? "" : "s"));
-        return (new ModuleDtcGroup(m?.Name ?? kwp?.Name ?? "Module at the connection's aim", r != null, rows ?? [], outcome), id);
+        return (new ModuleDtcGroup(kwp?.Name ?? m?.Name ?? "Module at the connection's aim", r != null, rows ?? [], outcome), id);
     }
 
     private static string? Failure(byte[]? r) =>

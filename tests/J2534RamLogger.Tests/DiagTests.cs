@@ -136,12 +136,15 @@ public class DiagTests
         Svc.KwpPreset = KwpPreset.Me781TCan;
         try
         {
-            await Task.Run(() => Svc.ConnectWithLastSettings());
+            // Read opens the connection itself while the make's UDS list is still shown: titled by the preset.
             var vm = new FaultCodesViewModel();
-            Assert.False(vm.ShowModulePicker);
             await vm.ReadDtcsCommand.ExecuteAsync(null);
             var row = Assert.Single(vm.Dtcs);
             Assert.Equal(("P0300", "E0 present, warning lamp", "Misfire detected on several cylinders (ME7.8.1T)"), (row.Code, row.Status, row.Description));
+            Assert.Equal(KwpPreset.Me781TCan.Name + ": 1 fault code", vm.EmptyText);
+            await Task.Run(() => Svc.ConnectWithLastSettings());
+            await Env.Until(() => !vm.ShowModulePicker);
+            Assert.False(vm.ShowModulePicker);
             await vm.ClearDtcs();
             Assert.Equal(KwpPreset.Me781TCan.Name + ": no fault codes stored", vm.EmptyText);
         }
