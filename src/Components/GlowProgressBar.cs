@@ -4,7 +4,7 @@
  * and a pulsing head glow while work is in progress. A 33 ms dispatcher timer drives Tick, which
  * advances the shared animation state (_shown, _phase, _bounce, _celebrate) from a stopwatch and
  * invalidates the visual; Render only reads that state. The timer starts on attach and in Wake,
- * which runs on Value changes and a new transition to done, and it stops itself once nothing is
+ * which runs on Value, IsIndeterminate, IsDone and IsError changes, and it stops itself once nothing is
  * moving. Colours switch from blue/violet to green when done and to red on error, and a rising
  * IsDone plays a 1.1 s crest and an expanding ring.
  */
@@ -90,11 +90,13 @@ namespace J2534RamLogger.Avalonia.Components
 
         static GlowProgressBar()
         {
-            // Every listed property forces a redraw. Only Value changes and a new IsDone
-            // transition restart a stopped timer; the other properties just redraw once.
+            // Every listed property forces a redraw. Value, IsIndeterminate, IsDone and IsError
+            // changes restart a stopped timer; Maximum just redraws once.
             AffectsRender<GlowProgressBar>(ValueProperty, MaximumProperty,
                 IsIndeterminateProperty, IsDoneProperty, IsErrorProperty);
             ValueProperty.Changed.AddClassHandler<GlowProgressBar>((c, _) => c.Wake());
+            IsIndeterminateProperty.Changed.AddClassHandler<GlowProgressBar>((c, _) => c.Wake());
+            IsErrorProperty.Changed.AddClassHandler<GlowProgressBar>((c, _) => c.Wake());
             IsDoneProperty.Changed.AddClassHandler<GlowProgressBar>((c, _) => c.OnIsDoneChanged());
         }
 
@@ -105,8 +107,8 @@ namespace J2534RamLogger.Avalonia.Components
             if (IsDone && !_wasDone)
             {
                 _celebrate = 0; // kick the one-shot celebration
-                Wake();
             }
+            Wake();
             _wasDone = IsDone;
         }
 
