@@ -169,13 +169,15 @@ public static class LiveActivityFeed
         _lastReportUtc = default;
         ResetHistory();
         var first = Take();
-        // If the source throws or returns null, no Start is sent and no timer is created. The next
-        // Set call that leaves a single owner tries Begin again.
-        if (first == null) return;
-        _lastSentUtc = DateTime.UtcNow;
-        _lastKey = Key(first);
-        _lastSnap = first;
-        PlatformLauncher.LiveActivity(PlatformLauncher.LiveActivityOp.Start, first);
+        // If the source throws or returns null, no Start is sent here. The timer still runs, and
+        // the first Tick that gets a snapshot sends the Start.
+        if (first != null)
+        {
+            _lastSentUtc = DateTime.UtcNow;
+            _lastKey = Key(first);
+            _lastSnap = first;
+            PlatformLauncher.LiveActivity(PlatformLauncher.LiveActivityOp.Start, first);
+        }
 
         // Any earlier timer is stopped before it is replaced, so a repeated Begin never leaves two
         // timers ticking.
@@ -208,12 +210,13 @@ public static class LiveActivityFeed
             // Example: unchanged text 10 s after the last send is skipped, and at 15 s it is
             // re-sent as a refresh.
             if (key == _lastKey && now - _lastSentUtc < FreshEvery) return;
+            bool started = _lastSnap != null;
             _lastKey = key;
             _lastSentUtc = now;
             _lastSnap = snap;
-            PlatformLauncher.LiveActivity(PlatformLauncher.LiveActivityOp.Update, snap);
-            // Only Update sends are counted, not the Start sent by Begin.
-            ReportRate(now);
+            PlatformLauncher.LiveActivity(started ? PlatformLauncher.LiveActivityOp.Update : PlatformLauncher.LiveActivityOp.Start, snap);
+            // Only Update sends are counted, not the Start.
+            if (started) ReportRate(now);
         }
         catch { }
     }
