@@ -64,11 +64,11 @@ public sealed class ServedFileRetention
     /// </summary>
     public bool HasAny { get { lock (_gate) { ExpireLocked("expired"); return _plain != null; } } }
     /// <summary>
-    /// Compares against the stored VIN, which Set saved as "" for null, so Has(id, null) does not
-    /// match, although TryTake(id, null) does.
+    /// Compares against the stored VIN, which Set saved as "" for null, so Has(id, null) matches
+    /// just as TryTake(id, null) does.
     /// </summary>
     public bool Has(string rowId, string vin)
-    { lock (_gate) { ExpireLocked("expired"); return _plain != null && string.Equals(_rowId, rowId, StringComparison.Ordinal) && string.Equals(_vin, vin, StringComparison.Ordinal); } }
+    { lock (_gate) { ExpireLocked("expired"); return _plain != null && string.Equals(_rowId, rowId, StringComparison.Ordinal) && string.Equals(_vin, vin ?? "", StringComparison.Ordinal); } }
 
     /// <summary>Hold a freshly built image. Replaces any earlier hold, zeroing the previous buffer first. An empty or
     /// null input takes nothing.</summary>
