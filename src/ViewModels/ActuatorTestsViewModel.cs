@@ -49,6 +49,8 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
     /// Populate shows the "no module loaded" summary.
     /// </summary>
     private List<ActuatorTest> _all = new();
+    private int _busyCount;
+    private int _loadGen;
 
     public ActuatorTestsViewModel()
     {
@@ -67,7 +69,7 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
 
     private async Task InitializeAsync()
     {
-        IsBusy = true;
+        IsBusy = ++_busyCount > 0;
         Post("Loading actuator catalog (ActuatorCatalog: autoselect index + fleet routine/param tables)…");
         try
         {
@@ -80,7 +82,7 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
             Post(CatalogStatusText);
         }
         catch (Exception ex) { CatalogStatusText = "Catalog load failed: " + ex.Message; Post(CatalogStatusText); }
-        finally { IsBusy = false; }
+        finally { IsBusy = --_busyCount > 0; }
 
         // default selection → auto-load the first module
         var opts = PresetOptions;
@@ -98,7 +100,8 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
     /// </summary>
     private async Task LoadForPresetAsync(ActuatorEcuPreset preset)
     {
-        IsBusy = true;
+        var gen = ++_loadGen;
+        IsBusy = ++_busyCount > 0;
         Post($"Loading tests for {preset.Label}  ({preset.Platform} / {preset.Ecu})…");
         try
         {
@@ -107,6 +110,7 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
             // The lambda writes the captured list and resolved locals; both are read only after
             // the await completes.
             await Task.Run(() => list = _cat.ForEcu("", "", preset.Platform, preset.Ecu, ref resolved));
+            if (gen != _loadGen) return;
             _all = list;
             // When the catalog reports no resolved name, the preset's own "platform / ecu" pair is
             // shown instead.
@@ -115,8 +119,8 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
                 ? $"{_all.Count} test(s)/adaptation(s) loaded for {ResolvedEcuText}."
                 : "No tests found for this module — the fleet catalog files may not be present under " + AppData.DataDir + ".");
         }
-        catch (Exception ex) { _all = new List<ActuatorTest>(); Post("Load failed: " + ex.Message); }
-        finally { IsBusy = false; Populate(); }
+        catch (Exception ex) { if (gen != _loadGen) return; _all = new List<ActuatorTest>(); Post("Load failed: " + ex.Message); }
+        finally { IsBusy = --_busyCount > 0; if (gen == _loadGen) Populate(); }
     }
 
     /// <summary>
@@ -134,7 +138,8 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
         SelectedPreset = null;
         // Clearing SelectedPreset just before this does not start a load, because
         // OnSelectedPresetChanged ignores null.
-        IsBusy = true;
+        var gen = ++_loadGen;
+        IsBusy = ++_busyCount > 0;
         Post("Looking up actuator tests for identity '" + id + "' (tried as $F19E, then as a part number)…");
         try
         {
@@ -143,14 +148,15 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
             // The same trimmed text is passed both as the identifier and as the part-number
             // argument.
             await Task.Run(() => list = _cat.ForEcu(id, id, ref resolved));
+            if (gen != _loadGen) return;
             _all = list;
             ResolvedEcuText = resolved.Length > 0 ? resolved : "(no catalog match for this identity)";
             Post(_all.Count > 0
                 ? $"{_all.Count} test(s)/adaptation(s) loaded for {ResolvedEcuText}."
                 : "No catalog match for '" + id + "' — try one of the presets instead, or double-check the identifier.");
         }
-        catch (Exception ex) { _all = new List<ActuatorTest>(); Post("Lookup failed: " + ex.Message); }
-        finally { IsBusy = false; Populate(); }
+        catch (Exception ex) { if (gen != _loadGen) return; _all = new List<ActuatorTest>(); Post("Lookup failed: " + ex.Message); }
+        finally { IsBusy = --_busyCount > 0; if (gen == _loadGen) Populate(); }
     }
 
     /// <summary>
@@ -521,7 +527,7 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
     /// </summary>
     private async Task RunWithAutoConnect(Action<LogPatchClient> action)
     {
-        IsBusy = true;
+        IsBusy = ++_busyCount > 0;
         bool openedHere = false;
         try
         {
@@ -545,7 +551,7 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
                 try { ConnectionService.Instance.Disconnect(); Post("Disconnected."); } catch (Exception ex) { Post("Disconnect error: " + ex.Message); }
             // Cleared last, after any disconnect, so no command is enabled while the connection is
             // still being closed.
-            IsBusy = false;
+            IsBusy = --_busyCount > 0;
         }
     }
 }
