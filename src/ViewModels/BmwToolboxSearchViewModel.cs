@@ -117,7 +117,8 @@ namespace J2534RamLogger.Avalonia.ViewModels
             // The scan runs off the UI thread; on an exception only the status changes, and the
             // previous rows remain. A scan of a folder that is no longer the chosen one is dropped.
             try { recs = await Task.Run(() => FileIndex.Scan(folder)); }
-            catch (Exception ex) { StatusText = "scan error: " + ex.Message; return; }
+            catch (Exception ex) { if (!KisMode) StatusText = "scan error: " + ex.Message; return; }
+            if (KisMode) return;
             if (folder != FolderPath) return;
             // FilterKey joins every field with spaces, so a token can match any of them, including
             // the chassis and software fields that have no column.
