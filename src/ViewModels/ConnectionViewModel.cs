@@ -869,6 +869,7 @@ public sealed partial class ConnectionViewModel : ViewModelBase
     {
         // Clearing the list also removes the direct entry. That is why _directEntry is reset below
         // before SyncDirectEthernetEntry adds it back if it is wanted.
+        var wasDirect = _directEntry is not null && SelectedDevice == _directEntry;
         Devices.Clear();
         try
         {
@@ -891,16 +892,20 @@ public sealed partial class ConnectionViewModel : ViewModelBase
             Post("Device scan failed: " + ex.Message);
         }
 
-        // An existing selection is kept. Otherwise the last-used device is chosen, or the first
-        // device, or null when none were found.
-        if (SelectedDevice is null)
-            SelectedDevice = LastDeviceStore.PickFrom(Devices) ?? (Devices.Count > 0 ? Devices[0] : null);
+        // A selection still in the list (by identifier) moves to its fresh entry. Otherwise the
+        // last-used device is chosen, or the first device, or null when none were found.
+        SelectedDevice = Devices.FirstOrDefault(d => d.Identifier == SelectedDevice?.Identifier)
+            ?? LastDeviceStore.PickFrom(Devices) ?? (Devices.Count > 0 ? Devices[0] : null);
 
         // Resets the reconciliation baseline, so later ticks report only changes made after this
         // refresh.
         _enumeratedIds = new HashSet<string>(Devices.Select(d => d.Identifier));
         _directEntry = null;
         SyncDirectEthernetEntry();
+        if (wasDirect && _directEntry is not null)
+        {
+            SelectedDevice = _directEntry;
+        }
     }
 
     private bool CanScanWireless => !IsConnected && !IsBusy;
@@ -1376,10 +1381,10 @@ public sealed partial class ConnectionViewModel : ViewModelBase
         RxId = value.Resp.ToString("X");
         Is29Bit = value.Is29;
         var baud = value.Baud.ToString(CultureInfo.InvariantCulture);
-        // Matches a bit-rate option by prefix. 100000 matches "100000  (K-CAN)" before reaching
-        // "1000000", because that option comes first. A rate with no option is used as bare text,
+        // Matches a bit-rate option by the value before its first space. 100000 matches
+        // "100000  (K-CAN)" and not "1000000". A rate with no option is used as bare text,
         // which BaudValue still parses.
-        SelectedBaud = BaudOptions.FirstOrDefault(o => o.StartsWith(baud, StringComparison.Ordinal)) ?? baud;
+        SelectedBaud = BaudOptions.FirstOrDefault(o => string.Equals(o.Split(' ')[0], baud, StringComparison.Ordinal)) ?? baud;
     }
 
     partial void OnVoltageTextChanged(string value) => OnPropertyChanged(nameof(ShowVoltage));
