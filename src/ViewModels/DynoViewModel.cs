@@ -484,6 +484,8 @@ public sealed partial class DynoViewModel : ViewModelBase
                 // Skips the coordinator, which was written above, so it is not written twice.
                 if (ReferenceEquals(row, coordRow)) continue; // already set above
                 var m = row.Module;
+                // Status-only rows are read by Check Status and never written.
+                if (!m.IsWriteRole) continue;
                 if (!m.HasAddr)
                 {
                     Post($"  {row.Ecu}: no CAN address, skipped");
