@@ -787,9 +787,9 @@ public sealed partial class MapRowVm : GenericRowVm
             }
             return first;
         }
-        // Under the other operations the current text is parsed under the current operation, and
-        // the parser's message or a generic one is returned.
-        if (!TryGetScalar(out _, out var err1)) return err1 ?? "Not a valid value.";
+        // Under the other operations a touched draft's text is parsed under the current operation,
+        // and the parser's message or a generic one is returned.
+        if (Touched && !TryGetScalar(out _, out var err1)) return err1 ?? "Not a valid value.";
         return null;
     }
 
