@@ -16,6 +16,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using J2534RamLogger.Avalonia.Services;
 using J2534RamLogger.Avalonia.ViewModels;
 
@@ -97,7 +98,8 @@ public partial class ChannelPickerSheetView : UserControl
         vm.StatusText = $"Unpacking {chosen.Title}…";
         // Materialise runs on the thread pool and reports progress through StatusText. A null path
         // means nothing is loaded.
-        var path = await Task.Run(() => LoggerPackService.Materialise(chosen, m => vm.StatusText = m));
+        var path = await Task.Run(() => LoggerPackService.Materialise(chosen,
+            m => Dispatcher.UIThread.Post(() => vm.StatusText = m)));
         if (path != null) vm.LoadCfg(path);
     }
 
