@@ -109,9 +109,9 @@ public partial class FlashCustomisationsView : UserControl
 
             var warnBadge = new global::Avalonia.Controls.Border();
             children.Add(warnBadge);
-            // Visibility follows SafeToApply alone; the text it shows comes from FixHint, so the
-            // badge can be visible with empty text if FixHint is empty.
-            warnBadge.Bind(global::Avalonia.Visual.IsVisibleProperty, new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Property(new global::Avalonia.Data.Core.ClrPropertyInfo("SafeToApply", o => ((global::J2534RamLogger.Avalonia.ViewModels.TuneOptionVm)o).SafeToApply, null, typeof(bool)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
+            // Visibility follows the negation of SafeToApply alone; the text it shows comes from
+            // FixHint, so the badge can be visible with empty text if FixHint is empty.
+            warnBadge.Bind(global::Avalonia.Visual.IsVisibleProperty, new global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension(new global::Avalonia.Data.CompiledBindingPathBuilder().Not().Property(new global::Avalonia.Data.Core.ClrPropertyInfo("SafeToApply", o => ((global::J2534RamLogger.Avalonia.ViewModels.TuneOptionVm)o).SafeToApply, null, typeof(bool)), global::Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings.PropertyInfoAccessorFactory.CreateInpcPropertyAccessor).Build()));
             warnBadge.Background = new global::Avalonia.Media.Immutable.ImmutableSolidColorBrush(870361406u);
             // The border uses the theme's warning brush, and the text below uses the same key, so
             // the outline and the label always match.
