@@ -81,7 +81,7 @@ public partial class FlashCustomisationsView : UserControl
     public void OnCopy(object? sender, RoutedEventArgs e)
     {
         // Returns without changing the clipboard when there is no view model or the list is empty.
-        if ((this.DataContext as FlashCustomisationsViewModel)?.PatchList.FirstOrDefault() is not { } row) return;
+        if ((this.DataContext as FlashCustomisationsViewModel) is not { } vm || (vm.SelectedPatch ?? vm.PatchList.FirstOrDefault()) is not { } row) return;
         _clipboard = new FlashCustomisation
         {
             Name = row.Name + " (Copy)",
