@@ -57,8 +57,12 @@ public partial class FlashView : UserControl
         var fileSize = new TextBlock();
         header.Children.Add(fileSize);
         Grid.SetColumn(fileSize, 2);
-        // N0 adds group separators and drops decimals, so a bound 1536 is shown as 1,536 KB.
-        fileSize.Bind(TextBlock.TextProperty, new Binding("FileSizeBytes") { StringFormat = "{0:N0} KB" });
+        // N0 adds group separators and drops decimals, so a bound 1572864 is shown as 1,536 KB.
+        fileSize.Bind(TextBlock.TextProperty, new Binding("FileSizeBytes")
+        {
+            Converter = new FuncValueConverter<object?, object?>(v => v is null ? null : (object)(global::System.Convert.ToDouble(v, global::System.Globalization.CultureInfo.InvariantCulture) / 1024)),
+            StringFormat = "{0:N0} KB"
+        });
         fileSize.FontSize = 11.5;
         // A resource observable is used instead of a fixed brush, so the colour follows changes to
         // the resource or theme.
