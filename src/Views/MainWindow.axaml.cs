@@ -204,7 +204,7 @@ public partial class MainWindow : Window
         var offset = container.TranslatePoint(new(0, 0), NavHost) ?? default;
         NavHighlight.Width = container.Bounds.Width;
         NavHighlight.Height = container.Bounds.Height;
-        NavHighlight.RenderTransform = TransformOperations.Parse($"translate({offset.X}px,{offset.Y}px)");
+        NavHighlight.RenderTransform = TransformOperations.Parse(FormattableString.Invariant($"translate({offset.X}px,{offset.Y}px)"));
         NavHighlight.IsVisible = true;
     }
 }
