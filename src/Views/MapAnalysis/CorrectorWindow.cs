@@ -311,6 +311,8 @@ internal sealed class CorrectorWindow : global::Avalonia.Controls.Window
         FillFromGrid(pick.ResultGrid);
         _loadedDef = pick.ResultDef;
         _loadedBinPath = pick.ResultBinPath;
+        _map = null; _result = null;
+        _btnCopy.IsEnabled = _btnCopyDelta.IsEnabled = _btnWrite.IsEnabled = false;
         if (!string.IsNullOrEmpty(pick.XName)) PickLoose(_cbX, pick.XName!);
         if (!string.IsNullOrEmpty(pick.YName)) PickLoose(_cbY, pick.YName!);
         // The map is parsed quietly right after the boxes are filled, so a bad grid gives no
@@ -350,7 +352,8 @@ internal sealed class CorrectorWindow : global::Avalonia.Controls.Window
         // A new map makes any old correction meaningless, so the cache and the copy buttons are
         // cleared.
         _map = res; _result = null;
-        _btnCopy.IsEnabled = _btnCopyDelta.IsEnabled = false;
+        if (!quiet) { _loadedDef = null; _loadedBinPath = null; }
+        _btnCopy.IsEnabled = _btnCopyDelta.IsEnabled = _btnWrite.IsEnabled = false;
         // The view goes back to the plain map under _suppress, so OnLayerChange does not try to
         // compute against the new map.
         _suppress = true; _layer.SelectedIndex = 0; _suppress = false;
