@@ -50,6 +50,7 @@ internal sealed class MapPickerWindow : Window
     /// again.
     /// </summary>
     byte[]? _bin;
+    string? _binFile;
     /// <summary>
     /// Format tag: set to "a2l" here, otherwise written back by MapPack.ParseCsv through ref, and
     /// compared against "damos" and "compact" below.
@@ -152,8 +153,8 @@ internal sealed class MapPickerWindow : Window
     {
         // Returns false quietly when the path is empty or missing; a read failure also gives false
         // and leaves _bin null, so the next call tries again.
-        if (_bin != null) return true; if (string.IsNullOrEmpty(_binPath.Text) || !File.Exists(_binPath.Text)) return false;
-        try { _bin = File.ReadAllBytes(_binPath.Text); return true; } catch { return false; }
+        if (_bin != null && _binFile == _binPath.Text) return true; _bin = null; if (string.IsNullOrEmpty(_binPath.Text) || !File.Exists(_binPath.Text)) return false;
+        try { _bin = File.ReadAllBytes(_binPath.Text); _binFile = _binPath.Text; return true; } catch { return false; }
     }
 
     void LoadDef(string path)
