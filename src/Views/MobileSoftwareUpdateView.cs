@@ -46,7 +46,7 @@ public partial class MobileSoftwareUpdateView : UserControl
             };
             text.Bind(TextBlock.TextProperty, new Binding("LastMapsConnectUpdateStatus"));
             text.BindClass("good", new Binding("IsUpToDate"), null);
-            text.BindClass("bad", new Binding("IsUpToDate"), null);
+            text.BindClass("bad", new Binding("!IsUpToDate"), null);
             return text;
         }
 
