@@ -42,7 +42,10 @@ public class BmwToolsTests
         Assert.Contains("SW 0000A1B2", page.ReadInfo);
 
         s.Filter = "";
+        // A scan still running when KIS mode is chosen leaves the KIS rows in place.
+        var scan = s.RescanCommand.ExecuteAsync(null);
         s.KisMode = true;
+        await scan;
         Assert.Equal(page.KisIndex!.Count, s.Rows.Count);
         s.Filter = "swfl 0000A101";
         Assert.Equal("1 Series F20; 3 Series F30", s.Rows[0].Col4);

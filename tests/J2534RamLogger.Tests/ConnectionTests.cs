@@ -99,6 +99,11 @@ public class ConnectionTests
         bar.IsGenericJ2534 = true;
         Assert.Empty(bar.Devices);
         Assert.False(Svc.CanConnectWithLastSettings);
+        // A module's bit rate picks the option of that very rate, not one it is a prefix of.
+        var kept = (bar.SelectedModule, bar.TxId, bar.RxId, bar.Is29Bit, bar.SelectedBaud);
+        bar.SelectedModule = new CanEcu { Name = "K-CAN", Req = 0x6F1, Resp = 0x6F9, Baud = 50000 };
+        Assert.Equal("50000", bar.SelectedBaud);
+        (bar.SelectedModule, bar.TxId, bar.RxId, bar.Is29Bit, bar.SelectedBaud) = kept;
     }
 
     [Fact]
