@@ -11,9 +11,9 @@ namespace J2534RamLogger.Avalonia.Views;
 
 public partial class AdvancedRamLogView : UserControl
 {
-    private partial class XamlClosure_4
+    private partial class ProcessingStatusBuilder
     {
-        public static object Build_3(global::System.IServiceProvider _)
+        public static object BuildProcessingStatusText(global::System.IServiceProvider _)
         {
             var obj = new SelectableTextBlock();
             {

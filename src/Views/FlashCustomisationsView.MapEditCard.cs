@@ -1,12 +1,12 @@
 /*
  * Builds the visual tree of one calibration-edit card in code: a bordered Border holding a
- * vertical StackPanel with a header, notes, a risk box, an editor panel and a result. Build_6
+ * vertical StackPanel with a header, notes, a risk box, an editor panel and a result. BuildMapEditCard
  * creates every control through one shared context, brackets each control with BeginInit and
  * EndInit, and keeps a parent stack that its local helpers push and pop in strictly nested order.
  * Nearly every text, visibility flag, enabled state and command comes from compiled bindings on
  * property infos supplied by XamlIlHelpers, so the card only shows and drives view-model state.
  * Repeated parts (operations, presets, map column labels and rows) go to ItemsControls as deferred
- * templates built by Build_7 to Build_13. The map's Copy and Paste buttons call handlers on the
+ * templates built by BuildOperationsPanel to BuildMapGridRow. The map's Copy and Paste buttons call handlers on the
  * root view.
  */
 using System;
@@ -30,15 +30,15 @@ namespace J2534RamLogger.Avalonia.Views;
 
 public partial class FlashCustomisationsView : UserControl
 {
-    private partial class XamlClosure_19
+    private partial class CardBuilders
     {
         /// <summary>
         /// Returns the finished card. It is unsafe only because it takes the addresses of the
-        /// static Build_7 to Build_13 methods as function pointers. Every local helper shares the
+        /// static BuildOperationsPanel to BuildMapGridRow methods as function pointers. Every local helper shares the
         /// context created next, so each must leave its parent stack and ProvideTargetProperty as
         /// it found them.
         /// </summary>
-        public static unsafe object Build_6(IServiceProvider serviceProvider)
+        public static unsafe object BuildMapEditCard(IServiceProvider serviceProvider)
         {
             var context = CreateContext(serviceProvider);
 
@@ -215,10 +215,10 @@ public partial class FlashCustomisationsView : UserControl
             var operations = Open(editor, new ItemsControl());
             BindTo(operations, ItemsControl.ItemsSourceProperty, CompiledAvaloniaXaml.XamlIlHelpers.lgj());
             BindTo(operations, Visual.IsVisibleProperty, CompiledAvaloniaXaml.XamlIlHelpers.lgl());
-            operations.ItemsPanel = PanelTemplate((nint)(delegate*<IServiceProvider, object>)&Build_7);
-            // Each MapOpVm item is built from Build_8, and the items are laid out in the panel
-            // from Build_7.
-            operations.ItemTemplate = DataTemplateFor(typeof(MapOpVm), (nint)(delegate*<IServiceProvider, object>)&Build_8);
+            operations.ItemsPanel = PanelTemplate((nint)(delegate*<IServiceProvider, object>)&BuildOperationsPanel);
+            // Each MapOpVm item is built from BuildOperationButton, and the items are laid out in the panel
+            // from BuildOperationsPanel.
+            operations.ItemTemplate = DataTemplateFor(typeof(MapOpVm), (nint)(delegate*<IServiceProvider, object>)&BuildOperationButton);
             Close(operations);
 
             // Only column 1 is Star. For example, if the stepper is 300 wide, the two step buttons
@@ -276,8 +276,8 @@ public partial class FlashCustomisationsView : UserControl
 
             var presets = Open(editor, new ItemsControl());
             BindTo(presets, ItemsControl.ItemsSourceProperty, CompiledAvaloniaXaml.XamlIlHelpers.lhk());
-            presets.ItemsPanel = PanelTemplate((nint)(delegate*<IServiceProvider, object>)&Build_9);
-            presets.ItemTemplate = DataTemplateFor(typeof(PresetChip), (nint)(delegate*<IServiceProvider, object>)&Build_10);
+            presets.ItemsPanel = PanelTemplate((nint)(delegate*<IServiceProvider, object>)&BuildMapPresetsPanel);
+            presets.ItemTemplate = DataTemplateFor(typeof(PresetChip), (nint)(delegate*<IServiceProvider, object>)&BuildMapPresetChip);
             Close(presets);
 
             var mapSection = Open(editor, new StackPanel());
@@ -305,16 +305,16 @@ public partial class FlashCustomisationsView : UserControl
             Close(corner);
             var columnLabels = Open(columnHeader, new ItemsControl());
             BindTo(columnLabels, ItemsControl.ItemsSourceProperty, CompiledAvaloniaXaml.XamlIlHelpers.lic());
-            columnLabels.ItemsPanel = PanelTemplate((nint)(delegate*<IServiceProvider, object>)&Build_11);
-            columnLabels.ItemTemplate = DataTemplateFor(typeof(string), (nint)(delegate*<IServiceProvider, object>)&Build_12);
+            columnLabels.ItemsPanel = PanelTemplate((nint)(delegate*<IServiceProvider, object>)&BuildColumnLabelsPanel);
+            columnLabels.ItemTemplate = DataTemplateFor(typeof(string), (nint)(delegate*<IServiceProvider, object>)&BuildColumnLabel);
             Close(columnLabels);
             Close(columnHeader);
 
             // No ItemsPanel is set here, so rows use the default vertical panel, and each
-            // MapGridRowVm is built by Build_13.
+            // MapGridRowVm is built by BuildMapGridRow.
             var rows = Open(mapGrid, new ItemsControl());
             BindTo(rows, ItemsControl.ItemsSourceProperty, CompiledAvaloniaXaml.XamlIlHelpers.lie());
-            rows.ItemTemplate = DataTemplateFor(typeof(MapGridRowVm), (nint)(delegate*<IServiceProvider, object>)&Build_13);
+            rows.ItemTemplate = DataTemplateFor(typeof(MapGridRowVm), (nint)(delegate*<IServiceProvider, object>)&BuildMapGridRow);
             Close(rows);
             Close(mapGrid);
             Close(mapScroller);
@@ -376,7 +376,7 @@ public partial class FlashCustomisationsView : UserControl
             Close(content);
 
             // Pops the card pushed at the start, leaving the context stack as it was before
-            // Build_6 ran.
+            // BuildMapEditCard ran.
             context.PopParent();
             ((ISupportInitialize)card).EndInit();
             return card;

@@ -22,12 +22,12 @@ namespace J2534RamLogger.Avalonia.Views;
 
 public partial class FlashCustomisationsView : UserControl
 {
-    private partial class XamlClosure_19 {
+    private partial class CardBuilders {
         /// <summary>
         /// Returns a new, empty WrapPanel on every call, so no two users share one panel instance;
         /// children are added by whoever receives it.
         /// </summary>
-        public static object Build_18(IServiceProvider serviceProvider) {
+        public static object BuildSettingPresetsPanel(IServiceProvider serviceProvider) {
             var rootInstance = new global::Avalonia.Controls.WrapPanel();
             return rootInstance;
         }
@@ -36,7 +36,7 @@ public partial class FlashCustomisationsView : UserControl
         /// Builds one option chip whose look, text and click action all follow a single
         /// TuneOptionVm.
         /// </summary>
-        public static object Build_19(IServiceProvider serviceProvider) {
+        public static object BuildSettingPresetChip(IServiceProvider serviceProvider) {
             // The "chip" class is fixed for styling, while the "accent" class below comes and goes
             // with the option's selection.
             var chipButton = new global::Avalonia.Controls.Button { Classes = { "chip" } };
@@ -56,9 +56,9 @@ public partial class FlashCustomisationsView : UserControl
         }
 
         /// <summary>
-        /// Same as Build_18: each call yields a separate, empty WrapPanel.
+        /// Same as BuildSettingPresetsPanel: each call yields a separate, empty WrapPanel.
         /// </summary>
-        public static object Build_20(IServiceProvider serviceProvider) {
+        public static object BuildMapSetsPanel(IServiceProvider serviceProvider) {
             var rootInstance = new global::Avalonia.Controls.WrapPanel();
             return rootInstance;
         }
@@ -67,7 +67,7 @@ public partial class FlashCustomisationsView : UserControl
         /// Builds one option row: a checkbox followed by three badges, laid out left to right in
         /// the order they are added to children.
         /// </summary>
-        public static object Build_21(IServiceProvider serviceProvider) {
+        public static object BuildMapSetRow(IServiceProvider serviceProvider) {
             // The 10-unit right margin keeps rows apart when several sit side by side, and Spacing
             // 2 keeps the badges close to the checkbox.
             var rootInstance = new global::Avalonia.Controls.StackPanel { Orientation = global::Avalonia.Layout.Orientation.Horizontal, Spacing = 2d, Margin = new global::Avalonia.Thickness(0d, 0d, 10d, 2d) };
@@ -154,7 +154,7 @@ public partial class FlashCustomisationsView : UserControl
         /// Builds one warning line for a list of messages; the item itself is the bound value, not
         /// a property on it.
         /// </summary>
-        public static object Build_22(IServiceProvider serviceProvider) {
+        public static object BuildMessageLine(IServiceProvider serviceProvider) {
             var rootInstance = new global::Avalonia.Controls.TextBlock();
             // A CompiledBindingExtension with no path binds to the whole data context, and
             // StringFormat puts a warning sign in front of it: for a context of "text X" the block

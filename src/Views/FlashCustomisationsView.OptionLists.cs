@@ -2,7 +2,7 @@
  * Builds the controls for the option lists: wrapping panels of seg and chip buttons whose content,
  * command, tooltip and accent highlight are bound to each item, and horizontal rows that pair a
  * right-aligned dim label with a list of address-map cells. Each builder returns a new control.
- * Build_13 passes its service provider on to its panel and cell builders.
+ * BuildMapGridRow passes its service provider on to its panel and cell builders.
  */
 using System;
 using Avalonia;
@@ -17,14 +17,14 @@ namespace J2534RamLogger.Avalonia.Views;
 
 public partial class FlashCustomisationsView : UserControl
 {
-    private partial class XamlClosure_19
+    private partial class CardBuilders
     {
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object BuildOperationsPanel(IServiceProvider serviceProvider)
         {
             return new WrapPanel();
         }
 
-        public static object Build_8(IServiceProvider serviceProvider)
+        public static object BuildOperationButton(IServiceProvider serviceProvider)
         {
             var button = new Button();
             button.Classes.Add("seg");
@@ -40,12 +40,12 @@ public partial class FlashCustomisationsView : UserControl
             return button;
         }
 
-        public static object Build_9(IServiceProvider serviceProvider)
+        public static object BuildMapPresetsPanel(IServiceProvider serviceProvider)
         {
             return new WrapPanel();
         }
 
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object BuildMapPresetChip(IServiceProvider serviceProvider)
         {
             var button = new Button();
             button.Classes.Add("chip");
@@ -56,7 +56,7 @@ public partial class FlashCustomisationsView : UserControl
             return button;
         }
 
-        public static object Build_11(IServiceProvider serviceProvider)
+        public static object BuildColumnLabelsPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             // Orientation is set at style priority, so a local value can still override it.
@@ -64,7 +64,7 @@ public partial class FlashCustomisationsView : UserControl
             return panel;
         }
 
-        public static object Build_12(IServiceProvider serviceProvider)
+        public static object BuildColumnLabel(IServiceProvider serviceProvider)
         {
             var textBlock = new TextBlock();
             // A binding with no path shows the data context itself, so each item's own value
@@ -78,7 +78,7 @@ public partial class FlashCustomisationsView : UserControl
             return textBlock;
         }
 
-        public static object Build_13(IServiceProvider serviceProvider)
+        public static object BuildMapGridRow(IServiceProvider serviceProvider)
         {
             var row = new StackPanel();
             row.Orientation = Orientation.Horizontal;
@@ -98,14 +98,14 @@ public partial class FlashCustomisationsView : UserControl
             var cells = new ItemsControl();
             row.Children.Add(cells);
             cells.Bind(ItemsControl.ItemsSourceProperty, new Binding("AddressMap"));
-            // Each row gets its own horizontal panel from Build_14 and one control from Build_15
+            // Each row gets its own horizontal panel from BuildMapCellsPanel and one control from BuildMapCell
             // for each MapCellVm.
-            cells.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_14(serviceProvider));
-            cells.ItemTemplate = new FuncDataTemplate<MapCellVm>((_, _) => (Control)Build_15(serviceProvider));
+            cells.ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildMapCellsPanel(serviceProvider));
+            cells.ItemTemplate = new FuncDataTemplate<MapCellVm>((_, _) => (Control)BuildMapCell(serviceProvider));
             return row;
         }
 
-        public static object Build_14(IServiceProvider serviceProvider)
+        public static object BuildMapCellsPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Style);

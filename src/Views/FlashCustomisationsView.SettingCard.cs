@@ -33,14 +33,14 @@ namespace J2534RamLogger.Avalonia.Views
 {
     public partial class FlashCustomisationsView : UserControl
     {
-        private partial class XamlClosure_19
+        private partial class CardBuilders
         {
             /// <summary>
             /// Each call returns a new, independent card, so every bound item gets its own
             /// controls. serviceProvider is not used directly here; it is captured by the templates
-            /// that call Build_18 to Build_22.
+            /// that call BuildSettingPresetsPanel to BuildMessageLine.
             /// </summary>
-            public static object Build_17(IServiceProvider serviceProvider)
+            public static object BuildSettingCard(IServiceProvider serviceProvider)
             {
                 var card = new Border
                 {
@@ -188,13 +188,13 @@ namespace J2534RamLogger.Avalonia.Views
                 unit.Classes.Add("dim");
                 editor.Children.Add(unit);
 
-                // Build_18 supplies the panel that lays out the chips, and Build_19 builds one
+                // BuildSettingPresetsPanel supplies the panel that lays out the chips, and BuildSettingPresetChip builds one
                 // chip per item. The template ignores its arguments, so each chip gets its data
                 // only through the DataContext of its item container.
                 var presets = new ItemsControl
                 {
-                    ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_18(serviceProvider)),
-                    ItemTemplate = new FuncDataTemplate<PresetChip>((_, _) => (Control)Build_19(serviceProvider))
+                    ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildSettingPresetsPanel(serviceProvider)),
+                    ItemTemplate = new FuncDataTemplate<PresetChip>((_, _) => (Control)BuildSettingPresetChip(serviceProvider))
                 };
                 presets.Bind(ItemsControl.ItemsSourceProperty, new Binding("Presets"));
                 content.Children.Add(presets);
@@ -210,12 +210,12 @@ namespace J2534RamLogger.Avalonia.Views
                 mapSetsLabel.Classes.Add("dim");
                 mapSetsSection.Children.Add(mapSetsLabel);
 
-                // Same pattern as the presets, with Build_20 laying out the map sets and Build_21
+                // Same pattern as the presets, with BuildMapSetsPanel laying out the map sets and BuildMapSetRow
                 // building one row per MapSetVm.
                 var mapSets = new ItemsControl
                 {
-                    ItemsPanel = new FuncTemplate<Panel>(() => (Panel)Build_20(serviceProvider)),
-                    ItemTemplate = new FuncDataTemplate<MapSetVm>((_, _) => (Control)Build_21(serviceProvider))
+                    ItemsPanel = new FuncTemplate<Panel>(() => (Panel)BuildMapSetsPanel(serviceProvider)),
+                    ItemTemplate = new FuncDataTemplate<MapSetVm>((_, _) => (Control)BuildMapSetRow(serviceProvider))
                 };
                 mapSets.Bind(ItemsControl.ItemsSourceProperty, new Binding("MapSets"));
                 mapSetsSection.Children.Add(mapSets);
@@ -302,11 +302,11 @@ namespace J2534RamLogger.Avalonia.Views
                 previewWarning.Classes.Add("warn");
                 content.Children.Add(previewWarning);
 
-                // No ItemsPanel is set here, so the default vertical stack is used, and Build_22
+                // No ItemsPanel is set here, so the default vertical stack is used, and BuildMessageLine
                 // builds one control per string in PreviewLines.
                 var previewLines = new ItemsControl
                 {
-                    ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)Build_22(serviceProvider))
+                    ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)BuildMessageLine(serviceProvider))
                 };
                 previewLines.Bind(ItemsControl.ItemsSourceProperty, new Binding("PreviewLines"));
                 // Visibility follows HasPreviewLines rather than HasPreview, so these lines can
