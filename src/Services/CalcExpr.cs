@@ -388,12 +388,12 @@ public sealed class CalcExpr
 
     // ---------------------------------------------------------------- lexer
 
-    enum K { Num, Id, Ref, Op, LParen, RParen, Comma, End }
+    enum TokenKind { Num, Id, Ref, Op, LParen, RParen, Comma, End }
     /// <summary>
     /// Pos is the character offset into the formula that error messages point to. Num is filled in
     /// only for number tokens.
     /// </summary>
-    readonly record struct Tok(K Kind, string Text, int Pos, double Num = 0);
+    readonly record struct Tok(TokenKind Kind, string Text, int Pos, double Num = 0);
 
     /// <summary>
     /// Works in two stages. The constructor turns the whole text into the _t list, which always
@@ -441,7 +441,7 @@ public sealed class CalcExpr
                     }
                     // The name is trimmed, so [ Engine speed ] looks up "Engine speed". Because a
                     // doubled ]] stands for one ], [a]]b] gives the name "a]b".
-                    _t.Add(new Tok(K.Ref, sb.ToString().Trim(), pos));
+                    _t.Add(new Tok(TokenKind.Ref, sb.ToString().Trim(), pos));
                     continue;
                 }
                 // A number starts with a digit, or with a dot followed by a digit, so .5 is
@@ -464,7 +464,7 @@ public sealed class CalcExpr
                     // point, leaving the comma free to separate function arguments.
                     if (!double.TryParse(num, NumberStyles.Float, CultureInfo.InvariantCulture, out double v))
                         throw new CalcException($"'{num}' is not a valid number.", pos);
-                    _t.Add(new Tok(K.Num, num, pos, v));
+                    _t.Add(new Tok(TokenKind.Num, num, pos, v));
                     continue;
                 }
                 // Names are case-insensitive later on, and char.IsLetter also accepts letters
@@ -472,7 +472,7 @@ public sealed class CalcExpr
                 if (char.IsLetter(c) || c == '_')
                 {
                     while (i < _s.Length && (char.IsLetterOrDigit(_s[i]) || _s[i] == '_')) i++;
-                    _t.Add(new Tok(K.Id, _s.Substring(pos, i - pos), pos));
+                    _t.Add(new Tok(TokenKind.Id, _s.Substring(pos, i - pos), pos));
                     continue;
                 }
                 // Two-character operators are checked before single characters so that <= is not
@@ -480,24 +480,24 @@ public sealed class CalcExpr
                 string two = i + 1 < _s.Length ? _s.Substring(i, 2) : "";
                 if (two is "<=" or ">=" or "==" or "!=" or "&&" or "||")
                 {
-                    _t.Add(new Tok(K.Op, two, pos));
+                    _t.Add(new Tok(TokenKind.Op, two, pos));
                     i += 2;
                     continue;
                 }
                 switch (c)
                 {
                     case '+' or '-' or '*' or '/' or '%' or '^' or '<' or '>' or '!':
-                        _t.Add(new Tok(K.Op, c.ToString(), pos)); i++; break;
-                    case '(': _t.Add(new Tok(K.LParen, "(", pos)); i++; break;
-                    case ')': _t.Add(new Tok(K.RParen, ")", pos)); i++; break;
-                    case ',': _t.Add(new Tok(K.Comma, ",", pos)); i++; break;
+                        _t.Add(new Tok(TokenKind.Op, c.ToString(), pos)); i++; break;
+                    case '(': _t.Add(new Tok(TokenKind.LParen, "(", pos)); i++; break;
+                    case ')': _t.Add(new Tok(TokenKind.RParen, ")", pos)); i++; break;
+                    case ',': _t.Add(new Tok(TokenKind.Comma, ",", pos)); i++; break;
                     default:
                         throw new CalcException($"Unexpected character '{c}'.", pos);
                 }
             }
             // The End token sits just past the last character, so "ends too soon" errors point to
             // the end of the formula.
-            _t.Add(new Tok(K.End, "", _s.Length));
+            _t.Add(new Tok(TokenKind.End, "", _s.Length));
         }
 
         Tok Cur => _t[_p];
@@ -507,7 +507,7 @@ public sealed class CalcExpr
         /// </summary>
         bool IsOp(params string[] ops)
         {
-            if (Cur.Kind != K.Op) return false;
+            if (Cur.Kind != TokenKind.Op) return false;
             foreach (var o in ops) if (Cur.Text == o) return true;
             return false;
         }
@@ -518,8 +518,8 @@ public sealed class CalcExpr
         public Node ParseAll()
         {
             var n = Or();
-            if (Cur.Kind != K.End)
-                throw new CalcException(Cur.Kind == K.RParen ? "There is a ) with no matching (." : $"Unexpected '{Cur.Text}' here -- is an operator missing before it?", Cur.Pos);
+            if (Cur.Kind != TokenKind.End)
+                throw new CalcException(Cur.Kind == TokenKind.RParen ? "There is a ) with no matching (." : $"Unexpected '{Cur.Text}' here -- is an operator missing before it?", Cur.Pos);
             return n;
         }
 
@@ -592,11 +592,11 @@ public sealed class CalcExpr
             var t = Cur;
             switch (t.Kind)
             {
-                case K.Num:
+                case TokenKind.Num:
                     _p++;
                     return new Const(t.Num);
 
-                case K.Ref:
+                case TokenKind.Ref:
                 {
                     _p++;
                     // An unknown name fails at its [ position. Refs compares names exactly, so two
@@ -607,24 +607,24 @@ public sealed class CalcExpr
                     return new Ref(col);
                 }
 
-                case K.LParen:
+                case TokenKind.LParen:
                 {
                     _p++;
                     var n = Or();
                     // The error points at the ( that was left unclosed.
-                    if (Cur.Kind != K.RParen) throw new CalcException("A ( is missing its closing ).", t.Pos);
+                    if (Cur.Kind != TokenKind.RParen) throw new CalcException("A ( is missing its closing ).", t.Pos);
                     _p++;
                     return n;
                 }
 
-                case K.Id:
+                case TokenKind.Id:
                 {
                     _p++;
                     // Names are lowercased, so PI and Sqrt( work. Without a following ( only pi,
                     // e, t and i are allowed. A function name written without brackets gets the
                     // square-bracket hint instead.
                     string id = t.Text.ToLowerInvariant();
-                    if (Cur.Kind != K.LParen)
+                    if (Cur.Kind != TokenKind.LParen)
                     {
                         switch (id)
                         {
@@ -642,23 +642,23 @@ public sealed class CalcExpr
                     // An empty list such as abs() passes this stage, so that Need can report it as
                     // the wrong number of arguments. argPos keeps where each argument starts, so
                     // errors about the second argument can point at it.
-                    if (Cur.Kind != K.RParen)
+                    if (Cur.Kind != TokenKind.RParen)
                     {
                         while (true)
                         {
                             argPos.Add(Cur.Pos);
                             args.Add(Or());
-                            if (Cur.Kind != K.Comma) break;
+                            if (Cur.Kind != TokenKind.Comma) break;
                             _p++;
                         }
                     }
-                    if (Cur.Kind != K.RParen) throw new CalcException($"The call to {t.Text}( is missing its closing ).", t.Pos);
+                    if (Cur.Kind != TokenKind.RParen) throw new CalcException($"The call to {t.Text}( is missing its closing ).", t.Pos);
                     _p++;
                     return MakeCall(id, t, args, argPos);
                 }
 
                 default:
-                    throw new CalcException(t.Kind == K.End ? "The formula ends too soon -- something is missing after the last operator." : $"Unexpected '{t.Text}' here.", t.Pos);
+                    throw new CalcException(t.Kind == TokenKind.End ? "The formula ends too soon -- something is missing after the last operator." : $"Unexpected '{t.Text}' here.", t.Pos);
             }
         }
 

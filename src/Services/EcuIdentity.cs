@@ -21,17 +21,17 @@ public static class EcuIdentity
     public static string ReadDid(LogPatchClient client, ushort did)
     {
         // Identity DIDs never change within a session, so once answered we serve the cached copy.
-        var done = did >= 0xF100 && did <= 0xF1FF;
+        var isIdentityDid = did >= 0xF100 && did <= 0xF1FF;
         // When the lease blocks I/O nothing is sent: a cached identity DID is decoded, and
         // anything else comes back empty.
         if (client.IoBlockedByLease)
         {
             // The line is blocked: only an identity answer already cached can be served.
-            if (done && client.TryGetCachedIdentity(did, out var cached)) return DecodeDid(cached);
+            if (isIdentityDid && client.TryGetCachedIdentity(did, out var cached)) return DecodeDid(cached);
             return "";
         }
         byte[]? r;
-        if (done)
+        if (isIdentityDid)
         {
             // The check, the request and the store all happen under one lock, so two threads
             // asking for the same DID send only one request.
@@ -203,11 +203,11 @@ public static class EcuIdentity
         catch { return null; }
         if (r == null || r.Length < 6 || r[0] != 0x62) return null;
         // routes by the addressed ECU like every other read here
-        var sgbd = client.IsBmwDCan ? client.BmwDCanTarget : client.IsBmwEnet ? client.BmwEnetTarget : (byte)0x12;
+        var target = client.IsBmwDCan ? client.BmwDCanTarget : client.IsBmwEnet ? client.BmwEnetTarget : (byte)0x12;
         var record = new[] { r[3], r[4], r[5] };
         // The catalog is loaded before its sections are counted.
         meas.EnsureLoaded();
-        var name = MeasCatalog.LookupBmwF150Sgbd(sgbd, record);
+        var name = MeasCatalog.LookupBmwF150Sgbd(target, record);
         if (name == null) return null;
         // A known SGBD name is returned only when the catalog has entries under "bmw_sgbd::"
         // followed by that name.

@@ -679,7 +679,7 @@ public static class UpdateService
             Directory.CreateDirectory(dir);
             var apk = Path.Combine(dir, m.File);
             log.Post("⇣ Downloading version " + m.Version + " (" + (m.Size / (1024 * 1024)) + " MB)…");
-            hsb("update: downloading " + m.File);
+            MirrorProgress("update: downloading " + m.File);
             ds.Begin("Galsatix Toolbox " + m.Version);
             try
             {
@@ -693,7 +693,7 @@ public static class UpdateService
                 }
             }
             finally { ds.End("Galsatix Toolbox " + m.Version); }
-            hsb("update: downloaded, checking size and checksum");
+            MirrorProgress("update: downloaded, checking size and checksum");
 
             var size = new FileInfo(apk).Length;
             if (size != m.Size) throw new InvalidDataException("the download is " + size + " bytes, expected " + m.Size);
@@ -704,17 +704,17 @@ public static class UpdateService
             var why = AndroidUpdateHooks.VerifyApk(apk, m);
             if (why != null) throw new InvalidDataException(why);
 
-            hsb("update: verified OK, handing to the system installer");
+            MirrorProgress("update: verified OK, handing to the system installer");
             log.PostGood("✓ Update verified. Android will now ask you to install version " + m.Version + ".");
 
             // InstallApk hands the file to the system installer; what it returns
             // is said to the user.
-            var not = AndroidUpdateHooks.InstallApk(apk);
-            if (!string.IsNullOrEmpty(not)) { log.Post(not); hsb("update: " + not); }  // it says itself what happens next
+            var note = AndroidUpdateHooks.InstallApk(apk);
+            if (!string.IsNullOrEmpty(note)) { log.Post(note); MirrorProgress("update: " + note); }  // it says itself what happens next
         }
         catch (Exception ex)
         {
-            hsb("update: NOT installed: " + ex.Message);
+            MirrorProgress("update: NOT installed: " + ex.Message);
             log.PostError("⚠ The update was NOT installed: " + ex.Message +
                 ". The app is unchanged. You can download the new version by hand: " + manual);
             try { Directory.Delete(dir, true); } catch { }
@@ -775,7 +775,7 @@ public static class UpdateService
     }
 
     // Progress lines passed on to the Android side when it listens; nothing otherwise.
-    internal static void hsb(string t)
+    internal static void MirrorProgress(string t)
     {
         try
         {

@@ -51,10 +51,10 @@ public static partial class VagHwIndex
 
     /// <summary>The versions after <paramref name="running"/>, oldest first: those with a container, and those
     /// known only from the factory data.</summary>
-    public static void NewerThan(VagHwInfo hw, string running, out string[] newer, out string[] collectionOnly)
+    public static void NewerThan(VagHwInfo hw, string running, out string[] newer, out string[] factoryOnly)
     {
         bool After(string v) => string.CompareOrdinal(v, running) > 0;
         newer = [.. hw.FlashVersions.Where(After).Order(StringComparer.Ordinal)];
-        collectionOnly = [.. hw.OdisVersions.Where(After).Except(hw.FlashVersions).Order(StringComparer.Ordinal)];
+        factoryOnly = [.. hw.OdisVersions.Where(After).Except(hw.FlashVersions).Order(StringComparer.Ordinal)];
     }
 }

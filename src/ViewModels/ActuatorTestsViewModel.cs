@@ -486,24 +486,24 @@ public sealed partial class ActuatorTestsViewModel : ViewModelBase
         var wantId = (t.Platform + " / " + t.Ecu).Trim();
         if (t.Platform.Length == 0 || t.Ecu.Length == 0) wantId = (ResolvedEcuText ?? "").Trim();
         var hw = ""; var sw = ""; var idText = "";
-        var connodd = "";
+        var connectedId = "";
         // A failed identity read leaves hw, sw and idText empty; with no resolved catalog name,
         // the safety gate below decides.
         try { (hw, sw, idText) = EcuIdentity.ReadAll(client); } catch { /* decided below by the safety gate */ }
         // ReadAll gives (F197, F19E, F187): the connected unit's F19E and part number are resolved
-        // through the catalog index, and the name written to connodd is what gets compared with wantId.
-        try { _cat.ForEcu(sw, idText, ref connodd); } catch { connodd = ""; }
-        connodd = (connodd ?? "").Trim();
+        // through the catalog index, and the name written to connectedId is what gets compared with wantId.
+        try { _cat.ForEcu(sw, idText, ref connectedId); } catch { connectedId = ""; }
+        connectedId = (connectedId ?? "").Trim();
         // Prefers the identity text with its SW number, and falls back to the HW number when the
         // unit gave no identity text.
         var probeNote = (idText.Length > 0 ? idText + (sw.Length > 0 ? " (SW " + sw + ")" : "") : "HW " + hw);
 
-        if (connodd.Length > 0)
+        if (connectedId.Length > 0)
         {
             // The comparison ignores case; any other resolved name is a definite mismatch and
             // always aborts, read-only or not.
-            if (string.Equals(connodd, wantId, StringComparison.OrdinalIgnoreCase)) return null;   // confirmed match
-            return "the connected module (" + probeNote + ") is " + connodd + ", but this test is for " + wantId
+            if (string.Equals(connectedId, wantId, StringComparison.OrdinalIgnoreCase)) return null;   // confirmed match
+            return "the connected module (" + probeNote + ") is " + connectedId + ", but this test is for " + wantId
                  + ". Connect to the right module (Tx/Rx in the connection bar) or use \"look up identity\" to load the list for the connected module.";
         }
         // Couldn't tie the device to a catalog entry. Allow a read-only test through on a best-effort basis;

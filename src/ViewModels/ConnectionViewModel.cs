@@ -662,7 +662,7 @@ public sealed partial class ConnectionViewModel : ViewModelBase
     public bool ShowSteps => !Svc.IsConnected && (IsConnecting || Svc.ConnectFailedStage > 0);
 
     // ---- Connect progress bar labels
-    private static readonly string[] BMWBar = { "Cable", "Gateway", "ECU", "Ready" };
+    private static readonly string[] GatewayBar = { "Cable", "Gateway", "ECU", "Ready" };
     private static readonly string[] J2534Bar = { "Adapter → CAN", "ECU", "Ready" };
     private static readonly string[] KlineBar = { "Adapter → K-line", "ECU", "Ready" };
     private static readonly string[] DoIpBridgeBar = { "Adapter → car", "ECU", "Ready" };
@@ -680,9 +680,9 @@ public sealed partial class ConnectionViewModel : ViewModelBase
         // raises Steps so the bar redraws.
         get
         {
-            bool bmw = GatewayRoute;
-            var labels = bmw
-                ? BMWBar
+            bool gatewayRoute = GatewayRoute;
+            var labels = gatewayRoute
+                ? GatewayBar
                 : (UseDoIp && DoIpViaAdapter) ? DoIpBridgeBar
                 : (UseDoIp ? DoIpCableBar
                 : (UseKwp && SelectedKwpPreset?.Kline == true) ? KlineBar : J2534Bar);
@@ -690,8 +690,8 @@ public sealed partial class ConnectionViewModel : ViewModelBase
             // Map the service's connect stage onto a position in the bar.
             int Pos(int st) => st switch
             {
-                1 => bmw && Svc.ConnectGatewayFound ? 2 : 1,
-                2 => bmw ? 3 : 2,
+                1 => gatewayRoute && Svc.ConnectGatewayFound ? 2 : 1,
+                2 => gatewayRoute ? 3 : 2,
                 3 => n,
                 _ => 0,
             };

@@ -206,14 +206,14 @@ namespace J2534RamLogger.Avalonia.ViewModels
             }
             // The offering's add-on notices are anchored once under the first group with map sets and are
             // then kept out of the global warnings.
-            var exhaustGroup = Groups.FirstOrDefault(g => g.Rows.Any(r => r.HasMapSets));
-            if (exhaustGroup != null)
+            var mapSetGroup = Groups.FirstOrDefault(g => g.Rows.Any(r => r.HasMapSets));
+            if (mapSetGroup != null)
             {
                 // A null warning list is treated as empty.
                 foreach (var w in match.Warnings ?? new List<string>())
                     if (FlashCustomisationsTexts.IsAddonNotice(w, match.Addon))
                     {
-                        exhaustGroup.Notices.Add(w);
+                        mapSetGroup.Notices.Add(w);
                         // Recorded so that RefreshPreview keeps the notice out of GlobalWarnings
                         // on every pass.
                         _noticeAnchored.Add(w);

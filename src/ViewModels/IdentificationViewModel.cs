@@ -500,18 +500,18 @@ public sealed partial class IdentificationViewModel : ViewModelBase
         }
 
         AddRow("item", "", "Running software", running);
-        // newer holds the later versions that have a container; collOnly holds those known only
+        // newer holds the later versions that have a container; factoryOnly holds those known only
         // from factory data.
-        VagHwIndex.NewerThan(hw, running, out var newer, out var collOnly);
+        VagHwIndex.NewerThan(hw, running, out var newer, out var factoryOnly);
 
-        // newer takes precedence over collOnly; newer[^1], its last element, is shown as the
+        // newer takes precedence over factoryOnly; newer[^1], its last element, is shown as the
         // newest.
         if (newer.Length > 0)
             AddRow("good", "", "Newer software",
                    $"version {string.Join(", ", newer)} of this exact part is in the collection  --  newest: {newer[^1]}");
-        else if (collOnly.Length > 0)
+        else if (factoryOnly.Length > 0)
             AddRow("note", "", "Newer software",
-                   $"version {string.Join(", ", collOnly)} exists in the factory data, but no container for it is in the collection.");
+                   $"version {string.Join(", ", factoryOnly)} exists in the factory data, but no container for it is in the collection.");
         else
             AddRow("good", "", "Newer software", $"none known -- {running} is the newest version of this exact part number.");
     }

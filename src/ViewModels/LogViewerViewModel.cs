@@ -465,12 +465,12 @@ namespace J2534RamLogger.Avalonia.ViewModels
             RecomputeCalcColumns();           // recorded columns survive a trim; calculated ones are recomputed over the shorter range
             // Assignments are keyed by name. TryAdd keeps the first row when a name appears more
             // than once.
-            var keep2 = new Dictionary<string, (int set, bool ownAxis, int argb)>(StringComparer.Ordinal);
-            foreach (var r in Rows) keep2.TryAdd(r.Name, (r.Set, r.OwnAxis, r.ColorArgb));
+            var prevAssignments = new Dictionary<string, (int set, bool ownAxis, int argb)>(StringComparer.Ordinal);
+            foreach (var r in Rows) prevAssignments.TryAdd(r.Name, (r.Set, r.OwnAxis, r.ColorArgb));
             ClearCompare();                 // the cut-down log no longer lines up with the loaded overlay
             BuildRows();
             foreach (var r in Rows)
-                if (keep2.TryGetValue(r.Name, out var prev))
+                if (prevAssignments.TryGetValue(r.Name, out var prev))
                 {
                     r.OwnAxis = prev.ownAxis; r.ColorArgb = prev.argb;
                     r.Set = prev.set;
@@ -603,9 +603,9 @@ namespace J2534RamLogger.Avalonia.ViewModels
             var check = EvaluateFormula(def.Formula, replacing);
             if (!check.Ok) return check.Error;
 
-            var def2 = new CalcDef(name, def.Unit.Trim(), def.Formula.Trim());
+            var trimmedDef = new CalcDef(name, def.Unit.Trim(), def.Formula.Trim());
             string? renamedFrom = editIndex >= 0 && !string.Equals(_calcs[editIndex].Name, name, StringComparison.Ordinal) ? _calcs[editIndex].Name : null;
-            if (editIndex >= 0) _calcs[editIndex] = def2; else _calcs.Add(def2);
+            if (editIndex >= 0) _calcs[editIndex] = trimmedDef; else _calcs.Add(trimmedDef);
             ApplyCalcChange(name, renamedFrom, isNew: editIndex < 0);
 
             // The saved store keeps its own order. A renamed or edited entry is removed under both
@@ -615,9 +615,9 @@ namespace J2534RamLogger.Avalonia.ViewModels
             int savedIndex = saved.FindIndex(c => string.Equals(c.Name, renamedFrom ?? name, StringComparison.OrdinalIgnoreCase));
             saved.RemoveAll(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)
                               || (renamedFrom != null && string.Equals(c.Name, renamedFrom, StringComparison.OrdinalIgnoreCase)));
-            if (savedIndex >= 0) saved.Insert(Math.Min(savedIndex, saved.Count), def2); else saved.Add(def2);
+            if (savedIndex >= 0) saved.Insert(Math.Min(savedIndex, saved.Count), trimmedDef); else saved.Add(trimmedDef);
             CalcChannelStore.Save(saved);
-            InfoText = $"Calculated channel \"{name}\" {(editIndex < 0 ? "added" : "updated")}: {def2.Formula}";
+            InfoText = $"Calculated channel \"{name}\" {(editIndex < 0 ? "added" : "updated")}: {trimmedDef.Formula}";
             return null;
         }
 

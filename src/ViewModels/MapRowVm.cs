@@ -187,8 +187,8 @@ public sealed partial class MapRowVm : GenericRowVm
                     : (Rows == 1 ? $"{Cols} values" : $"{Rows} × {Cols} cells") + " · " + _mi.Dtype;
         // The factory suffix appears only when stock values are known and the grid reports itself
         // as stock.
-        var back = _grid.StockValues != null && _grid.IsStock ? " · factory" : "";
-        InFileText = "In file: " + (IsUnavailable ? "unavailable" : state.Display ?? "") + " · " + ShapeText + back;
+        var factorySuffix = _grid.StockValues != null && _grid.IsStock ? " · factory" : "";
+        InFileText = "In file: " + (IsUnavailable ? "unavailable" : state.Display ?? "") + " · " + ShapeText + factorySuffix;
         FileNote = state.Note ?? "";
         _initialScalarText = state.Value is { } v0 ? param.FormatNumber(v0) : "";
         // The note is set only for true two-dimensional maps (both sides above 1) whose
@@ -568,8 +568,8 @@ public sealed partial class MapRowVm : GenericRowVm
             double v = 0; string? e;
             // Value chips light only for a touched scalar draft that parses; example: under Scale,
             // the 90 % chip lights when the entry parses to 90.
-            bool mid = Touched && Op != CustomisationOperation.EditCells && TryGetScalar(out v, out e);
-            c.IsActive = mid && Math.Abs(c.Value - v) < 1e-9;
+            bool scalarParses = Touched && Op != CustomisationOperation.EditCells && TryGetScalar(out v, out e);
+            c.IsActive = scalarParses && Math.Abs(c.Value - v) < 1e-9;
         }
     }
 

@@ -50,9 +50,9 @@ internal static class ChannelGridInteractions
 
         // Adds padding and clamps the result: widest 80 gives 102, widest 5 gives 30, and widest
         // 600 gives 500.
-        var width2 = Math.Clamp(widest + 22, 30, 500);
+        var fitted = Math.Clamp(widest + 22, 30, 500);
         if (columnIndex >= 0 && columnIndex < headerGrid.ColumnDefinitions.Count)
-            headerGrid.ColumnDefinitions[columnIndex].Width = new GridLength(width2);
+            headerGrid.ColumnDefinitions[columnIndex].Width = new GridLength(fitted);
     }
 
     private static double Measure(string text, double size, FontFamily family, bool bold)

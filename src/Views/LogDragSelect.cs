@@ -445,7 +445,7 @@ public static class LogDragSelect
             // A press on a row block is character selection: Shift+click extends
             // from the anchor, a plain press starts a fresh one that a drag grows.
             // Neither leaves a row highlight behind.
-            var char1 = box.Items![row]!;
+            var pressedItem = box.Items![row]!;
             // The press's character within the block.
             var charOfPress = CharAt(box, tb, e.GetPosition(box));
             // Shift extends only when an anchor exists and its item is still in the list;
@@ -459,7 +459,7 @@ public static class LogDragSelect
                 box.SelectedItems?.Clear();
                 // The anchor itself does not move, so repeated Shift+clicks each span from the
                 // same start.
-                SetRange(box, st.AnchorItem, st.AnchorChar, char1, charOfPress);
+                SetRange(box, st.AnchorItem, st.AnchorChar, pressedItem, charOfPress);
                 st.Dragging = false;
                 // Handled keeps the ListBox from turning the Shift+click into its own row range.
                 e.Handled = true;
@@ -471,7 +471,7 @@ public static class LogDragSelect
             // SelectedChars and ContextCopyText compare against later.
             st.Block = tb;
             st.Text = tb.Text;
-            st.AnchorItem = char1;         // the range grows from here
+            st.AnchorItem = pressedItem;         // the range grows from here
             st.AnchorChar = charOfPress;
             st.Dragging = true;            // a move turns it into a range or a char drag
             Dispatcher.UIThread.Post(() =>
@@ -648,10 +648,10 @@ public static class LogDragSelect
 
         // Copy is disabled when there is nothing to copy; the gesture only labels the item, and
         // Ctrl+C itself is handled by OnKeyDown.
-        var items = new MenuItem { Header = "Copy", InputGesture = new KeyGesture(Key.C, KeyModifiers.Control), IsEnabled = toCopy.Length > 0 };
-        items.Click += async (_, _) => await CopyAsync(box, toCopy);
+        var copyItem = new MenuItem { Header = "Copy", InputGesture = new KeyGesture(Key.C, KeyModifiers.Control), IsEnabled = toCopy.Length > 0 };
+        copyItem.Click += async (_, _) => await CopyAsync(box, toCopy);
         // A fresh menu is built for every request and opened on the block.
-        new ContextMenu { ItemsSource = new List<object> { items } }.Open(tb);
+        new ContextMenu { ItemsSource = new List<object> { copyItem } }.Open(tb);
     }
 
     /// <summary>What a copy should take: the character range if the selection is

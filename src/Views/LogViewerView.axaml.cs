@@ -93,7 +93,7 @@ public partial class LogViewerView : UserControl
             // getter and setter, and a null or foreign context is skipped.
             if (Vm is null) return;
             Vm.ScalesGetter = () => Chart.ScaleOverridesInUse();
-            Vm.ScalesSetter = ios => Chart.ReplaceScaleOverrides(ios);
+            Vm.ScalesSetter = scales => Chart.ReplaceScaleOverrides(scales);
         };
     }
 

@@ -115,7 +115,7 @@ public partial class MainWindow : Window
 
         // Local helper that creates one 21x21 square at the given Canvas offset, filled with the
         // captured accent brush.
-        Rectangle Slash(double left, double top)
+        Rectangle Square(double left, double top)
         {
             var rect = new Rectangle
             {
@@ -132,7 +132,7 @@ public partial class MainWindow : Window
         {
             Width = 42,
             Height = 42,
-            Children = { Slash(0, 0), Slash(21, 21) }
+            Children = { Square(0, 0), Square(21, 21) }
         };
         // SourceRect and DestinationRect are both an absolute 42x42, so the tile repeats every
         // 42px without scaling. The squares sit at (0,0) and (21,21), which leaves the other two

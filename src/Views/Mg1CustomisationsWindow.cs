@@ -123,13 +123,13 @@ public sealed class Mg1CustomisationsWindow : Window
                 {
                     // The index is column-major. For example, rpm column 3 and gear row 2 give
                     // index 32, and the error message decodes this back with i / 10 and i % 10.
-                    var byte0 = c * 10 + r; // rpm × gear
+                    var index = c * 10 + r; // rpm × gear
                     // With no current table every cell starts blank, and Apply then treats a cell
                     // left blank as "keep as supplied".
-                    var initial = input.SoundCurrent != null ? Secs(input.SoundCurrent[byte0]) : "";
+                    var initial = input.SoundCurrent != null ? Secs(input.SoundCurrent[index]) : "";
                     // Apply detects edits by comparing against this text, so retyping "1.50" as
                     // "1.5" counts as a change even though the value is the same.
-                    original[byte0] = initial;
+                    original[index] = initial;
                     var cell = new TextBox
                     {
                         Text = initial,
@@ -143,7 +143,7 @@ public sealed class Mg1CustomisationsWindow : Window
                     Grid.SetColumn(cell, c + 1);
                     Grid.SetRow(cell, r + 1);
                     grid.Children.Add(cell);
-                    cells[byte0] = cell;
+                    cells[index] = cell;
                 }
             }
             body.Children.Add(new ScrollViewer { Content = grid, HorizontalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, VerticalScrollBarVisibility = global::Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled });
