@@ -66,8 +66,7 @@ public sealed class ActuatorCatalog
             if (hit == null) return [];
             (platform, ecu) = (hit[0], hit[1]);
         }
-        var (p, e) = (platform, ecu);
-        var list = _tests.Where(t => t.Platform.Equals(p, StringComparison.OrdinalIgnoreCase) && t.Ecu.Equals(e, StringComparison.OrdinalIgnoreCase)).ToList();
+        var list = _tests.Where(t => t.Platform.Equals(platform, StringComparison.OrdinalIgnoreCase) && t.Ecu.Equals(ecu, StringComparison.OrdinalIgnoreCase)).ToList();
         if (list.Count > 0) resolved = platform + " / " + ecu;
         return list;
     }

@@ -533,7 +533,7 @@ namespace J2534RamLogger.Avalonia.ViewModels
             }
             try
             {
-                ProfileIo.SaveCfg(path, (string?)null, logged, 10);
+                ProfileIo.SaveCfg(path, null, logged, 10);
                 Post($"{logged.Count} channel(s) saved to {Path.GetFileName(path)}.");
                 // The saved file becomes the current cfg and, when a family key exists, the
                 // remembered one (subject to RememberCfg's RAM rule).
@@ -1502,10 +1502,10 @@ namespace J2534RamLogger.Avalonia.ViewModels
             Func<Variable, IComparable>? key = _sortColumn switch
             {
                 "Name" => v => v.Name ?? "",
-                "Value" => v => (IComparable)v.Cur,
+                "Value" => v => v.Cur,
                 "Unit" => v => v.Unit ?? "",
-                "Min" => v => (IComparable)NumOrNegInf(v.Min),
-                "Max" => v => (IComparable)NumOrNegInf(v.Max),
+                "Min" => v => NumOrNegInf(v.Min),
+                "Max" => v => NumOrNegInf(v.Max),
                 "Comment" => v => v.Comment ?? "",
                 "Firmware" => v => v.IdName ?? "",
                 _ => null,

@@ -326,10 +326,9 @@ namespace J2534RamLogger.Avalonia.ViewModels
                     // none.
                     if (!row.TryGetValue(out d, out err)) localErr = err ?? "Not a valid value.";
                 }
-                var pv = preview.PreviewOf(row.Id);
                 // The row combines the core preview with its own parse error and sets HasError,
                 // which is read next.
-                row.ApplyPreview(pv, localErr);
+                row.ApplyPreview(preview.PreviewOf(row.Id), localErr);
                 if (row.HasError) anyRowError = true;
             }
             foreach (var row in _generic)

@@ -28,8 +28,7 @@ public partial class FlashCustomisationsView : UserControl
         /// children are added by whoever receives it.
         /// </summary>
         public static object BuildSettingPresetsPanel(IServiceProvider serviceProvider) {
-            var rootInstance = new global::Avalonia.Controls.WrapPanel();
-            return rootInstance;
+            return new global::Avalonia.Controls.WrapPanel();
         }
 
         /// <summary>
@@ -59,8 +58,7 @@ public partial class FlashCustomisationsView : UserControl
         /// Same as BuildSettingPresetsPanel: each call yields a separate, empty WrapPanel.
         /// </summary>
         public static object BuildMapSetsPanel(IServiceProvider serviceProvider) {
-            var rootInstance = new global::Avalonia.Controls.WrapPanel();
-            return rootInstance;
+            return new global::Avalonia.Controls.WrapPanel();
         }
 
         /// <summary>

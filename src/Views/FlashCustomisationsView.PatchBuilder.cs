@@ -183,7 +183,6 @@ internal static class FlashPatchEntriesReader
         var full = Path.Combine(compiledDir!, relativePath.Replace('/', Path.DirectorySeparatorChar));
         // The error text is dropped here, so an unreadable file looks the same to the caller as
         // one with no entries.
-        var (e, _) = ReadFromJsonFile(full);
-        return e;
+        return ReadFromJsonFile(full).Entries;
     }
 }

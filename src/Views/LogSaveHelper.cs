@@ -63,8 +63,7 @@ public static class LogSaveHelper
         IStorageFile? file;
         try
         {
-            var sp = top.StorageProvider;
-            file = await StoragePickerMemory.SaveFilePickerRememberedAsync(sp, new FilePickerSaveOptions
+            file = await StoragePickerMemory.SaveFilePickerRememberedAsync(top.StorageProvider, new FilePickerSaveOptions
             {
                 Title = "Save log",
                 SuggestedFileName = suggestedName,

@@ -86,8 +86,7 @@ public partial class MainWindow : Window
         // Disabling the button stops overlapping checks while one is awaited.
         btn.IsEnabled = false;
         btn.Content = "Checking…";
-        var msg = await UpdateService.ManualCheckAsync(this);
-        btn.Content = msg;
+        btn.Content = await UpdateService.ManualCheckAsync(this);
         btn.IsEnabled = true;
         await Task.Delay(5000);
         btn.Content = "Check for updates";

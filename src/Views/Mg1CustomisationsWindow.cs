@@ -298,10 +298,9 @@ public sealed class Mg1CustomisationsWindow : Window
         // top of it.
         host.Children.Add(new Border { Background = new SolidColorBrush(Color.FromArgb(153, 0, 0, 0)) });
         host.Children.Add(card);
-        var scrim = host;
 
         // When Present returns null the call ends with null, the same outcome as Cancel.
-        IDisposable? sheet = OverlaySheet.Present(owner, scrim);
+        IDisposable? sheet = OverlaySheet.Present(owner, host);
         if (sheet == null) return null;
         // The sheet handle is disposed once a result arrives, even if awaiting the task throws.
         try
