@@ -15,8 +15,8 @@ namespace J2534RamLogger.Core;
 
 public static class BoostFfLearn
 {
-    private const int SetStride = 1024;
-    private const double DutyPerRaw = 100.0 / 65536, HpaPerRaw = 0.078125, RpmPerRaw = 0.5;
+    internal const int SetStride = 1024;
+    internal const double DutyPerRaw = 100.0 / 65536, HpaPerRaw = 0.078125, RpmPerRaw = 0.5;
 
     /// <summary>The engine-speed channels, in the order they are preferred.</summary>
     public static readonly string[] C_RPM_NAMES = ["nmot_w", "Epm_nEng"];

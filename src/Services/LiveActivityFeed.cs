@@ -103,10 +103,10 @@ public static class LiveActivityFeed
     public static PlatformLauncher.LiveActivitySnapshot Snapshot(
         IEnumerable<Variable> dashRows, bool isRecording, int rows, string status)
     {
-        // Four rows are taken, the same count as MaxChannels, and null name, value or unit become
+        // MaxChannels rows are taken, and null name, value or unit become
         // empty strings. Each channel's spark is built here, so building a snapshot also records a
         // sample.
-        var channels = dashRows.Take(4)
+        var channels = dashRows.Take(MaxChannels)
             .Select(v => new PlatformLauncher.LiveActivityChannel(
                 v.Name ?? "", v.Value ?? "", v.Unit ?? "", SparkFor(v), false))
             .ToArray();

@@ -128,7 +128,7 @@ public static class LogUploadService
         var vin = FindVin(lines);
         if (lines.Length == 0) { log.Post("⚠ Nothing to upload yet: the log is empty."); return; }
         var yes = await ConfirmDialogView.ShowAsync(owner, "Upload log to server",
-            Confirmation(lines.Length, vin, "0.1.651"), "Upload", "Cancel");
+            Confirmation(lines.Length, vin, AppData.VersionText), "Upload", "Cancel");
         if (!yes) return;
         // The flag is set only after consent, so a cancelled dialog never leaves it set.
         _busy = true;
@@ -140,12 +140,12 @@ public static class LogUploadService
             if (os.Length > 40) os = os.Substring(0, 40);
             // Gzip + seal off the UI thread — on an oversized log this is real work.
             var sealed_ = await System.Threading.Tasks.Task.Run(() => BuildSealed(
-                lines, screen, AppPlatform.Chosen ? AppPlatform.Label : "", vin, "0.1.651", os,
+                lines, screen, AppPlatform.Chosen ? AppPlatform.Label : "", vin, AppData.VersionText, os,
                 DateTime.UtcNow));
             // The network call also runs on the thread pool, and its result is read for Ok, Ref
             // and Error.
             var r = await System.Threading.Tasks.Task.Run(() => LicenseClient.UploadLog(
-                sealed_, "0.1.651", vin, AppPlatform.Chosen ? AppPlatform.Label : "", screen, os));
+                sealed_, AppData.VersionText, vin, AppPlatform.Chosen ? AppPlatform.Label : "", screen, os));
             if (r.Ok) log.PostGood("✓ Log sent to support. Reference " + r.Ref + " (quote this if you contact us).");
             else log.PostError("⚠ Could not upload the log: " + r.Error);
         }
@@ -163,7 +163,7 @@ public static class LogUploadService
             "Send this " + what + " to Brightline Tuning Co. support?\n\n"
             + "Vehicle VIN: " + (vin.Length > 0 ? vin : "not found") + "\n"
             + "Also sent: your licence key, the email it is registered to, software version "
-            + "0.1.651" + ".\n\n"
+            + AppData.VersionText + ".\n\n"
             + "It is compressed and encrypted on this device before it is sent. "
             + "Only Brightline Tuning Co. can read it.",
             "Upload", "Cancel");
@@ -182,7 +182,7 @@ public static class LogUploadService
             // Unlike the log upload, this call passes an empty seventh argument plus kind and
             // fileName.
             var r = await System.Threading.Tasks.Task.Run(() => LicenseClient.UploadLog(
-                sealed_, "0.1.651", vin, make, screen, os, "", kind, fileName));
+                sealed_, AppData.VersionText, vin, make, screen, os, "", kind, fileName));
             // Capitalises the first letter of what for the message. An empty what makes what[0]
             // throw, and the catch turns that into an error post.
             if (r.Ok) log.PostGood("✓ " + char.ToUpper(what[0]) + what.Substring(1)
@@ -225,7 +225,7 @@ public static class LogUploadService
         // The VIN comes from the app's activity log, not from the recording itself.
         var vin = FindVin(log.AllLines());
         var yes = await ConfirmDialogView.ShowAsync(owner, "Upload recording to server",
-            CsvConfirmation(path, bytes, vin, "0.1.651"), "Upload", "Cancel");
+            CsvConfirmation(path, bytes, vin, AppData.VersionText), "Upload", "Cancel");
         if (!yes) return;
         _busy = true;
         try
@@ -238,7 +238,7 @@ public static class LogUploadService
             // to 120,000,000 bytes.
             var sealed_ = await System.Threading.Tasks.Task.Run(() => LogCrypt.Seal(Gzip(File.ReadAllBytes(path))));
             var r = await System.Threading.Tasks.Task.Run(() => LicenseClient.UploadLog(
-                sealed_, "0.1.651", vin, make, screen, os, "", "csv", Path.GetFileName(path)));
+                sealed_, AppData.VersionText, vin, make, screen, os, "", "csv", Path.GetFileName(path)));
             if (r.Ok) log.PostGood("✓ Recording sent to support. Reference " + r.Ref + " (quote this if you contact us).");
             else log.PostError("⚠ Could not upload the recording: " + r.Error);
         }

@@ -450,7 +450,7 @@ public static class UpdateService
     static bool NewerHere(UpdateManifest m)
         => OperatingSystem.IsAndroid() ? IsNewerAndroid(m, AndroidUpdateHooks.InstalledBuild()) : IsNewer(m, AppData.Build);
 
-    static string CurrentVersionText => OperatingSystem.IsAndroid() ? AndroidUpdateHooks.InstalledName() : "0.1.651";
+    static string CurrentVersionText => OperatingSystem.IsAndroid() ? AndroidUpdateHooks.InstalledName() : AppData.VersionText;
 
     // The user asked about updates from the menu: say what was found, and never
     // swap the app out from under a connection.

@@ -32,7 +32,7 @@ public partial class LogViewerView : UserControl
     /// Key under which Load and Compare remember and reuse their last folder; Export starts from
     /// StartFolderAsync instead, and the template pickers suggest no start folder at all.
     /// </summary>
-    private const string FolderScope = "logviewer";
+    private const string FolderScope = LogDrop.FolderScope;
 
     /// <summary>
     /// Offered, together with AllFileType, by both the Load and the Compare pickers.

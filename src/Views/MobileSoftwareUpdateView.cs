@@ -40,7 +40,7 @@ public partial class MobileSoftwareUpdateView : UserControl
         {
             var text = new TextBlock
             {
-                FontFamily = new FontFamily("Menlo,Cascadia Code,Consolas,monospace"),
+                FontFamily = new FontFamily(MonoFont),
                 FontSize = 10.5,
                 TextWrapping = TextWrapping.Wrap
             };

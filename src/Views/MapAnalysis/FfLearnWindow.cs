@@ -474,7 +474,7 @@ namespace J2534RamLogger.Avalonia.Views.MapAnalysis
             Say("");
             // The shown address assumes each set starts 1024 bytes after the previous one, so set
             // 2 at base 0x560000 prints 0x560800.
-            Say("map set " + opt.Set + " @0x" + (opt.MapBase + opt.Set * 1024).ToString("X6") + "  " + r.Rec.NX + "x" + r.Rec.NY +
+            Say("map set " + opt.Set + " @0x" + (opt.MapBase + opt.Set * BoostFfLearn.SetStride).ToString("X6") + "  " + r.Rec.NX + "x" + r.Rec.NY +
                 "   log rows " + r.Total + "   addon channels " + (r.HaveAddon ? "PRESENT" : "ABSENT -> SEED mode"), MapUi.Warn);
             Say("learn window: rpm " + opt.MinRpm.ToString("0") + ".." + opt.MaxRpm.ToString("0") + ", boost " + opt.MinBoost.ToString("0") + ".." + opt.MaxBoost.ToString("0") + " hPa   (rpm from " + (r.RpmChannel ?? "NOTHING -- no rpm channel in this log") + ")", MapUi.Dim);
             Say("samples: " + r.Total + " total | " + r.Refine + " used to refine | " + r.Seed + " used to seed | skipped: " + r.OutOfWindow + " outside window, " + r.Clamped + " clamped, " + r.Transient + " transient");
@@ -517,7 +517,7 @@ namespace J2534RamLogger.Avalonia.Views.MapAnalysis
         /// <summary>
         /// Scales a raw cell of the stored record to duty percent; a raw 32768 gives 50.00.
         /// </summary>
-        private double Duty(int y, int x) { return _res.Rec.Data[y, x] * 0.00152587890625; }
+        private double Duty(int y, int x) { return _res.Rec.Data[y, x] * BoostFfLearn.DutyPerRaw; }
 
         /// <summary>
         /// Returns null for a cell that is not in Rows, which the heat map and tooltip treat as
@@ -557,8 +557,8 @@ namespace J2534RamLogger.Avalonia.Views.MapAnalysis
             // Axis labels scale the raw axes: X by 0.078125, so a raw 12800 reads as 1000 hPa, and
             // Y by 0.5, so a raw 6000 reads as 3000 rpm.
             _heatGrid.Show("rpm \\ hPa",
-                Enumerable.Range(0, rec.NX).Select(x => ((int)Math.Round(rec.XAxis[x] * 0.078125)).ToString()).ToList(),
-                Enumerable.Range(0, rec.NY).Select(y => ((int)Math.Round(rec.YAxis[y] * 0.5)).ToString()).ToList(),
+                Enumerable.Range(0, rec.NX).Select(x => ((int)Math.Round(rec.XAxis[x] * BoostFfLearn.HpaPerRaw)).ToString()).ToList(),
+                Enumerable.Range(0, rec.NY).Select(y => ((int)Math.Round(rec.YAxis[y] * BoostFfLearn.RpmPerRaw)).ToString()).ToList(),
                 delegate(int y, int x) { return Duty(y, x).ToString("0.00", CultureInfo.InvariantCulture); },
                 delegate(int y, int x)
                 {
@@ -593,7 +593,7 @@ namespace J2534RamLogger.Avalonia.Views.MapAnalysis
                     // The tooltip repeats the axis scaling used for the labels and states old, new
                     // and change only for cells that are in Rows.
                     BoostFfLearn.CellRow ch = Changed(y, x);
-                    return (int)Math.Round(rec.YAxis[y] * 0.5) + " rpm  x  " + (int)Math.Round(rec.XAxis[x] * 0.078125) + " hPa\n" +
+                    return (int)Math.Round(rec.YAxis[y] * BoostFfLearn.RpmPerRaw) + " rpm  x  " + (int)Math.Round(rec.XAxis[x] * BoostFfLearn.HpaPerRaw) + " hPa\n" +
                            (ch != null
                                ? "old " + ch.OldPct.ToString("0.00") + " %   new " + ch.NewPct.ToString("0.00") + " %   change " + ch.DeltaPct.ToString("+0.00;-0.00;0.00") + " %\n"
                                : "unchanged at " + Duty(y, x).ToString("0.00") + " % -- no evidence in this log\n") +
@@ -636,12 +636,12 @@ namespace J2534RamLogger.Avalonia.Views.MapAnalysis
             if (withAxes)
             {
                 sb.Append("rpm\\hPa");
-                for (int x = 0; x < rec.NX; x++) sb.Append('\t').Append((int)Math.Round(rec.XAxis[x] * 0.078125));
+                for (int x = 0; x < rec.NX; x++) sb.Append('\t').Append((int)Math.Round(rec.XAxis[x] * BoostFfLearn.HpaPerRaw));
                 sb.AppendLine();
             }
             for (int y = 0; y < rec.NY; y++)
             {
-                if (withAxes) sb.Append((int)Math.Round(rec.YAxis[y] * 0.5)).Append('\t');
+                if (withAxes) sb.Append((int)Math.Round(rec.YAxis[y] * BoostFfLearn.RpmPerRaw)).Append('\t');
                 for (int x = 0; x < rec.NX; x++)
                 {
                     if (x > 0) sb.Append('\t');
