@@ -128,7 +128,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     }
                 };
             }
-            if (n.Page is SoftwareUpdateViewModel)
+            if (n.Page is SoftwareUpdateViewModel or FlashViewModel)
             {
                 n.Page.PropertyChanged += (_, e) =>
                 {

@@ -72,7 +72,7 @@ namespace J2534RamLogger.Avalonia.Views
             title.Bind(TextBlock.TextProperty, new Binding("Name"));
             title.FontSize = 12;
             title.HorizontalAlignment = HorizontalAlignment.Center;
-            title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("AppTextDimBrush"));
+            title.Bind(TextBlock.ForegroundProperty, title.GetResourceObservable("AppTextDimBrush"), BindingPriority.Style);
             title.BindClass("stepDone", new Binding("Done"), null);
             title.BindClass("stepActive", new Binding("Active"), null);
 

@@ -1,6 +1,9 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using J2534RamLogger.Avalonia.ViewModels;
+using J2534RamLogger.Avalonia.Views;
 
 namespace J2534RamLogger.Tests;
 
@@ -69,6 +72,13 @@ public class FlashPagesTests
         vm.OnStatus(new("write", 10));
         Assert.Equal([true, true, false, false, false], vm.Steps.Select(s => s.Done));
         Assert.True(vm.Steps[2].Active);
+        var win = new Window { Content = new BmwEdc17FlashView { DataContext = vm } };
+        win.Show();
+        var lit = win.GetVisualDescendants().OfType<TextBlock>().Where(t => t.Classes.Contains("stepDone") || t.Classes.Contains("stepActive"));
+        Assert.Equal(3, lit.Count());
+        win.TryFindResource("AppTextDimBrush", win.ActualThemeVariant, out var dim);
+        Assert.All(lit, t => Assert.NotSame(dim, t.Foreground));
+        win.Close();
 
         await vm.FlashCommand.ExecuteAsync(null);
         Dispatcher.UIThread.RunJobs();

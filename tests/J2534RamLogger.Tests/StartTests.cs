@@ -100,7 +100,7 @@ public class StartTests
     [AvaloniaFact]
     public void KwpPresetFadesCanOnlyPagesAndAFlashLocksNavigation()
     {
-        FeatureGate.Configure("BasicLogging,FaultCodes,ActuatorTests,Dyno", "vag", false);
+        FeatureGate.Configure("BasicLogging,FaultCodes,ActuatorTests,Dyno,CustomerVehicleFlash", "vag", false);
         AppPlatform.Current = Make.Vag;
         try
         {
@@ -120,6 +120,9 @@ public class StartTests
             ConnectionService.Instance.IsFlashSession = true;
             Assert.True(vm.NavLocked);
             ConnectionService.Instance.IsFlashSession = false;
+            var flash = vm.NavItems.Select(n => n.Page).OfType<FlashViewModel>().Single();
+            Assert.PropertyChanged(vm, nameof(vm.IsFlashInProgress), () => flash.IsFlashing = true);
+            flash.IsFlashing = false;
 
             vm.SelectedThemeMode = ThemeMode.Light;
             Assert.Equal(ThemeVariant.Light, App.RequestedThemeVariant);
